@@ -1,0 +1,9 @@
+namespace TalroTix.Agents.Bus;
+
+/// <summary>Resultado de una action de agente: vocabulario #1051.</summary>
+public sealed record AgentRunResult(bool Success, string? Status, string? Code, string? Message, string? Text)
+{
+    /// <summary>Arma un resultado done, con éxito, con texto.</summary>
+    public static AgentRunResult Done(string? text)
+        => new(Success: true, Status: "done", Code: null, Message: null, Text: text);
+}

@@ -1,0 +1,14 @@
+namespace TalroTix.Clustering.Federation;
+
+/// <summary>
+/// The node's role in this unification, orthogonal to ADR-010 topology and ADR-012 clustering (ADR-013 D2).
+/// </summary>
+public enum FederationRole
+{
+    /// <summary>Federation disabled; standalone or clustered exactly as before.</summary>
+    None,
+    /// <summary>The Hub process a supervised host's LAN clients connect to; owns the bridge to its peer broker.</summary>
+    Hub,
+    /// <summary>The supervised host whose embedded Hub surfaces the federated view.</summary>
+    Spoke
+}

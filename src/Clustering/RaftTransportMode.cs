@@ -1,0 +1,14 @@
+namespace TalroTix.Clustering;
+
+/// <summary>
+/// Peer RPC transport for the consensus layer. Deadline is the VPN-tolerant default
+/// (ADR-013 I5); Tcp is the low-latency LAN mode for single-round commits.
+/// </summary>
+public enum RaftTransportMode
+{
+    /// <summary>
+    /// Deadline is 0 and so the default when nothing is configured.
+    /// </summary>
+    Deadline = 0,
+    Tcp = 1
+}

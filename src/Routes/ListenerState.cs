@@ -1,0 +1,16 @@
+namespace TalroTix.Routes;
+
+/// <summary>Bind reporting lifecycle for unbounded external ingress (ADR-027). Distinct from the
+/// generic RouteStatus operator axis; starting a listener is not ready, Failed stops inbound
+/// processing only, and offline CertificateRegeneration mode signals Standby (DEV-0731-4).</summary>
+public enum ListenerState
+{
+    /// <summary>
+    /// NotStarted differs from Failed: a listener that was never bound has not failed.
+    /// </summary>
+    Listening,
+    Degraded,
+    Failed,
+    Standby,
+    NotStarted
+}

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using TalroTix.Routes.Structural;
+
+namespace TalroTix.Sparkplug
+{
+    /// <summary>
+    /// What to do when the same Host identity is found on a second live session.
+    /// </summary>
+    public enum SparkplugHostIdConflict
+    {
+        /// <summary>
+        /// Refuse keeps the existing session; Replace takes over the identity.
+        /// </summary>
+        Refuse,
+        Replace,
+    }
+
+    public sealed class SparkplugHostConfig
+    {
+        /// <summary>
+        /// Defaults to Refuse, the first enum member.
+        /// </summary>
+        public SparkplugHostIdConflict ConflictPolicy { get; set; }
+        public string RouteName { get; set; } = string.Empty;
+        public string HostId { get; set; } = string.Empty;
+        public MqttConfig Mqtt { get; set; } = new MqttConfig();
+
+        /// <summary>
+        /// Commands declared for the nodes, with their names and aliases taken
+        /// from configuration.
+        /// </summary>
+        public List<SparkplugDeclaredCommand> DeclaredCommands { get; set; } = new();
+    }
+}
