@@ -361,6 +361,9 @@ namespace TalroTix
                 
                 MQTTServiceStartup.Configure(app);
 
+                // Broker commands given on the command line run once the broker has started.
+                app.Lifetime.ApplicationStarted.Register(StationCommands.RunDeferredCommands);
+
                 // Clean-shutdown marker: started here and marked as stopping at the
                 // ApplicationStopping callback.
                 var lifecycle = Telemetry.ShutdownMarker.StartDefault();

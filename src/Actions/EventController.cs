@@ -212,7 +212,7 @@ namespace TalroTix.Actions
                 }
                 catch (Exception ex)
                 {
-                    _ = Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, nameof(MsTimerCallback),
+                    _ = Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, nameof(MsTimerCallback), nameof(DispatchMsTimeEvents),
                         $"Error in millisecond timer dispatch: {ex.Message}");
                 }
                 finally
@@ -829,9 +829,9 @@ namespace TalroTix.Actions
                     case triggerType.TOPIC_PUBLISH:
                     case triggerType.TOPIC_PUBLISH_CHANGED:
                         globals = new LOTGlobals(
-                            brokerAlias: "ActionScript",
-                            snapshot: snapshot,
-                            payLoad: null,
+                            script: "ActionScript",
+                            eventData: snapshot,
+                            user: null,
                             action.Topic,
                             "",
                             "",
@@ -847,9 +847,9 @@ namespace TalroTix.Actions
                         break;
                     case triggerType.CYCLIC:
                         globals = new LOTGlobals(
-                            brokerAlias: "ActionScript",
-                            snapshot: snapshot,
-                            payLoad: null,
+                            script: "ActionScript",
+                            eventData: snapshot,
+                            user: null,
                             null,
                             "",
                             "",
@@ -861,9 +861,9 @@ namespace TalroTix.Actions
                     case triggerType.CALLED:
                         string clientId = context?.ClientId ?? "";
                         globals = new LOTGlobals(
-                            brokerAlias: "ActionScript",
-                            snapshot: snapshot,
-                            payLoad: null,
+                            script: "ActionScript",
+                            eventData: snapshot,
+                            user: null,
                             null,
                             "",
                             "",
@@ -882,9 +882,9 @@ namespace TalroTix.Actions
                         break;
                     case triggerType.DATE_TIME:
                         globals = new LOTGlobals(
-                            brokerAlias: "ActionScript",
-                            snapshot: snapshot,
-                            payLoad: null,
+                            script: "ActionScript",
+                            eventData: snapshot,
+                            user: null,
                             null,
                             "",
                             "",
@@ -904,9 +904,9 @@ namespace TalroTix.Actions
                     case triggerType.CLIENT_SUBSCRIBE:
                         // Client lifecycle actions are dispatched with an empty TriggeredTopic.
                         globals = new LOTGlobals(
-                            brokerAlias: "ActionScript",
-                            snapshot: snapshot,
-                            payLoad: null,
+                            script: "ActionScript",
+                            eventData: snapshot,
+                            user: null,
                             null,
                             "",
                             "",

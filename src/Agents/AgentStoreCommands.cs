@@ -109,9 +109,9 @@ public static class AgentStoreCommands
         var stores = Memory().Stores().Select(store => new
         {
             store.Store,
-            store.Entries,
+            Entries = store.Count,
             store.Bytes,
-            store.LastUsedUtc
+            LastUsedUtc = store.LastSavedUtc
         });
 
         return Ok(JsonSerializer.Serialize(stores));

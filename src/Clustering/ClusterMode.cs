@@ -1,5 +1,5 @@
 using TalroTix.Licensing;
-using TalroTix.MQTT.Config;
+using static TalroTix.MQTT.Config;
 
 namespace TalroTix.Clustering
 {

@@ -212,12 +212,12 @@ namespace TalroTix.Clustering
                     canCommit: () => ClusterLotWriteGate.CanCommit(
                         ClusterLeadership.GetStatus()),
                     capture: BrokerLotCapture.Take,
-                    commitLot: new ControlPlaneLotCommitter(_node),
-                    forward: new LotForwardingClient(
-                        leaderOf: () => ClusterLeadership.LeaderName,
+                    committer: new ControlPlaneLotCommitter(_node),
+                    forwardToLeader: new LotForwardingClient(
+                        leaderName: () => ClusterLeadership.LeaderName,
                         sender: () => ReplicationManager.LotWrites,
                         isLeader: () => ClusterLeadership.IsLeader).Forward,
-                    trigger: () => _lotLoop?.Trigger());
+                    onNotCommitted: () => _lotLoop?.Trigger());
 
                 LotWriteGate.Current = lotWriteGate;
 
@@ -232,19 +232,19 @@ namespace TalroTix.Clustering
                     lotReconciler.ReconcileOnce,
                     LotDesiredStateRegistry.Instance,
                     TimeSpan.FromSeconds(10),
-                    isLeaderCaughtUp: LotCaughtUp);
+                    ready: LotCaughtUp);
 
                 _lotLoop.Start();
 
                 // Seeding runs only on a caught-up leader whose desired-state registry is still at
                 // version 0. It is tried at most three times, two seconds apart.
                 _lotSeedLoop = new LotSeedLoop(
-                    isLeaderCaughtUp: () =>
+                    eligible: () =>
                         ClusterLeadership.IsLeader && LotCaughtUp()
                         && LotDesiredStateRegistry.Instance.Version == 0,
-                    trySeed: lotWriteGate.SeedIfNothingCommitted,
-                    interval: TimeSpan.FromSeconds(2),
-                    maxAttempts: 3);
+                    seed: lotWriteGate.SeedIfNothingCommitted,
+                    poll: TimeSpan.FromSeconds(2),
+                    stablePolls: 3);
 
                 _lotSeedLoop.Start();
 
@@ -258,10 +258,10 @@ namespace TalroTix.Clustering
                 // live only when Alive.
                 _ownershipLoop = new LotOwnershipLoop(
                     isLeader: () => ClusterLeadership.IsLeader,
-                    isLeaderCaughtUp: () =>
+                    ready: () =>
                         LotCaughtUp()
-                        && ClusterLotWriteGate.CanCommit(ClusterLeadership.GetStatus()).Allowed,
-                    liveMembers: () => ClusterLeadership.GetStatus().Members?.Select(m =>
+                        && ClusterLotWriteGate.CanCommit(ClusterLeadership.GetStatus()).Ok,
+                    members: () => ClusterLeadership.GetStatus().Members?.Select(m =>
                             (m.Name, m.IsSelf || m.Status == ClusterMemberStatus.Alive))
                         .ToList()
                         ?? (IReadOnlyList<(string, bool)>)Array.Empty<(string, bool)>(),
@@ -273,16 +273,16 @@ namespace TalroTix.Clustering
 
                 _sessionLoop = new LotSessionLoop(
                     isLeader: () => ClusterLeadership.IsLeader,
-                    isLeaderCaughtUp: () =>
+                    ready: () =>
                         LotCaughtUp()
-                        && ClusterLotWriteGate.CanCommit(ClusterLeadership.GetStatus()).Allowed,
-                    liveBoots: () => ClusterLeadership.GetStatus().Members?
+                        && ClusterLotWriteGate.CanCommit(ClusterLeadership.GetStatus()).Ok,
+                    live: () => ClusterLeadership.GetStatus().Members?
                             .Where(m => m.IsSelf || m.Status == ClusterMemberStatus.Alive)
                             .Select(m => new LotLiveBoot(m.BootId))
                             .ToList()
                         ?? (IReadOnlyList<LotLiveBoot>)Array.Empty<LotLiveBoot>(),
-                    sessions: LotSessionRegistry.Instance,
-                    proposeLiveness: LotSessionLoop.ProposeThrough(_node));
+                    registry: LotSessionRegistry.Instance,
+                    propose: LotSessionLoop.ProposeThrough(_node));
 
                 _sessionLoop.Start();
 
@@ -292,14 +292,14 @@ namespace TalroTix.Clustering
 
                 _keepPuller = new KeepSnapshotPuller(
                     // Only live peers, never this node itself.
-                    livePeers: () => ClusterLeadership.GetStatus().Members?
+                    alivePeers: () => ClusterLeadership.GetStatus().Members?
                             .Where(m => !m.IsSelf && m.Status == ClusterMemberStatus.Alive)
                             .Select(m => m.Name)
                             .ToList()
                         ?? (IReadOnlyList<string>)Array.Empty<string>(),
-                    requestFrom: peer => ReplicationManager.KeepSnapshots?.RequestAsync(peer)
+                    request: peer => ReplicationManager.KeepSnapshots?.RequestAsync(peer)
                         ?? Task.FromResult(false),
-                    hasAnswered: peer => ReplicationManager.KeepSnapshots?.HasAnswered(peer) ?? true);
+                    answered: peer => ReplicationManager.KeepSnapshots?.HasAnswered(peer) ?? true);
 
                 _keepPuller.Start();
 
@@ -308,21 +308,21 @@ namespace TalroTix.Clustering
                 // running against stale definitions.
                 _startLoop = new LotStartLoop(
                     isLeader: () => ClusterLeadership.IsLeader,
-                    isLeaderCaughtUp: () =>
+                    ready: () =>
                         LotCaughtUp()
                         && ClusterQuorumLease.Current.IsHeld
                         && LotApplyStatus.Instance.AppliedVersion
                             >= LotDesiredStateRegistry.Instance.Version,
-                    onStartActions: OnStartActionsOfCommittedDefinitions,
+                    actions: OnStartActionsOfCommittedDefinitions,
                     ownerOf: name => LotOwnershipRegistry.Instance.Map.OwnerOf(
                         new LotEntityKey("action", name)),
                     bootOf: node => ClusterLeadership.GetStatus().Members?
                         .FirstOrDefault(m => string.Equals(m.Name, node, StringComparison.Ordinal))?.BootId,
-                    bootId: LotBoot.Id,
+                    selfBoot: LotBoot.Id,
                     sessions: LotSessionRegistry.Instance,
-                    startedRegistry: LotStartedRegistry.Instance,
+                    started: LotStartedRegistry.Instance,
                     claim: LotStartLoop.ClaimThrough(_node),
-                    runAction: ActionHandler.RunStartupAction);
+                    run: ActionHandler.RunStartupAction);
 
                 _startLoop.Start();
 
@@ -336,7 +336,7 @@ namespace TalroTix.Clustering
                 if (lotStatus != null)
                 {
                     _lotStatusPublisher = new LotStatusPublisher(
-                        report: () =>
+                        own: () =>
                         {
                             var status = LotNodeStatus.From(
                                 LotStatusReport.Build(
@@ -354,7 +354,7 @@ namespace TalroTix.Clustering
 
                             return status;
                         },
-                        broadcast: lotStatus.BroadcastAsync,
+                        send: lotStatus.BroadcastAsync,
                         interval: TimeSpan.FromSeconds(5));
 
                     LotApplyStatus.Instance.Changed +=
@@ -382,8 +382,8 @@ namespace TalroTix.Clustering
                     lotWrites.Executor =
                         new LotWriteExecutor(
                             isLeader: () => ClusterLeadership.IsLeader,
-                            leaderOf: () => ClusterLeadership.LeaderName,
-                            lookup: LotWriteExecutor.FindByLogicalName,
+                            leaderName: () => ClusterLeadership.LeaderName,
+                            findSpec: LotWriteExecutor.FindByLogicalName,
                             run: (spec, argument, user) =>
                             {
                                 // Runs the command on behalf of the
@@ -394,9 +394,9 @@ namespace TalroTix.Clustering
                                             spec.Namespace, spec.HandlerName,
                                             spec.MethodName, argument));
                             },
-                            remotePolicyVersion: () =>
+                            committedVersion: () =>
                                 LotDesiredStateRegistry.Instance.Version,
-                            findCommittedVersion: requestId =>
+                            versionOfRequest: requestId =>
                                 LotDesiredStateRegistry.Instance.VersionOfRequest(requestId));
                 }
 

@@ -1,7 +1,5 @@
-using TalroTix.Connectors;
 using TalroTix.LOT.Validation;
 using TalroTix.Rules;
-using TalroTix.Utils;
 using LiteDB;
 using MQTTnet;
 using Serilog;

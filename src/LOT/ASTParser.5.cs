@@ -1,4 +1,3 @@
-using TalroTix.LOT.Models;
 using TalroTix.Models;
 using TalroTix.Rules;
 using static TalroTix.Models.ModelHandler;

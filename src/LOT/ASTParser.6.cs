@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
-using TalroTix.Service;
 
 namespace TalroTix.LOT
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TalroTix.LOT;
 using TalroTix.Models;
-using TalroTix.Property;
 using TalroTix.Serialization;
 
 namespace TalroTix.LOT {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using TalroTix.Models;
 using TalroTix.Services;
 using TalroTix.Serialization;

@@ -11,4 +11,6 @@ public enum ActionTriggerType
         OnConnect,
         OnDisconnect,
         OnSubscribe,
+        /// <summary>No trigger given yet</summary>
+        None,
 }

@@ -1,4 +1,3 @@
-using TalroTix.Settings;
 
 namespace TalroTix.LOT;
 

@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Threading.Channels;
 using Google.Protobuf.WellKnownTypes;
-using TalroTix.LOT.Protobuf.Abstracts;
-using static TalroTix.LOT.CanParserGenerator;
 
 
 namespace TalroTix.LOT

@@ -5,8 +5,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using TalroTix.Rules;
 using TalroTix.Models;
 using TalroTix.Telemetry.FleetMetrics;
-using TalroTix.Telemetry.ActionTrace;
-using static TalroTix.LOT.ConnectorGenerator;
 
 #nullable disable
 namespace TalroTix.LOT

@@ -6,7 +6,7 @@ using TalroTix.LOT;
 using TalroTix.Models;
 using Microsoft.CodeAnalysis.CSharp;
 using Newtonsoft.Json;
-using static TalroTix.Models.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 
 
 namespace TalroTix.LOT

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using TalroTix.Models;
-using TalroTix.LOT.AST;
 using System.Text.RegularExpressions;
 using TalroTix.LOT;
 using static TalroTix.LOT.ExpressionVarHolder;
@@ -690,8 +689,8 @@ namespace TalroTix.LOT
 
         private string _currentErrorSourceTag = "";
 
-        private Dictionary<string, TalroTix.Models.ModelProvider.ModelField> variableFields
-            = new Dictionary<string, TalroTix.Models.ModelProvider.ModelField>();
+        private Dictionary<string, TalroTix.LOT.ModelProvider.ModelField> variableFields
+            = new Dictionary<string, TalroTix.LOT.ModelProvider.ModelField>();
 
         
         // Track assigned variables for hoisting

@@ -2,17 +2,12 @@ using System.Linq.Expressions;
 using System.Collections.Generic;
 using System.Dynamic;
 using TalroTix.Actions;
-using TalroTix.Attributes;
 using TalroTix.Actions;
 using TalroTix.Models;
 using TalroTix.Services;
-using TalroTix.ThreadManagement;
-using TalroTix.Topics;
-using DynamicExpresso;
 using System;
 using System.Text;
 using System.Text.Json;
-using DynamicExpresso.Resolution;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -21,11 +16,6 @@ using System.Linq;
 using System.Runtime.Loader;
 using System.Runtime.Versioning;
 using System.Text.Json.Nodes;
-using TalroTix.Connectors;
-using TalroTix.DTOs;
-using TalroTix.KafkaClient;
-using TalroTix.Services.Http;
-using ExpressionVarHolder = TalroTix.Services.ExpressionVarHolder;
 
 namespace TalroTix.LOT
 {

@@ -31,6 +31,8 @@ namespace TalroTix.LOT
             // Sequence-of-bytes type; one past MODELARRAY, so the numbering of the
             // existing members stays exactly as it was.
             BYTES,
+            // A type name that matched no keyword.
+            UNKNOWN,
         }
 
         /// <summary>

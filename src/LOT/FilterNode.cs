@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using TalroTix.Cache;
 using Newtonsoft.Json.Linq;
 
 namespace TalroTix.LOT

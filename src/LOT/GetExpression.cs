@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using TalroTix.Cache;
 
 namespace TalroTix.LOT
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TalroTix.Cache;
 using TalroTix.LOT;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -21,23 +21,15 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalroTix.Station;
 using TalroTix.Models;
-using TalroTix.Json;
-using TalroTix.Json.Base;
 using Confluent.Kafka;
-using NModbus;
 using System.IO.Ports;
-using NModbus.Serial;
 using System.Reflection.Emit;
 using System.Resources;
 using System.Globalization;
 using Microsoft.Win32;
 using static TalroTix.LOT.LOTGlobals;
 using TalroTix.Clustering.Lot;
-using TalroTix.CalrorelCloud02;
-using TalroTix.ModelEnvironment;
 using TalroTix.Routes;
-using TalroTix.Routes.Compression;
-using OpcUaServer = U02OpcUaServer;
 
 namespace TalroTix.LOT {
     public partial class LOTGlobals {

@@ -5,10 +5,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using TalroTix.Flags;
 using TalroTix.Models;
 using TalroTix.MQTT;
-using TalroTix.TopicActionPairs;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using MQTTnet;
@@ -16,7 +14,6 @@ using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certif
 using X509Chain = System.Security.Cryptography.X509Certificates.X509Chain;
 using X509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
 using TalroTix.Station;
-using TalroTix.Station.Helpers;
 using LiteDB;
 
 

@@ -1,9 +1,6 @@
-using Calrorel0Box.Helpers;
-using TalroTix.Enums;
 using TalroTix.Helpers;
 using TalroTix.Models;
 using TalroTix.Services;
-using TalroTix.Diagnostics;
 using MQTTnet;
 using Serilog;
 using System;

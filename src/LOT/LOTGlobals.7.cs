@@ -1,16 +1,9 @@
 using System;
-using TalroTix.language.l0t.LOT;
 using TalroTix.Models;
-using TalroTix.language.l0t.Services;
-using TalroTix.Providers.Communication;
 using TalroTix.LOT;
 using TalroTix.MQTT;
-using TalroTix.Internal;
-using TalroTix.Runtime;
-using TalroTix.language.l0t.Lua;
 using MQTTnet;
 using MQTTnet.Internal;
-using TalroTix.Scripting;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Data.Common;

@@ -11,7 +11,6 @@ using Coravel.Invocable;
 using MQTTnet;
 using MQTTnet.Packets;
 using MQTTnet.Protocol;
-using TalroTix.Api;
 
 namespace TalroTix.LOT
 {

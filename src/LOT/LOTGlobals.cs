@@ -8,10 +8,8 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using TalroTix.Duality;
 using TalroTix.LOT;
 using TalroTix.Routes.AI;
-using TalroTix.Routes.AI.Base.Models;
 using TalroTix.Station;
 
 namespace TalroTix.LOT;

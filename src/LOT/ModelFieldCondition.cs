@@ -1,4 +1,3 @@
-using TalroTix.Cache;
 using TalroTix.LOT;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -14,5 +14,12 @@ public enum triggerType
         ROUTE_QUERY_TRIGGER,
         CLIENT_CONNECT,
         CLIENT_DISCONNECT,
-        CLIENT_SUBSCRIBE
+        CLIENT_SUBSCRIBE,
+        // Appended after the original members so their values stay as they were.
+        NONE,
+        CRON,
+        TOPIC_PUBLISH_RISING_EDGE,
+        TOPIC_PUBLISH_FALLING_EDGE,
+        TOPIC_PUBLISH_TIMER_ON,
+        TIME
     }

@@ -164,15 +164,15 @@ namespace TalroTix.MCP
             // TaskTimeout.
             var taskDeadline = DateTime.UtcNow.Add(definition.TaskTimeout);
             var envelope = AgentEnvelope.Root(
-                target: agentName,
+                agentName: agentName,
                 taskId: taskId,
-                source: $"mcp:{_tokenName(caller)}",
+                origin: $"mcp:{_tokenName(caller)}",
                 principal: caller.UserName,
                 budget: BudgetRef.ForTree(definition.MaxTokens, taskDeadline),
-                deadline: taskDeadline,
-                text: text,
-                maxDepth: definition.MaxChainDepth,
-                session: Argument(arguments, "session_id"));
+                deadlineUtc: taskDeadline,
+                payload: text,
+                maxHops: definition.MaxChainDepth,
+                sessionId: Argument(arguments, "session_id"));
 
             var result = await _dispatcher.RunAsync(agentName, envelope, cancellationToken).ConfigureAwait(false);
 

@@ -48,4 +48,41 @@ namespace TalroTix.MCP
         [JsonPropertyName("dynamic_tools")]
         public required IReadOnlyList<McpCatalogDynamicTools> DynamicTools { get; init; }
     }
+
+    /// <summary>One display group of the catalog: its id and its heading.</summary>
+    public sealed record McpCatalogGroup(
+        [property: JsonPropertyName("id")] string Id,
+        [property: JsonPropertyName("title")] string Title);
+
+    /// <summary>One tool of the catalog with its effective enabled state.</summary>
+    public sealed class McpCatalogTool
+    {
+        [JsonPropertyName("name")]
+        public required string Name { get; init; }
+
+        [JsonPropertyName("title")]
+        public string? Title { get; init; }
+
+        [JsonPropertyName("group")]
+        public required string Group { get; init; }
+
+        [JsonPropertyName("description")]
+        public string? Description { get; init; }
+
+        [JsonPropertyName("read_only")]
+        public bool ReadOnly { get; init; }
+
+        [JsonPropertyName("sensitive")]
+        public bool Sensitive { get; init; }
+
+        [JsonPropertyName("aliases")]
+        public IReadOnlyList<string> Aliases { get; init; } = [];
+
+        [JsonPropertyName("enabled")]
+        public bool Enabled { get; init; }
+
+        /// <summary>builtin, command or capability.</summary>
+        [JsonPropertyName("kind")]
+        public required string Kind { get; init; }
+    }
 }

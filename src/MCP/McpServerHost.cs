@@ -44,7 +44,7 @@ namespace TalroTix.MCP
         /// </summary>
         internal static void ConfigureHttpTransport(HttpServerTransportOptions options)
         {
-            options.SessionMode = HttpServerSessionMode.Sessionful;
+            options.SessionMode = HttpServerSessionMode.Stateful;
             options.IdleTimeout = SessionIdleTimeout;
             options.MaxIdleSessionCount = MaxIdleSessions;
             options.EnableLegacySse = false;

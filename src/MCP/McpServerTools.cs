@@ -273,7 +273,7 @@ namespace TalroTix.MCP
                 // Owned-child refusal (shared guard).
                 var ownedReason = ThingOwnedChildGuard.Refusal(
                     TalroTix.Commands.LotCommandDispatcher.CanonicalCommandToken(spec, commandKey),
-                    argument, true);
+                    argument);
                 // The guard runs after the permission check, so it refuses owned children only for
                 // callers who could otherwise run the command.
                 if (ownedReason != null)

@@ -151,7 +151,7 @@ public static class McpSessionLimitsMiddleware
             ? $"This token already holds {governor.MaxSessionsPerToken} MCP sessions, the most allowed. Close one (DELETE) or let one expire, then retry."
             : $"This token started {governor.MaxInitializePerMinute} MCP sessions in the last minute, the most allowed. Retry after {seconds} s.";
 
-        await Logger.LogEventAsync(Logger.Level.Info, Logger.Outcome.Rejected, "McpSessionLimits", "Initialize",
+        await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Fail, "McpSessionLimits", "Initialize",
             $"MCP initialize refused ({admission.Refusal}) from {context.Connection.RemoteIpAddress?.ToString() ?? "unknown"}.").ConfigureAwait(false);
 
         context.Response.StatusCode = StatusCodes.Status429TooManyRequests;

@@ -14,7 +14,7 @@ namespace TalroTix.MCP;
 /// session windows or, failing that, its most idle one to make room for a new session.
 /// </para>
 /// </summary>
-public sealed class McpSurfaceValuesRateLimiter
+public sealed partial class McpSurfaceValuesRateLimiter
 {
     /// <summary>
     /// A token's own window and its session windows live in one entry, so evicting a token also

@@ -29,6 +29,10 @@ namespace TalroTix.MCP
         public readonly record struct MintResult(bool Success, string Error, string PlaintextToken, McpTokenRecord Record);
         public readonly record struct VerifyResult(bool Success, string UserName, string TokenId);
 
+        /// <summary>Raised with a token id when that token stops being valid (revoked, or removed with its user),
+        /// so sessions opened with it can be closed.</summary>
+        public static event Action<string> TokenInvalidated;
+
         private static Dictionary<string, McpTokenRecord> _byId = new(StringComparer.Ordinal);
         private static bool _loadFailed;
         private static bool _loaded;
@@ -261,6 +265,7 @@ namespace TalroTix.MCP
                     return false;
                 }
 
+                TokenInvalidated?.Invoke(record.Id);
                 return true;
             }
         }
@@ -317,6 +322,8 @@ namespace TalroTix.MCP
                     return 0;
                 }
 
+                foreach (var token in removed)
+                    TokenInvalidated?.Invoke(token.Id);
                 return removed.Count;
             }
         }

@@ -288,6 +288,9 @@ namespace TalroTix.MQTT
     {
         public static MqttServiceConfiguration MQTTConfig;
 
+        /// <summary>Client id of the broker's own publishes: the internal sentinel, so every id built on it is broker-internal.</summary>
+        public const string BrokerCommsClientId = TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel;
+
         /// <summary>
         /// Returns true when full debug logging is enabled.
         /// </summary>
@@ -320,7 +323,7 @@ namespace TalroTix.MQTT
             get
             {
                 Directory.CreateDirectory(Path.Combine(CFBasePath, "bin"));
-                return Path.Combine(CFBasePath, "bin", "Bertrand.ralph");
+                return Path.Combine(CFBasePath, "bin", "Anselmo.ralph");
             }
         }
 

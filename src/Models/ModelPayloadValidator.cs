@@ -6,7 +6,6 @@ using System.Text.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalroTix.LOT;
-using SdLog = TalroTix.Classes.Logger;
 
 namespace TalroTix.Models
 {

@@ -124,7 +124,7 @@ namespace TalroTix.Projects
                     // "lot". This way both file kinds go through the same parser.
                     var wrappedJson = JsonSerializer.Serialize(new[]
                     {
-                        new { nType = 2, name = "lot", content = lotContent }
+                        new { kind = 2, language = "lot", value = lotContent }
                     });
                     var parsed = LotnbParser.ParseJson(wrappedJson, Path.GetFileName(lotPath));
                     CollectEntities(allEntities, parsed, result);

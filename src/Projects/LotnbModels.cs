@@ -22,19 +22,6 @@ namespace TalroTix.Projects
         public Dictionary<string, JsonElement> Extra { get; set; }
     }
 
-    public enum LotEntityType
-    {
-        Model,
-        Action,
-        Route,
-        Rule,
-        PythonScript,
-        Theme,
-        Panel,
-        Agent,
-        Thing
-    }
-
     public class LotEntity
     {
         public LotEntityType EntityType { get; set; }

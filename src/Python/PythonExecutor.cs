@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using McMaster.Extensions.CommandLineUtils;
 using Python.Runtime;
 using Serilog;
 using System.Text.RegularExpressions;

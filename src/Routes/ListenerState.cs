@@ -12,5 +12,7 @@ public enum ListenerState
     Degraded,
     Failed,
     Standby,
-    NotStarted
+    NotStarted,
+    /// <summary>A listener route that is defined but reports nothing and is not held in standby.</summary>
+    Inactive
 }

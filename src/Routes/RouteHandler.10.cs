@@ -5,16 +5,13 @@ using System.Xml.Linq;
 using System.IO;
 using Coravel;
 using TalroTix.LOT;
-using TalroTix.MQTT.Config;
+using static TalroTix.MQTT.Config;
 using TalroTix.Routes;
 using TalroTix.Routes.Base;
 using TalroTix.Routes.DB;
-using TalroTix.Routes.Federation;
 using TalroTix.Routes.OT;
-using TalroTix.Routes.Spatial;
 using TalroTix.Routes.Streaming;
 using TalroTix.Routes.Structural;
-using TalroTix.SignalR;
 using TalroTix.Station;
 using MQTTnet;
 using MQTTnet.Protocol;
@@ -26,9 +23,7 @@ using TalroTix.Commands;
 using Npgsql;
 using System.Net.NetworkInformation;
 using TalroTix.Routes.AI;
-using TalroTix.Agents.Definitions;
 using TalroTix.Agents.Runtime;
-using TalroTix.Knowledge;
 using TalroTix.Clustering.Lot;
 using TalroTix.Helpers;
 
@@ -71,7 +66,7 @@ public static partial class RouteHandler
             }
             // If initialisation throws, the standby entry and the standby listener are already
             // gone, so the route is neither held nor running.
-            InitializeRoute(route, logEvent: true, register: true);
+            InitializeRoute(route, throwOnFailure: true, ignoreStandby: true);
             result.Success = true;
             result.EntityName = route.Name;
             result.Message = route.Name;
@@ -751,7 +746,7 @@ public static partial class RouteHandler
             var cfg = GetFederationLinkConfig(route);
 
             // Federation rides the live cluster: ensure it is started before the link pump first connects.
-            var cluster = MQTTConfigSingleton.Instance?.Cluster;
+            var cluster = TalroTix.MQTT.Config.MQTTConfig?.Cluster;
             // Called on every federation route initialisation. With no cluster config it receives
             // a null id, name and directory.
             Clustering.Federation.FederationManager.EnsureStarted(cluster?.ClusterId, cluster?.NodeName, cluster?.DataDir);

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using TalroTix.Clustering.Federation;
 using TalroTix.Commands;
 using TalroTix.LOT;
-using TalroTix.Monitoring;
 using TalroTix.Routes.Base;
 using TalroTix.Routes.Structural;
 using TalroTix.Routes.Structural.Sparkplug;
@@ -381,7 +380,7 @@ namespace TalroTix.Routes
                     RegisterMonitoredRoute(nodeKey, edgeNode);
 
                     // Source values from the watched metric topics at the resolved connector service level.
-                    var edgePolicy = OverloadPolicy.FromRoute(route, defaults: BrokerDefaultPolicy, out var edgeMsg);
+                    var edgePolicy = OverloadPolicy.FromRoute(route, in BrokerDefaultPolicy, out var edgeMsg);
                     if (edgeMsg != null) _ = Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, nameof(RouteHandler), "OverloadPolicy", edgeMsg);
                     foreach (var topic in edgeNode.SourceTopics)
                     {
@@ -420,7 +419,7 @@ namespace TalroTix.Routes
                 RegisterMonitoredRoute(route.Name, hostNode);
 
                 // Command triggers at the resolved connector service level.
-                var hostPolicy = OverloadPolicy.FromRoute(route, defaults: BrokerDefaultPolicy, out var hostMsg);
+                var hostPolicy = OverloadPolicy.FromRoute(route, in BrokerDefaultPolicy, out var hostMsg);
                 if (hostMsg != null) _ = Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, nameof(RouteHandler), "OverloadPolicy", hostMsg);
                 foreach (var topic in hostNode.CommandTriggerTopics)
                 {

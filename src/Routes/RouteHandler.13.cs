@@ -9,11 +9,7 @@ using TalroTix.LOT;
 using TalroTix.Routes.Base;
 using TalroTix.Routes.DB;
 using TalroTix.Routes.Structural;
-using TalroTix.Routes.Transport;
 using TalroTix.Station;
-using TalroTix.Station.Assets;
-using TalroTix.Station.Config;
-using TalroTix.Utils;
 using Coravel;
 using System.Text.Json.Nodes;
 
@@ -116,7 +112,7 @@ namespace TalroTix.Routes
                             SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
                             Type = mapping.Settings.ContainsKey("EVERY")
                                 ? EventType.Scheduled
-                                : EventType.Triggerable,
+                                : EventType.Triggered,
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", "")
                         };
 
@@ -232,7 +228,7 @@ namespace TalroTix.Routes
                             SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
                             Type = mapping.Settings.ContainsKey("EVERY")
                                 ? EventType.Scheduled
-                                : EventType.Triggerable,
+                                : EventType.Triggered,
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", "")
                         };
 
@@ -360,7 +356,7 @@ namespace TalroTix.Routes
                             SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
                             Type = mapping.Settings.ContainsKey("EVERY")
                                 ? EventType.Scheduled
-                                : EventType.Triggerable,
+                                : EventType.Triggered,
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", "")
                         };
 
@@ -449,7 +445,7 @@ namespace TalroTix.Routes
                             SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
                             Type = mapping.Settings.ContainsKey("EVERY")
                                 ? EventType.Scheduled
-                                : EventType.Triggerable,
+                                : EventType.Triggered,
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", ""),
                             Parameters = new Dictionary<string, string>(mapping.Settings)
                         };
@@ -490,7 +486,7 @@ namespace TalroTix.Routes
                             SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
                             Type = mapping.Settings.ContainsKey("EVERY")
                                 ? EventType.Scheduled
-                                : EventType.Triggerable,
+                                : EventType.Triggered,
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", "")
                         };
 
@@ -600,7 +596,7 @@ namespace TalroTix.Routes
                             SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
                             Type = mapping.Settings.ContainsKey("EVERY")
                                 ? EventType.Scheduled
-                                : EventType.Triggerable,
+                                : EventType.Triggered,
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", ""),
                             Parameters = new Dictionary<string, string>(mapping.Settings)
                         };
@@ -643,7 +639,7 @@ namespace TalroTix.Routes
                             SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
                             Type = mapping.Settings.ContainsKey("EVERY")
                                 ? EventType.Scheduled
-                                : EventType.Triggerable,
+                                : EventType.Triggered,
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", "")
                         };
 

@@ -330,8 +330,8 @@ namespace TalroTix.Routes {
     
         private static void InitializeMcpRoute(RouteProvider route) {
             try {
-                var mcpConfig       = Routes.AI.McpClientRoute.GetMcpConfig(route);
-                var mcpClientRoute  = new Routes.AI.McpClientRoute(mcpConfig, route.Name);
+                var mcpConfig       = TalroTix.Routes.AI.McpClientRoute.GetMcpConfig(route);
+                var mcpClientRoute  = new TalroTix.Routes.AI.McpClientRoute(mcpConfig, route.Name);
 
                 // Register the route
                 RouteEventController.RegisterRoute(route.Name, mcpClientRoute);
@@ -378,8 +378,8 @@ namespace TalroTix.Routes {
         try
         {
             // rawApiKey is optional; when it is null, the config is built from the route alone.
-            var cfg = Routes.AI.LlmRouteConfig.FromRoute(route, rawApiKey);
-            var llmRoute = new Routes.AI.LlmRoute(cfg, route.Name);
+            var cfg = TalroTix.Routes.AI.LlmRouteConfig.FromRoute(route, rawApiKey);
+            var llmRoute = new TalroTix.Routes.AI.LlmRoute(cfg, route.Name);
 
             RouteEventController    .RegisterRoute(route.Name, llmRoute);
             _triggerableRoutes      [route.Name] = llmRoute;
@@ -473,7 +473,7 @@ namespace TalroTix.Routes {
             r != null && string.Equals(r.Name, routeName, StringComparison.OrdinalIgnoreCase)
             && IsAgentDefinition(r));
 
-    public static bool TryGetLlmRoute(string routeName, out Routes.AI.LlmRoute? llmRoute)
+    public static bool TryGetLlmRoute(string routeName, out TalroTix.Routes.AI.LlmRoute? llmRoute)
     {
         llmRoute = null;
         // Null, empty or whitespace names never match; other names are trimmed, so " main " finds
@@ -485,7 +485,7 @@ namespace TalroTix.Routes {
         // over others that differ only in letter case. A route stored under the name but of
         // another type falls through to the scan below.
         if (_storableRoutes.TryGetValue(requestedName, out var exact)
-            && exact is Routes.AI.LlmRoute exactRoute)
+            && exact is TalroTix.Routes.AI.LlmRoute exactRoute)
         {
             llmRoute = exactRoute;
             return true;
@@ -496,7 +496,7 @@ namespace TalroTix.Routes {
         // only in case, the first one enumerated wins, and that order is not defined.
         foreach (var (name, route) in _storableRoutes.ToArray())
         {
-            if (route is Routes.AI.LlmRoute candidate
+            if (route is TalroTix.Routes.AI.LlmRoute candidate
                 && string.Equals(name, requestedName, StringComparison.OrdinalIgnoreCase))
             {
                 llmRoute = candidate;
@@ -519,7 +519,7 @@ namespace TalroTix.Routes {
     {
         try
         {
-            var adapter = new Routes.AI.AgentDefinitionAdapter(route);
+            var adapter = new TalroTix.Routes.AI.AgentDefinitionAdapter(route);
             var sessionAskTopic = adapter.Definition.InteractionTopic;
 
             RouteEventController.RegisterRoute(route.Name, adapter);
@@ -585,7 +585,7 @@ namespace TalroTix.Routes {
             var taskRequestEvent = new DatabaseEvent
             {
                 Name = "_task_request",
-                SourceTopic = Routes.AI.AgentDefinitionAdapter.TaskRequestTopic(route.Name),
+                SourceTopic = TalroTix.Routes.AI.AgentDefinitionAdapter.TaskRequestTopic(route.Name),
                 Type = EventType.Triggered,
                 Parameters = new Dictionary<string, string>()
             };

@@ -15,7 +15,7 @@ namespace TalroTix.Routes
     public static partial class RouteHandler
     {
         // AI Models of Agent Definitions
-        private static async Task StartAgentDefinitionAsync(Routes.AI.AgentDefinitionAdapter agentClient, string agentName)
+        private static async Task StartAgentDefinitionAsync(TalroTix.Routes.AI.AgentDefinitionAdapter agentClient, string agentName)
         {
             // Starts one agent and logs the result. If StartAsync throws, the agent's
             // registrations are rolled back so it is no longer registered. If StartAsync returns
@@ -112,13 +112,13 @@ namespace TalroTix.Routes
             try
             {
                 // Get Modbus configuration from routeConfig with DEFAULT fallback
-                var modbusConfig = Routes.OT.ModbusClient.GetModbusConfig(route);
+                var modbusConfig = TalroTix.Routes.OT.ModbusClient.GetModbusConfig(route);
 
                 // Determine reconnect settings from the route
-                var reconnectSettings = Routes.OT.OtReconnectSettings.FromRoute(route);
+                var reconnectSettings = TalroTix.Routes.OT.OtReconnectSettings.FromRoute(route);
 
                 // Initialize Modbus Client
-                var modbusClient = new Routes.OT.ModbusClient(modbusConfig, route.Name, reconnectSettings);
+                var modbusClient = new TalroTix.Routes.OT.ModbusClient(modbusConfig, route.Name, reconnectSettings);
 
                 // Register the route BEFORE adding mappings so EVERY/QUERY jobs can be scheduled properly
                 RouteEventController.RegisterRoute(route.Name, modbusClient);
@@ -167,13 +167,13 @@ namespace TalroTix.Routes
                             // The parsed interval is used only in the log line below; the event
                             // keeps the raw EVERY text. The FAST/TIMER label marks intervals of
                             // 100 ms or less as FAST. For example, "1 SECONDS" is labelled TIMER.
-                            int intervalMs = Routes.OT.ModbusClient.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
+                            int intervalMs = TalroTix.Routes.OT.ModbusClient.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
                             // Create a pseudo DatabaseEvent with Type=Scheduled for dynamic scheduler detection
-                            var pseudoEvent = new Routes.Base.DatabaseEvent
+                            var pseudoEvent = new TalroTix.Routes.Base.DatabaseEvent
                             {
                                 Name = mapping.Name,
                                 ErrorHandler = mapping.ErrorHandler,
-                                Type = Routes.Base.EventType.Scheduled,
+                                Type = TalroTix.Routes.Base.EventType.Scheduled,
                                 Schedule = mapping.Settings["EVERY"],  // Original schedule format
                                 Query = "",        // Not used for TAG-based
                                 SourceTopic = "",  // Not used for TAG-based
@@ -235,10 +235,10 @@ namespace TalroTix.Routes
         {
             // A bad server config is logged and the route is skipped. Nothing is registered and
             // nothing is thrown.
-            Routes.OT.ModbusConfig serverConfig;
+            TalroTix.Routes.OT.ModbusConfig serverConfig;
             try
             {
-                serverConfig = Routes.OT.ModbusClient.GetModbusServerConfig(route);
+                serverConfig = TalroTix.Routes.OT.ModbusClient.GetModbusServerConfig(route);
             }
             catch (Exception ex)
             {
@@ -246,7 +246,7 @@ namespace TalroTix.Routes
                 return;
             }
 
-            string serverEndpoint = serverConfig.ConnectionType == Routes.OT.ModbusConnectionType.SERIAL
+            string serverEndpoint = serverConfig.ConnectionType == TalroTix.Routes.OT.ModbusConnectionType.SERIAL
                 ? $"serial {serverConfig.ComPort} @ {serverConfig.BaudRate} (unit {serverConfig.SlaveId})"
                 : $"{serverConfig.IP}:{serverConfig.Port} (unit {serverConfig.SlaveId})";
 
@@ -255,7 +255,7 @@ namespace TalroTix.Routes
 
             // The server route is registered with the controller and the monitor only, not in
             // _triggerableRoutes or _storableRoutes.
-            var serverRoute = new Routes.OT.ModbusServerRoute(serverConfig, route.Name);
+            var serverRoute = new TalroTix.Routes.OT.ModbusServerRoute(serverConfig, route.Name);
             RouteEventController.RegisterRoute(route.Name, serverRoute);
             RegisterMonitoredRoute(route.Name, serverRoute);
 
@@ -266,7 +266,7 @@ namespace TalroTix.Routes
             if (ParsePersistenceFlag(msConfig?.Settings).GetValueOrDefault())
             {
                 // Persistence is enabled before any mapping is added.
-                serverRoute.EnablePersistence(Routes.Persistence.RoutePersistenceProvider.Instance);
+                serverRoute.EnablePersistence(TalroTix.Routes.Persistence.RoutePersistenceProvider.Instance);
                 Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "Modbus Server Route", "InitializeModbusServerRoute",
                     $"Persistence enabled for route '{route.Name}'.").Wait();
             }
@@ -310,7 +310,7 @@ namespace TalroTix.Routes
 
                     // EVERY = the sync interval of the mapping.
                     int syncMs = mapping.Settings.ContainsKey("EVERY")
-                        ? Routes.OT.ModbusClient.ParseScheduleToMilliseconds(mapping.Settings["EVERY"])
+                        ? TalroTix.Routes.OT.ModbusClient.ParseScheduleToMilliseconds(mapping.Settings["EVERY"])
                         : 1_000;
                     // Without EVERY, the sync interval is 1 000 ms.
                     serverRoute.SetMappingSyncInterval(mapping.Name, syncMs);
@@ -320,12 +320,12 @@ namespace TalroTix.Routes
                     {
                         // "a/b/#" covers every generated tag topic under "a/b". A tag that kept an
                         // explicit topic outside the base is not covered by this subscription.
-                        var inboundEvent = new Routes.Base.DatabaseEvent
+                        var inboundEvent = new TalroTix.Routes.Base.DatabaseEvent
                         {
                             Name = mapping.Name,
                             ErrorHandler = mapping.ErrorHandler,
                             SourceTopic = $"{baseTopic}/#",
-                            Type = Routes.Base.EventType.Triggered
+                            Type = TalroTix.Routes.Base.EventType.Triggered
                         };
                         // The event is added to the route before it is registered as
                         // topic-triggered, under the mapping name.
@@ -340,11 +340,11 @@ namespace TalroTix.Routes
                             // Each subscription is named mapping_tag, for example "M1_Temp", so
                             // names stay unique within the mapping. Tags with no topic get no
                             // subscription, and these events carry no ErrorHandler.
-                            var inboundEvent = new Routes.Base.DatabaseEvent
+                            var inboundEvent = new TalroTix.Routes.Base.DatabaseEvent
                             {
                                 Name = mapping.Name + "_" + tag.Name,
                                 SourceTopic = tag.SourceTopic,
-                                Type = Routes.Base.EventType.Triggered
+                                Type = TalroTix.Routes.Base.EventType.Triggered
                             };
                             serverRoute.AddEvent(inboundEvent);
                             RouteEventController.RegisterTopicTriggeredRoute(route.Name, inboundEvent.Name, inboundEvent);
@@ -378,16 +378,16 @@ namespace TalroTix.Routes
                     "InitializeSiemensS7Route", "Starting initialization of Siemens S7 route '" + route.Name + "'...").Wait();
 
                 // Get S7 configuration from routeConfig
-                var s7Config = Routes.OT.SiemensS7Client.GetS7Config(route);
+                var s7Config = TalroTix.Routes.OT.SiemensS7Client.GetS7Config(route);
 
                 Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "Siemens S7 Route",
                     "InitializeSiemensS7Route", $"S7 Config parsed: IP={s7Config.IP}, CPU={s7Config.CpuType}, Rack={s7Config.Rack}, Slot={s7Config.Slot}").Wait();
 
                 // Determine reconnect settings from the route
-                var reconnectSettings = Routes.OT.OtReconnectSettings.FromRoute(route);
+                var reconnectSettings = TalroTix.Routes.OT.OtReconnectSettings.FromRoute(route);
 
                 // Initialize S7 Client
-                var s7Client = new Routes.OT.SiemensS7Client(s7Config, route.Name, reconnectSettings);
+                var s7Client = new TalroTix.Routes.OT.SiemensS7Client(s7Config, route.Name, reconnectSettings);
 
                 // Register the route with RouteEventController BEFORE adding mappings
                 RouteEventController.RegisterRoute(route.Name, s7Client);
@@ -425,13 +425,13 @@ namespace TalroTix.Routes
                         {
                             // The interval is parsed only for the log; the event keeps the raw
                             // EVERY text.
-                            int intervalMs = Routes.OT.SiemensS7Client.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
+                            int intervalMs = TalroTix.Routes.OT.SiemensS7Client.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
                             // Create a pseudo DatabaseEvent with Type=Scheduled for dynamic scheduler detection
-                            var pseudoEvent = new Routes.Base.DatabaseEvent
+                            var pseudoEvent = new TalroTix.Routes.Base.DatabaseEvent
                             {
                                 Name = mapping.Name,
                                 ErrorHandler = mapping.ErrorHandler,
-                                Type = Routes.Base.EventType.Scheduled,
+                                Type = TalroTix.Routes.Base.EventType.Scheduled,
                                 Schedule = mapping.Settings["EVERY"],  // Original schedule format
                                 Query = "",        // Not used for TAG-based
                                 SourceTopic = "",  // Not used for TAG-based
@@ -448,7 +448,7 @@ namespace TalroTix.Routes
                     {
                         // This branch is reached only for an EVERY mapping without TAGs. The
                         // interval here drives polling directly, not just a log label.
-                        int intervalMs = Routes.OT.SiemensS7Client.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
+                        int intervalMs = TalroTix.Routes.OT.SiemensS7Client.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
                         // A missing QUERY falls back to "{}".
                         string query = GetResolvedSetting(mapping.Settings, "QUERY", "{}");
                         string destinationTopic = GetResolvedSetting(mapping.Settings, "DESTINATION_TOPIC", "");
@@ -512,16 +512,16 @@ namespace TalroTix.Routes
                     "InitializeEthernetIPRoute", "Starting initialization of EtherNet/IP route '" + route.Name + "'...").Wait();
 
                 // Get EtherNet/IP configuration from routeConfig
-                var eipConfig = Routes.OT.EthernetIPClient.GetEIPConfig(route);
+                var eipConfig = TalroTix.Routes.OT.EthernetIPClient.GetEIPConfig(route);
 
                 Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "EtherNet/IP Route",
                     "InitializeEthernetIPRoute", $"EIP Config parsed: IP={eipConfig.IP}, Port={eipConfig.Port}").Wait();
 
                 // Determine reconnect settings from the route
-                var reconnectSettings = Routes.OT.OtReconnectSettings.FromRoute(route);
+                var reconnectSettings = TalroTix.Routes.OT.OtReconnectSettings.FromRoute(route);
 
                 // Initialize EIP Client
-                var eipClient = new Routes.OT.EthernetIPClient(eipConfig, route.Name, reconnectSettings);
+                var eipClient = new TalroTix.Routes.OT.EthernetIPClient(eipConfig, route.Name, reconnectSettings);
 
                 // Register the route with RouteEventController BEFORE adding mappings
                 RouteEventController.RegisterRoute(route.Name, eipClient);
@@ -554,7 +554,7 @@ namespace TalroTix.Routes
 
                         // Aliases are applied to the same tag objects before they are handed to
                         // the client, so the client only sees resolved data types.
-                        Routes.OT.EthernetIPTagTypes.ApplyDataTypeAliases(mapping.Tags);
+                        TalroTix.Routes.OT.EthernetIPTagTypes.ApplyDataTypeAliases(mapping.Tags);
                         eipClient.AddTagsToMapping(mapping.Name, mapping.Tags);
 
                         // Register EVERY mappings as pseudo-scheduled events
@@ -562,13 +562,13 @@ namespace TalroTix.Routes
                         {
                             // The interval is parsed only for the log; the event keeps the raw
                             // EVERY text.
-                            int intervalMs = Routes.OT.EthernetIPClient.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
+                            int intervalMs = TalroTix.Routes.OT.EthernetIPClient.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
                             // Create a pseudo DatabaseEvent with Type=Scheduled for dynamic scheduler detection
-                            var pseudoEvent = new Routes.Base.DatabaseEvent
+                            var pseudoEvent = new TalroTix.Routes.Base.DatabaseEvent
                             {
                                 Name = mapping.Name,
                                 ErrorHandler = mapping.ErrorHandler,
-                                Type = Routes.Base.EventType.Scheduled,
+                                Type = TalroTix.Routes.Base.EventType.Scheduled,
                                 Schedule = mapping.Settings["EVERY"]  // Original schedule format
                             };
                             // Query and topic fields on this event are left unassigned.
@@ -583,7 +583,7 @@ namespace TalroTix.Routes
                     {
                         // This branch is reached only for an EVERY mapping without TAGs; the
                         // interval drives polling directly.
-                        int intervalMs = Routes.OT.EthernetIPClient.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
+                        int intervalMs = TalroTix.Routes.OT.EthernetIPClient.ParseScheduleToMilliseconds(mapping.Settings["EVERY"]);
                         string query = GetResolvedSetting(mapping.Settings, "QUERY", "{}");
                         string destinationTopic = GetResolvedSetting(mapping.Settings, "DESTINATION_TOPIC", "");
 

@@ -6,22 +6,10 @@ using Npgsql;
 using MongoDB.Bson;
 using Microsoft.Data.SqlClient;
 using TalroTix.LOT;
-using TalroTix.Broker.Broker;
-using TalroTix.Broker.Services.Leadership;
-using TalroTix.Broker.Utils;
-using TalroTix.Common;
 using Coravel;
-using CoreflowPilot.Models;
-using TalroTix.Api.Services;
 using TalroTix.Routes.Base;
-using TalroTix.Routes.Catalog;
 using TalroTix.Routes.DB;
-using TalroTix.Routes.HTTP;
 using TalroTix.Routes.OT;
-using TalroTix.Routes.Catalog.Fusion;
-using TalroTix.Routes.Catalog.Leadership;
-using TalroTix.Routes.Platform.Kafka;
-using TalroTix.Routes.Platform.Kafka.KRaft;
 using TalroTix.Routes.Streaming;
 
 
@@ -74,12 +62,12 @@ public static partial class RouteHandler
             // rather than giving up.
             probeTask.Wait(TimeSpan.FromSeconds(20));
             var probe = probeTask.Result;
-            var success = probe.Success;
+            var success = probe.ok;
 
             // Broker reachable but a topic/group conflict - surface that rather than
             // reporting a clean success the stream could never achieve.
             var conflictDetected = success &&
-                KafkaConnectionDiagnostics.IsOperationalIssue(probe.Error);
+                KafkaConnectionDiagnostics.IsOperationalIssue(probe.userMessage);
 
             // Status is Red when the broker is unreachable, Yellow when reachable but an
             // operational issue was reported, and Green otherwise.
@@ -90,7 +78,7 @@ public static partial class RouteHandler
                 status = !success ? "Red" : conflictDetected ? "Yellow" : "Green",
                 connectorName = route.Name,
                 connectorType = route.Type,
-                message = probe.Error,
+                message = probe.userMessage,
                 details = new
                 {
                     brokerAddress = config.BrokerAddress,

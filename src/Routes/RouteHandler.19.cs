@@ -7,7 +7,6 @@ using System.Text;
 using MQTTnet.Formatter;
 using System.Diagnostics;
 using System.IO;
-using TalroTix.MQTT.Client.Sync;
 using TalroTix.Station;
 using static TalroTix.Station.Logger;
 using TalroTix.Commands;
@@ -17,9 +16,7 @@ using TalroTix.Routes.Base;
 using TalroTix.Routes.OT;
 using Google.Protobuf;
 using System.Buffers.Binary;
-using TalroTix.Routes.Action;
 using System.Threading;
-using TalroTix.ApiProcess;
 using System.Threading.Channels;
 
 namespace TalroTix.Routes;

@@ -1,17 +1,9 @@
-using TalroTix.CLI.Utilities;
 using TalroTix.Clustering;
 using TalroTix.LOT;
 using TalroTix.MQTT;
-using TalroTix.Routes.Agents;
 using TalroTix.Routes.AI;
 using TalroTix.Routes.Base;
-using TalroTix.Routes.DatabasesSql;
 using TalroTix.Routes.Functional;
-using TalroTix.Routes.Industrial;
-using TalroTix.Routes.Interfaces;
-using TalroTix.Routes.Media;
-using TalroTix.Routes.Network;
-using TalroTix.Routes.NoSql;
 using TalroTix.Routes.Streaming;
 using TalroTix.Routes.Structural;
 using TalroTix.Station;

@@ -10,6 +10,7 @@ using TalroTix.Station;
 using TalroTix.Routes.OT;
 using TalroTix.LOT;
 using TalroTix.Routes.Base;
+using TalroTix.Routes.Discovery;
 namespace TalroTix.Routes
 {
     /// <summary>
@@ -492,7 +493,7 @@ namespace TalroTix.Routes
             if (!((IAsyncResult)operation).AsyncWaitHandle.WaitOne(wait) || operation.IsCanceled)
             {
                 return TalroTix.Routes.Discovery.BrowseOutcome.Failed(
-                    "connect", $"No answer within {timeout.TotalSeconds:0} s.", endpoint, valuesRead: false);
+                    "connect", $"No answer within {timeout.TotalSeconds:0} s.", endpoint);
             }
             if (operation.IsFaulted)
             {
@@ -502,10 +503,10 @@ namespace TalroTix.Routes
                 if (error is OperationCanceledException)
                 {
                     return TalroTix.Routes.Discovery.BrowseOutcome.Failed(
-                        "connect", $"No answer within {timeout.TotalSeconds:0} s.", endpoint, valuesRead: false);
+                        "connect", $"No answer within {timeout.TotalSeconds:0} s.", endpoint);
                 }
                 return TalroTix.Routes.Discovery.BrowseOutcome.Failed(
-                    "connect", error?.Message ?? "Discovery failed.", endpoint, valuesRead: false);
+                    "connect", error?.Message ?? "Discovery failed.", endpoint);
             }
             // The task has completed successfully by this point, so Result does not block.
             return operation.Result;
@@ -525,9 +526,9 @@ namespace TalroTix.Routes
                 // 'limit' must be a JSON integer. A string like "10" is rejected, and an absent or
                 // null limit falls back to 200.
                 if (limitToken.Type != Newtonsoft.Json.Linq.JTokenType.Integer ||
-                    (int)limitToken! < 1 || (int)limitToken > TalroTix.Routes.Discovery.BrowseRequest.MaximumLimit)
+                    (int)limitToken! < 1 || (int)limitToken > TalroTix.Routes.Discovery.BrowseRequest.MaxLimit)
                 {
-                    error = $"'limit' must be a whole number from 1 to {TalroTix.Routes.Discovery.BrowseRequest.MaximumLimit}.";
+                    error = $"'limit' must be a whole number from 1 to {TalroTix.Routes.Discovery.BrowseRequest.MaxLimit}.";
                     return false;
                 }
                 limit = (int)limitToken!;
@@ -540,7 +541,7 @@ namespace TalroTix.Routes
             if (offsetToken != null && offsetToken.Type != Newtonsoft.Json.Linq.JTokenType.Null &&
                 (!int.TryParse(offsetToken.ToString(), System.Globalization.NumberStyles.None,
                         System.Globalization.CultureInfo.InvariantCulture, out offset) ||
-                 offset > TalroTix.Routes.Discovery.BrowseRequest.MaximumOffset))
+                 offset > TalroTix.Routes.Discovery.BrowseRequest.MaxOffset))
             {
                 error = "'cursor' must be the 'next' value of an earlier reply.";
                 return false;

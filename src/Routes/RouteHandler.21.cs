@@ -101,7 +101,7 @@ public static partial class RouteHandler
             // Only types with a draft probe or a browser are run through the full validator. Other
             // types skip it and go on to the host check.
             if (DraftProbeTypes.Contains(route.Type)
-                || Routes.Discovery.ConnectorBrowsers.For(route.Type) != null)
+                || TalroTix.Routes.Discovery.ConnectorBrowsers.For(route.Type) != null)
             {
                 ValidateRouteConfigurationCore(route, validation, true);
             }
@@ -113,7 +113,7 @@ public static partial class RouteHandler
         }
         // The missing-host check runs for a plain probe, and for a browse only when a browser
         // exists for the type.
-        if (validation.Success && (!browse || Routes.Discovery.ConnectorBrowsers.For(route.Type) != null))
+        if (validation.Success && (!browse || TalroTix.Routes.Discovery.ConnectorBrowsers.For(route.Type) != null))
         {
             var missingHost = DiscoveryConfigCheck.MissingHost(route);
             if (missingHost != null)
@@ -374,8 +374,8 @@ public static partial class RouteHandler
         try
         {
             // Settings that throw while parsing fall through to a guess based on the type name.
-            return Routes.OT.ModbusClient.GetModbusConfig(draft).ConnectionType
-                == Routes.OT.ModbusConnectionType.TCP;
+            return TalroTix.Routes.OT.ModbusClient.GetModbusConfig(draft).ConnectionType
+                == TalroTix.Routes.OT.ModbusConnectionType.TCP;
         }
         catch (Exception)
         {
@@ -406,7 +406,7 @@ public static partial class RouteHandler
             Stage = success ? "done" : "connect",
             Reachable = success,
             Endpoint = browser is Discovery.ModbusConnectorBrowser
-                ? Discovery.ModbusConnectorBrowser.EndpointOf(draft, Routes.OT.ModbusClient.GetModbusConfig(draft))
+                ? Discovery.ModbusConnectorBrowser.EndpointOf(draft, TalroTix.Routes.OT.ModbusClient.GetModbusConfig(draft))
                 : Discovery.DiscoveryEndpoint.Describe(draft),
             Message = message
         };

@@ -11,25 +11,14 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Confluent.Kafka;
 using TalroTix.LOT;
-using TalroTix.NLP;
 using TalroTix.Routes.Auth;
 using TalroTix.Routes.Base;
 using TalroTix.Routes.DB;
-using TalroTix.Routes.Integration;
-using TalroTix.Routes.Integration.AI;
-using TalroTix.Routes.Integration.Email;
-using TalroTix.Routes.LLM;
-using TalroTix.Routes.Mcp;
-using TalroTix.Routes.Protocols.OPCUA;
-using TalroTix.Routes.Protocols.S7;
-using TalroTix.Routes.Protocols.SerialPort;
 using TalroTix.Routes.Streaming;
 using TalroTix.Routes.Structural;
-using TalroTix.Routes.Structural.OPCUA;
 using TalroTix.Routes.Structural.Sparkplug;
 using TalroTix;
 using TalroTix.Station;
-using TalroTix.LOT.BlackBox;
 using MQTTnet;
 using MQTTnet.Protocol;
 using MQTTnet.Server;
@@ -184,8 +173,8 @@ namespace TalroTix.Routes
                 Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, "RouteHandler",
                     $"Route '{fresh.Name}' has unresolved reference", unresolved).Wait();
             }
-            // persist and saveToDb are false, so the restart does not write the definition back.
-            InitializeRoute(fresh, persist: false, saveToDb: false);
+            // InitializeRoute writes nothing back, so the restart leaves the routes file as it is.
+            InitializeRoute(fresh);
             return true;
         }
 

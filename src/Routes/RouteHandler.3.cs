@@ -1,10 +1,6 @@
 using System.Text.Json;
-using TalroTix.BrokerLogic;
 using TalroTix.Routes.Base;
-using TalroTix.Routes.Connections;
 using TalroTix.Routes.DB;
-using TalroTix.Routes.Device;
-using TalroTix.Routes.Device.Ethernet;
 using TalroTix.Routes.Streaming;
 using TalroTix.Station;
 using MQTTnet.Packets;
@@ -74,7 +70,7 @@ namespace TalroTix.Routes
                         Query = GetResolvedSetting(trigger.Settings, "QUERY", ""),
                         SourceTopic = GetResolvedSetting(trigger.Settings, "SOURCE_TOPIC", ""),
                         DestinationTopic = GetResolvedSetting(trigger.Settings, "DESTINATION_TOPIC", ""),
-                        Type = trigger.Settings.ContainsKey("EVERY") ? EventType.TimeTriggered : EventType.TopicTriggered,
+                        Type = trigger.Settings.ContainsKey("EVERY") ? EventType.Scheduled : EventType.Triggered,
                         Schedule = GetResolvedSetting(trigger.Settings, "EVERY", ""),
                         Parameters = new Dictionary<string, string>(trigger.Settings)
                     };
@@ -88,7 +84,7 @@ namespace TalroTix.Routes
 
                     client.AddEvent(evt);
 
-                    if (evt.Type == EventType.TimeTriggered)
+                    if (evt.Type == EventType.Scheduled)
                     {
                         RouteEventController.RegisterTimeTriggeredRoute(route.Name, evt.Name, evt);
                     }
@@ -158,13 +154,13 @@ namespace TalroTix.Routes
                             Query = ResolveConfigValue(trigger.Settings["QUERY"]),
                             DestinationTopic = GetResolvedSetting(trigger.Settings, "DESTINATION_TOPIC", ""),
                             SourceTopic = GetResolvedSetting(trigger.Settings, "SOURCE_TOPIC", ""),
-                            Type = trigger.Settings.ContainsKey("EVERY") ? EventType.TimeTriggered : EventType.TopicTriggered,
+                            Type = trigger.Settings.ContainsKey("EVERY") ? EventType.Scheduled : EventType.Triggered,
                             Schedule = GetResolvedSetting(trigger.Settings, "EVERY", "")
                         };
 
                         // Only scheduled events are checked here. A topic event with no
                         // SOURCE_TOPIC is added to the client but never registered for a trigger.
-                        if (evt.Type == EventType.TimeTriggered)
+                        if (evt.Type == EventType.Scheduled)
                         {
                             // Validate scheduled event configuration
                             if (string.IsNullOrEmpty(evt.Schedule))
@@ -180,7 +176,7 @@ namespace TalroTix.Routes
                         client.AddEvent(evt);
 
                         // Register event handlers
-                        if (evt.Type == EventType.TimeTriggered)
+                        if (evt.Type == EventType.Scheduled)
                         {
                             RouteEventController.RegisterTimeTriggeredRoute(route.Name, evt.Name, evt);
                         }

@@ -109,14 +109,14 @@ namespace TalroTix.Routes
                             Query = ResolveConfigValue(conn.Settings["QUERY"]),
                             DestinationTopic = GetResolvedSetting(conn.Settings, "DESTINATION_TOPIC", ""),
                             SourceTopic = GetResolvedSetting(conn.Settings, "SOURCE_TOPIC", ""),
-                            Type = conn.Settings.ContainsKey("EVERY") ? EventType.TimeBased : EventType.TopicBased,
+                            Type = conn.Settings.ContainsKey("EVERY") ? EventType.Scheduled : EventType.Triggered,
                             Schedule = GetResolvedSetting(conn.Settings, "EVERY", "")
                         };
 
                         handler.AddEvent(dbEvent);
 
                         // Register with controller based on event type
-                        if (dbEvent.Type == EventType.TimeBased)
+                        if (dbEvent.Type == EventType.Scheduled)
                             RouteEventController.RegisterTimeTriggeredRoute(routeName, dbEvent.Name, dbEvent);
                         else if (!string.IsNullOrEmpty(dbEvent.SourceTopic))
                             RouteEventController.RegisterTopicTriggeredRoute(routeName, dbEvent.Name, dbEvent);

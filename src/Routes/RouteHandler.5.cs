@@ -1,32 +1,19 @@
 using System.Net.NetworkInformation;
 using System.Text.Json.Nodes;
 using TalroTix.Routes.Base;
-using TalroTix.Routes.CONN;
 using TalroTix.Routes.DB;
-using TalroTix.Routes.REST;
-using TalroTix.Data;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Text.RegularExpressions;
 using TalroTix.LOT;
 using TalroTix.LOT.Validation;
-using TalroTix.PubSub;
-using TalroTix.Routes.MQTT;
-using TalroTix.Routes.String;
 using TalroTix.Actions;
 using TalroTix.Commands;
-using TalroTix.Routes.Grpc;
-using TalroTix.Routes.Mapping;
-using TalroTix.Routes.REST.DTO;
 using TalroTix.Station;
-using TalroTix.Routes.Kafka;
 using TalroTix.Routes.Functional;
-using TalroTix.Routes.REST.Base;
-using TalroTix.Routes.REST.Responses;
 using MQTTnet;
 using MQTTnet.Server;
-using Opc.Ua;
 using Coravel;
 using Coravel.Invocable;
 using Coravel.Scheduling.Schedule.Interfaces;
@@ -60,7 +47,7 @@ namespace TalroTix.Routes
                             SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
                             Type = mapping.Settings.ContainsKey("EVERY") 
                                 ? EventType.Scheduled 
-                                : EventType.OnTopic,
+                                : EventType.Triggered,
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", "")
                         };
 
@@ -395,52 +382,76 @@ namespace TalroTix.Routes
         /// so a half-torn-down route still gets removed from the maps (which is what matters
         /// for the caller). Leaves the routes file to the caller.
         /// </summary>
-        internal static void ReleaseRouteRuntime(RouteProvider route, string logContext, bool keepDefinition = false)
+        internal static void ReleaseRouteRuntime(RouteProvider route, string logContext, bool keepDefinition = false, bool stopBackgroundTeardown = true)
         {
             // The name is captured once, so every step and every warning refers to the same key.
             var name = route.Name;
             Try("unregister connection", () => _connectionManager.UnregisterConnection(name));
             Try("unregister monitoring", () => UnregisterMonitoredRoute(name));
-            Try("route listeners", () => UnregisterRouteListeners(name));
-            Try("stop client", () => StopRouteClient(name));
+            Try("route listeners", () => RouteListeners.RecordStopped(name));
+            // A pending start retry must not bring the route back up after its client stopped.
+            Try("start retry", () => CancelStartRetry(name));
+            // A shutdown that keeps the definition (standby) is a demotion: OT tag values stay.
+            Try("stop client", () => StopRouteClient(name, logContext, demote: keepDefinition));
             Try("unregister events", () => RouteEventController.UnregisterRoute(name));
-            // Must run BEFORE _routeNodes is pruned below, so FindRoute can still resolve it
-            // to check whether it is an agent.
-            Try("route list", () =>
+            Try("cluster clients", () =>
             {
-                RouteDefinitionPublisher.RemoveFromRouteList(name);
-                foreach (var extraKey in RouteDefinitionPublisher.ExtraReservedKeys(route))
+                if (_mqttClusterClients.TryRemove(name, out var clusterClients))
                 {
-                    RouteDefinitionPublisher.RemoveFromRouteList(extraKey);
+                    foreach (var client in clusterClients)
+                        client.StopAsync().Wait(EventRouteStopTimeout);
                 }
             });
-            Try("cluster clients", () => RouteManagementHandler.AfterRuntimeTeardown(name));
-            Try("federation link", () => RemoveLoopbackLink(name));
-            Try("start retry", () => CancelStartRetry(name));
-            Try("kafka", () => { if (route.Type.Equals("KAFKA", StringComparison.OrdinalIgnoreCase)) KafkaRouteClient.RemoveRoute(name); });
-            Try("grpc", () => { if (route.Type.Equals("GRPC", StringComparison.OrdinalIgnoreCase)) GrpcRouteClient.RemoveRoute(name); });
+            Try("federation link", () => { if (route.Type.Equals("FEDERATION", StringComparison.OrdinalIgnoreCase)) Clustering.Federation.FederationManager.RemoveLink(name); });
+            Try("kafka", () => _kafkaRoutes.Remove(name));
+            Try("grpc", () => { if (_grpcRoutes.Remove(name, out var grpc)) grpc.Dispose(); });
             Try("clients", () =>
             {
-                routeMqttClients.Remove(name);
-                routeMqttBridges.Remove(name);
-                routeMqttClientOptions.Remove(name);
-                routeMqttClientPolicies.Remove(name);
-                routeMqttClientStatus.Remove(name);
-                routeMqttBridgeStatus.Remove(name);
+                _triggerableRoutes.Remove(name);
+                _storableRoutes.Remove(name);
+                _queryableRoutes.Remove(name);
+                if (_openSearchConnections.Remove(name, out var openSearch)) openSearch.StopAsync().Wait(EventRouteStopTimeout);
+                if (_mongoDbClients.Remove(name, out var mongo)) mongo.StopAsync().Wait(EventRouteStopTimeout);
+                if (_restApiDbClients.Remove(name, out var rest)) rest.StopAsync().Wait(EventRouteStopTimeout);
+                if (_snowflakeClients.Remove(name, out var snowflake)) snowflake.StopAsync().Wait(EventRouteStopTimeout);
+                _crateBridgeRoutes.Remove(name);
             });
-            // This is the point where the node leaves _routeNodes, and FindRoute no longer
-            // resolves the name after it.
-            Try("topic handlers", () => { topicHandlers.Remove(name); _routeNodes.Remove(name); });
-            Try("mqtt bridge", () => { if (route.Type.Equals("MQTT_BRIDGE", StringComparison.OrdinalIgnoreCase)) TalroTix.Routes.MQTT.MqttBridgeClient.RemoveRoute(name); });
+            // The bridge's handlers go now. Its clients are stopped in the background, unless the
+            // caller stops them itself by name (a reload, whose new definition has the same name).
+            Try("mqtt bridge", () =>
+            {
+                RemoveHandlersForRoute(route);
+                if (stopBackgroundTeardown && _mqttBridgeRoutes.Remove(name, out var bridge))
+                {
+                    _ = Task.Run(() => Task.WhenAll(
+                        bridge.Publish._config.Self ? Task.CompletedTask : bridge.Publish.StopAsync(),
+                        bridge.PublishUnencrypted._config.Self ? Task.CompletedTask : bridge.PublishUnencrypted.StopAsync()));
+                }
+            });
             Try("sparkplug", () =>
             {
-                // Dictionary state is released for every route type. Client removal happens only
-                // for the three Sparkplug types.
-                SparkplugRouteClient.ReleaseDictionaryState(name);                if (route.Type.Equals("SPARKPLUG", StringComparison.OrdinalIgnoreCase)
-                    || route.Type.Equals("SPARKPLUG_DECODE", StringComparison.OrdinalIgnoreCase)
-                    || route.Type.Equals("SPARKPLUG_AUTHORITY", StringComparison.OrdinalIgnoreCase))
-                    SparkplugRouteClient.RemoveRoute(name);
+                // The decode listener shares the one "spBv1.0/#" handler; an encode side of a
+                // connector that also decodes is keyed "<name>_encode".
+                if (_sparkplugRoutes.Remove(name))
+                    UnregisterTopicHandler("spBv1.0/#");
+                foreach (var key in new[] { name, name + "_encode" })
+                {
+                    if (_sparkplugEdgeNodes.Remove(key, out var edgeNode))
+                    {
+                        UnregisterMonitoredRoute(key);
+                        foreach (var topic in edgeNode.SourceTopics) UnregisterTopicHandler(topic);
+                        _ = edgeNode.StopAsync();
+                    }
+                }
+                if (_sparkplugHostNodes.Remove(name, out var hostNode))
+                {
+                    foreach (var topic in hostNode.CommandTriggerTopics) UnregisterTopicHandler(topic);
+                    _ = hostNode.StopAsync();
+                }
             });
+            // The node is removed by instance, so a reload that already swapped in the new
+            // definition under the same name keeps it.
+            Try("route node", () => RemoveRouteNode(route));
             // Rebuilding last means the topic map is made from the nodes left after this route was
             // removed.
             Try("topic map", () => { ScriptManager.RebuildTopicRoutingMap(); ScriptManager.RegisterTopics(); });
@@ -920,7 +931,7 @@ namespace TalroTix.Routes
                 if (parseType == ParseType.Agent)
                 {
                     var agentDefinition = Agents.Definition.AgentDefinition.FromRoute(route);
-                    var agentConnectorWarning = Routes.AI.AgentDefinitionChecks.MissingConnectorWarning(agentDefinition);
+                    var agentConnectorWarning = TalroTix.Routes.AI.AgentDefinitionChecks.MissingConnectorWarning(agentDefinition);
                     if (agentConnectorWarning != null)
                     {
                         result.Warnings.Add(agentConnectorWarning);
@@ -956,7 +967,7 @@ namespace TalroTix.Routes
                     }
                     // Create and initialize the route using the unified method
                     AddRouteNode(route);
-                    InitializeRoute(route, isPortStart: true, fromRoutesFile: false);
+                    InitializeRoute(route, throwOnFailure: true);
 
                     // The routes-file path is filled in on first use from the station
                     // configuration.

@@ -1,51 +1,25 @@
-using TalroTix.Config;
-using TalroTix.Constants;
 using TalroTix.LOT;
 
 using Coravel.Invocable;
 
 using TalroTix.Routes.Base;
-using TalroTix.Routes.Controllers;
-using TalroTix.Routes.DataTransform;
 using TalroTix.Routes.DB;
 using TalroTix.Routes.Streaming;
-using TalroTix.Routes.Logging;
-using TalroTix.Routes.Machine;
-using TalroTix.Routes.NoSQL;
-using TalroTix.Routes.HTTP;
 
-using TalroTix.Server;
 
-using TalroTix.Utils;
 
 using MQTTnet.Protocol;
-using TalroTix.Routes.MCP;
 using TalroTix.Routes.AI;
 
-using TalroTix.Routes.AgentRuntime;
 
-using TalroTix.Routes.EventDriven;
 
 using Newtonsoft.Json;
 
-using TalroTix.Scripting;
 using TalroTix.Commands;
-using TalroTix.Server.Management;
-using TalroTix.Utils.Configuration;
 using MQTTnet.Server;
 using MQTTnet;
-using TalroTix.Routes.Machine.SparkplugB;
 using TalroTix.Sparkplug;
-using TalroTix.Routes.Machine.BACnet;
-using TalroTix.Routes.Machine.EtherNetIP;
-using TalroTix.Routes.Machine.Modbus;
-using TalroTix.Routes.Machine.OmronFins;
-using TalroTix.Routes.Machine.SiemensS7;
-using TalroTix.Routes.Machine.TwinCAT;
-using TalroTix.Routes.Machine.AllenBradley;
 
-using TalroTix.Routes.Cluster;
-using TalroTix.Routes.Federation;
 
 namespace TalroTix.Routes;
 

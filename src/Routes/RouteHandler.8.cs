@@ -1,10 +1,5 @@
 using TalroTix.LOT;
 using TalroTix.Commands;
-using TalroTix.Schema;
-using TalroTix.Settings;
-using TalroTix.Logging;
-using TalroTix.Exceptions;
-using TalroTix.Utils;
 using MQTTnet;
 using MQTTnet.Server;
 using System;
@@ -14,15 +9,10 @@ using MQTTnet.Internal;
 using System.Runtime.CompilerServices;
 using System.Net.Http;
 using System.Text.Json;
-using TalroTix.SparkPlug.Model;
 using MQTTnet.Protocol;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
 using System.Globalization;
-using TalroTix.SparkPlug;
-using TalroTix.LOT.Routes.LLM;
-using TalroTix.LOT.ToLOT;
-using TalroTix.LOT.ToLOT.DXF;
 
 namespace TalroTix.Routes
 {

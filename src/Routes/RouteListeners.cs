@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using TalroTix.Cloud;
-using TalroTix.Data;
 
 namespace TalroTix.Routes;
 

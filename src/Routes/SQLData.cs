@@ -1,4 +1,4 @@
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using LiteDB;
 
 namespace TalroTix.Routes

@@ -1,5 +1,3 @@
-using TalroTix.Cloud;
-using TalroTix.Data;
 using TalroTix.LOT;
 
 namespace TalroTix.Routes;

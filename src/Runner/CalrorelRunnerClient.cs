@@ -135,7 +135,7 @@ namespace TalroTix.Runner
         }
 
         /// <inheritdoc />
-        public async Task<Capabilities> GetCapabilitiesAsync(CancellationToken cancellationToken = default)
+        public async Task<global::Calrorel.Runner.V1.Capabilities> GetCapabilitiesAsync(CancellationToken cancellationToken = default)
             => await _grpc.GetCapabilitiesAsync(new GetCapabilitiesRequest(),
                 deadline: Deadline(), cancellationToken: cancellationToken);
 

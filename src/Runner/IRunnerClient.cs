@@ -27,12 +27,23 @@ namespace TalroTix.Runner
             CancellationToken cancellationToken = default);
 
         /// <summary>
+        /// <see cref="CallFunctionAsync(string, string, object[], CancellationToken)"/> bounded by
+        /// <paramref name="callTimeout"/>: the call is cancelled once it elapses.
+        /// </summary>
+        async Task<object> CallFunctionAsync(string scriptSource, string functionName, object[] args,
+            TimeSpan callTimeout)
+        {
+            using var timeout = new CancellationTokenSource(callTimeout);
+            return await CallFunctionAsync(scriptSource, functionName, args, timeout.Token).ConfigureAwait(false);
+        }
+
+        /// <summary>
         /// Run arbitrary Python code; returns captured stdout.
         /// </summary>
         Task<string> ExecuteCodeAsync(string code, CancellationToken cancellationToken = default);
 
         /// <summary>Runner capability probe.</summary>
-        Task<Capabilities> GetCapabilitiesAsync(CancellationToken cancellationToken = default);
+        Task<global::Calrorel.Runner.V1.Capabilities> GetCapabilitiesAsync(CancellationToken cancellationToken = default);
 
         /// <summary>Runner health probe.</summary>
         Task<HealthResponse> HealthAsync(CancellationToken cancellationToken = default);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TalroTix.Routes.Sparkplug;
 using Org.Eclipse.Tahu.Protobuf;
 
 namespace TalroTix.Sparkplug

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using TalroTix.Routes.Sparkplug;
 
 namespace TalroTix.Sparkplug
 {

@@ -9,10 +9,11 @@ namespace TalroTix.Sparkplug
     public enum SparkplugHostIdConflict
     {
         /// <summary>
-        /// Refuse keeps the existing session; Replace takes over the identity.
+        /// Refuse keeps the existing session (this host stands down); Warn logs the conflict and
+        /// stays online.
         /// </summary>
         Refuse,
-        Replace,
+        Warn,
     }
 
     public sealed class SparkplugHostConfig

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TalroTix.Routes.Sparkplug;
 using Newtonsoft.Json.Linq;
 using Org.Eclipse.Tahu.Protobuf;
 

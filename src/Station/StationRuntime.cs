@@ -1,5 +1,3 @@
-using BACnet;
-using BACnet.Enums;
 using TalroTix.Rules;
 using TalroTix.Things;
 using TalroTix.Helpers;
@@ -9,12 +7,9 @@ using Newtonsoft.Json;
 using System.Data;
 using System.Collections.Immutable;
 using TalroTix.Actions;
-using TalroTix.Bacnet;
 using TalroTix.Models;
-using TalroTix.OPCUA;
 using TalroTix.Python;
 using TalroTix.Services;
-using TalroTix.Python.IPC;
 using TalroTix.Commands;
 using TalroTix.Visus;
 
@@ -22,7 +17,6 @@ namespace TalroTix.Station
 {
     using TalroTix.VoT;
     using System.Data;
-using Models.RegexSafe;
 using TalroTix.Projects;
 
     public static class StationRuntime

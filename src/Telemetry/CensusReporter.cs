@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text;
 using TalroTix.Enrollment;
-using TalroTix.Http;
 using TalroTix.Licensing;
 using TalroTix.MQTT;
 using TalroTix.Station;

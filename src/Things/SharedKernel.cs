@@ -35,6 +35,9 @@ public sealed record ThingParam(string Name, string? Value, ThingClauseKind? Ref
 {
     /// <summary>True for a parameter with no value (a required, operator-supplied config field).</summary>
     public bool IsRequired => Value == null;
+
+    /// <summary>True for a reference param (declared <c>AS &lt;kind&gt;</c>).</summary>
+    public bool IsReference => ReferenceKind != null;
 }
 
 /// <summary>A single named argument passed to an instance clause. <see cref="ValueColumn"/> is the 1-based column of the value.</summary>

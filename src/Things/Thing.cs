@@ -19,7 +19,7 @@ public sealed record ThingStoreState(
     /// Defaults to empty rather than null, so a state without diagnostics can be read without a
     /// null check.
     /// </summary>
-    public IReadOnlyList<ThingDiagnostic> Diagnostics { get; init; } = [];
+    public List<ThingDiagnostic> Diagnostics { get; set; } = [];
 
     /// <summary>
     /// Uses case-insensitive names, matching the Unparsed default, so lookups agree across both

@@ -64,7 +64,7 @@ public sealed record ThingTreeInfo(
 /// <summary>
 /// One catalog mutation.
 /// </summary>
-public sealed record ThingChange(string Name, ThingChangeKind Kind, string Source, ThingTreeInfo? Tree);
+public sealed record ThingChange(string Name, ThingChangeKind Kind, string? Source = null, ThingTreeInfo? Tree = null);
 
 /// <summary>
 /// A catalog change batch.

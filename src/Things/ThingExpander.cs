@@ -32,6 +32,14 @@ public static class ThingExpander
     internal static string ContentHash(string code) =>
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(code)));
 
+    /// <summary>
+    /// The root-relative reference a <c>WITH DISABLE</c> entry names for the clause at
+    /// <paramref name="chain"/> (root first): the instance names below the root and the clause,
+    /// dotted, as a descendant reference is written.
+    /// </summary>
+    internal static string DisableReference(IReadOnlyList<string> chain, string clause) =>
+        string.Join('.', chain.Skip(1).Append(clause));
+
     /// <summary>A param value, with the reference kind it was resolved as.</summary>
     private sealed record Resolved(string Value, ThingClauseKind? ReferenceKind, bool Failed = false, bool FromReference = false)
     {

@@ -120,7 +120,7 @@ public static class ThingParser
 	}
 
 	private static ThingDiagnostic Error(string thing, string clause, int line, int column, string message) =>
-		new(thing, null, clause, line, column, message);
+		new(thing, null, clause, line, column, message, ThingDiagnosticSeverity.Error);
 
 	/// <summary>A physical line split on '\n'. Code is the line with inline comments removed.</summary>
 	internal sealed record SourceLine(int Number, int Start, int End, string Raw, string Code, int Level, int IndentWidth)

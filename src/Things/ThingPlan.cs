@@ -28,7 +28,7 @@ public sealed record ThingPlan(
     /// <summary>Deploy steps: create, replace, or adopt.</summary>
     public IReadOnlyList<ThingPlanStep> Deploys =>
         [.. Steps
-            .Where(s => s.Action is ThingPlanAction.Create or ThingPlanAction.Replace or ThingPlanAction.Adopt)];
+            .Where(s => s.Action is ThingPlanAction.Add or ThingPlanAction.Update or ThingPlanAction.Adopt)];
 
     /// <summary>Children to remove.</summary>
     public IReadOnlyList<ThingPlanStep> Removals =>

@@ -1,4 +1,4 @@
-using TalroTix.MQTT.Config;
+using static TalroTix.MQTT.Config;
 using TalroTix.Station;
 using TalroTix.Rules;
 using Serilog;

@@ -1,5 +1,4 @@
 using TalroTix.Commands;
-using TalroTix.Configuration;
 using TalroTix.LOT;
 using TalroTix.MQTT;
 using TalroTix.Station;

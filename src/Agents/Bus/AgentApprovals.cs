@@ -144,7 +144,7 @@ public sealed class AgentApprovals
 			Reason: reason,
 			Approver: approver);
 
-		return Resolve(agent, taskId, approvalId, decision) ? AgentApprovalDecideOutcome.Accepted : AgentApprovalDecideOutcome.UnknownApproval;
+		return Resolve(agent, taskId, approvalId, decision) ? AgentApprovalDecideOutcome.Dispatched : AgentApprovalDecideOutcome.UnknownApproval;
 	}
 
 	/// <summary>Expire every approval still open against a task, retained question included.</summary>

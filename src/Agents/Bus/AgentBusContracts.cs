@@ -5,7 +5,7 @@ namespace TalroTix.Agents.Bus;
 /// </summary>
 public enum AgentApprovalDecideOutcome
 {
-    Accepted,
+    Dispatched,
     UnknownApproval,
     ApproverNotPermitted,
 }

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using TalroTix.Agents.Guards;
 using TalroTix.Agents.Runtime;
-using TalroTix.Agents.Runtime.Compaction;
 using TalroTix.Agents.Skills;
 using Serilog;
 
@@ -302,7 +301,7 @@ public sealed class AgentDispatcher
                 // runner sees a cancelled token from its first await.
                 cancellation.Source.Cancel();
             }
-            var approvals = new AgentApprovalContext(interactive: true)
+            var approvals = new AgentApprovalContext(canSuspend: true)
             {
                 ResumeState = resume?.State,
                 ResumeCalls = resume?.Calls ?? [],
@@ -430,7 +429,7 @@ public sealed class AgentDispatcher
         // The child run is given the parent's completion and reply topic, so a synchronous caller
         // waits through every hop and sees only the final outcome.
         _ = Task.Run(() => ExecuteAsync(handoff.Target, handoff.Child, replyTopic, cancellation!, slot!, completion, resume: null));
-        return new AgentRunResult(Succeeded: true, Status: AgentTaskStatus.HandedOff);
+        return new AgentRunResult(Success: true, Status: AgentTaskStatus.HandedOff);
     }
 
     /// <summary>
@@ -499,7 +498,7 @@ public sealed class AgentDispatcher
             expiry.Cancel();
         }
         _metrics?.Touch(agentName);
-        return new AgentRunResult(Succeeded: true, Status: AgentTaskStatus.InputRequired);
+        return new AgentRunResult(Success: true, Status: AgentTaskStatus.InputRequired);
     }
 
     /// <summary>Records one decision and resumes the task once every approval has one.</summary>
@@ -690,7 +689,7 @@ public sealed class AgentDispatcher
                 message,
             }));
         }
-        return new AgentRunResult(Succeeded: false, Status: status, Code: code, Message: message);
+        return new AgentRunResult(Success: false, Status: status, Code: code, Message: message);
     }
 
     /// <summary>Cancelling is the task doing what was asked, not failing — the same terminal shape as a completion.</summary>
@@ -709,7 +708,7 @@ public sealed class AgentDispatcher
                 status = AgentTaskStatus.Canceled,
             }));
         }
-        return new AgentRunResult(Succeeded: false, Status: AgentTaskStatus.Canceled, Message: "The task was canceled.");
+        return new AgentRunResult(Success: false, Status: AgentTaskStatus.Canceled, Message: "The task was canceled.");
     }
 
     /// <summary>Echoes the final result back to the caller on its reply topic.</summary>

@@ -1,7 +1,7 @@
 namespace TalroTix.Agents.Bus;
 
 /// <summary>Resultado de una action de agente: vocabulario #1051.</summary>
-public sealed record AgentRunResult(bool Success, string? Status, string? Code, string? Message, string? Text)
+public sealed record AgentRunResult(bool Success, string? Status = null, string? Code = null, string? Message = null, string? Text = null)
 {
     /// <summary>Arma un resultado done, con éxito, con texto.</summary>
     public static AgentRunResult Done(string? text)

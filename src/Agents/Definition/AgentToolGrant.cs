@@ -86,7 +86,7 @@ public sealed record AgentToolGrant(
         // read. The mcp check compares the name as written, and mcp has no alias.
         ArgumentNullException.ThrowIfNull(grant);
         // Only `mcp` takes its access from the grant's level; every other tool states it by its name.
-        return IsWriteTool(grant.Tool) && !(grant.Tool == Mcp && grant.Level == AgentToolLevel.ReadOnly);
+        return IsWriteTool(grant.Tool) && !(grant.Tool == Mcp && grant.Level == AgentToolLevel.Read);
     }
 }
 

@@ -1,5 +1,4 @@
 using TalroTix.Agents.Runtime.Middleware;
-using TalroTix.Agents.Tools;
 using TalroTix.Capabilities;
 
 namespace TalroTix.Agents.Runtime;

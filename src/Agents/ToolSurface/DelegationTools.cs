@@ -24,7 +24,7 @@ public static class DelegationTools
         IAgentDelegationCheck authorization,
         Func<string, bool> isRegistered,
         bool handoff = false,
-        string? memoryHandle = null,
+        string? senderMemoryKey = null,
         Func<string, string?>? missingConnectorOf = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(selfAgent);
@@ -61,7 +61,7 @@ public static class DelegationTools
             // Each peer gets one tool of a single kind, so one Build call never mixes asking and
             // hand-off tools.
             tools.Add(handoff
-                ? CreateHandoffTool(peer, authorization, Unavailable, memoryHandle)
+                ? CreateHandoffTool(peer, authorization, Unavailable, senderMemoryKey)
                 : CreateTool(peer, transport, authorization, Unavailable));
         }
         return tools;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using TalroTix.Commands;
-using TalroTix.LS;
 using TalroTix.LOT;
 using Serilog;
 

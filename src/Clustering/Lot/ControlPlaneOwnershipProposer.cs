@@ -13,7 +13,7 @@ namespace TalroTix.Clustering.Lot
 
         public ControlPlaneOwnershipProposer(IClusterControlPlane plane) => _plane = plane;
 
-        public async Task<(bool success, string message)> ProposeAsync(
+        public async Task<(bool committed, string detail)> ProposeAsync(
             long baseVersion, LotOwnershipMap map, CancellationToken cancellationToken)
         {
             try

@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using TalroTix.Clustering.Metadata;
 
 namespace TalroTix.Clustering.Partitioning
 {

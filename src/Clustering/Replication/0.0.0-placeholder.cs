@@ -1144,7 +1144,7 @@ namespace TalroTix.Clustering.Replication
             if (ReplicationTrace.Enabled && env.RecordType == (int)WalRecordType.Message)
             {
                 long? sequence = gateRecord?.Value?.Sequence;
-                ReplicationTrace.Add(TraceKind.ForwardServed, ReplicationTrace.KeyOf(env.Topic, env.Payload), env.Partition, sequence.GetValueOrDefault(), env.OriginNode, outcome == QuorumGateOutcome.Durable ? 0L : (long)outcome);
+                ReplicationTrace.Add(TraceKind.OwnerAnswered, ReplicationTrace.KeyOf(env.Topic, env.Payload), env.Partition, sequence.GetValueOrDefault(), env.OriginNode, outcome == QuorumGateOutcome.Durable ? 0L : (long)outcome);
             }
             ack.Sign(_config.SharedSecret);
             _transport.SendAsync(env.OriginNode, ack);
@@ -1724,10 +1724,10 @@ namespace TalroTix.Clustering.Replication
         /// </summary>
         private void ApplySessionRecord(WalRecordType type, string clientId, string topic, string meta)
         {
-            bool isSessionRecord = type is WalRecordType.SessionCreated
-                or WalRecordType.SessionRemoved
-                or WalRecordType.Subscribe
-                or WalRecordType.Unsubscribe;
+            bool isSessionRecord = type is WalRecordType.SessionUpsert
+                or WalRecordType.SessionDelete
+                or WalRecordType.SubscriptionAdd
+                or WalRecordType.SubscriptionRemove;
             if (isSessionRecord)
             {
                 _sessionIndex.Apply(type, clientId, topic, meta);

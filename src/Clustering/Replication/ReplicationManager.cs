@@ -364,7 +364,7 @@ public static class ReplicationManager
         switch (env.Type)
         {
             // Forward replication: a committed publish put onto the origin's peer-forward log.
-            case ReplicationMessageType.DataRepl:
+            case ReplicationMessageType.Data:
             case ReplicationMessageType.DataAck:
             case ReplicationMessageType.CacheOnly:
                 {
@@ -492,7 +492,7 @@ public static class ReplicationManager
 
     /// <summary>Appends a session/subscription WAL record and logs when it fails or misses quorum.
     /// Fire-and-forget from the caller's perspective. Internal connections are skipped.</summary>
-    public static void OfferSessionEvent(string clientId, WalRecordType type, string? topic, string? meta)
+    public static void OfferSessionEvent(string clientId, WalRecordType type, string? topic = null, string? meta = null)
     {
         var replicator = _replicator;
         if (!_active || replicator is null || string.IsNullOrEmpty(clientId))

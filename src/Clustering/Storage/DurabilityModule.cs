@@ -245,7 +245,7 @@ namespace TalroTix.Clustering.Storage
 
                 // Offer the (durable) session snapshot to the cluster as well — session takeover.
                 Replication.ReplicationManager.OfferSessionEvent(
-                    args.ClientId, WalRecordType.SessionUpsert, topic: null, value: args.UserName);
+                    args.ClientId, WalRecordType.SessionUpsert, topic: null, meta: args.UserName);
             }
             catch (Exception ex) { Log.Debug(ex, "DurabilityModule: session upsert persist failed"); }
             return Task.CompletedTask;

@@ -1,7 +1,7 @@
 using System;
 using System.Text.Json;
 using System.Threading.Tasks;
-using TalroTix.Station.Logger;
+using static TalroTix.Station.Logger;
 using TalroTix.Users;
 using MQTTnet.Protocol;
 

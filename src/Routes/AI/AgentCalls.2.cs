@@ -126,7 +126,7 @@ internal sealed class AgentCalls
         var envelope = AgentEnvelope.Root(
             agentName: agentName,
             taskId: taskId,
-            reason: "action:" + (string.IsNullOrEmpty(actionName) ? "unknown" : actionName),
+            origin: "action:" + (string.IsNullOrEmpty(actionName) ? "unknown" : actionName),
             principal: principal,
             budget: BudgetRef.ForTree(definition.MaxTokens, deadlineUtc),
             deadlineUtc: deadlineUtc,

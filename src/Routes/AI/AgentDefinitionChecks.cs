@@ -49,7 +49,7 @@ public static class AgentDefinitionChecks
                 if (queryable is null)
                     return $"Agent '{definition.Name}': ADD TOOL \"{tool.WrittenAs ?? tool.Tool}\" WITH TARGET \"{target}\" names no " +
                            "connector that agents can query (POSTGRESQL, MYSQL, MARIADB, SQLSERVER or CRATEDB).";
-                if (queryable.AgentQueries == AgentQueryMode.Disabled)
+                if (queryable.AgentQueries == AgentQueryAccess.Off)
                     return $"Agent '{definition.Name}': connector '{target}' does not allow agent queries; " +
                            "it needs WITH AGENT_QUERIES \"read\" in its config.";
             }

@@ -11,7 +11,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using TalroTix.LOT;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using TalroTix.Routes.Base;
 using TalroTix.Station;
 using ModelContextProtocol;

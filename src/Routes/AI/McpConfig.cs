@@ -10,4 +10,6 @@ public class McpConfig
     public string ClientName { get; set; } = "CalrorelBroker";
     public string ServerUrl { get; set; } = "";
     public Dictionary<string, string> EnvironmentVariables { get; set; } = new();
+    /// <summary>HTTP headers sent to ServerUrl (HEADER_* settings).</summary>
+    public Dictionary<string, string> Headers { get; set; } = new();
 }

@@ -78,7 +78,7 @@ namespace TalroTix.Routes.Base {
         /// PostgreSQL and MySQL/MariaDB, but not CrateDB.
         /// </summary>
         public static bool HasReadOnlyTransactions(SqlDialect dialect, bool isCrateDb) =>
-            !isCrateDb && (dialect == SqlDialect.PostgreSql || dialect == SqlDialect.MySql);
+            !isCrateDb && (dialect == SqlDialect.Postgres || dialect == SqlDialect.MySql);
 
         /// <summary>
         /// Checks one SQL statement on the lexer's tokens. A function named through a quoted
@@ -106,7 +106,7 @@ namespace TalroTix.Routes.Base {
 
                 // Outside PostgreSQL a server may not end a line comment at a lone '\r', and would
                 // read the rest of the statement as comment text.
-                if (token.Kind == SqlTokenKind.LineComment && dialect != SqlDialect.PostgreSql && EndsAtLoneCarriageReturn(query, token))
+                if (token.Kind == SqlTokenKind.LineComment && dialect != SqlDialect.Postgres && EndsAtLoneCarriageReturn(query, token))
                     return "a line comment cannot end in a carriage return without a line feed: use \\n or \\r\\n line breaks.";
             }
 
@@ -157,7 +157,7 @@ namespace TalroTix.Routes.Base {
                     // A quoted identifier can name a function too, so its body goes through the same lists.
                     if (IsIdentifierQuote(token.Quote, dialect) || (dialect == SqlDialect.MySql && token.Quote == SqlQuote.Double && IsCalled(tokens, i, query))) {
                         // PostgreSQL's U&"…" escapes can spell any name, so a read refuses them.
-                        if (dialect == SqlDialect.PostgreSql && i >= 2 && tokens[i - 1].Kind == SqlTokenKind.Symbol && query[tokens[i - 1].Start] == '&' && tokens[i - 2].Kind == SqlTokenKind.Word && (tokens[i - 2].Text(query) == "U" || tokens[i - 2].Text(query) == "u"))
+                        if (dialect == SqlDialect.Postgres && i >= 2 && tokens[i - 1].Kind == SqlTokenKind.Symbol && query[tokens[i - 1].Start] == '&' && tokens[i - 2].Kind == SqlTokenKind.Word && (tokens[i - 2].Text(query) == "U" || tokens[i - 2].Text(query) == "u"))
                             return "Unicode-escaped identifiers (U&\"…\") are not allowed.";
 
                         // The body is the identifier without its quotes, so "pg_sleep" and
@@ -248,7 +248,7 @@ namespace TalroTix.Routes.Base {
                 // ahead of it would leave the transaction writable.
                 await using DbTransaction transaction = await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
                 try {
-                    if (readOnlyTransaction && dialect == SqlDialect.PostgreSql)
+                    if (readOnlyTransaction && dialect == SqlDialect.Postgres)
                         await ExecuteAsync(connection, transaction, "SET TRANSACTION READ ONLY", timeout, cancellationToken).ConfigureAwait(false);
 
                     var (rows, truncated) = await ReadRowsAsync(connection, transaction, dialect, query, maxRows, timeout, cancellationToken).ConfigureAwait(false);
@@ -331,7 +331,7 @@ namespace TalroTix.Routes.Base {
         }
 
         private static Task<DbDataReader> ExecuteReaderAsync(DbConnection connection, DbTransaction transaction, SqlDialect dialect, string query, TimeSpan timeout, CancellationToken cancellationToken) {
-            if (dialect == SqlDialect.PostgreSql) {
+            if (dialect == SqlDialect.Postgres) {
                 // A batch command reaches PostgreSQL through the extended protocol as written,
                 // which refuses more than one statement in its text.
                 if (connection is not NpgsqlConnection)

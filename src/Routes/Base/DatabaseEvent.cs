@@ -19,6 +19,10 @@ public class DatabaseEvent
     public string Schedule { get; set; }
     public EmailEventConfig EmailConfig { get; set; }
     public RestApiEventConfig RestApiConfig { get; set; }
+    /// <summary>The mapping's ON ERROR block; RouteEventController.TryRunOnErrorHandler runs it when the event fails.</summary>
+    public List<TalroTix.LOT.ASTNode> ErrorHandler { get; set; }
+    /// <summary>The ON ERROR block compiled on its first run, kept for later failures of this event.</summary>
+    public TalroTix.LOT.LOTScript CompiledOnErrorScript { get; set; }
 }
 
 public class EmailEventConfig

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalroTix.Station;
 using TalroTix.LOT;
-using TalroTix.Station.Instructions;
 
 namespace TalroTix.Routes.Base
 {

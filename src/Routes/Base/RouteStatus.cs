@@ -192,11 +192,36 @@ public sealed class RouteStatus
     public void RecordError(Exception? exception, IReadOnlyDictionary<string, string>? context)
     {
         RecordErrorCore();
+        if (exception != null)
+        {
+            var redact = SecretRedactor;
+            _lastErrorMessage = redact != null ? redact(exception.Message) : exception.Message;
+        }
         // Counters are updated first, so a failure in telemetry never loses the local error count.
         Telemetry.FleetMetrics.FleetMetricsRuntime.RecordRouteError(RouteName, null, exception, context);
     }
 
     public void RecordError() => RecordError(null);
+
+    private string _lastErrorMessage;
+
+    /// <summary>
+    /// Message of the last recorded exception, passed through <see cref="SecretRedactor"/>; null
+    /// while no exception has been recorded.
+    /// </summary>
+    public string LastErrorMessage => _lastErrorMessage;
+
+    /// <summary>
+    /// Set by a route whose errors may carry a credential (a token in a failed request, for
+    /// example): it masks the credential in <see cref="LastErrorMessage"/>.
+    /// </summary>
+    public Func<string, string>? SecretRedactor { get; set; }
+
+    /// <summary>"1d 02:03:04" from one day on, else "02:03:04".</summary>
+    public static string FormatUptime(TimeSpan uptime) =>
+        uptime.Days > 0
+            ? $"{uptime.Days}d {uptime.Hours:D2}:{uptime.Minutes:D2}:{uptime.Seconds:D2}"
+            : $"{(int)uptime.TotalHours:D2}:{uptime.Minutes:D2}:{uptime.Seconds:D2}";
 
     private void RecordErrorCore()
     {
@@ -276,10 +301,7 @@ public sealed class RouteStatus
 
         // Derived
         var uptime = Uptime;
-        AppendJsonString(sb, "uptime",
-            uptime.Days > 0
-                ? $"{uptime.Days}d {uptime.Hours:D2}:{uptime.Minutes:D2}:{uptime.Seconds:D2}"
-                : $"{(int)uptime.TotalHours:D2}:{uptime.Minutes:D2}:{uptime.Seconds:D2}");
+        AppendJsonString(sb, "uptime", FormatUptime(uptime));
         AppendJsonNullableDateTime(sb, "connectedSince", ConnectedSinceUtc);
         AppendJsonString(sb, "timestamp", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
 

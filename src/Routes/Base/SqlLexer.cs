@@ -49,6 +49,13 @@ namespace TalroTix.Routes.Base
         bool Executable)
     {
         public string Text(string sql) => sql.Substring(Start, Length);
+
+        /// <summary>The index just past the token.</summary>
+        public int End => Start + Length;
+
+        /// <summary>Whitespace and comments, except a MySQL executable comment, which the server runs.</summary>
+        public bool IsTrivia => Kind is SqlTokenKind.Whitespace or SqlTokenKind.LineComment
+            || (Kind == SqlTokenKind.BlockComment && !Executable);
     }
 
     /// <summary>The SQL dialects this codebase speaks, with the lexical rules each of them shares.</summary>

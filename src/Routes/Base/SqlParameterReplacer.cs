@@ -1,4 +1,3 @@
-using TalroTix.Transport.Plugins.Requests;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -11,7 +11,7 @@ using Dapper;
 using Newtonsoft.Json;
 using Npgsql;
 using TalroTix.LOT;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using TalroTix.Routes.Base;
 using TalroTix.Station;
 
@@ -264,19 +264,19 @@ namespace TalroTix.Routes.DB
         /// </summary>
         public Task<AgentQueryResult> RunAgentQueryAsync(string query, int maxRows, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            if (AgentQueries == AgentQueryAccess.Disabled)
+            if (AgentQueries == AgentQueryAccess.Off)
             {
                 return Task.FromResult(AgentQueryResult.Refused("out_of_scope", "Connector '" + Name + "' does not allow agent queries."));
             }
 
-            return AgentQueryRunner.RunAsync(CreateAgentConnection, SqlDialect.Postgres, allowDml: false, query,
+            return AgentQueryRunner.RunAsync(CreateAgentConnection, SqlDialect.Postgres, readOnlyTransaction: false, query,
                 Math.Min(maxRows, AgentMaxRows), AgentTimeout(timeout), cancellationToken);
         }
 
         public async Task<AgentQueryResult> DescribeSchemaAsync(TimeSpan timeout, CancellationToken cancellationToken)
         {
             AgentQueryResult result = await AgentQueryRunner.RunAsync(CreateAgentConnection, SqlDialect.Postgres,
-                allowDml: false, AgentQueryRunner.SchemaQuery(SqlDialect.Postgres, systemSchemas: true),
+                readOnlyTransaction: false, AgentQueryRunner.SchemaQuery(SqlDialect.Postgres, isCrateDb: true),
                 ReconnectProbeIntervalMs, AgentTimeout(timeout), cancellationToken).ConfigureAwait(false);
             if (!result.Success)
             {

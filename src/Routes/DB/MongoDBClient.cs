@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Text;
 using TalroTix.LOT;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using TalroTix.Routes.Base;
 using TalroTix.Station;
 using MongoDB.Bson;
@@ -183,7 +183,7 @@ public class MongoDBClient : IStorableRoute, IEventBasedRoute, IMonitoredRoute, 
         RouteConfig configurationSection =
             route.Configs.FirstOrDefault(c => string.Equals(c.ConfigType, "MONGODB_CONFIG", StringComparison.OrdinalIgnoreCase))
            ?? throw new ArgumentException($"MONGODB_CONFIG section is required for MongoDB connector '{route.Name}'.");
-        List<Setting> settings = configurationSection.Settings;
+        Dictionary<string, string> settings = configurationSection.Settings;
         return new MongoConfig
         {
             ConnectionString = RouteHandler.GetResolvedSetting(settings, "CONNECTION_STRING") ?? "",

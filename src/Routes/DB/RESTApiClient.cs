@@ -12,9 +12,8 @@ using Newtonsoft.Json.Linq;
 using TalroTix.Routes.Base;
 using System.Text.RegularExpressions;
 using TalroTix.LOT;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using TalroTix.Station;
-using TalroTix.Station.DataBanks.Drivers;
 using TalroTix.Routes.Auth;
 
 namespace TalroTix.Routes.DB

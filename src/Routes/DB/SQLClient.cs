@@ -803,7 +803,7 @@ namespace TalroTix.Routes.DB
         #region IAgentQueryableConnector
 
         /// <summary>
-        /// Configured access for agent queries. Always <see cref="AgentQueryAccess.Deny"/>
+        /// Configured access for agent queries. Always <see cref="AgentQueryAccess.Off"/>
         /// unless the connector sets <c>AGENT_QUERY_ACCESS</c> to something more.
         /// </summary>
         public AgentQueryAccess AgentQueries => _config.AgentQueries.Access;
@@ -821,19 +821,19 @@ namespace TalroTix.Routes.DB
         /// </summary>
         public Task<AgentQueryResult> RunAgentQueryAsync(string query, int maxRows, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            if (AgentQueries == AgentQueryAccess.Deny)
+            if (AgentQueries == AgentQueryAccess.Off)
                 return Task.FromResult(AgentQueryResult.Refused("out_of_scope",
                     $"Connector '{Name}' does not allow agent queries."));
             return AgentQueryRunner.RunAsync(
-                CreateAgentConnection, Dialect, AgentQueryRunner.HasReadOnlyTransactions(Dialect),
+                CreateAgentConnection, Dialect, AgentQueryRunner.HasReadOnlyTransactions(Dialect, isCrateDb: false),
                 query, Math.Min(maxRows, AgentMaxRows), AgentTimeout(timeout), cancellationToken);
         }
 
         public async Task<AgentQueryResult> DescribeSchemaAsync(TimeSpan timeout, CancellationToken cancellationToken)
         {
             var result = await AgentQueryRunner.RunAsync(
-                CreateAgentConnection, Dialect, AgentQueryRunner.HasReadOnlyTransactions(Dialect),
-                AgentQueryRunner.SchemaQuery(Dialect), ReconnectProbeIntervalMs,
+                CreateAgentConnection, Dialect, AgentQueryRunner.HasReadOnlyTransactions(Dialect, isCrateDb: false),
+                AgentQueryRunner.SchemaQuery(Dialect, isCrateDb: false), ReconnectProbeIntervalMs,
                 AgentTimeout(timeout), cancellationToken);
             return result.Success
                 ? result with { Rows = AgentQueryRunner.GroupSchema(result.Rows) }
@@ -1278,7 +1278,7 @@ namespace TalroTix.Routes.DB
             config.AgentQueries = AgentQuerySettings.From(route.Name,
                 key => RouteHandler.GetResolvedSetting(configNode.Settings, key),
                 AgentQueryRunner.HasReadOnlyTransactions(
-                    SqlParameterReplacer.DialectOf(config.DatabaseType)));
+                    SqlParameterReplacer.DialectOf(config.DatabaseType), isCrateDb: false));
 
             return config;
         }

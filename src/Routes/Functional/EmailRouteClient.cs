@@ -342,7 +342,7 @@ namespace TalroTix.Routes.Functional
                     ["value"] = json
                 };
 
-                var result = ParameterReplacer.ReplaceParameters(template, parameters, supportJsonPath: true, applyEscaping: false);
+                var result = ParameterReplacer.ReplaceParameters(template, parameters, escapeSqlQuotes: false);
 
                 // Also handle direct {value.json.xxx} patterns that weren't converted by parameter replacer
                 // This handles cases where the template directly contains {value.json.xxx} syntax

@@ -3,14 +3,13 @@ using System;
 using System.Text;
 using System.Threading.Tasks;
 using TwinCAT.Ads;
-using TwinCAT.Ads.TypeSystem;
 using System.Collections.Generic;
 
 namespace TalroTix.Routes.OT
 {
     public class AdsAdapter : IOTAdapter
     {
-        private volatile AdsClient? _adsClient;
+        private volatile TwinCAT.Ads.AdsClient? _adsClient;
         private volatile bool _targetUnreachable;
         private readonly AdsConfig _config;
         private readonly string _routeName;
@@ -53,7 +52,7 @@ namespace TalroTix.Routes.OT
             {
                 await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, GetLogName(), "ConnectAsync", $"Attempting to connect to ADS target at {_config.TargetIp}:{_config.TargetPort}");
 
-                AdsClient? oldClient;
+                TwinCAT.Ads.AdsClient? oldClient;
                 // The old client is detached under the lock but disposed outside it, so a slow
                 // disconnect never blocks other callers waiting on the lock.
                 lock (_connectionLock)
@@ -104,7 +103,7 @@ namespace TalroTix.Routes.OT
 
         public Task DisconnectAsync()
         {
-            AdsClient? client;
+            TwinCAT.Ads.AdsClient? client;
             lock (_connectionLock)
             {
                 client = _adsClient;
@@ -115,9 +114,9 @@ namespace TalroTix.Routes.OT
             return Task.CompletedTask;
         }
 
-        internal AdsClient CreateClient()
+        internal TwinCAT.Ads.AdsClient CreateClient()
         {
-            return new AdsClient
+            return new TwinCAT.Ads.AdsClient
             {
                 Timeout = TimeoutMs
             };
@@ -159,7 +158,7 @@ namespace TalroTix.Routes.OT
             return attempts * timeoutMs + Math.Max(1000, timeoutMs / 2);
         }
 
-        private void DisposeClient(AdsClient? client)
+        private void DisposeClient(TwinCAT.Ads.AdsClient? client)
         {
             if (client == null)
             {
@@ -181,7 +180,7 @@ namespace TalroTix.Routes.OT
             }
         }
 
-        private void NoteResult(AdsClient client, Exception? error)
+        private void NoteResult(TwinCAT.Ads.AdsClient client, Exception? error)
         {
             lock (_connectionLock)
             {

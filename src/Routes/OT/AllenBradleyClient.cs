@@ -329,7 +329,7 @@ namespace TalroTix.Routes.OT
             var bytes = base.ConvertValueToBytes(value, tag);
 
             // Apply byte ordering if configured.
-            if (tag.ByteOrder == OTOrderByte.BigEndian &&
+            if (tag.ByteOrder == ByteOrder.BigEndian &&
                 BitConverter.IsLittleEndian)
                 Array.Reverse(bytes);
 

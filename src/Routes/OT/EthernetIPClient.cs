@@ -510,7 +510,7 @@ namespace TalroTix.Routes.OT
 
         // Reads the response code sent by the device on a failed write, so an MQTT
         // write to a read-only attribute can explain why (e.g. 0x0E) instead of failing silently.
-        protected override (string error, int? code) DescribeWriteError(Exception ex)
+        protected override (string Error, int? CipStatus) DescribeWriteError(Exception ex)
         {
             // CIP status errors are reported as their status text along with the numeric general
             // status. All other exceptions use the base description.

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Calrorel.Adapters.FINS;
 using TalroTix.Station;
 
 namespace TalroTix.Routes.OT

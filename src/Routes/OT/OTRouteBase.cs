@@ -1,7 +1,7 @@
 using TalroTix.Routes.Base;
 using TalroTix.Routes.Base.Certificates;
 using TalroTix.Station;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
@@ -1456,13 +1456,13 @@ namespace TalroTix.Routes.OT
             if (value == null) return;
             
             // Skip BAD quality TAGs with PublishMode.CurrentValue (they don't have valid values to publish)
-            if (tag.PublishMode == PublishMode.CurrentValue && tag.Quality == OTQuality.BAD)
+            if (tag.PublishMode == OTPublishMode.VALUE_ONLY && tag.Quality == OTQuality.BAD)
                 return;
 
             string payload;
 
             // PublishMode.CurrentValue - publish clean value only
-            if (tag.PublishMode == PublishMode.CurrentValue)
+            if (tag.PublishMode == OTPublishMode.VALUE_ONLY)
             {
                 if (tag.DataType == OTDataType.BOOL)
                 {

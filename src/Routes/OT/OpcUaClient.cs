@@ -130,7 +130,7 @@ namespace TalroTix.Routes.OT
         {
             var bytes = base.ConvertValueToBytes(value, tag);
             // Only an explicit Big byte order swaps on a little-endian host.
-            if (tag.ByteOrder == OTByteOrder.Big && BitConverter.IsLittleEndian) Array.Reverse(bytes);
+            if (tag.ByteOrder == ByteOrder.BigEndian && BitConverter.IsLittleEndian) Array.Reverse(bytes);
             return bytes;
         }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
+using S7.Net;
 
 namespace TalroTix.Routes.OT
 {

@@ -362,7 +362,7 @@ namespace TalroTix.Routes.Streaming
             // an empty Query sends no key.
             var key = string.IsNullOrWhiteSpace(dbEvent.Query)
                 ? null
-                : ParameterReplacer.ReplaceParameters(dbEvent.Query, parameters ?? new Dictionary<string, object>(), isJsonContext: true);
+                : ParameterReplacer.ReplaceParameters(dbEvent.Query, parameters ?? new Dictionary<string, object>(), escapeSqlQuotes: false);
 
             try
             {

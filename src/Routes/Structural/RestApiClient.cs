@@ -58,8 +58,8 @@ namespace TalroTix.Routes.Structural
             var outboundKind = _config.OutboundAuth?.ClientAuth;
             // For these kinds, the token provider sets Authorization on each request.
             var providerOwnsAuth = outboundKind is Auth.ClientAuthKind.Basic
-                                                   or Auth.ClientAuthKind.OAuthClientCredentials
-                                                   or Auth.ClientAuthKind.JwtBearer;
+                                                   or Auth.ClientAuthKind.Oauth2ClientCredentials
+                                                   or Auth.ClientAuthKind.Oauth2JwtBearer;
             // The static Basic header is set only when both username and password are present.
             if (!providerOwnsAuth && !string.IsNullOrEmpty(_config.Username) && !string.IsNullOrEmpty(_config.Password))
             {

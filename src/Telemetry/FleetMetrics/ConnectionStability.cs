@@ -121,9 +121,9 @@ public static class ConnectionStability
         var fp = ErrorAggregator.Fingerprint("route", routeType, ExceptionMarker, Template);
 
         return new ErrorReportEntry(
-            Fp: fp, Component: "route", Source: topSource, Count: count,
+            Sig: fp, Component: "route", Source: topSource, Count: count,
             FirstSeenTicks: first == long.MaxValue ? last : first, LastSeenTicks: last,
-            LastMessage: Template)
+            Message: Template)
         {
             Fp = fp,
             Template = Template,

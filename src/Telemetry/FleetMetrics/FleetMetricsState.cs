@@ -1,6 +1,7 @@
 using System;
 using TalroTix.Enrollment;
 using TalroTix.MQTT;
+using TalroTix.Station;
 
 namespace TalroTix.Telemetry.FleetMetrics
 {

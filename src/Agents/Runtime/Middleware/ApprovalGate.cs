@@ -88,7 +88,7 @@ public sealed class ApprovalGate
             Arguments: Redacted(arguments),
             Requirement: requirement,
             RequestedAtUtc: DateTime.UtcNow,
-            ScopeValue: scopeValue);
+            Target: scopeValue);
 
         // Defer must come before terminate, so the call is recorded before the run stops invoking
         // functions.

@@ -82,7 +82,7 @@ internal static class QueryConnectorTool
         IAgentQueryableConnector? source = services.AgentQueryable(connector);
         // A missing connector and one with AGENT_QUERIES set to None give the same refusal, so the
         // answer does not reveal which connectors exist.
-        if (source is null || source.AgentQueries == AgentQueryAccess.None)
+        if (source is null || source.AgentQueries == AgentQueryAccess.Off)
         {
             return AgentToolSurface.Refusal("out_of_scope", $"connector '{connector}' does not allow agent queries (AGENT_QUERIES).");
         }

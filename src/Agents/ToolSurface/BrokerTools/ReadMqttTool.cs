@@ -45,9 +45,9 @@ internal static class ReadMqttTool
             + "read that exact topic for the whole payload. Granted topics: "
             + string.Join(", ", live.Topics) + ".",
             live,
-            topicArgument: "topic",
-            outcomeMechanism: "calrorel.acl_checked",
-            readsOnly: true);
+            scopeArgument: "topic",
+            propertyKey: "calrorel.acl_checked",
+            propertyValue: true);
     }
 
     static string Read(string topic, int? limit, string? cursor, string principal, BrokerToolServices services)

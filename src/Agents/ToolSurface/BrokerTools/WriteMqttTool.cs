@@ -40,8 +40,8 @@ internal static class WriteMqttTool
             Name,
             "Publish one MQTT message. Granted topics: " + string.Join(", ", live.Topics) + ".",
             live,
-            topicArgument: "topic",
-            outcomeMechanism: "calrorel.acl_checked",
+            scopeArgument: "topic",
+            propertyKey: "calrorel.acl_checked",
             true);
     }
 

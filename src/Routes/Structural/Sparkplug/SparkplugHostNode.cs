@@ -167,7 +167,7 @@ namespace TalroTix.Routes.Structural.Sparkplug
             // conflicts; only a foreign ONLINE counts.
             if (!online || timestampMs == _sessionTs)
                 return;
-            if (_cfg.ConflictPolicy == SparkplugConflictPolicy.Stop)
+            if (_cfg.ConflictPolicy == SparkplugHostIdConflict.Refuse)
             {
                 await LogEventAsync(Level.Error, Outcome.Fail, "Sparkplug", "Governance",
                     $"Host node '{Name}': HOST_ID '{_cfg.HostId}' conflict detected (foreign STATE ts={timestampMs}); standing down permanently.");
