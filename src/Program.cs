@@ -202,7 +202,7 @@ namespace TalroTix
 
                     // Certificate outcome decides whether the TLS listeners join the list
                     configuredListeners = Station.ListenerStartupFailure.DescribeListeners(
-                        MQTTConfig, certificateAvailable: certificateHolder != null,
+                        MQTTConfig, tlsEnabled: certificateHolder != null,
                         opsEnabled: opsEnabled, clusterEnabled: clusterEnabled);
 
                     // Check if ports are available
@@ -362,7 +362,7 @@ namespace TalroTix
                 MQTTServiceStartup.Configure(app);
 
                 // Broker commands given on the command line run once the broker has started.
-                app.Lifetime.ApplicationStarted.Register(StationCommands.RunDeferredCommands);
+                app.Lifetime.ApplicationStarted.Register(() => Task.Run(StationCommands.RunDeferredCommands));
 
                 // Clean-shutdown marker: started here and marked as stopping at the
                 // ApplicationStopping callback.

@@ -88,7 +88,7 @@ namespace TalroTix.Certificates
                         var fileName = Require(req, "fileName");
                         var (info, movedTo) = Audited("RevokeCertificate", $"file={fileName}",
                             () => BrokerCertificateStore.Revoke(storage, fileName),
-                            r => $"file={fileName} thumbprint={r.info.Thumbprint} cn={r.info.CommonName} movedTo={r.movedTo}");
+                            r => $"file={fileName} thumbprint={r.Moved.Thumbprint} cn={r.Moved.CommonName} movedTo={r.RevokedAs}");
                         BrokerCertificatePublisher.Publish();
                         return Ok(requestId, op, new { revoked = info, movedTo },
                             "Certificate revoked and moved to " + movedTo + ". New connections using it are rejected.");

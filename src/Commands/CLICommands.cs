@@ -1719,7 +1719,7 @@ namespace TalroTix.Commands
             // Determine the outcome and log
             Station.Logger.LogActionAsync(
                 logLevel,
-                feedback == Users.MQTTUser.UserChangeFeedback.Ok ? Station.Logger.Outcome.Success : Station.Logger.Outcome.Failure,
+                feedback == Users.MQTTUser.UserChangeFeedback.Ok ? Station.Logger.Outcome.Success : Station.Logger.Outcome.Fail,
                 actionType.ToString(),
                 action,
                 "Requested by: " + requester
@@ -1813,7 +1813,7 @@ namespace TalroTix.Commands
         /// </summary>
         public async void LogCommandResultAsync(bool successful, string operationName, string description, Station.Logger.Level failureLevel = Station.Logger.Level.Error)
         {
-            var outcome = successful ? Station.Logger.Outcome.Success : Station.Logger.Outcome.Failure;
+            var outcome = successful ? Station.Logger.Outcome.Success : Station.Logger.Outcome.Fail;
             var level = successful ? Station.Logger.Level.Information : failureLevel;
 
             string template = "Command: {OperationName}, Outcome: {Outcome}, Description: {Description}";

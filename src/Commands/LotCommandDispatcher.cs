@@ -258,6 +258,45 @@ namespace TalroTix.Commands
             return name + " " + RedactSensitiveArgument(name, trimmed[(separatorIndex + 1)..]);
         }
 
+        /// <summary>Command names of the connector discovery operations, as audited.</summary>
+        internal const string BrowseConnector = "BrowseConnector";
+        internal const string ProbeConnector = "ProbeConnector";
+
+        /// <summary>
+        /// Redacts an argv for logging: the first <paramref name="commandArgCount"/> entries are the command
+        /// (token, then its argument, redacted like a command line); the option pairs after them are kept.
+        /// </summary>
+        internal static string RedactArgsForLog(string[] args, int commandArgCount)
+        {
+            if (args == null || args.Length == 0)
+            {
+                return string.Empty;
+            }
+
+            int count = Math.Clamp(commandArgCount, 0, args.Length);
+            string command = RedactCommandForLog(string.Join(" ", args.Take(count)));
+            string options = string.Join(" ", args.Skip(count));
+            return options.Length == 0 ? command : command + " " + options;
+        }
+
+        /// <summary>"&lt;setting&gt; &lt;value&gt;" of a user setting change, with the value of a password setting redacted.</summary>
+        public static string RedactUserSettingForLog(string settingWithValue)
+        {
+            if (string.IsNullOrWhiteSpace(settingWithValue))
+            {
+                return settingWithValue ?? string.Empty;
+            }
+
+            var trimmed = settingWithValue.Trim();
+            var separatorIndex = trimmed.AsSpan().IndexOfAny(CommandSeparators);
+            var setting = separatorIndex < 0 ? trimmed : trimmed[..separatorIndex];
+            return setting.Contains("password", StringComparison.OrdinalIgnoreCase)
+                   || setting.Contains("secret", StringComparison.OrdinalIgnoreCase)
+                   || setting.Contains("token", StringComparison.OrdinalIgnoreCase)
+                ? setting + " ***"
+                : trimmed;
+        }
+
         // sensitive command=> fully redact, not only with-credential body redaction
         internal static string RedactSensitiveArgument(string commandName, string argument)
         {

@@ -572,20 +572,19 @@ namespace TalroTix.LOT
         {
             // Matches on Trigger (triggerType) rather than TriggerType (ActionTriggerType), unlike
             // HasOnStartTrigger.
-            return EffectiveTriggers().Any(t => t.Trigger == triggerType.TOPIC
-                || t.Trigger == triggerType.TOPIC_CHANGED
-                || t.Trigger == triggerType.TOPIC_CONTENT
-                || t.Trigger == triggerType.TOPIC_CHANGED_CONTENT
-                || t.Trigger == triggerType.TOPIC_PATTERN);
+            return EffectiveTriggers().Any(t => t.Trigger == triggerType.TOPIC_PUBLISH
+                || t.Trigger == triggerType.TOPIC_PUBLISH_CHANGED
+                || t.Trigger == triggerType.TOPIC_PUBLISH_RISING_EDGE
+                || t.Trigger == triggerType.TOPIC_PUBLISH_FALLING_EDGE
+                || t.Trigger == triggerType.TOPIC_PUBLISH_TIMER_ON);
         }
 
         // True when ANY of this action's triggers is a server-lifecycle type
         // (CLIENT CONNECTED / CLIENT DISCONNECTED / CLIENT REJECTED).
         public bool HasLifecycleTrigger()
         {
-            return EffectiveTriggers().Any(t => t.Trigger == triggerType.CLIENT_CONNECTED
-                || t.Trigger == triggerType.CLIENT_DISCONNECTED
-                || t.Trigger == triggerType.CLIENT_REJECTED);
+            return EffectiveTriggers().Any(t => t.Trigger == triggerType.CLIENT_CONNECT
+                || t.Trigger == triggerType.CLIENT_DISCONNECT);
         }
 
         // Build a one-spec ActionNode view for evaluation of a single trigger.

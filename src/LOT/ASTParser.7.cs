@@ -200,8 +200,8 @@ namespace TalroTix.LOT {
             }
 
             foreach (var child in node.GetChildren())
-                foreach (var variable in EnumerateVariableReferences(child))
-                    yield return variable;
+                foreach (var nested in EnumerateVariableReferences(child))
+                    yield return nested;
         }
         
         // ─── FETCH statement ──────────────────────────────────────────────────
@@ -876,7 +876,7 @@ namespace TalroTix.LOT {
         }
 
         // Map tokens to expression types for type inference
-        private ExpressionVarHolder.KeywordType MapTokenToExpressionType(Token t, bool wasArrayBefore)
+        private ExpressionVarHolder.KeywordType MapTokenToExpressionType(Token t, bool wasArrayBefore = false)
         {
             switch (t.Type)
             {

@@ -657,7 +657,7 @@ namespace TalroTix.LOT
                 {
                     throw Syntax("HAS cannot be the target of SET.");
                 }
-                if (targetLValue.KeysKind != JsonKeysKind.None)
+                if (targetLValue.KeysKind != JsonMemberExpression.JsonKeysKind.None)
                 {
                     throw Syntax("KEYS cannot be the target of SET.");
                 }

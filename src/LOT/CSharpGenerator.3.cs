@@ -147,7 +147,7 @@ namespace TalroTix.LOT
             var sb = new System.Text.StringBuilder();
             // The condition is generated with isRuleContext false, even though the surrounding
             // rule sets _inRuleContext.
-            string cond = GenerateCondition(ifStmt.Condition, isRuleContext: false);
+            string cond = GenerateCondition(ifStmt.Condition);
             sb.AppendLine($"if ({cond})");
             sb.AppendLine("{");
             sb.Append(GeneratePublishPayloadBlock(ifStmt.TrueBody ?? new List<ASTNode>(), handlers));

@@ -61,7 +61,7 @@ namespace TalroTix.LOT
                         // receives null.
                         return $"{tempString} = globals.ApplyRegexFirstMatch({tempString}?.ToString() ?? \"\", {pattern});";
                     }
-                    else if (transform.FilterMethod == FilterMethod.RegexFilter)
+                    else if (transform.FilterMethod == FilterMethod.Regex)
                     {
                         var pattern = GenerateRegexPattern(transform.FilterPattern);
                         return $"{tempString} = globals.ApplyRegexFilter({tempString}?.ToString() ?? \"\", {pattern});";

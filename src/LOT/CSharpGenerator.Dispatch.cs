@@ -121,10 +121,16 @@ namespace TalroTix.LOT
                     _loopGenStack.Pop();
                 }
 
+                // The run's snapshotted limits bound the loop's iterations and memory; going past
+                // either raises a catchable error.
                 var code = $@"
-                int {repeatVar} = 0;
-                while ({repeatVar} < 1000)
+                long {repeatVar} = 0;
+                var {repeatVar}_budget = new LotLoopBudget(""LOOP"", globals.LoopMemoryBytes);
+                while (true)
                 {{
+                    if ({repeatVar} >= globals.MaxLoopIterations) throw new InvalidOperationException(""LOOP exceeded "" + globals.MaxLoopIterations + "" iterations"");
+                    globals.CheckActionDeadline();
+                    {repeatVar}_budget.Check();
                     {repeatBody}
 
                     {continueLabel}: ;
@@ -401,14 +407,14 @@ namespace TalroTix.LOT
                 return currentPrecedence < parentPrecedence ? $"({code})" : code;
             }
 
-            if (node is AssignmentExpression assign && assign.Identifier == null && assign.JsonLValue != null)
+            if (node is AssignmentExpression jsonAssign && jsonAssign.Identifier == null && jsonAssign.JsonLValue != null)
             {
                 // SET x.JSON.a.b TO value: the member is written into the receiver variable.
-                string receiver = Generate(assign.JsonLValue.Source);
-                string memberValue = Generate(assign.Value, int.MaxValue, true);
-                string steps = EmitJsonPathStepsArray(assign.JsonLValue.Path);
+                string receiver = Generate(jsonAssign.JsonLValue.Source);
+                string memberValue = Generate(jsonAssign.Value, int.MaxValue, true);
+                string steps = EmitJsonPathStepsArray(jsonAssign.JsonLValue.Path);
                 string setCall = $"globals.JsonSetMember({receiver}, {steps}, {memberValue})";
-                return $"{receiver} = {ReceiverTyped(assign.JsonLValue.Source, setCall)};";
+                return $"{receiver} = {ReceiverTyped(jsonAssign.JsonLValue.Source, setCall)};";
             }
 
             if (node is AssignmentExpression assign)
@@ -560,8 +566,8 @@ namespace TalroTix.LOT
                 // Store condition fields resolve against the stored model data
                 if (_storeConditionFields != null && _storeConditionFields.TryGetValue(varName, out var storeFilterField))
                 {
-                    varNode.Acumulator.Type = storeFilterField.Type;
-                    return storeFilterField.Expression;
+                    varNode.Acumulator.Type = storeFilterField.Item2;
+                    return storeFilterField.Item1;
                 }
 
                 // Check if it's a local action variable (shadows everything)
@@ -622,20 +628,20 @@ namespace TalroTix.LOT
 
             if (node is GetExpression getExpr)
             {
-                var topicExpr = GenerateGetTopicResolveCall(getExpr);
+                var getTopicCode = GenerateGetTopicResolveCall(getExpr);
 
                 // Untyped topic reads return the raw payload or null. Typed reads cast the result
                 // of TryGetTopicPayloadAsType, using GetDefaultValueForType as the fallback, which
                 // throws for types not in its table.
                 if (getExpr.SpecificType == KeywordType.None)
                 {
-                    return $"globals.TryGetTopicPayload({topicExpr}, null)";
+                    return $"globals.TryGetTopicPayload({getTopicCode}, null)";
                 }
                 else
                 {
                     var castType = GetCSharpType(getExpr.SpecificType);
                     var defaultValue = GetDefaultValueForType(getExpr.SpecificType);
-                    return $"({castType}) globals.TryGetTopicPayloadAsType({topicExpr}, ExpressionVarHolder.KeywordType.{getExpr.SpecificType}, {defaultValue}, \"\", false)";
+                    return $"({castType}) globals.TryGetTopicPayloadAsType({getTopicCode}, ExpressionVarHolder.KeywordType.{getExpr.SpecificType}, {defaultValue}, \"\", false)";
                 }
             }
 
@@ -936,6 +942,8 @@ namespace TalroTix.LOT
                 // and a decl inside the if-branch is invisible to references later in
                 // the same action.
                 bool actionHasErrorHandler = actionNode.ErrorHandler != null && actionNode.ErrorHandler.Count > 0;
+                // ERROR.SOURCE inside a CATCH of this action names the action.
+                _currentErrorSourceTag = "action:" + actionNode.Name;
                 var assignedNames = new System.Collections.Generic.HashSet<string>();
                 // The hoist inventory has to run before any body statement is generated. If it ran
                 // later, the first set statement would emit "var prev_x_value = ..." inside
@@ -1493,7 +1501,7 @@ namespace TalroTix.LOT
                 // Genuine cancellations pass through, as in the ON ERROR wrapper.
                 sb.AppendLine($"catch (Exception {exVar}) when (!LotCancellation.IsGenuineCancellation({exVar}))");
                 sb.AppendLine("{");
-                sb.AppendLine($"    globals.BeginErrorHandler({exVar}, \"try\");");
+                sb.AppendLine($"    globals.BeginErrorHandler({exVar}, \"{EscapeCSharpString(_currentErrorSourceTag)}\");");
                 sb.AppendLine("    try");
                 sb.AppendLine("    {");
                 foreach (var stmt in tryCatch.CatchBody)
@@ -1513,9 +1521,13 @@ namespace TalroTix.LOT
                 string conditionCode = GenerateCondition(whileStmt.Condition);
                 var sb = new StringBuilder();
                 sb.AppendLine("{");
-                sb.AppendLine($"var {budgetVar} = new LotLoopBudget(\"WHILE\");");
+                string countVar = NextCatchVariable("WhileCount");
+                // The run's snapshotted limits bound the loop's iterations and memory.
+                sb.AppendLine($"var {budgetVar} = new LotLoopBudget(\"WHILE\", globals.LoopMemoryBytes);");
+                sb.AppendLine($"long {countVar} = 0;");
                 sb.AppendLine($"while ({conditionCode})");
                 sb.AppendLine("{");
+                sb.AppendLine($"if (++{countVar} > globals.MaxLoopIterations) throw new InvalidOperationException(\"WHILE exceeded \" + globals.MaxLoopIterations + \" iterations\");");
                 sb.AppendLine("globals.CheckActionDeadline();");
                 sb.AppendLine($"{budgetVar}.Check();");
                 _loopGenStack.Push((LoopGenKind.While, budgetVar));
@@ -1550,9 +1562,12 @@ namespace TalroTix.LOT
                 };
                 var sb = new StringBuilder();
                 sb.AppendLine("{");
-                sb.AppendLine($"var {budgetVar} = new LotLoopBudget(\"FOR EACH\");");
+                string countVar = NextCatchVariable("ForEachCount");
+                sb.AppendLine($"var {budgetVar} = new LotLoopBudget(\"FOR\", globals.LoopMemoryBytes);");
+                sb.AppendLine($"long {countVar} = 0;");
                 sb.AppendLine($"foreach (var {itemVar} in globals.LotIterate({GenerateCollectionSource(forEach.Iterable)}))");
                 sb.AppendLine("{");
+                sb.AppendLine($"if (++{countVar} > globals.MaxLoopIterations) throw new InvalidOperationException(\"FOR exceeded \" + globals.MaxLoopIterations + \" iterations\");");
                 sb.AppendLine("globals.CheckActionDeadline();");
                 sb.AppendLine($"{budgetVar}.Check();");
                 if (declaredVariables.Contains(hoistName))

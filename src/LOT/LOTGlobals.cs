@@ -586,7 +586,7 @@ public partial class LOTGlobals
         // The text view and the raw bytes are both updated. The bytes stay exact even if the UTF-8
         // text is lossy.
         ScriptManager.InjectTopicPayload(topic, Encoding.UTF8.GetString(payload));
-        ScriptManager.UpdateTopicPayload(topic, payload, isLocked: true, sourceClientId: clientId ?? "");
+        ScriptManager.UpdateTopicPayload(topic, payload, internalTrigger: true, clientId: clientId ?? "");
 
         ReplicateKeep(topic, payload);
     }
@@ -837,7 +837,7 @@ public partial class LOTGlobals
 
                 // Preserve payload bytes for snapshot purposes (binary-safe)
                 var payload = System.Text.Encoding.UTF8.GetBytes(message.Payload ?? "");
-                ScriptManager.UpdateTopicPayload(message.Topic, payload, isLocked: true, sourceClientId: message.ClientId);
+                ScriptManager.UpdateTopicPayload(message.Topic, payload, internalTrigger: true, clientId: message.ClientId);
 
                 // Replicate only the batch's last KEEP of the topic.
                 if (lastKeepByTopic is not null && ReferenceEquals(lastKeepByTopic[message.Topic], message))

@@ -92,32 +92,32 @@ namespace TalroTix.LOT {
                 { TokenType.PUBLISH, new List<Regex>{ Compiled(@"^PUBLISH\b"), Compiled(@"^SEND\b"), Compiled(@"^BROADCAST\b") } },
                 { TokenType.DESCRIPTION, new List<Regex>{ Compiled(@"^DESCRIPTION\b"), Compiled(@"^EXPLAIN\b"), Compiled(@"^DESCRIBE\b") } },
                 { TokenType.INSTALL_ASSET, new List<Regex>{ Compiled(@"^INSTALL_ASSET\b"), Compiled(@"^ADD_ASSET\b"), Compiled(@"^REGISTER_ASSET\b") } },
-                { TokenType.REF, new List<Regex>{ Compiled(@"^AS\b"), } },
+                { TokenType.AS, new List<Regex>{ Compiled(@"^AS\b"), } },
 
                 // === LOOP/ITERATION KEYWORDS ===
-                { TokenType.REPEAT, new List<Regex>{ Compiled(@"^LOOP\b"), Compiled(@"^REPEAT\b"), Compiled(@"^ITERATE\b") } },
+                { TokenType.LOOP, new List<Regex>{ Compiled(@"^LOOP\b"), Compiled(@"^REPEAT\b"), Compiled(@"^ITERATE\b") } },
                 { TokenType.UNTIL, new List<Regex>{ Compiled(@"^UNTIL\b"), } },
 
                 // === COMPARISON KEYWORDS ===
                 { TokenType.IF, new List<Regex>{ Compiled(@"^IF\b"), } },
                 { TokenType.NOT, new List<Regex>{ Compiled(@"^NOT\b"), Compiled(@"^ISN'T\b"), Compiled(@"^AIN'T\b") } },
-                { TokenType.GreaterThanOrEqual, new List<Regex>{ Compiled(@"^>="), Compiled(@"^GREATER THAN OR EQUAL TO\b") } },
-                { TokenType.LessThanOrEqual, new List<Regex>{ Compiled(@"^<="), Compiled(@"^LESS THAN OR EQUAL TO\b") } },
-                { TokenType.Equal, new List<Regex>{ Compiled(@"^=="), Compiled(@"^EQUAL\b"), Compiled("^EQUALS\\b"), Compiled("^EQUALS TO\\b"), Compiled(@"^IS\b"), Compiled("^MATCHES\\b"), } },
+                { TokenType.GREATER_THAN_OR_EQUAL, new List<Regex>{ Compiled(@"^>="), Compiled(@"^GREATER THAN OR EQUAL TO\b") } },
+                { TokenType.LOWER_THAN_OR_EQUAL, new List<Regex>{ Compiled(@"^<="), Compiled(@"^LESS THAN OR EQUAL TO\b") } },
+                { TokenType.EQUALS_EQUALS, new List<Regex>{ Compiled(@"^=="), Compiled(@"^EQUAL\b"), Compiled("^EQUALS\\b"), Compiled("^EQUALS TO\\b"), Compiled(@"^IS\b"), Compiled("^MATCHES\\b"), } },
 
-                { TokenType.NotEqual, new List<Regex>{ Compiled(@"^!="), Compiled(@"^NOT EQUALS\b"), Compiled(@"^NOT EQUAL\b"), Compiled(@"^NOT EQUAL TO\b"), Compiled(@"^DOESN'T EQUAL\b"), Compiled(@"^ISN'T EQUAL TO\b"),
+                { TokenType.NOT_EQUALS, new List<Regex>{ Compiled(@"^!="), Compiled(@"^NOT EQUALS\b"), Compiled(@"^NOT EQUAL\b"), Compiled(@"^NOT EQUAL TO\b"), Compiled(@"^DOESN'T EQUAL\b"), Compiled(@"^ISN'T EQUAL TO\b"),
                  Compiled(@"^NOT MATCHES\b"), Compiled(@"^DOESN'T MATCH\b") } },
-                { TokenType.GreaterThan, new List<Regex>{ Compiled(@"^>"), Compiled(@"^GREATER THAN\b"), Compiled(@"^HIGHER THAN\b"), Compiled(@"^MORE THAN\b"), Compiled(@"^ABOVE\b") } },
-                { TokenType.LessThan, new List<Regex>{ Compiled(@"^<"), Compiled(@"^LOWER THAN\b"), Compiled(@"^LESS THAN\b"), Compiled(@"^BELOW\b"), Compiled(@"^UNDER\b") } },
+                { TokenType.GREATER_THAN, new List<Regex>{ Compiled(@"^>"), Compiled(@"^GREATER THAN\b"), Compiled(@"^HIGHER THAN\b"), Compiled(@"^MORE THAN\b"), Compiled(@"^ABOVE\b") } },
+                { TokenType.LOWER_THAN, new List<Regex>{ Compiled(@"^<"), Compiled(@"^LOWER THAN\b"), Compiled(@"^LESS THAN\b"), Compiled(@"^BELOW\b"), Compiled(@"^UNDER\b") } },
                 // Assignment (the longer == match wins over it)
-                { TokenType.Assignment, new List<Regex>{ Compiled(@"^=") } },
+                { TokenType.EQUALS, new List<Regex>{ Compiled(@"^=") } },
                 { TokenType.KEEP, new List<Regex>{ Compiled(@"^KEEP\b"), } },
                 { TokenType.ENV, new List<Regex>{ Compiled(@"^ENV\b"), } },
                 { TokenType.SECRET, new List<Regex>{ Compiled(@"^SECRET\b"), } },
                 { TokenType.DELETE, new List<Regex>{ Compiled(@"^DELETE\b"), } },
                 { TokenType.THEN, new List<Regex>{ Compiled(@"^THEN\b"), } },
                 { TokenType.ELSE, new List<Regex>{ Compiled(@"^ELSE\b"), } },
-                { TokenType.ELSEIF, new List<Regex>{ Compiled(@"^ELSE IF\b"), Compiled(@"^ELIF\b") } },
+                { TokenType.ELSE_IF, new List<Regex>{ Compiled(@"^ELSE IF\b"), Compiled(@"^ELIF\b") } },
                 { TokenType.FIND, new List<Regex>{ Compiled(@"^FIND\b"), } },
                 { TokenType.SPLIT, new List<Regex>{ Compiled(@"^SPLIT\b"), } },
                 { TokenType.SEPARATOR, new List<Regex>{ Compiled(@"^SEPARATOR\b"), } },
@@ -143,40 +143,52 @@ namespace TalroTix.LOT {
                 { TokenType.QOS0, new List<Regex>{ Compiled(@"^QOS0\b"), } },
                 { TokenType.QOS1, new List<Regex>{ Compiled(@"^QOS1\b"), } },
                 { TokenType.QOS2, new List<Regex>{ Compiled(@"^QOS2\b"), } },
-                { TokenType.FOR_EACH, new List<Regex>{ Compiled(@"^FOR EACH\b") } },
+                { TokenType.FOREACH, new List<Regex>{ Compiled(@"^FOR EACH\b") } },
                 { TokenType.NULL, new List<Regex>{ Compiled(@"^NULL\b") } },
                 { TokenType.EMPTY, new List<Regex>{ Compiled(@"^EMPTY\b") } },
                 // Comma
-                { TokenType.Comma, new List<Regex>{ Compiled(@"^,") } },
+                { TokenType.COMMA, new List<Regex>{ Compiled(@"^,") } },
 
                 // Single-word keywords.
-                { TokenType.QUOTE, new List<Regex>{Compiled(@"^DEFINE\b")}},
+                { TokenType.DEFINE, new List<Regex>{Compiled(@"^DEFINE\b")}},
                 { TokenType.PRIORITY, new List<Regex>{ Compiled(@"^PRIORITY\b"), } },
+                { TokenType.TRY, new List<Regex>{ Compiled(@"^TRY\b"), } },
+                { TokenType.CATCH, new List<Regex>{ Compiled(@"^CATCH\b"), } },
+                { TokenType.WHILE, new List<Regex>{ Compiled(@"^WHILE\b"), } },
+                { TokenType.BREAK, new List<Regex>{ Compiled(@"^BREAK\b"), } },
+                { TokenType.CONTINUE, new List<Regex>{ Compiled(@"^CONTINUE\b"), } },
+                { TokenType.ERROR, new List<Regex>{ Compiled(@"^ERROR\b"), } },
+                { TokenType.CRON, new List<Regex>{ Compiled(@"^CRON\b"), } },
+                { TokenType.TIMEZONE, new List<Regex>{ Compiled(@"^TIMEZONE\b"), } },
+                { TokenType.RISING, new List<Regex>{ Compiled(@"^RISING\b"), } },
+                { TokenType.FALLING, new List<Regex>{ Compiled(@"^FALLING\b"), } },
+                { TokenType.TIMER, new List<Regex>{ Compiled(@"^TIMER\b"), } },
+                { TokenType.OF, new List<Regex>{ Compiled(@"^OF\b"), } },
                 { TokenType.FOR, new List<Regex>{ Compiled(@"^FOR\b"), } },
                 { TokenType.THE, new List<Regex>{ Compiled(@"^THE\b"), } },
                 { TokenType.TIMESTAMP, new List<Regex>{ Compiled(@"^TIMESTAMP\b"), } },
-                { TokenType.MONDAY, new List<Regex>{ Compiled(@"^MONDAY\b"), } },
-                { TokenType.TUESDAY, new List<Regex>{ Compiled(@"^TUESDAY\b"), } },
-                { TokenType.WEDNESDAY, new List<Regex>{ Compiled(@"^WEDNESDAY\b"), } },
-                { TokenType.THURSDAY, new List<Regex>{ Compiled(@"^THURSDAY\b"), } },
-                { TokenType.FRIDAY, new List<Regex>{ Compiled(@"^FRIDAY\b"), } },
-                { TokenType.SATURDAY, new List<Regex>{ Compiled(@"^SATURDAY\b"), } },
-                { TokenType.SUNDAY, new List<Regex>{ Compiled(@"^SUNDAY\b"), } },
+                { TokenType.DAYOFMONDAY, new List<Regex>{ Compiled(@"^MONDAY\b"), } },
+                { TokenType.DAYOFTUESDAY, new List<Regex>{ Compiled(@"^TUESDAY\b"), } },
+                { TokenType.DAYOFWEDNESDAY, new List<Regex>{ Compiled(@"^WEDNESDAY\b"), } },
+                { TokenType.DAYOFTHURSDAY, new List<Regex>{ Compiled(@"^THURSDAY\b"), } },
+                { TokenType.DAYOFFRIDAY, new List<Regex>{ Compiled(@"^FRIDAY\b"), } },
+                { TokenType.DAYOFSATURDAY, new List<Regex>{ Compiled(@"^SATURDAY\b"), } },
+                { TokenType.DAYOFSUNDAY, new List<Regex>{ Compiled(@"^SUNDAY\b"), } },
                 { TokenType.WEEKDAY, new List<Regex>{ Compiled(@"^WEEKDAY\b"), } },
                 { TokenType.WEEKEND, new List<Regex>{ Compiled(@"^WEEKEND\b"), } },
                 { TokenType.AT, new List<Regex>{ Compiled(@"^AT\b"), } },
                 { TokenType.TOPIC, new List<Regex>{ Compiled(@"^TOPIC\b"), } },
-                { TokenType.INT, new List<Regex>{ Compiled(@"^INT\b"), } },
-                { TokenType.DOUBLE, new List<Regex>{ Compiled(@"^DOUBLE\b"), } },
-                { TokenType.FLOAT, new List<Regex>{ Compiled(@"^FLOAT\b"), Compiled(@"^SINGLE\b") } },
-                { TokenType.BOOL, new List<Regex>{ Compiled(@"^BOOL\b"), } },
-                { TokenType.STRING, new List<Regex>{ Compiled(@"^STRING\b"), } },
-                { TokenType.JSON, new List<Regex>{ Compiled(@"^JSON\b"), } },
-                { TokenType.PROTOBUF, new List<Regex>{ Compiled(@"^PROTOBUF\b"), Compiled(@"^PROTO\b") } },
+                { TokenType.INT_TYPE, new List<Regex>{ Compiled(@"^INT\b"), } },
+                { TokenType.DOUBLE_TYPE, new List<Regex>{ Compiled(@"^DOUBLE\b"), } },
+                { TokenType.FLOAT_TYPE, new List<Regex>{ Compiled(@"^FLOAT\b"), Compiled(@"^SINGLE\b") } },
+                { TokenType.BOOL_TYPE, new List<Regex>{ Compiled(@"^BOOL\b"), } },
+                { TokenType.STRING_TYPE, new List<Regex>{ Compiled(@"^STRING\b"), } },
+                { TokenType.JSON_KEY, new List<Regex>{ Compiled(@"^JSON\b"), } },
+                { TokenType.PROTO_KEY, new List<Regex>{ Compiled(@"^PROTOBUF\b"), Compiled(@"^PROTO\b") } },
                 { TokenType.FORMAT, new List<Regex>{ Compiled(@"^FORMAT\b"), } },
                 { TokenType.PROTO_TAG, new List<Regex>{ Compiled(@"^PROTO_TAG\b"), } },
-                { TokenType.ARRAY, new List<Regex>{ Compiled(@"^ARRAY\b"), Compiled(@"^LIST\b") } },
-                { TokenType.OBJECT, new List<Regex>{ Compiled(@"^OBJECT\b"), Compiled(@"^MAP\b"), Compiled(@"^DICTIONARY\b") } },
+                { TokenType.ARRAY_TYPE, new List<Regex>{ Compiled(@"^ARRAY\b"), Compiled(@"^LIST\b") } },
+                { TokenType.OBJECT_TYPE, new List<Regex>{ Compiled(@"^OBJECT\b"), Compiled(@"^MAP\b"), Compiled(@"^DICTIONARY\b") } },
                 { TokenType.ALLOW, new List<Regex>{ Compiled(@"^ALLOW\b"), } },
                 { TokenType.DENY, new List<Regex>{ Compiled(@"^DENY\b"), } },
                 { TokenType.MODEL, new List<Regex>{ Compiled(@"^MODEL\b"), } },
@@ -228,6 +240,7 @@ namespace TalroTix.LOT {
                 { TokenType.CRATEDB_CONFIG, new List<Regex> { CompiledIC(@"^CRATEDB_CONFIG\b") } },
 
                 { TokenType.SNOWFLAKE_CONFIG, new List<Regex> { CompiledIC(@"^SNOWFLAKE_CONFIG\b") } },
+                { TokenType.SNOWPIPE_CONFIG, new List<Regex> { CompiledIC(@"^SNOWPIPE_CONFIG\b") } },
                 // NEW: Protocol Keywords for Data Mapping
                 { TokenType.TAG, new List<Regex> { CompiledIC(@"^TAG\b") } },
                 { TokenType.ADDRESS, new List<Regex> { CompiledIC(@"^ADDRESS\b") } },
@@ -236,7 +249,7 @@ namespace TalroTix.LOT {
                 { TokenType.BIT_ADDRESS, new List<Regex> { CompiledIC(@"^BIT_ADDRESS\b"), CompiledIC(@"^BIT\b") } },
                 { TokenType.STRING_SIZE, new List<Regex> { CompiledIC(@"^STRING_SIZE\b") } },
                 { TokenType.DATA_TYPE, new List<Regex> { CompiledIC(@"^DATA_TYPE\b") } },
-                { TokenType.SCALING_FACTOR, new List<Regex> { CompiledIC(@"^SCALING_FACTOR\b"), CompiledIC(@"^SCALING\b") } },
+                { TokenType.SCALING, new List<Regex> { CompiledIC(@"^SCALING_FACTOR\b"), CompiledIC(@"^SCALING\b") } },
                 { TokenType.OFFSET, new List<Regex> { CompiledIC(@"^OFFSET\b") } },
                 { TokenType.UNIT, new List<Regex> { CompiledIC(@"^UNIT\b") } },
                 { TokenType.DECIMAL_PLACES, new List<Regex> { CompiledIC(@"^DECIMAL_PLACES\b") } },
@@ -290,18 +303,18 @@ namespace TalroTix.LOT {
                 { TokenType.MAPPING, new List<Regex> { CompiledIC(@"^MAPPING\b") } },
 
                 // String.
-                { TokenType.STRING_LITERAL, new List<Regex>{ Compiled(@"^""([^""\\\r\n]|\\.)*""") } },
-                { TokenType.NUMBER_LITERAL, new List<Regex>{ Compiled(@"^\d+(?:[.,]\d+)?") } },
+                { TokenType.STRING, new List<Regex>{ Compiled(@"^""([^""\\\r\n]|\\.)*""") } },
+                { TokenType.NUMBER, new List<Regex>{ Compiled(@"^\d+(?:[.,]\d+)?") } },
                 { TokenType.ADD, new List<Regex>{ Compiled(@"^ADD\b") } },
 
                 // Operators
                 { TokenType.PLUS, new List<Regex> { Compiled(@"^\+") } },
                 { TokenType.MINUS, new List<Regex> { Compiled(@"^\-") } },
-                { TokenType.PERCENT, new List<Regex> { Compiled(@"^\%") } },
-                { TokenType.Multiply, new List<Regex> { Compiled(@"^\*") } },
-                { TokenType.Divide, new List<Regex> { Compiled(@"^/") } },
-                { TokenType.LParen, new List<Regex> { Compiled(@"^\(") } },
-                { TokenType.RParen, new List<Regex> { Compiled(@"^\)") } },
+                { TokenType.PERCENTAGE, new List<Regex> { Compiled(@"^\%") } },
+                { TokenType.MULTIPLY, new List<Regex> { Compiled(@"^\*") } },
+                { TokenType.DIVIDE, new List<Regex> { Compiled(@"^/") } },
+                { TokenType.LEFT_PAREN, new List<Regex> { Compiled(@"^\(") } },
+                { TokenType.RIGHT_PAREN, new List<Regex> { Compiled(@"^\)") } },
 
                 // Generic IDENTIFIER
                 { TokenType.IDENTIFIER, new List<Regex>{ Compiled(@"^[a-zA-Z_][a-zA-Z0-9_.]*") } }, // made to include dot
@@ -310,10 +323,12 @@ namespace TalroTix.LOT {
                 { TokenType.WHITESPACE, new List<Regex> { Compiled(@"^\s+") } },
 
                 // Delimiters
-                { TokenType.LBracket, new List<Regex> { Compiled(@"^\[") } },
-                { TokenType.RBracket, new List<Regex> { Compiled(@"^\]") } },
-                { TokenType.LBrace, new List<Regex> { Compiled(@"^\{") } },
-                { TokenType.RBrace, new List<Regex> { Compiled(@"^\}") } }
+                { TokenType.LEFT_SQUARE_BRACKET, new List<Regex> { Compiled(@"^\[") } },
+                { TokenType.RIGHT_SQUARE_BRACKET, new List<Regex> { Compiled(@"^\]") } },
+                { TokenType.LEFT_CURLY_BRACKET, new List<Regex> { Compiled(@"^\{") } },
+                { TokenType.RIGHT_CURLY_BRACKET, new List<Regex> { Compiled(@"^\}") } },
+                { TokenType.DOT, new List<Regex> { Compiled(@"^\.") } },
+                { TokenType.COLON, new List<Regex> { Compiled(@"^:") } }
             };
 
             // Built once per process through the static field, and shared by all instances.
@@ -436,7 +451,9 @@ namespace TalroTix.LOT {
                         {
                             // Every part copies the line and column of the whole dotted name, not
                             // its own offset.
-                            refinedTokens.Add(new Token(TokenType.IDENTIFIER, parts[i]) { Line = token.Line, Column = token.Column });
+                            // A leading ERROR is the keyword of ERROR.MESSAGE / .CODE / .SOURCE.
+                            var partType = i == 0 && parts[i] == "ERROR" ? TokenType.ERROR : TokenType.IDENTIFIER;
+                            refinedTokens.Add(new Token(partType, parts[i]) { Line = token.Line, Column = token.Column });
                         }
                         if (i < parts.Length - 1)
                         {
@@ -463,6 +480,8 @@ namespace TalroTix.LOT {
 
             // Strip lines marked as disabled before tokenizing
             sourceCode = LotDisableDirective.Strip(sourceCode);
+            // Comments (// -- /* */) never reach the token table.
+            sourceCode = RemoveComments(sourceCode);
 
             // The base level 0 is pushed at the start of every call. The flush below stops at a
             // level of 0, so an indent-free script adds nothing beyond this base.

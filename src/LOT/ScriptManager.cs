@@ -615,7 +615,7 @@ namespace TalroTix.LOT
 
                     if (CompiledModelScripts.TryGetValue(model.Name, out var script))
                     {
-                        var globals = new LOTGlobals("ModelScript", triggeredTopicSchema: matchedTopic)
+                        var globals = new LOTGlobals("ModelScript", null, null, null, triggeredTopicSchema: matchedTopic)
                         {
                             TriggeredTopic = matchedTopic,
                             TriggeredPayload = payloadStr,
@@ -690,7 +690,7 @@ namespace TalroTix.LOT
                                 ? string.Empty
                                 : ResolveUsernameByClientId(clientId) ?? string.Empty;
 
-                            var globals = new LOTGlobals("ActionScript", triggeredTopicSchema: trigger.DependentTopicSchema, userName: actionUser)
+                            var globals = new LOTGlobals("ActionScript", null, actionUser, null, triggeredTopicSchema: trigger.DependentTopicSchema)
                             {
                                 ActionName = trigger.Name,
                                 TriggeredTopic = matchedTopic,
@@ -1266,7 +1266,7 @@ namespace TalroTix.LOT
                         var eventTraceId = TalroTix.Helpers.Diagnostic.GenerateEventTrace($"{action.Trigger}_{action.Name}");
                         try
                         {
-                            var globals = new LOTGlobals("ActionScript", userName: context.User)
+                            var globals = new LOTGlobals("ActionScript", null, context.User, null)
                             {
                                 ActionName = action.Name,
                                 Guid = eventTraceId,

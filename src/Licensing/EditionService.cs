@@ -12,6 +12,7 @@ namespace TalroTix.Licensing
         public bool EnableCluster { get; set; } = false;
         public bool EnableAdvancedRoutes { get; set; } = false;
         public bool EnableRBAC { get; set; } = false;
+        public bool EnableAdvancedAi { get; set; } = false;
     }
 
     public class LicenseLimitsOverride

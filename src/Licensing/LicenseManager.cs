@@ -1187,10 +1187,10 @@ public static class LicenseManager
             var record = BrokerActivation.Record;
             return BrokerActivation.Evaluate(
                 licenceInForce: LicenceInForce(),
-                everRegistered: IsRegistered(record),
+                registered: IsRegistered(record),
                 everLicensed: record.EverLicensed,
-                firstStartedAtUtc: record.FirstStartedAtUtc,
-                now: BrokerActivation.EffectiveNow(),
+                firstStartedUtc: record.FirstStartedAtUtc,
+                nowUtc: BrokerActivation.EffectiveNow(),
                 graceApplies: BrokerActivation.GraceApplies(record));
         }
     }
@@ -1201,7 +1201,7 @@ public static class LicenseManager
         var state = CurrentActivationState;
         // Valid is the unactivated state still inside its window, and Blocked is the state past
         // it; both need activation.
-        return state == ActivationState.Valid || state == ActivationState.Blocked;
+        return state == ActivationState.Unactivated || state == ActivationState.Blocked;
     }
 
     /// <summary>Display-ready activation state for the hub, the status file and the log line.</summary>
@@ -1212,13 +1212,13 @@ public static class LicenseManager
         var graceApplies = BrokerActivation.GraceApplies(record);
         var state = BrokerActivation.Evaluate(
             licenceInForce: licenceInForce,
-            everRegistered: IsRegistered(record),
+            registered: IsRegistered(record),
             everLicensed: record.EverLicensed,
-            firstStartedAtUtc: record.FirstStartedAtUtc,
-            now: BrokerActivation.EffectiveNow(),
+            firstStartedUtc: record.FirstStartedAtUtc,
+            nowUtc: BrokerActivation.EffectiveNow(),
             graceApplies: graceApplies);
 
-        var activated = state is ActivationState.Licensed or ActivationState.Activated;
+        var activated = state is ActivationState.Licensed or ActivationState.Free;
 
         var installId = OnlineLicenseClient.InstanceId;
         var claim = ActivationClaimRuntime.Snapshot;
@@ -1313,7 +1313,7 @@ public static class LicenseManager
     {
         // The timer only exists to fire the Valid -> Blocked edge at the end of the 7-day window;
         // in any other state there is no edge to wait for.
-        if (state != ActivationState.Valid)
+        if (state != ActivationState.Unactivated)
         {
             _graceTimer?.Dispose();
             _graceTimer = null;
@@ -1373,7 +1373,7 @@ public static class LicenseManager
 
             // The grace text is built before this check, but it is logged only for unactivated
             // states.
-            if (view.State is not (ActivationState.Valid or ActivationState.Blocked))
+            if (view.State is not (ActivationState.Unactivated or ActivationState.Blocked))
             {
                 return; // a licensed or activated broker needs no activation line
             }
@@ -1408,7 +1408,7 @@ public static class LicenseManager
             switch (view.State)
             {
                 case ActivationState.Licensed:
-                case ActivationState.Activated:
+                case ActivationState.Free:
                     Log.Information("Activation: state={State} installId={InstallId}{Degraded}.",
                         BrokerActivation.ToWire(view.State), view.InstallId,
                         view.Degraded ? " (licence degraded; running as Community)" : string.Empty);

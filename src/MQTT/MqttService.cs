@@ -875,7 +875,7 @@ namespace TalroTix.MQTT
                 {
                     var user = GetUserFromSession(context.ClientId);
                     var feedback = MQTTUsers.SubscribeTopic(user.UserName, innerTopic, true, context.ClientId);
-                    if (feedback == TopicRule.Feedback.Subscribed)
+                    if (feedback == TopicRule.Feedback.Ok)
                     {
                         context.ProcessSubscription = true;
                         _ = Task.Run(async () => await BrokerStatsAccumulator.IncrementSubscriptionAsync(context.TopicFilter.Topic));
@@ -893,7 +893,7 @@ namespace TalroTix.MQTT
                 {
                     var user = GetUserFromSession(context.ClientId);
                     var feedback = MQTTUsers.SubscribeTopic(user.UserName, innerTopic, false, context.ClientId);
-                    if (feedback == TopicRule.Feedback.Subscribed)
+                    if (feedback == TopicRule.Feedback.Ok)
                     {
                         context.ProcessSubscription = true;
 
@@ -1255,7 +1255,7 @@ namespace TalroTix.MQTT
                 context.CancellationToken,
                 gateRecord).ConfigureAwait(false);
 
-            if (outcome != QuorumGateOutcome.Committed)
+            if (outcome != QuorumGateOutcome.Durable)
             {
                 context.ProcessPublish = false;
                 // A storage failure maps to UnspecifiedError; every other non-committed outcome

@@ -204,7 +204,7 @@ public static partial class RouteHandler
         if (enablePersistence)
         {
             // Persistence is switched on before any mapping is registered and before StartAsync.
-            serverRoute.EnablePersistence(RoutePersistenceProvider.Instance);
+            serverRoute.EnablePersistence(TalroTix.Routes.Persistence.RoutePersistenceProvider.Instance);
             Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success,
                 "OPC UA Route", "InitializeOpcUaServerRoute",
                 $"Persistence enabled for route '{route.Name}'.").Wait();

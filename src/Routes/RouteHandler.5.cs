@@ -947,9 +947,8 @@ namespace TalroTix.Routes
                     // If initialization fails, the catch block re-adds the old text.
                     var replaceResult = RemoveRouteBlock(
                         replacedRoute.Name,
-                        agentTarget: parseType == ParseType.Agent,
-                        saveChanges: true,
-                        publishToMqtt: false);
+                        agent: parseType == ParseType.Agent,
+                        updating: true);
                     if (!replaceResult.Success)
                     {
                         // When removing the old block fails, that result is returned unchanged,

@@ -372,7 +372,7 @@ public static partial class RouteHandler
                 route,
                 sqlConfig,
                 SqlParameterReplacer.DialectOf(route.Type),
-                connectionOnly: false,
+                isCrateDb: false,
                 result);
         }
     }   

@@ -147,7 +147,7 @@ namespace TalroTix.Routes
                         // Default (absent) endpoint is BROKER=SELF,
                         // so only an explicit remote endpoint counts.
                         return new RouteTraits(
-                            IsRemote: HasRemoteBridgeEndpoint(route, "SOURCE_CONFIG")
+                            RemoteEndpoint: HasRemoteBridgeEndpoint(route, "SOURCE_CONFIG")
                                    || HasRemoteBridgeEndpoint(route, "DESTINATION_CONFIG"));
                     case "GRPC":
                         {
@@ -157,7 +157,7 @@ namespace TalroTix.Routes
                             // RPC_TYPE defaults to UNARY. A value TryParseRpcType rejects yields
                             // HoldsStreamOpen false.
                             var rpcType = GetResolvedSetting(cfg.Settings, "RPC_TYPE", "UNARY")!;
-                            return new RouteTraits(HoldsStreamOpen:
+                            return new RouteTraits(ClientStreaming:
                                 GrpcRouteClient.TryParseRpcType(rpcType, out var parsed)
                                 && (parsed == GrpcRpcType.ClientStream || parsed == GrpcRpcType.Bidi));
                         }
@@ -173,7 +173,7 @@ namespace TalroTix.Routes
                                     : "TCP")
                                 ?? "TCP";
                             return new RouteTraits(
-                                OwnsNonReentrantPort: connType.Trim().Equals(
+                                LocalHardware: connType.Trim().Equals(
                                     "SERIAL", StringComparison.OrdinalIgnoreCase));
                         }
                     case "SPARKPLUG":

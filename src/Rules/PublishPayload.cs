@@ -335,9 +335,9 @@ namespace TalroTix.Rules
                     {
                         // Globals are built lazily and shared by every scripted rule for this
                         // publish, so scripts see the same context object.
-                        globals ??= new LOTGlobals("PublishPayload", eventType: null,
-                            user: user?.UserName ?? "anonymous", receivedTopic: topic, normalizedReceivedTopic: topic,
-                            testMessage: "", token: default, enterpriseClientId: clientId ?? "")
+                        globals ??= new LOTGlobals("PublishPayload", eventData: null,
+                            user: user?.UserName ?? "anonymous", topic: topic, triggeredTopic: topic,
+                            triggeredTopicSchema: "", guid: default, clientId: clientId ?? "")
                             {
                                 Principal = user,
                                 PublishPayload = context
@@ -519,9 +519,9 @@ namespace TalroTix.Rules
             if (rule.DenySideEffects == null || rule.DenySideEffects.Count == 0)
                 return;
 
-            var globals = new LOTGlobals("PublishPayloadDeny", eventType: null,
-                user: user?.UserName ?? "anonymous", receivedTopic: topic, normalizedReceivedTopic: topic ?? "",
-                testMessage: "", token: default, enterpriseClientId: clientId ?? "")
+            var globals = new LOTGlobals("PublishPayloadDeny", eventData: null,
+                user: user?.UserName ?? "anonymous", topic: topic, triggeredTopic: topic ?? "",
+                triggeredTopicSchema: "", guid: default, clientId: clientId ?? "")
                 {
                     Principal = user,
                     PublishPayload = context

@@ -22,6 +22,8 @@ namespace TalroTix.Serialization
             if (string.IsNullOrEmpty(baseTopic) || model == null)
                 return;
             _topicSchemas[baseTopic] = model;
+            // A (re)registered model is laid out afresh.
+            ProtoSchemaCache.Forget(model);
         }
 
         /// <summary>
@@ -170,6 +172,8 @@ namespace TalroTix.Serialization
             }
             return layout;
         }
+
+        internal static void Forget(ModelProvider model) => _builders.Remove(model);
 
         internal static DynamicProtoBuilder GetBuilder(ModelProvider model)
         {

@@ -87,9 +87,9 @@ public static class AuditCommands
                     records = field switch
                     {
                         "operationname" => AuditEncryption.QueryAuditRecords(date, auditKey, value),
-                        "operationcategory" => AuditEncryption.QueryAuditRecords(date, auditKey, category: value),
+                        "operationcategory" => AuditEncryption.QueryAuditRecords(date, auditKey, operationCategory: value),
                         "operator" => AuditEncryption.QueryAuditRecords(date, auditKey, operatorName: value),
-                        "result" => AuditEncryption.QueryAuditRecords(date, auditKey, resultFilter: value),
+                        "result" => AuditEncryption.QueryAuditRecords(date, auditKey, result: value),
                         _ => AuditEncryption.DecryptAuditFile(date, auditKey)
                     };
                 }

@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using Newtonsoft.Json;
 using Serilog;
 using TalroTix.Commands;
-using static TalroTix.MQTT.Config;
+using MQTTConfig = TalroTix.MQTT.Config;
 
 namespace TalroTix.Station
 {

@@ -15,9 +15,10 @@ namespace TalroTix.Station
         public enum Category { Event, Action }
         public enum Outcome { Success, Fail }
 
-        public static Task LogEventAsync(Level level, Outcome outcome, string name, string description, string messageTemplate, params object[] args)
+        /// <summary>Without a message template the description is the message.</summary>
+        public static Task LogEventAsync(Level level, Outcome outcome, string name, string description, string messageTemplate = null, params object[] args)
         {
-            LogCore(level, "Event", outcome, name, description, messageTemplate, args);
+            LogCore(level, "Event", outcome, name, description, messageTemplate ?? description, args);
             return Task.CompletedTask;
         }
 

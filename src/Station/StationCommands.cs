@@ -12,7 +12,7 @@ namespace TalroTix.Station
     ///
     /// Command line, read before anything else starts:
     ///   -dataPath|--data-path &lt;dir&gt;          data folder (else CALROREL_DATA_PATH, else CONFIG_PATH, else the executable's folder)
-    ///   --project|-project &lt;folder|git URL|name&gt; [branch]   start-up project, with an optional positional branch
+    ///   [--project|-project] &lt;folder|git URL|name&gt; [branch]   start-up project, with an optional positional branch
     ///   --branch|-branch &lt;branch&gt;             branch of a git start-up project
     ///   -activate [--no-wait]                 activation maintenance command; runs and exits
     ///   -requestUser &lt;user&gt;                  user that broker commands given on the command line run as (default root)
@@ -93,6 +93,14 @@ namespace TalroTix.Station
                 else if (BrokerCommandRegistry.ByToken.ContainsKey(arg) || MqttCommandParser.IsKnownCommand(arg))
                 {
                     brokerCommand.Add(arg);
+                }
+                else if (!arg.StartsWith('-') && !arg.Contains('='))
+                {
+                    // Positional: the start-up project first, then its branch.
+                    if (StationRuntime.DeferredStartupProject == null)
+                        StationRuntime.DeferredStartupProject = arg;
+                    else
+                        StationRuntime.DeferredStartupBranch ??= arg;
                 }
                 // Anything else (host options such as --urls=...) is left to the web host.
             }

@@ -771,7 +771,7 @@ using TalroTix.Projects;
             }
             
             MQTTUsers.Users.Add(newUser);
-            MQTTUsers.Save(persist: true);
+            MQTTUsers.Save(withBackup: true);
             return MQTTUser.UserChangeFeedback.Ok;
         }
 
@@ -803,13 +803,13 @@ using TalroTix.Projects;
             // MCP tokens of the user are deleted only after the user list has been saved, so a
             // failed save leaves the tokens in place.
             MQTTUsers.Users.Remove(user);
-            MQTTUsers.Save(persist: true);
+            MQTTUsers.Save(withBackup: true);
 
             var removedTokenCount = MCP.McpTokenStore.RemoveTokensForUser(username);
             if (removedTokenCount > 0)
             {
                 Logger.LogActionAsync(Logger.Level.Information, Logger.Outcome.Success, "RemoveUser",
-                    $"Deleted {removedTokenCount} MCP token(s) belonging to '{username}'.");
+                    $"Deleted {removedTokenCount} MCP token(s) belonging to '{username}'.", "User: {User}", username);
             }
 
             return MQTTUser.UserChangeFeedback.OkRemoved;
@@ -846,7 +846,7 @@ using TalroTix.Projects;
             }
             
             // Unlike add, remove and settings changes, this saves with persist: false.
-            MQTTUsers.Save(persist: false);
+            MQTTUsers.Save(withBackup: false);
 
             // A password change does NOT revoke outstanding MCP Bearer tokens — they
             // were minted under the prior secret and keep working until revoked or
@@ -858,7 +858,7 @@ using TalroTix.Projects;
             {
                 Logger.LogActionAsync(Logger.Level.Warning, Logger.Outcome.Success, "ChangeUserPassword",
                     $"User '{username}' still has {activeTokens} active MCP token(s); a password change does not " +
-                    "revoke them. Use -revokeMcpToken if the credential was compromised.");
+                    "revoke them. Use -revokeMcpToken if the credential was compromised.", "User: {User}", username);
             }
 
             return MQTTUser.UserChangeFeedback.PasswordChangeSuccessful;
@@ -916,7 +916,7 @@ using TalroTix.Projects;
                     return MQTTUser.UserChangeFeedback.SettingsChangeFailed;
                 }
                 
-                MQTTUsers.Save(persist: true); 
+                MQTTUsers.Save(withBackup: true); 
                 
                 return MQTTUser.UserChangeFeedback.SettingsChangeSuccessful;
             }

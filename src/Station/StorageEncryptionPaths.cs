@@ -6,7 +6,10 @@ public enum StoragePathSource
     None,
     CommandLine,
     Environment,
-    AppSettings
+    AppSettings,
+    Absolute,
+    LegacyWorkingDirectory,
+    StorageRoot
 }
 
 /// <summary>

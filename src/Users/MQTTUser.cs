@@ -25,6 +25,13 @@ namespace TalroTix.Users
 
         public bool AllowedLogManagement { get; set; } = false;
 
+        // Agent permissions: read agent state, approve agent steps, manage agents.
+        public bool AllowedAgentRead { get; set; } = false;
+
+        public bool AllowedAgentApproval { get; set; } = false;
+
+        public bool AllowedAgentManagement { get; set; } = false;
+
         public bool IsFederated { get; set; } = false;
         
         public string AllowedBaseTopic { get; set; } = String.Empty;

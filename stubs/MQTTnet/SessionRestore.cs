@@ -2,9 +2,6 @@
 // MqttServer.RestoreSessionAsync, MqttRestoredSession, and the 7-argument MqttSubscription
 // constructor. Built only on MQTTnet's public server API (MqttServer.GetSessionAsync, SubscribeAsync,
 // MqttSessionStatus.EnqueueApplicationMessageAsync, the 6-argument MqttSubscription).
-// Needs the MQTTnet.Server package in Stubs.csproj; until it is referenced there, define
-// MQTTNET_SERVER (or drop this #if) once it is, so the stubs project keeps building meanwhile.
-#if MQTTNET_SERVER
 using MQTTnet;
 using MQTTnet.Packets;
 using MQTTnet.Protocol;
@@ -87,4 +84,3 @@ namespace TalroTix.Clustering.Storage
         public static implicit operator MQTTnet.Server.Internal.MqttSubscription(MqttSubscription subscription) => subscription._subscription;
     }
 }
-#endif

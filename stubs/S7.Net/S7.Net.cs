@@ -35,9 +35,19 @@ namespace S7.Net
         Real
     }
 
+    public enum ErrorCode
+    {
+        NoError = 0,
+        ConnectionError = 1,
+        ReadData = 2,
+        WriteData = 3
+    }
+
     public class PlcException : Exception
     {
-        public PlcException(string message) : base(message) { }
+        public PlcException(ErrorCode errorCode, string message) : base(message) { ErrorCode = errorCode; }
+
+        public ErrorCode ErrorCode { get; }
     }
 
     public class Plc
@@ -61,7 +71,7 @@ namespace S7.Net
         public bool IsConnected => false;
 
         public Task OpenAsync(CancellationToken cancellationToken = default) =>
-            Task.FromException(new PlcException(
+            Task.FromException(new PlcException(ErrorCode.ConnectionError,
                 $"Cannot connect to S7 PLC at {IP}:{Port}: the S7.Net library is not available in this build (stand-in)."));
 
         public void Close() { }
@@ -70,6 +80,6 @@ namespace S7.Net
 
         public void WriteBytes(DataType dataType, int db, int startByteAdr, byte[] value) => throw NotConnected();
 
-        private PlcException NotConnected() => new PlcException($"S7 PLC at {IP} is not connected (S7.Net stand-in).");
+        private PlcException NotConnected() => new PlcException(ErrorCode.ConnectionError, $"S7 PLC at {IP} is not connected (S7.Net stand-in).");
     }
 }

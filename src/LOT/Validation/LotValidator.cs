@@ -206,7 +206,7 @@ public static class LotValidator
             LotLint.Apply(node, kind, name, source, line, options.Notebook ? item.Entity.CellIndex : null, diagnostics);
 
             if (node is ModelProvider model)
-                LotLint.ApplyModelData(model, routeExists, kind, name, source, line,
+                LotLint.ApplyModelData(model, routeExists, null, kind, name, source, line,
                     options.Notebook ? item.Entity.CellIndex : null, diagnostics);
         }
 

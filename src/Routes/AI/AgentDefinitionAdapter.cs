@@ -19,6 +19,7 @@ using TalroTix.Routes.Base;
 using TalroTix.Station;
 using Microsoft.Extensions.AI;
 using Microsoft.Agents.AI;
+using AgentSessionStore = TalroTix.Agents.Runtime.AgentSessionStore;
 using Serilog;
 
 namespace TalroTix.Routes.AI;
@@ -472,7 +473,7 @@ public sealed partial class AgentDefinitionAdapter : IEventBasedRoute, IMonitore
     internal AgentToolSurface BuildToolSurface()
     {
         var services = new BrokerToolServices(Name);
-        return AgentToolSurface.Build(Definition.EffectiveTools, Definition.DefaultUser, skillSink: null, services, Definition.Skills);
+        return AgentToolSurface.Build(Definition.EffectiveTools, Definition.DefaultUser, executor: null, services, Definition.Skills);
     }
 
     /// <summary>The delegation tools for the given peer agents, checked against the agent's grants;

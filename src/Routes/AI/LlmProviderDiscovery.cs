@@ -92,7 +92,7 @@ public static class LlmProviderDiscovery
         StationRuntime.SendPublishOfTopic(
             "$SYS/Calrorel/AI/Providers",
             json,
-            clientId: "JohnDoe",
+            clientid: "JohnDoe",
             qos: (int)MqttQualityOfServiceLevel.AtMostOnce,
             retain: true);
 

@@ -63,7 +63,7 @@ public class McpClientRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableRou
     private bool isRunning;
 
     public string Name { get; }
-    public RouteStatus Status { get; } = new(statisticsAveragingWindowMs: 20);
+    public RouteStatus Status { get; } = new(windowSize: 20);
 
     public McpClientRoute(McpConfig config, string name)
         : this(config, name, null)
@@ -583,7 +583,7 @@ public class McpClientRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableRou
         {
             // Unknown placeholders are left in place. If that leaves the text as invalid JSON, the
             // object check fails and the fallback is used.
-            var substituted = ParameterReplacer.ReplaceParameters(query, context, removeTokensIfNotFound: false);
+            var substituted = ParameterReplacer.ReplaceParameters(query, context, escapeSqlQuotes: false);
             if (IsJsonObject(substituted))
                 return ArgumentsFromPayload(substituted);
         }

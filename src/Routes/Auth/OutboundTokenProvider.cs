@@ -268,7 +268,7 @@ public sealed class OutboundTokenProvider : IDisposable
                     _options.AwsRegion.Trim(),
                     _options.AwsService.Trim(),
                     _utcNow(),
-                    signPayloadHash: true,
+                    addContentSha256Header: true,
                     cancellationToken).ConfigureAwait(false);
                 return;
             case ClientAuthKind.LoginToken:

@@ -750,7 +750,7 @@ namespace TalroTix.Routes.DB
 
             // A scheduled event has no caller to receive its rows, so it must publish them to a
             // topic.
-            if ((dbEvent.Type == DatabaseHandlerType.EVENT_TYPE_SCHEDULED) && (string.IsNullOrEmpty(dbEvent.DestinationTopic)))
+            if ((dbEvent.Type == EventType.Scheduled) && (string.IsNullOrEmpty(dbEvent.DestinationTopic)))
             {
                 throw new ArgumentException($"Scheduled event '{dbEvent.Name}' must have a DESTINATION_TOPIC");
             }

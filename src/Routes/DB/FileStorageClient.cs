@@ -1499,7 +1499,7 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
         // Start timers for event-based routed
         foreach (var (eventName, dbEvent) in _events)
         {
-            if (dbEvent.Type == DatabaseEventType.Timer && !string.IsNullOrEmpty(dbEvent.Schedule))
+            if (dbEvent.Type == EventType.Scheduled && !string.IsNullOrEmpty(dbEvent.Schedule))
             {
                 // Parse schedule in simple format: "interval unit" (e.g., "5 seconds")
                 var intervalSeconds = ParseScheduleToSeconds(dbEvent.Schedule);

@@ -53,7 +53,7 @@ public class MongoDBClient : IStorableRoute, IEventBasedRoute, IMonitoredRoute, 
     private long _skippedWhileDown;
 
     public string Name { get; }
-    public RouteStatus Status { get; } = new(bufferSize: 20);
+    public RouteStatus Status { get; } = new(windowSize: 20);
 
     /// <summary>The driver's cluster behind this connector.</summary>
     internal ICluster DriverCluster => _client.Cluster;

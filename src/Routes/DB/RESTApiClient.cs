@@ -40,7 +40,7 @@ namespace TalroTix.Routes.DB
         internal const string RejectedKey = "rejected";
 
         public string Name { get; }
-        public RouteStatus Status { get; } = new(maxSamples: 20);
+        public RouteStatus Status { get; } = new(windowSize: 20);
         public RESTApiClient(RESTApiConfig config, string name)
         {
             _config = config ?? throw new ArgumentNullException(nameof(config));
@@ -64,7 +64,8 @@ namespace TalroTix.Routes.DB
 
             // HttpClient-level credentials turn into a Basic Authorization header, so they are not
             // applied for these client-auth kinds.
-            if (!(_outboundAuth.ClientAuth is ClientAuthKind.Basic or ClientAuthKind.ApiKeyQuery or ClientAuthKind.None)
+            if (!(_outboundAuth.ClientAuth is ClientAuthKind.Basic or ClientAuthKind.None
+                || (_outboundAuth.ClientAuth == ClientAuthKind.ApiKey && !string.IsNullOrEmpty(_outboundAuth.ApiKeyQueryParam)))
                 && !string.IsNullOrEmpty(_config.Username) && !string.IsNullOrEmpty(_config.Password))
             {
                 // Handler credentials are used only for client-auth kinds other than Basic,
@@ -596,7 +597,7 @@ namespace TalroTix.Routes.DB
                     {
                         // forJson: true escapes substituted values for a JSON string context,
                         // because the raw query is JSON text.
-                        query = ParameterReplacer.ReplaceParameters(query, parameters, forJson: true);
+                        query = ParameterReplacer.ReplaceParameters(query, parameters, escapeSqlQuotes: false);
                     }
                     // Convert CLEAN JSON format if present
                     query = ParameterReplacer.ConvertCleanJsonToProperJson(query);
@@ -876,14 +877,14 @@ namespace TalroTix.Routes.DB
                 // Extract parameters from event
                 if (dbEvent.Parameters.ContainsKey("METHOD"))
                 {
-                    var method = dbEvent.Parameters["METHOD"];
+                    var eventMethod = dbEvent.Parameters["METHOD"];
                     if (parameters != null)
                     {
                         // forJson: false because the method is a bare token, not part of a JSON
                         // string.
-                        method = ParameterReplacer.ReplaceParameters(method, parameters, forJson: false);
+                        eventMethod = ParameterReplacer.ReplaceParameters(eventMethod, parameters, escapeSqlQuotes: false);
                     }
-                    request["method"] = method;
+                    request["method"] = eventMethod;
                 }
 
                 if (dbEvent.Parameters.ContainsKey("ENDPOINT"))
@@ -892,7 +893,7 @@ namespace TalroTix.Routes.DB
                     if (parameters != null)
                     {
                         // forPath: runtime values are encoded as path segments; literal '/' untouched
-                        endpoint = ParameterReplacer.ReplaceParameters(endpoint, parameters, forJson: false, forPath: true);
+                        endpoint = ParameterReplacer.ReplaceParameters(endpoint, parameters, escapeSqlQuotes: false, urlEncodeStructuredValues: true);
                     }
                     request["endpoint"] = endpoint;
 
@@ -916,7 +917,7 @@ namespace TalroTix.Routes.DB
                     var interpolatedConfigHeaders = new Dictionary<string, string>();
                     foreach (var header in headers)
                     {
-                        var interpolatedValue = ParameterReplacer.ReplaceParameters(header.Value, parameters, forJson: false);
+                        var interpolatedValue = ParameterReplacer.ReplaceParameters(header.Value, parameters, escapeSqlQuotes: false);
                         interpolatedConfigHeaders[header.Key] = interpolatedValue;
                     }
                     headers = interpolatedConfigHeaders;
@@ -936,7 +937,7 @@ namespace TalroTix.Routes.DB
                             var interpolatedHeaders = new Dictionary<string, string>();
                             foreach (var header in paramHeaders)
                             {
-                                var interpolatedValue = ParameterReplacer.ReplaceParameters(header.Value, parameters, forJson: false);
+                                var interpolatedValue = ParameterReplacer.ReplaceParameters(header.Value, parameters, escapeSqlQuotes: false);
                                 interpolatedHeaders[header.Key] = interpolatedValue;
                             }
                             paramHeaders = interpolatedHeaders;
@@ -969,7 +970,7 @@ namespace TalroTix.Routes.DB
                     var body = dbEvent.Parameters["BODY"];
                     if (parameters != null)
                     {
-                        body = ParameterReplacer.ReplaceParameters(body, parameters, forJson: false);
+                        body = ParameterReplacer.ReplaceParameters(body, parameters, escapeSqlQuotes: false);
                     }
 
                     // Preserve original types - the body might be JSON with strings, numbers, booleans, nulls

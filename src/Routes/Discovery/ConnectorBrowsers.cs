@@ -5,7 +5,7 @@ namespace TalroTix.Routes.Discovery;
 /// </summary>
 internal static class ConnectorBrowsers
 {
-    private static readonly IConnectorBrowser[] All = Array.Empty<IConnectorBrowser>();
+    private static readonly IConnectorBrowser[] All = [new OpcUaConnectorBrowser()];
 
     /// <summary>The browser serving <paramref name="routeType"/>, or null when the type cannot be browsed.</summary>
     public static IConnectorBrowser? For(string? routeType)

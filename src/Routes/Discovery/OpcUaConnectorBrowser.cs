@@ -60,7 +60,7 @@ internal sealed class OpcUaConnectorBrowser : IConnectorBrowser, IConnectorProbe
         if (request.Offset > OpcUaConnectorBrowser.MaxOffset)
         {
             return Task.FromResult(BrowseOutcome.Failed("request",
-                $"'cursor' may be at most {OpcUaConnectorBrowser.MaxOffset} for OPC UA. Browse a narrower node instead."));
+                $"'cursor' may be at most {OpcUaConnectorBrowser.MaxOffset} for OPC UA. Browse a narrower node instead.", null));
         }
         return OpcUaConnectorBrowser.WithSessionAsync(draft, request, cancellationToken, async (adapter, endpoint, config) =>
         {

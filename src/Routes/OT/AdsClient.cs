@@ -585,7 +585,7 @@ namespace TalroTix.Routes.OT
                 {
                     // Named parameters are replaced after the topic placeholders, so a topic value
                     // that contains "{name}" is itself replaced here.
-                    operationJson = ParameterReplacer.ReplaceParameters(operationJson, parameters, useJsonEscape: true, autoSubstituteVariables: false);
+                    operationJson = ParameterReplacer.ReplaceParameters(operationJson, parameters, escapeSqlQuotes: false);
                 }
 
                 var response = await ExecuteAdsOperationAsync(operationJson);

@@ -545,7 +545,7 @@ namespace TalroTix.Routes.OT
                 {
                     // This replacement runs after the topic substitutions, so topic text inserted
                     // above also passes through the replacer with SQL escaping.
-                    processedQuery = ParameterReplacer.ReplaceParameters(processedQuery, parameters, applySqlEscaping: true);
+                    processedQuery = ParameterReplacer.ReplaceParameters(processedQuery, parameters, escapeSqlQuotes: true);
                 }
 
                 // Execute the operation described by the processed query
@@ -1110,9 +1110,9 @@ namespace TalroTix.Routes.OT
                 StationRuntime.SendPublishOfTopic(
                     topic: topic,
                     payload: payload,
-                    from: nameof(AllenBradleyClient),
-                    QoS: 0,
-                    isPersist: false
+                    clientid: nameof(AllenBradleyClient),
+                    qos: 0,
+                    retain: false
                 );
             }
             catch (Exception ex)

@@ -1,5 +1,7 @@
 using Opc.Ua;
 using Opc.Ua.Server;
+using ISession = Opc.Ua.Server.ISession;
+using StatusCodes = Opc.Ua.StatusCodes;
 using TalroTix.Station;
 
 namespace TalroTix.Routes.OT

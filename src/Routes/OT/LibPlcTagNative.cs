@@ -6,7 +6,7 @@ namespace TalroTix.Routes.OT
     /// Thin pass-through to the libplctag native calls; results are the library's own status codes
     /// or handles, unchanged.
     /// </summary>
-    internal sealed class LibPlcTagNative : IPlcTagNative
+    internal sealed partial class LibPlcTagNative : IPlcTagNative
     {
         /// <summary>
         /// Shared stateless instance.

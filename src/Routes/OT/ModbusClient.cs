@@ -351,7 +351,7 @@ public class ModbusClient : OTRouteBase
 
             // Replace parameters using the utility class.
             if (parameters != null)
-                query = ParameterReplacer.ReplaceParameters(query, parameters, enableComplexReplacements: true);
+                query = ParameterReplacer.ReplaceParameters(query, parameters);
 
             // Execute the Modbus operation.
             var result = await ExecuteModbusOperationAsync(query);

@@ -727,6 +727,7 @@ namespace TalroTix.Routes.OT
         public double Deadband { get; set; } = 0.0;           // Only publish if change exceeds this value
         public double? MinValue { get; set; } = null;         // Minimum allowed value (clamp at polling)
         public double? MaxValue { get; set; } = null;         // Maximum allowed value (clamp at polling)
+        public OTWriteLimit WriteLimit { get; set; } = OTWriteLimit.REJECT; // Writes outside Min/MaxValue
         public string Unit { get; set; } = string.Empty;
         
         // Publication settings

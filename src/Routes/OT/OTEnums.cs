@@ -68,6 +68,13 @@ namespace TalroTix.Routes.OT
         JSON
     }
 
+    /// <summary>A tag write outside MIN_VALUE/MAX_VALUE: REJECT refuses it (default), CLAMP sends the nearest limit.</summary>
+    public enum OTWriteLimit
+    {
+        REJECT,
+        CLAMP
+    }
+
     /// <summary>What a route stop does with the retained tag values it published.</summary>
     public enum OTStopMode
     {
@@ -81,11 +88,24 @@ namespace TalroTix.Routes.OT
         SERIAL
     }
 
-    /// <summary>Omron FINS transport.</summary>
+    /// <summary>The "operation" of a MODBUS event's JSON query.</summary>
+    public enum ModbusOperation
+    {
+        READ_COILS,
+        READ_DISCRETE_INPUTS,
+        READ_HOLDING_REGISTERS,
+        READ_INPUT_REGISTERS,
+        WRITE_SINGLE_COIL,
+        WRITE_SINGLE_REGISTER,
+        WRITE_MULTIPLE_COILS,
+        WRITE_MULTIPLE_REGISTERS
+    }
+
+    /// <summary>Omron FINS transport; TCP is the template's default.</summary>
     public enum FinsProtocol
     {
-        UDP,
-        TCP
+        TCP,
+        UDP
     }
 
     /// <summary>Omron FINS memory areas.</summary>

@@ -268,7 +268,7 @@ namespace TalroTix.Routes.OT
             {
                 var parameters = TalroTix.Routes.Base.ParameterReplacer.CreateStandardParameters(
                     payload: payload,
-                    sourceTopic: topic
+                    topic: topic
                 );
 
                 await ExecuteEventAsync(mappingName, parameters);
@@ -1521,7 +1521,7 @@ namespace TalroTix.Routes.OT
 
             // Values are retained, so a new subscriber gets the last value at once. Stopping with
             // ClearRetainedTagValues publishes empty payloads to remove them.
-            StationRuntime.SendPublishOfTopic(tag.SourceTopic, payload, sourceRoute: Name, retainFlag: true);
+            StationRuntime.SendPublishOfTopic(tag.SourceTopic, payload, clientid: Name, retain: true);
         }
 
         // ===========================
@@ -1873,7 +1873,7 @@ namespace TalroTix.Routes.OT
         protected virtual void SendWriteResult(string resultTopic, string payload)
         {
             // Results are not retained, so an old result is never replayed to a new subscriber.
-            StationRuntime.SendPublishOfTopic(resultTopic, payload, sourceRoute: Name, retainFlag: false);
+            StationRuntime.SendPublishOfTopic(resultTopic, payload, clientid: Name, retain: false);
         }
 
         private void PublishResultPayload(OTTag tag, string payload)
@@ -2508,7 +2508,7 @@ namespace TalroTix.Routes.OT
                         // An empty retained payload removes the retained value for each source
                         // topic. This runs only in ClearRetainedTagValues mode, and only after
                         // polling has stopped, so no late value re-retains it.
-                        TalroTix.Station.StationRuntime.SendPublishOfTopic(tag.SourceTopic, "", sourceRoute: Name, retainFlag: true);
+                        TalroTix.Station.StationRuntime.SendPublishOfTopic(tag.SourceTopic, "", clientid: Name, retain: true);
                             await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "OTRouteBase", "StopAsync",
                                 $"Cleared topic '{tag.SourceTopic}' for tag '{tag.Name}'");
                     }

@@ -15,6 +15,8 @@ using TalroTix.Routes.Structural;
 using Opc.Ua;
 using Opc.Ua.Client;
 using Opc.Ua.Configuration;
+using ISession = Opc.Ua.Client.ISession;
+using StatusCodes = Opc.Ua.StatusCodes;
 
 namespace TalroTix.Routes.OT
 {

@@ -1,6 +1,7 @@
 using System;
 using Opc.Ua;
 using Opc.Ua.Configuration;
+using StatusCodes = Opc.Ua.StatusCodes;
 using TalroTix.Station;
 using System.Linq;
 using System.Net;
@@ -251,7 +252,7 @@ public class OpcUaServerEngine
         catch (ServiceResultException sre)
         {
             await Logger.LogEventAsync(
-                Logger.Level.Fail,
+                Logger.Level.Error,
                 Logger.Outcome.Fail,
                 GetLogName(),
                 nameof(StartAsync) + ".Detail",

@@ -251,7 +251,7 @@ namespace TalroTix.Routes.Structural
                 var parameters = ParameterReplacer.CreateStandardParameters(
                     payload,
                     topic,
-                    connectorProperties: null);
+                    additionalParams: null);
 
                 await ExecuteEventAsync(mappingName, parameters);
             }

@@ -14,7 +14,8 @@ namespace TalroTix.Telemetry.FleetMetrics
     /// reader computes deltas itself.
     /// </summary>
     static long _authFailures, _aclDeniedPublish, _aclDeniedSubscribe, _rateLimited,
-                _routeErrors, _actionErrors, _modelErrors, _pythonErrors, _connects, _disconnects;
+                _routeErrors, _actionErrors, _modelErrors, _pythonErrors, _connects, _disconnects,
+                _payloadValidationDenied;
 
     public static long AuthFailures         => Interlocked.Read(ref _authFailures);
     public static long AclDeniedPublish     => Interlocked.Read(ref _aclDeniedPublish);
@@ -26,6 +27,8 @@ namespace TalroTix.Telemetry.FleetMetrics
     public static long PythonErrors         => Interlocked.Read(ref _pythonErrors);
     public static long Connects             => Interlocked.Read(ref _connects);
     public static long Disconnects          => Interlocked.Read(ref _disconnects);
+    /// <summary>Publishes refused by a payload validation rule.</summary>
+    public static long PayloadValidationDenied => Interlocked.Read(ref _payloadValidationDenied);
 
     public static void IncrementAuthFailures()         => Interlocked.Increment(ref _authFailures);
     public static void IncrementAclDeniedPublish()     => Interlocked.Increment(ref _aclDeniedPublish);
@@ -37,6 +40,7 @@ namespace TalroTix.Telemetry.FleetMetrics
     public static void IncrementPythonErrors()         => Interlocked.Increment(ref _pythonErrors);
     public static void IncrementConnects()             => Interlocked.Increment(ref _connects);
     public static void IncrementDisconnects()          => Interlocked.Increment(ref _disconnects);
+    public static void IncrementPayloadValidationDenied() => Interlocked.Increment(ref _payloadValidationDenied);
 
     /// <summary>
     /// Each field is read separately, not under one lock, so a snapshot can mix values from

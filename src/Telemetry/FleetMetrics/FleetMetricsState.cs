@@ -136,13 +136,13 @@ namespace TalroTix.Telemetry.FleetMetrics
         public static void RecordModelError(string model, Exception exception)
         {
             BrokerCounters.IncrementModelErrors();
-            _errors.Record("model", model, null, exception);
+            _errors.Record("model", model, null, exception, null);
         }
 
         public static void RecordPythonError(string script, Exception exception)
         {
             BrokerCounters.IncrementPythonErrors();
-            _errors.Record("python", script, null, exception);
+            _errors.Record("python", script, null, exception, null);
         }
 
         /// <summary>Records a route reconnect with the error aggregator.</summary>
