@@ -907,7 +907,13 @@ namespace TalroTix.LOT
                 // ClientIdExpression, SessionEndpointExpression and PayloadExpression emit these
                 // local names outside rule context, so they compile only under the matching
                 // trigger.
-                if (actionNode.Trigger == triggerType.TOPIC_PUBLISH || actionNode.Trigger == triggerType.TOPIC_PUBLISH_CHANGED)
+                // An action may carry several triggers; each kind present declares its locals.
+                var actionTriggers = actionNode.EffectiveTriggers();
+                bool topicTriggered = actionTriggers.Any(t => t.Trigger is triggerType.TOPIC_PUBLISH or triggerType.TOPIC_PUBLISH_CHANGED
+                    or triggerType.TOPIC_PUBLISH_RISING_EDGE or triggerType.TOPIC_PUBLISH_FALLING_EDGE or triggerType.TOPIC_PUBLISH_TIMER_ON);
+                bool clientTriggered = actionTriggers.Any(t => t.Trigger is triggerType.CLIENT_CONNECT
+                    or triggerType.CLIENT_DISCONNECT or triggerType.CLIENT_SUBSCRIBE);
+                if (topicTriggered)
                 {
                     actionCode.AppendLine($"string baseTopicPattern = \"{actionNode.Topic}\";");
                     actionCode.AppendLine("string payload_event = globals.GetTopicPayload(globals.TriggeredTopic);");
@@ -915,20 +921,17 @@ namespace TalroTix.LOT
                     actionCode.AppendLine("byte[] payload_bytes_event = globals.GetTopicPayloadBytes(globals.TriggeredTopic);");
                     actionCode.AppendLine("string resolvedBaseTopic = globals.TriggeredTopic;");
                 }
-                else if (actionNode.Trigger == triggerType.CLIENT_CONNECT
-                      || actionNode.Trigger == triggerType.CLIENT_DISCONNECT
-                      || actionNode.Trigger == triggerType.CLIENT_SUBSCRIBE)
+                else
                 {
                     actionCode.AppendLine("string resolvedBaseTopic = string.Empty;");
+                }
+                if (clientTriggered)
+                {
                     actionCode.AppendLine("string endpoint_event = globals.GetEndpoint();");
                     actionCode.AppendLine("string cleansession_event = globals.GetCleanSession();");
                     actionCode.AppendLine("string disconnectreason_event = globals.GetDisconnectReason();");
                     actionCode.AppendLine("string subscribetopic_event = globals.GetSubscribeTopic();");
                     actionCode.AppendLine("int subscribeqos_event = globals.GetSubscribeQos();");
-                }
-                else
-                {
-                    actionCode.AppendLine("string resolvedBaseTopic = string.Empty;");
                 }
                 actionCode.AppendLine($"string ActionName = \"{actionNode.Name}\";");
                 actionCode.AppendLine("string clientId = \"AC_\" + ActionName;");                
@@ -1150,6 +1153,8 @@ namespace TalroTix.LOT
                     // A model's ON ERROR block applies to its field processing and publish.
                     if (model.ErrorHandler != null && model.ErrorHandler.Count > 0)
                     {
+                        // Handler statements publish as the model's own client.
+                        modelPubTopicStr.AppendLine($"string clientId = \"{model.MqttClientID}\";");
                         modelPubTopicStr.AppendLine(GenerateOnErrorWrapper(
                             modelBody.ToString(), model.ErrorHandler, "model:" + model.Name, model.Name ?? "", isModel: true));
                     }

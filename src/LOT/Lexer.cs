@@ -163,7 +163,6 @@ namespace TalroTix.LOT {
                 { TokenType.RISING, new List<Regex>{ Compiled(@"^RISING\b"), } },
                 { TokenType.FALLING, new List<Regex>{ Compiled(@"^FALLING\b"), } },
                 { TokenType.TIMER, new List<Regex>{ Compiled(@"^TIMER\b"), } },
-                { TokenType.OF, new List<Regex>{ Compiled(@"^OF\b"), } },
                 { TokenType.FOR, new List<Regex>{ Compiled(@"^FOR\b"), } },
                 { TokenType.THE, new List<Regex>{ Compiled(@"^THE\b"), } },
                 { TokenType.TIMESTAMP, new List<Regex>{ Compiled(@"^TIMESTAMP\b"), } },
@@ -451,8 +450,8 @@ namespace TalroTix.LOT {
                         {
                             // Every part copies the line and column of the whole dotted name, not
                             // its own offset.
-                            // A leading ERROR is the keyword of ERROR.MESSAGE / .CODE / .SOURCE.
-                            var partType = i == 0 && parts[i] == "ERROR" ? TokenType.ERROR : TokenType.IDENTIFIER;
+                            // The leading part keeps its keyword kind (ERROR.MESSAGE, TIMESTAMP.NOW.UNIX).
+                            var partType = i == 0 ? KeywordTypeOf(parts[i]) : TokenType.IDENTIFIER;
                             refinedTokens.Add(new Token(partType, parts[i]) { Line = token.Line, Column = token.Column });
                         }
                         if (i < parts.Length - 1)
@@ -467,6 +466,26 @@ namespace TalroTix.LOT {
                 }
             }
             return refinedTokens;
+        }
+
+        /// <summary>
+        /// The keyword kind a whole word lexes as on its own, or IDENTIFIER when no keyword
+        /// matches all of it. The first matching entry wins, as in Tokenize.
+        /// </summary>
+        private static TokenType KeywordTypeOf(string word)
+        {
+            foreach (var tokenDefinition in _tokenDefinitions)
+            {
+                if (tokenDefinition.Key == TokenType.IDENTIFIER || tokenDefinition.Key == TokenType.WHITESPACE)
+                    continue;
+                foreach (var regex in tokenDefinition.Value)
+                {
+                    var m = regex.Match(word);
+                    if (m.Success && m.Index == 0 && m.Length == word.Length)
+                        return tokenDefinition.Key;
+                }
+            }
+            return TokenType.IDENTIFIER;
         }
 
         private Stack<int> _indentationLevels = new Stack<int>();

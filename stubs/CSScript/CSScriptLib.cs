@@ -51,9 +51,30 @@ namespace CSScriptLib
 
         public Assembly[] GetReferencedAssemblies()
         {
-            return AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location))
-                .ToArray();
+            // The loaded assemblies and, transitively, the assemblies they reference, so a
+            // script can bind to anything its host can (e.g. Newtonsoft.Json before first use).
+            var byName = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
+            var pending = new Stack<Assembly>();
+            void Add(Assembly? assembly)
+            {
+                if (assembly is null || assembly.IsDynamic || string.IsNullOrEmpty(assembly.Location)) return;
+                var name = assembly.GetName().Name;
+                if (string.IsNullOrEmpty(name) || !byName.TryAdd(name, assembly)) return;
+                pending.Push(assembly);
+            }
+
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+                Add(assembly);
+            while (pending.Count > 0)
+            {
+                foreach (var reference in pending.Pop().GetReferencedAssemblies())
+                {
+                    if (string.IsNullOrEmpty(reference.Name) || byName.ContainsKey(reference.Name)) continue;
+                    try { Add(Assembly.Load(reference)); }
+                    catch (Exception) { /* not loadable here: scripts cannot bind to it */ }
+                }
+            }
+            return byName.Values.ToArray();
         }
 
         private List<MetadataReference> BuildReferences()
