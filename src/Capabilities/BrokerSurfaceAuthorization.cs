@@ -74,7 +74,7 @@ public static class BrokerSurfaceAuthorization
         // System topics are checked against a separate operation, so ordinary subscribe rights do
         // not expose $SYS data.
         var operation = topic.StartsWith("$SYS/", StringComparison.Ordinal)
-            ? OperationType.SysSubscribe
+            ? OperationType.SubscribeSys
             : OperationType.Subscribe;
 
         return PermissionRules.CheckPermission(operation, user, topic, null, null);

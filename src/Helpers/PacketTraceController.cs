@@ -288,7 +288,7 @@ namespace TalroTix.Helpers
             StationRuntime.SendPublishOfTopic(
                 topic,
                 JsonSerializer.Serialize(document),
-                "MarthaQuill");
+                BrokerMqttClientIds.InternalSentinel + "PacketTrace");
 
             return Task.CompletedTask;
         }

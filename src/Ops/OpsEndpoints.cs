@@ -31,9 +31,9 @@ namespace TalroTix.Ops
             app.MapGet("/cluster", (HttpContext ctx) => HandleCluster(ctx, opsPort));
             app.MapGet("/cluster/trace", (HttpContext ctx) => HandleClusterTrace(ctx, opsPort));
             app.MapGet("/license", (HttpContext ctx) => HandleLicense(ctx, opsPort));
-            app.MapGet("/metrics", (HttpContext ctx) => HandleMetricsAsync(ctx, opsPort, lifetime));
+            app.MapGet("/metrics", Task<IResult> (HttpContext ctx) => HandleMetricsAsync(ctx, opsPort, lifetime));
             app.MapGet("/loglevel", (HttpContext ctx) => HandleGetLogLevel(ctx, opsPort));
-            app.MapPost("/loglevel", (HttpContext ctx) => HandleSetLogLevelAsync(ctx, opsPort));
+            app.MapPost("/loglevel", Task<IResult> (HttpContext ctx) => HandleSetLogLevelAsync(ctx, opsPort));
         }
 
         private static IResult HandleGetLogLevel(HttpContext ctx, int opsPort)

@@ -31,7 +31,7 @@ public static partial class RouteHandler
                 c.ConfigType.Equals("OPCUA_CONFIG", StringComparison.OrdinalIgnoreCase) ||
                 c.ConfigType.Equals("OPC_UA_CONFIG", StringComparison.OrdinalIgnoreCase));
             if (opcUaConfig == null)
-                return new { Success = false, Connector = route.Name, Type = route.Type, Message = "OPCUA_CONFIG not found in connector configuration.", Details = new { } };
+                return new { success = false, name = route.Name, type = route.Type, message = "OPCUA_CONFIG not found in connector configuration.", details = new { } };
 
             var endpointUrl = opcUaConfig.Settings.GetValueOrDefault("ENDPOINT_URL", "");
             var authMode = opcUaConfig.Settings.GetValueOrDefault("AUTH_MODE", "Anonymous");
@@ -48,16 +48,16 @@ public static partial class RouteHandler
             if (connectTask.Result && adapter.IsConnected)
             {
                 adapter.DisconnectAsync().Wait();
-                return new { Success = true, Connector = route.Name, Type = route.Type, Message = "OPC UA connection successful.", Details = new { ENDPOINT_URL = endpointUrl, AUTH_MODE = authMode, USER = user } };
+                return new { success = true, name = route.Name, type = route.Type, message = "OPC UA connection successful.", details = new { ENDPOINT_URL = endpointUrl, AUTH_MODE = authMode, USER = user } };
             }
             else
             {
-                return new { Success = false, Connector = route.Name, Type = route.Type, Message = "OPC UA connection failed.", Details = new { ENDPOINT_URL = endpointUrl, AUTH_MODE = authMode, USER = user } };
+                return new { success = false, name = route.Name, type = route.Type, message = "OPC UA connection failed.", details = new { ENDPOINT_URL = endpointUrl, AUTH_MODE = authMode, USER = user } };
             }
         }
         catch (Exception ex)
         {
-            return new { Success = false, Connector = route.Name, Type = route.Type, Message = $"OPC UA connection failed: {ex.Message}", Details = new { } };
+            return new { success = false, name = route.Name, type = route.Type, message = $"OPC UA connection failed: {ex.Message}", details = new { } };
         }
     }
 
@@ -69,17 +69,17 @@ public static partial class RouteHandler
             var adsConfig = route.Configs.FirstOrDefault(c =>
                 c.ConfigType.Equals("ADS_CONFIG", StringComparison.OrdinalIgnoreCase));
             if (adsConfig == null)
-                return new { Success = false, Connector = route.Name, Type = route.Type, Message = "ADS_CONFIG not found in connector configuration.", Details = new { }, ElapsedMs = 0.0 };
+                return new { success = false, name = route.Name, type = route.Type, message = "ADS_CONFIG not found in connector configuration.", details = new { }, ElapsedMs = 0.0 };
 
             var targetNetId = adsConfig.Settings.GetValueOrDefault("TARGET_NET_ID", "");
             var targetIp = adsConfig.Settings.GetValueOrDefault("TARGET_IP", "");
             var targetPort = adsConfig.Settings.GetValueOrDefault("TARGET_PORT", "851");
 
             if (string.IsNullOrEmpty(targetNetId))
-                return new { Success = false, Connector = route.Name, Type = route.Type, Message = "TARGET_NET_ID is required in ADS_CONFIG.", Details = new { }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
+                return new { success = false, name = route.Name, type = route.Type, message = "TARGET_NET_ID is required in ADS_CONFIG.", details = new { }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
 
             if (string.IsNullOrEmpty(targetIp))
-                return new { Success = false, Connector = route.Name, Type = route.Type, Message = "TARGET_IP is required in ADS_CONFIG.", Details = new { }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
+                return new { success = false, name = route.Name, type = route.Type, message = "TARGET_IP is required in ADS_CONFIG.", details = new { }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
 
             // Get AdsConfig from route (includes all configuration)
             var configObj = AdsClient.GetAdsConfig(route);
@@ -93,17 +93,17 @@ public static partial class RouteHandler
             if (connectTask.Result && adapter.IsConnected)
             {
                 adapter.DisconnectAsync().Wait();
-                return new { Success = true, Connector = route.Name, Type = route.Type, Message = "ADS connection successful.", Details = new { TARGET_NET_ID = targetNetId, TARGET_IP = targetIp, TARGET_PORT = int.Parse(targetPort) }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
+                return new { success = true, name = route.Name, type = route.Type, message = "ADS connection successful.", details = new { TARGET_NET_ID = targetNetId, TARGET_IP = targetIp, TARGET_PORT = int.Parse(targetPort) }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
             }
             else
             {
-                return new { Success = false, Connector = route.Name, Type = route.Type, Message = "ADS connection failed. Could not establish connection to target PLC.", Details = new { TARGET_NET_ID = targetNetId, TARGET_IP = targetIp, TARGET_PORT = int.Parse(targetPort) }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
+                return new { success = false, name = route.Name, type = route.Type, message = "ADS connection failed. Could not establish connection to target PLC.", details = new { TARGET_NET_ID = targetNetId, TARGET_IP = targetIp, TARGET_PORT = int.Parse(targetPort) }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
             }
         }
         catch (TimeoutException)
         {
             stopwatch.Stop();
-            return new { Success = false, Connector = route.Name, Type = route.Type, Message = "ADS connection timeout. Target PLC did not respond within 10 seconds.", Details = new { }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
+            return new { success = false, name = route.Name, type = route.Type, message = "ADS connection timeout. Target PLC did not respond within 10 seconds.", details = new { }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
         }
         catch (Exception ex)
         {
@@ -123,7 +123,7 @@ public static partial class RouteHandler
                 errorMessage = "Connection timeout. Check network connectivity and target IP address.";
             }
 
-            return new { Success = false, Connector = route.Name, Type = route.Type, Message = $"ADS connection test failed: {errorMessage}", Details = new { }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
+            return new { success = false, name = route.Name, type = route.Type, message = $"ADS connection test failed: {errorMessage}", details = new { }, ElapsedMs = stopwatch.Elapsed.TotalMilliseconds };
         }
     }
 
@@ -134,14 +134,14 @@ public static partial class RouteHandler
             var restConfig = route.Configs.FirstOrDefault(c =>
                 c.ConfigType.Equals("REST_API_CONFIG", StringComparison.OrdinalIgnoreCase));
             if (restConfig == null)
-                return new { Success = false, Connector = route.Name, Type = route.Type, Message = "REST_API_CONFIG not found in connector configuration.", Details = new { } };
+                return new { success = false, name = route.Name, type = route.Type, message = "REST_API_CONFIG not found in connector configuration.", details = new { } };
 
             var baseAddress = restConfig.Settings.GetValueOrDefault("BASE_ADDRESS", "");
             var user = restConfig.Settings.GetValueOrDefault("USERNAME", "");
             var ignoreCertErrors = ParseBoolSetting(restConfig.Settings, "IGNORE_CERT_ERRORS", "false");
 
             if (string.IsNullOrEmpty(baseAddress))
-                return new { Success = false, Connector = route.Name, Type = route.Type, Message = "BASE_ADDRESS not configured.", Details = new { } };
+                return new { success = false, name = route.Name, type = route.Type, message = "BASE_ADDRESS not configured.", details = new { } };
 
             var handler = new System.Net.Http.HttpClientHandler();
             if (ignoreCertErrors)
@@ -157,11 +157,11 @@ public static partial class RouteHandler
 
             return new
             {
-                Success = success,
-                Connector = route.Name,
-                Type = route.Type,
-                Message = success ? $"REST API connection successful. Status: {(int)response.StatusCode} {response.StatusCode}" : $"REST API returned error. Status: {(int)response.StatusCode} {response.StatusCode}",
-                Details = new
+                success = success,
+                name = route.Name,
+                type = route.Type,
+                message = success ? $"REST API connection successful. Status: {(int)response.StatusCode} {response.StatusCode}" : $"REST API returned error. Status: {(int)response.StatusCode} {response.StatusCode}",
+                details = new
                 {
                     BASE_ADDRESS = baseAddress,
                     USERNAME = user,
@@ -173,11 +173,11 @@ public static partial class RouteHandler
         {
             return new
             {
-                Success = false,
-                Connector = route.Name,
-                Type = route.Type,
-                Message = $"REST API connection failed: {ex.Message}",
-                Details = new { }
+                success = false,
+                name = route.Name,
+                type = route.Type,
+                message = $"REST API connection failed: {ex.Message}",
+                details = new { }
             };
         }
     }
@@ -189,7 +189,7 @@ public static partial class RouteHandler
             var smtpConfig = route.Configs.FirstOrDefault(c =>
                 c.ConfigType.Equals("SMTP_CONFIG", StringComparison.OrdinalIgnoreCase));
             if (smtpConfig == null)
-                return new { Success = false, Connector = route.Name, Type = route.Type, Message = "SMTP_CONFIG not found in connector configuration.", Details = new { } };
+                return new { success = false, name = route.Name, type = route.Type, message = "SMTP_CONFIG not found in connector configuration.", details = new { } };
 
             var host = smtpConfig.Settings.GetValueOrDefault("HOST", "");
             var port = ParseIntSetting(smtpConfig.Settings, "PORT", "587");
@@ -207,11 +207,11 @@ public static partial class RouteHandler
             // Only the settings are checked; no mail is sent.
             return new
             {
-                Success = true,
-                Connector = route.Name,
-                Type = route.Type,
-                Message = "Email (SMTP) configuration appears valid. Full test requires sending an email.",
-                Details = new
+                success = true,
+                name = route.Name,
+                type = route.Type,
+                message = "Email (SMTP) configuration appears valid. Full test requires sending an email.",
+                details = new
                 {
                     HOST = host,
                     PORT = port,
@@ -224,11 +224,11 @@ public static partial class RouteHandler
         {
             return new
             {
-                Success = false,
-                Connector = route.Name,
-                Type = route.Type,
-                Message = $"Email (SMTP) connection failed: {ex.Message}",
-                Details = new { }
+                success = false,
+                name = route.Name,
+                type = route.Type,
+                message = $"Email (SMTP) connection failed: {ex.Message}",
+                details = new { }
             };
         }
     }
@@ -269,11 +269,11 @@ public static partial class RouteHandler
                 {
                     return new
                     {
-                        Success = false,
-                        Connector = route.Name,
-                        Type = route.Type,
-                        Message = $"MQTT bridge configuration error: {configEx.Message}",
-                        Details = new { }
+                        success = false,
+                        name = route.Name,
+                        type = route.Type,
+                        message = $"MQTT bridge configuration error: {configEx.Message}",
+                        details = new { }
                     };
                 }
 
@@ -292,11 +292,11 @@ public static partial class RouteHandler
                         : $"Source broker unreachable: {sourceError}";
                     return new
                     {
-                        Success = false,
-                        Connector = route.Name,
-                        Type = route.Type,
-                        Message = msg,
-                        Details = new { SourceStatus = "unreachable", SourceError = sourceError, DestinationStatus = (string)null }
+                        success = false,
+                        name = route.Name,
+                        type = route.Type,
+                        message = msg,
+                        details = new { SourceStatus = "unreachable", SourceError = sourceError, DestinationStatus = (string)null }
                     };
                 }
 
@@ -312,11 +312,11 @@ public static partial class RouteHandler
                         : $"Destination broker unreachable: {destError}";
                     return new
                     {
-                        Success = false,
-                        Connector = route.Name,
-                        Type = route.Type,
-                        Message = msg,
-                        Details = new
+                        success = false,
+                        name = route.Name,
+                        type = route.Type,
+                        message = msg,
+                        details = new
                         {
                             SourceStatus = "connected",
                             SourceError = sourceError,
@@ -328,11 +328,11 @@ public static partial class RouteHandler
 
                 return new
                 {
-                    Success = true,
-                    Connector = route.Name,
-                    Type = route.Type,
-                    Message = "Both brokers connected successfully.",
-                    Details = new
+                    success = true,
+                    name = route.Name,
+                    type = route.Type,
+                    message = "Both brokers connected successfully.",
+                    details = new
                     {
                         SourceStatus = "connected",
                         SourceError = sourceError,
@@ -353,11 +353,11 @@ public static partial class RouteHandler
                 {
                     return new
                     {
-                        Success = false,
-                        Connector = route.Name,
-                        Type = route.Type,
-                        Message = $"MQTT cluster configuration error: {configEx.Message}",
-                        Details = new { }
+                        success = false,
+                        name = route.Name,
+                        type = route.Type,
+                        message = $"MQTT cluster configuration error: {configEx.Message}",
+                        details = new { }
                     };
                 }
 
@@ -385,11 +385,11 @@ public static partial class RouteHandler
                 {
                     return new
                     {
-                        Success = true,
-                        Connector = route.Name,
-                        Type = route.Type,
-                        Message = "Broker connected successfully.",
-                        Details = new
+                        success = true,
+                        name = route.Name,
+                        type = route.Type,
+                        message = "Broker connected successfully.",
+                        details = new
                         {
                             BrokerAddress = clusterConfig.BrokerAddress,
                             BrokerPort = clusterConfig.BrokerPort,
@@ -400,11 +400,11 @@ public static partial class RouteHandler
 
                 return new
                 {
-                    Success = false,
-                    Connector = route.Name,
-                    Type = route.Type,
-                    Message = $"Broker unreachable: {err}",
-                    Details = new
+                    success = false,
+                    name = route.Name,
+                    type = route.Type,
+                    message = $"Broker unreachable: {err}",
+                    details = new
                     {
                         BrokerAddress = clusterConfig.BrokerAddress,
                         BrokerPort = clusterConfig.BrokerPort
@@ -414,22 +414,22 @@ public static partial class RouteHandler
 
             return new
             {
-                Success = false,
-                Connector = route.Name,
-                Type = route.Type,
-                Message = $"MQTT configuration not found in connector.",
-                Details = new { }
+                success = false,
+                name = route.Name,
+                type = route.Type,
+                message = $"MQTT configuration not found in connector.",
+                details = new { }
             };
         }
         catch (Exception ex)
         {
             return new
             {
-                Success = false,
-                Connector = route.Name,
-                Type = route.Type,
-                Message = $"MQTT connection test failed: {ex.Message}",
-                Details = new { }
+                success = false,
+                name = route.Name,
+                type = route.Type,
+                message = $"MQTT connection test failed: {ex.Message}",
+                details = new { }
             };
         }
     }

@@ -20,7 +20,7 @@ namespace TalroTix.Visus
         internal static readonly object PanelsSync = new object();
 
         private static string _visuFilePath;
-        private const string _brokerClientId = "SampleUserVisusHandler";
+        private const string _brokerClientId = "HelgaTorvinVisusHandler";
 
         /// <summary>
         /// Publishes through the hold are retained with QoS 1. ServerStarted opens the hold.

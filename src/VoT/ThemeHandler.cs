@@ -36,7 +36,7 @@ namespace TalroTix.VoT
         /// </summary>
         private const string TopicThemes = "$SYS/Calrorel/VoT/Themes/";
         private const string TopicVariants = "$SYS/Calrorel/VoT/ThemeVariants/";
-        private const string BrokerClientId = "JaneDoeThemeHandler";
+        private const string BrokerClientId = "HelgaTorvinThemeHandler";
 
         /// <summary>
         /// Holds theme/variant publishes until opened, then sends them to the local subscribers as

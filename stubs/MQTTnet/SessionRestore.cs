@@ -27,8 +27,8 @@ namespace MQTTnet.Server
             /// <summary>
             /// Puts the session's subscriptions and pending messages back into the broker's session of
             /// that client id. The public API cannot create a session for a client that is not known
-            /// to the broker, so such a session is not restored here (false); the PreparingSession
-            /// hook restores it when the client connects.
+            /// to the broker, so such a session is not restored here (false); the caller restores it
+            /// once the client has connected again.
             /// </summary>
             public async Task<bool> RestoreSessionAsync(MqttRestoredSession session)
             {

@@ -151,6 +151,7 @@ namespace TalroTix.Clustering.Storage
             _server = null;
             _ephemeralClients.Clear();
             _connecting.Clear();
+            _awaitingRestore.Clear();
             // Each dispose is isolated so one failing store still lets the others close and the
             // fields be reset.
             try { _retained?.Dispose(); } catch { }
@@ -219,7 +220,7 @@ namespace TalroTix.Clustering.Storage
             return Task.CompletedTask;
         }
 
-        private static Task OnClientConnected(ClientConnectedEventArgs args)
+        private static async Task OnClientConnected(ClientConnectedEventArgs args)
         {
             try
             {
@@ -235,7 +236,7 @@ namespace TalroTix.Clustering.Storage
                     // session.
                     if (pending.CleanStart || (_sessions?.HasSession(args.ClientId) ?? false))
                         DropSession(args.ClientId);
-                    return Task.CompletedTask;
+                    return;
                 }
 
                 // A clean start discards the previous session before the new one is recorded.
@@ -243,12 +244,16 @@ namespace TalroTix.Clustering.Storage
                     DropSession(args.ClientId);
                 _sessions?.OnSessionUpsert(args.ClientId, args.UserName, pending.ExpiryInterval);
 
+                // A persisted session the broker did not know at start is put back now that the
+                // client has resumed it (MQTTnet 5.2 ignores what a PreparingSession handler adds).
+                if (_awaitingRestore.TryRemove(args.ClientId, out MqttRestoredSession waiting) && !pending.CleanStart && _server != null)
+                    await _server.RestoreSessionAsync(waiting).ConfigureAwait(false);
+
                 // Offer the (durable) session snapshot to the cluster as well — session takeover.
                 Replication.ReplicationManager.OfferSessionEvent(
                     args.ClientId, WalRecordType.SessionUpsert, topic: null, meta: args.UserName);
             }
             catch (Exception ex) { Log.Debug(ex, "DurabilityModule: session upsert persist failed"); }
-            return Task.CompletedTask;
         }
 
         private static Task OnClientDisconnected(ClientDisconnectedEventArgs args)
@@ -411,6 +416,8 @@ namespace TalroTix.Clustering.Storage
                         subscriptions += session.Subscriptions.Count;
                         pending += session.PendingMessages.Count;
                     }
+                    else
+                        _awaitingRestore[clientId] = session;
                 }
                 catch (Exception ex)
                 {
@@ -615,6 +622,11 @@ namespace TalroTix.Clustering.Storage
         /// abandoned for real — nothing legitimate takes minutes to send CONNACK.</summary>
         private static readonly TimeSpan AbandonedConnectAge = TimeSpan.FromMinutes(2);
         private static readonly TimeSpan AbandonedConnectSweepInterval = TimeSpan.FromSeconds(30);
+
+        /// <summary>Persisted sessions not restored at start (the broker had no session of that
+        /// client yet); restored when the client reconnects without a clean start.</summary>
+        private static readonly ConcurrentDictionary<string, MqttRestoredSession> _awaitingRestore =
+            new ConcurrentDictionary<string, MqttRestoredSession>(StringComparer.Ordinal);
 
         private static System.Threading.Timer _abandonedConnectSweep;
         private static MqttServer _server;

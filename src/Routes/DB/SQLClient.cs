@@ -1218,9 +1218,9 @@ namespace TalroTix.Routes.DB
                 config.Username = RouteHandler.GetResolvedSetting(configNode.Settings, "USERNAME");
                 config.Password = RouteHandler.GetResolvedSetting(configNode.Settings, "PASSWORD");
                 var ssl = RouteHandler.GetResolvedSetting(configNode.Settings, "USE_SSL", "false");
-                config.UseSsl = !string.IsNullOrWhiteSpace(ssl) && RouteHandler.ParseBoolSetting(configNode.Settings, "USE_SSL");
+                config.UseSsl = !string.IsNullOrWhiteSpace(ssl) && RouteHandler.ParseBoolSetting(configNode.Settings, "USE_SSL", "false");
                 var trust = RouteHandler.GetResolvedSetting(configNode.Settings, "TRUST_SERVER_CERTIFICATE", "false");
-                config.TrustServerCertificate = !string.IsNullOrWhiteSpace(trust) && RouteHandler.ParseBoolSetting(configNode.Settings, "TRUST_SERVER_CERTIFICATE");
+                config.TrustServerCertificate = !string.IsNullOrWhiteSpace(trust) && RouteHandler.ParseBoolSetting(configNode.Settings, "TRUST_SERVER_CERTIFICATE", "false");
                 config.ConnectionTimeout = RouteHandler.ParseIntSetting(configNode.Settings, "CONNECTION_TIMEOUT", "30");
                 config.CommandTimeout = RouteHandler.ParseIntSetting(configNode.Settings, "COMMAND_TIMEOUT", "30");
 

@@ -39,6 +39,7 @@ public sealed class InProcessBroker : IAsyncLifetime
         LoggingSetup.Initialize();
         builder.Host.UseSerilog();
         builder.Services.AddScheduler();
+        builder.Services.AddTransient<TalroTix.Schedulers.EverySecondChange>();
         MQTTServiceStartup.ConfigureServices(builder.Services, builder.Configuration, StationRuntime.CFBasePath);
         LicenseManager.ResetForTests();
         StationRuntime.Prepare();
@@ -51,6 +52,7 @@ public sealed class InProcessBroker : IAsyncLifetime
         builder.Services.AddConnections();
         _app = builder.Build();
         MQTTServiceStartup.Configure(_app);
+        _app.Services.UseScheduler(s => s.Schedule<TalroTix.Schedulers.EverySecondChange>().EverySecond().PreventOverlapping("EverySecondChange"));
         await _app.StartAsync();
     }
 
@@ -68,9 +70,11 @@ public sealed class InProcessBroker : IAsyncLifetime
     {
         var clientId = "cmd-" + Guid.NewGuid().ToString("N")[..8];
         await using var client = await MqttTestClient.ConnectAsync(MqttPort, clientId: clientId);
-        await client.SubscribeAsync("$SYS/Calrorel/Command/Output/#");
+        // The seed rule AllowSubscribeSessionCommandOutput lets a client subscribe only its own session output topic.
+        var output = "$SYS/Calrorel/Command/Output/" + clientId;
+        await client.SubscribeAsync(output);
         await client.PublishAsync("$SYS/Calrorel/Command", command);
-        return await client.WaitForAsync("$SYS/Calrorel/Command/Output/" + clientId, seconds: seconds);
+        return await client.WaitForAsync(output, seconds: seconds);
     }
 }
 

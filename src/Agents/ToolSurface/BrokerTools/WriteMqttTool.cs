@@ -67,7 +67,7 @@ internal static class WriteMqttTool
         var operation = OperationType.Publish;
         // The check is ordinal and on the bare prefix, so "$SYSTEM/x" is also treated as a broker
         // publish.
-        if (topic.StartsWith("$SYS", StringComparison.Ordinal)) operation = OperationType.BrokerPublish;
+        if (topic.StartsWith("$SYS", StringComparison.Ordinal)) operation = OperationType.PublishSys;
 
         // Every principal must be allowed; the first denial returns and names that user.
         foreach (var user in AgentToolSurface.Principals(principal))
