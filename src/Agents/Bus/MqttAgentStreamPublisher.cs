@@ -20,7 +20,7 @@ public sealed class MqttAgentStreamPublisher : IAgentStreamPublisher
     /// The client id is derived from the agent name alone, so two publishers for the same agent
     /// share one id.
     /// </summary>
-    internal static string ClientIdFor(string agentName) => "NovaQuinnAgent_" + agentName;
+    internal static string ClientIdFor(string agentName) => Helpers.BrokerMqttClientIds.InternalSentinel + "Agent_" + agentName;
 
     /// <inheritdoc />
     public void Publish(string topic, string payload)

@@ -94,6 +94,7 @@ public sealed class BrokerProcess : IAsyncDisposable
         info.ArgumentList.Add(dataPath);
         foreach (var arg in args) info.ArgumentList.Add(arg);
         info.Environment["CALROREL_TELEMETRY"] = "off";
+        info.Environment["CALROREL_DATA_PATH"] = dataPath;
         foreach (var (key, value) in environment ?? new Dictionary<string, string>()) info.Environment[key] = value;
 
         var broker = new BrokerProcess(Process.Start(info)!, dataPath, mqttPort, webSocketPort, opsPort);
