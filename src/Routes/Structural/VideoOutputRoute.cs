@@ -162,7 +162,7 @@ namespace TalroTix.Routes.Structural
             foreach (var config in _configs)
             {
                 // The event's own source topic overrides the route config.
-                var sourceTopic = dbEvent.SourceTopic ?? config.SourceTopic;
+                var sourceTopic = string.IsNullOrEmpty(dbEvent.SourceTopic) ? config.SourceTopic : dbEvent.SourceTopic;
 
                 // A config with no topic from either the event or the config is skipped entirely,
                 // so it gets no buffer and no listener.

@@ -1,0 +1,82 @@
+using TalroTix.Routes;
+using TalroTix.Tests.Support;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace TalroTix.Tests.Connectors;
+
+[Collection("broker")]
+public class ModbusRouteTests
+{
+    private readonly InProcessBroker _broker;
+    private readonly ITestOutputHelper _out;
+    public ModbusRouteTests(InProcessBroker broker, ITestOutputHelper output) { _broker = broker; _out = output; }
+
+    [Fact]
+    public async Task ModbusTcpRoute_ReadsAndWritesTheRegistersOfTheProgramsOwnModbusServer()
+    {
+        var port = BrokerProcess.FreePort();
+        var server = RouteHandler.AddRoute($"""
+            DEFINE ROUTE P5MbServer WITH TYPE MODBUS_SERVER
+                ADD MODBUS_SERVER_CONFIG
+                    WITH HOST "127.0.0.1"
+                    WITH PORT {port}
+                    WITH UNIT_ID 1
+                ADD MAPPING Regs
+                    WITH EVERY 200 MILLISECONDS
+                    WITH SOURCE_TOPIC "p5/mbs"
+                    ADD TAG Temp
+                        WITH ADDRESS "10"
+                        WITH ADDRESS_TYPE "HOLDING_REGISTER"
+                        WITH DATA_TYPE "INT16"
+                    ADD TAG Setpoint
+                        WITH ADDRESS "20"
+                        WITH ADDRESS_TYPE "HOLDING_REGISTER"
+                        WITH DATA_TYPE "FLOAT"
+                        WITH WRITABLE "true"
+                        WITH DESTINATION_TOPIC "p5/mbs/written"
+            """);
+        var client = RouteHandler.AddRoute($"""
+            DEFINE ROUTE P5MbClient WITH TYPE MODBUS_TCP
+                ADD MODBUS_CONFIG
+                    WITH IP "127.0.0.1"
+                    WITH PORT {port}
+                    WITH SLAVE_ID 1
+                ADD MAPPING Poll
+                    WITH SOURCE_TOPIC "p5/mbc"
+                    WITH EVERY 200 MILLISECONDS
+                    ADD TAG Temp
+                        WITH ADDRESS "10"
+                        WITH ADDRESS_TYPE "HOLDING_REGISTER"
+                        WITH DATA_TYPE "INT16"
+                    ADD TAG Setpoint
+                        WITH ADDRESS "20"
+                        WITH ADDRESS_TYPE "HOLDING_REGISTER"
+                        WITH DATA_TYPE "FLOAT"
+                        WITH WRITABLE "true"
+                        WITH DESTINATION_TOPIC "p5/mbc/setpoint/set"
+            """);
+        try
+        {
+            Assert.True(server.Success, server.Message + " " + string.Join(" | ", server.Errors));
+            Assert.True(client.Success, client.Message + " " + string.Join(" | ", client.Errors));
+            await using var mqtt = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+            await mqtt.SubscribeAsync("p5/#");
+            await mqtt.PublishAsync("p5/mbs/Temp", "-42");
+            var temp = await mqtt.WaitForAsync("p5/mbc/Temp", p => p.Contains("-42"), seconds: 15);
+            _out.WriteLine("read: " + temp);
+
+            await mqtt.PublishAsync("p5/mbc/setpoint/set", "12.5");
+            var written = await mqtt.WaitForAsync("p5/mbs/written", p => p.Contains("12.5"), seconds: 15);
+            _out.WriteLine("written: " + written);
+            var check = RouteHandler.CheckRouteConnection("P5MbClient");
+            _out.WriteLine(check.Message);
+            Assert.True(check.Success, check.Message);
+        }
+        finally
+        {
+            RouteHandler.RemoveRoute("P5MbClient");
+            RouteHandler.RemoveRoute("P5MbServer");
+        }
+    }
+}
