@@ -4,7 +4,8 @@
 // Built on MQTTnet's public API only (extension methods on MqttServerOptionsBuilder). MQTTnet 5.2 has neither a
 // shared-subscription dispatcher nor batched packet reading, so these record the requested settings
 // (MqttServerOptionsExtras) and leave the options MQTTnet builds unchanged: a "$share/<group>/<filter>"
-// subscription is then served by MQTTnet as an ordinary filter, and packets are read one at a time.
+// subscription is granted but kept by MQTTnet as the literal filter, which no published topic matches, so shared
+// subscribers receive nothing; packets are read one at a time.
 using System;
 
 namespace MQTTnet.Server

@@ -41,6 +41,9 @@ public sealed class InProcessBroker : IAsyncLifetime
         builder.Services.AddScheduler();
         builder.Services.AddTransient<TalroTix.Schedulers.EverySecondChange>();
         MQTTServiceStartup.ConfigureServices(builder.Services, builder.Configuration, StationRuntime.CFBasePath);
+        // ResetForTests alone lasts until the next PublishLicenseStatus re-evaluates the fresh install as Blocked; the
+        // code's own hook RecordSeedForTests gives the record the first-start window (Unactivated), as an upgrade has.
+        BrokerActivation.RecordSeedForTests = r => r.UpgradeGrace = true;
         LicenseManager.ResetForTests();
         StationRuntime.Prepare();
         StationRuntime.LoadStartupOrRestoreActiveProject();
