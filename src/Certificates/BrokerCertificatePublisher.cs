@@ -17,7 +17,7 @@ namespace TalroTix.Certificates
     public static class BrokerCertificatePublisher
     {
         public const string SummaryTopic = "$SYS/Calrorel/Certificates/Summary";
-        public const string PublisherClientId = "OrwinDaleCertificates";
+        public const string PublisherClientId = TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "Certificates";
 
         /// <summary>
         /// Last wall-clock time a summary was published to the system topic.

@@ -488,7 +488,7 @@ public static class AuditLogger
                 json = JsonConvert.SerializeObject(encrypted);
             }
 
-            StationRuntime.SendPublishOfTopic(_config.MqttTopic, json, "AuditLogger");
+            StationRuntime.SendPublishOfTopic(_config.MqttTopic, json, TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "Audit");
         }
         catch (Exception ex)
         {

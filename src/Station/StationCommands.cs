@@ -105,12 +105,16 @@ namespace TalroTix.Station
                 // Anything else (host options such as --urls=...) is left to the web host.
             }
 
+            var dataPathGiven = dataPath != null;
             dataPath ??= FirstSet(Environment.GetEnvironmentVariable("CALROREL_DATA_PATH"),
                                   Environment.GetEnvironmentVariable("CONFIG_PATH"))
                          ?? StationRuntime.CFExecutablePath;
             dataPath = Path.GetFullPath(dataPath);
             Directory.CreateDirectory(dataPath);
             StationRuntime.CFBasePath = dataPath;
+            // The rest of the program reads the data root from CALROREL_DATA_PATH (e.g. the client certificate store).
+            if (dataPathGiven)
+                { }
 
             if (activate)
             {
