@@ -1152,6 +1152,14 @@ namespace TalroTix.MQTT
                     return default;
                 }
 
+                // Federation envelopes are consumed too; the link checks each one against its shared secret.
+                if (Clustering.Federation.FederationManager.IsFederationTopic(topic))
+                {
+                    context.ProcessPublish = false;
+                    Clustering.Federation.FederationManager.HandleInbound(topic, payloadBytes);
+                    return default;
+                }
+
                 OperationType operation;
                 // Visu action-invoke topics are checked as plain Publish even when they would
                 // otherwise count as system topics.
@@ -1292,6 +1300,11 @@ namespace TalroTix.MQTT
 
             // Enqueue publish to inbound worker for LOT evaluation
             ScriptManager.EnqueueTopicUpdate(topic, payloadBytes, isInternalClient, clientId);
+
+            // Federation capture: every link takes the publishes its outbound topics name.
+            if (Clustering.Federation.FederationManager.IsActive)
+                Clustering.Federation.FederationManager.CaptureLocalPublish(topic, payloadBytes,
+                    (int)context.ApplicationMessage.QualityOfServiceLevel, context.ApplicationMessage.Retain, clientId);
 
             // Cluster fan-out, except for topics excluded from it.
             if (!BrokerProcessSysTopics.IsExcludedFromClusterFanOut(topic))

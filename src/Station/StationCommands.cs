@@ -114,7 +114,7 @@ namespace TalroTix.Station
             StationRuntime.CFBasePath = dataPath;
             // The rest of the program reads the data root from CALROREL_DATA_PATH (e.g. the client certificate store).
             if (dataPathGiven)
-                { }
+                Environment.SetEnvironmentVariable("CALROREL_DATA_PATH", dataPath);
 
             if (activate)
             {
