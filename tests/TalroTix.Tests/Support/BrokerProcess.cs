@@ -72,6 +72,8 @@ public sealed class BrokerProcess : IAsyncDisposable
                     c.WebsocketPortTls = FreePort();
                     configure?.Invoke(c);
                 }, withBackup: false);
+                // Broker data older than the process reads as an upgraded install (7-day window): a fresh install it is.
+                File.SetLastWriteTimeUtc(Path.Combine(dataPath, "bin", "Anselmo.ralph"), DateTime.UtcNow.AddHours(1));
             }
             finally
             {
