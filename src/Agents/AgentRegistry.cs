@@ -13,7 +13,7 @@ namespace TalroTix.Agents;
 public sealed class AgentRegistry
 {
     /// <summary>Management client id the registry publishes under.</summary>
-    internal const string PublisherClientId = "AgentRegistryPublisher";
+    internal const string PublisherClientId = TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "AgentRegistryPublisher";
 
     /// <summary>
     /// Status payloads are camel-cased, and a null reason or missing connector is left out of the

@@ -45,7 +45,7 @@ namespace TalroTix.Clustering
         // Last start failure while the node is not part of the cluster;
         // never set by standalone startup.
         private static volatile ClusterStartFailure _startFailure = null;
-        private const string ClusterClientId = "MiraTellon";
+        private const string ClusterClientId = TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "MiraTellon";
         private static ClusterSysTopics.Publisher _sysTopics = null;
         private static readonly TimeSpan StatusPublishInterval = TimeSpan.FromSeconds(7);
         // A startup failure is retried with a growing delay so a

@@ -43,7 +43,7 @@ public static class ProjectManager
     private const string ProjectsListTopic = "$SYS/Calrorel/Projects/list";
     private const string ProjectsActiveTopic = "$SYS/Calrorel/Projects/active";
     private const string EntitiesOwnershipTopic = "$SYS/Calrorel/Entities/ownership";
-    private const string InternalMqttClientId = "NoraVance";
+    private const string InternalMqttClientId = TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "NoraVance";
 
     internal const int StatusCommitCount = 20;
     internal const int DefaultLogLimit = 20;

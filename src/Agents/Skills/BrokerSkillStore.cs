@@ -348,7 +348,7 @@ public sealed class BrokerSkillStore
     }
 
     /// <summary>The client id skill metadata is published under: one name, so a connection ACL can allow exactly it.</summary>
-    internal const string PublisherClientId = "SkillStorePublisher";
+    internal const string PublisherClientId = TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "SkillStorePublisher";
 
     /// <summary>What the shared state file is named in log and error messages.</summary>
     const string What = "Agent skills";

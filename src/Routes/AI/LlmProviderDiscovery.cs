@@ -92,7 +92,7 @@ public static class LlmProviderDiscovery
         StationRuntime.SendPublishOfTopic(
             "$SYS/Calrorel/AI/Providers",
             json,
-            clientid: "JohnDoe",
+            clientid: TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "JohnDoe",
             qos: (int)MqttQualityOfServiceLevel.AtMostOnce,
             retain: true);
 

@@ -65,7 +65,7 @@ public static class RouteDefinitionPublisher
         {
             StationRuntime.SendPublishOfTopic(
                 TalroTix.Agents.Bus.AgentTopics.Definition(agentName.Trim()),
-                originalCode ?? string.Empty, "AgentRegistry", 0, true);
+                originalCode ?? string.Empty, TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "AgentRegistry", 0, true);
         }
         catch (Exception ex)
         {

@@ -274,7 +274,7 @@ namespace TalroTix.Routes.Structural
 
                     StationRuntime.SendPublishOfTopic(authTopic,
                         authResult.Claims.ToString(Newtonsoft.Json.Formatting.None),
-                        "rest_api_server_" + _routeName, 0);
+                        TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "rest_api_server_" + _routeName, 0);
                 }
 
                 // Resolve the per-request topics. TOPIC_NAME is where the event

@@ -11,7 +11,7 @@ namespace TalroTix.Routes.Base.Certificates;
 /// </summary>
 public static class RouteCertificatePublisher
 {
-    public const string PublisherClientId = "RouteCertificates";
+    public const string PublisherClientId = TalroTix.Helpers.BrokerMqttClientIds.InternalSentinel + "RouteCertificates";
 
     private static readonly JsonSerializerSettings JsonSettings = new()
     {
