@@ -1,7 +1,10 @@
 using System;
+using System.Net.Http;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Linq;
 using Serilog;
 using TalroTix.Enrollment;
 using TalroTix.MQTT;
@@ -11,8 +14,7 @@ namespace TalroTix.Licensing;
 /// <summary>
 /// The activation claim (an activation link with a user code, approved on the Calrorel platform): where the
 /// platform is, the claim this process holds, the one stored on disk, and the engine that asks for one.
-/// The claim service of the platform is not part of this build: the engine's stand-in never obtains a claim and
-/// reports the platform as unreachable, so activation goes by the code-only path.
+/// While the platform cannot be reached or refuses, the snapshot reads offline and activation goes by the code-only path.
 /// </summary>
 internal static class ActivationClaimRuntime
 {
@@ -66,13 +68,18 @@ internal static class ActivationClaimRuntime
 }
 
 /// <summary>
-/// One claim loop: each step asks the platform for (or polls) a claim and says how long to wait before the next.
-/// Stand-in: the platform is never reached, so every step reports it offline.
+/// One claim loop: each step asks the platform for a claim (POST {baseUrl}/api/v1/activation/claims with the install
+/// id; the answer carries deviceCode, userCode, verificationUriComplete, interval and expiresIn) or polls the stored
+/// one (POST {baseUrl}/api/v1/activation/claims/token with the device code; the answer's status is pending or
+/// approved, an approval carrying the activationCode), and says how long to wait before the next. A refusal or no
+/// answer reads offline.
 /// </summary>
 internal sealed class ActivationClaimEngine
 {
     /// <summary>Wait between attempts while the platform is unreachable.</summary>
     internal static readonly TimeSpan OfflineRetry = TimeSpan.FromMinutes(5);
+
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     private readonly string _baseUrl;
 
@@ -86,12 +93,92 @@ internal sealed class ActivationClaimEngine
     /// <summary>True once an approved claim has activated the broker.</summary>
     internal bool ActivatedByClaim { get; private set; }
 
-    internal Task<TimeSpan> StepAsync(CancellationToken cancellationToken)
+    internal async Task<TimeSpan> StepAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
+        var now = BrokerActivation.UtcNow();
+        var claim = ActivationClaimStore.Load();
+        if (claim is not null && claim.ApprovedAtUtc is null && now >= claim.ExpiresAtUtc)
+            claim = null;
+
+        if (claim is null)
+        {
+            var created = await PostAsync("/api/v1/activation/claims", new JObject { ["installId"] = BrokerActivation.InstallId() }, cancellationToken).ConfigureAwait(false);
+            var deviceCode = created?.Value<string>("deviceCode");
+            if (created is null || string.IsNullOrWhiteSpace(deviceCode))
+                return Offline();
+
+            claim = new PersistedClaim
+            {
+                DeviceCode = deviceCode,
+                UserCode = created.Value<string>("userCode") ?? "",
+                VerificationUriComplete = created.Value<string>("verificationUriComplete") ?? "",
+                IntervalSeconds = Math.Max(1, created.Value<int?>("interval") ?? 5),
+                CreatedAtUtc = now,
+                ExpiresAtUtc = now.AddSeconds(created.Value<int?>("expiresIn") ?? 900)
+            };
+            ActivationClaimStore.Save(claim);
+            Snapshot = new ClaimSnapshot("pending", claim.UserCode, claim.VerificationUriComplete, claim.ExpiresAtUtc);
+            return TimeSpan.FromSeconds(claim.IntervalSeconds);
+        }
+
+        if (claim.ApprovedAtUtc is null)
+        {
+            var polled = await PostAsync("/api/v1/activation/claims/token", new JObject { ["deviceCode"] = claim.DeviceCode }, cancellationToken).ConfigureAwait(false);
+            if (polled is null)
+            {
+                ActivationClaimStore.Delete();
+                return Offline();
+            }
+            if (!string.Equals(polled.Value<string>("status"), "approved", StringComparison.OrdinalIgnoreCase))
+            {
+                Snapshot = new ClaimSnapshot("pending", claim.UserCode, claim.VerificationUriComplete, claim.ExpiresAtUtc);
+                return TimeSpan.FromSeconds(claim.IntervalSeconds);
+            }
+            claim.ApprovedAtUtc = now;
+            claim.PendingActivationCode = polled.Value<string>("activationCode");
+            ActivationClaimStore.Save(claim);
+        }
+
+        Snapshot = new ClaimSnapshot("approved", claim.UserCode, claim.VerificationUriComplete, claim.ExpiresAtUtc);
+        if (string.IsNullOrWhiteSpace(claim.PendingActivationCode))
+            return OfflineRetry;
+
+        var result = LicenseManager.ActivateWithCode(claim.PendingActivationCode);
+        LastActivationMessage = result.Message;
+        ActivatedByClaim = result.Success;
+        if (result.Success)
+            ActivationClaimStore.Delete();
+        return result.Success ? TimeSpan.Zero : OfflineRetry;
+    }
+
+    private TimeSpan Offline()
+    {
         Snapshot = ClaimSnapshot.Offline;
-        Log.Debug("Activation: no activation link from {Url}; the claim service is not available in this build.", _baseUrl);
-        return Task.FromResult(OfflineRetry);
+        return OfflineRetry;
+    }
+
+    /// <summary>POSTs to the platform; the answer's JSON object on a 2xx, else null (refused or unreachable).</summary>
+    private async Task<JObject?> PostAsync(string path, JObject body, CancellationToken cancellationToken)
+    {
+        var url = _baseUrl + path;
+        try
+        {
+            using var content = new StringContent(body.ToString(Newtonsoft.Json.Formatting.None), Encoding.UTF8, "application/json");
+            using var reply = await Http.PostAsync(url, content, cancellationToken).ConfigureAwait(false);
+            if (!reply.IsSuccessStatusCode)
+            {
+                Log.Debug("Activation: {Url} refused the activation link (HTTP {Status}).", url, (int)reply.StatusCode);
+                return null;
+            }
+            return JObject.Parse(await reply.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or Newtonsoft.Json.JsonException
+                                       || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
+        {
+            Log.Debug(ex, "Activation: could not reach {Url}.", url);
+            return null;
+        }
     }
 }
 

@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Serilog;
 using TalroTix.Station;
 
@@ -10,9 +15,11 @@ internal sealed record OnlineActivation(string Lid, string Token, string Enforce
 
 /// <summary>
 /// The broker's connection to the licensing authority (activate, validate, deactivate, telemetry) and its
-/// instance id. The authority is not part of this build: this stand-in contacts nothing and refuses every
-/// request (<see cref="LastStatusCode"/> 409, <see cref="LastErrorCode"/> <c>authority_unavailable</c>), so no
-/// lease is ever issued through it. Its address comes from <c>CALROREL_LICENSE_AUTHORITY_URL</c>.
+/// instance id. Each call is one JSON POST to the authority at <c>CALROREL_LICENSE_AUTHORITY_URL</c>
+/// (<c>/v1/activate</c>, <c>/v1/validate</c>, <c>/v1/deactivate</c>, <c>/v1/telemetry</c>; the lease token, when
+/// held, goes as a bearer token). A lease answer is <c>{lid, token, enforcement, clusterActivationId, exp}</c>; a
+/// refusal is an HTTP error whose body may carry <c>{"error": "&lt;code&gt;"}</c>. <see cref="LastStatusCode"/> is the
+/// status of the last answer (0 when none came) and <see cref="LastErrorCode"/> its error code.
 /// </summary>
 internal static class OnlineLicenseClient
 {
@@ -20,8 +27,8 @@ internal static class OnlineLicenseClient
     internal const string ActivationCodeEnvVar = "CALROREL_ACTIVATION_CODE";
     internal const string DefaultAuthorityUrl = "https://license.vendor.example";
     private const string InstanceIdFileName = "instance-id";
-    private const int RefusedStatus = 409;
-    private const string RefusedCode = "authority_unavailable";
+
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     private static readonly object Gate = new();
     private static string? _instanceId;
@@ -65,25 +72,95 @@ internal static class OnlineLicenseClient
         => Activate(Environment.GetEnvironmentVariable(ActivationCodeEnvVar));
 
     /// <summary>Activates with an activation code; null when refused.</summary>
-    internal static OnlineActivation? Activate(string? activationCode) => Refuse("activate");
+    internal static OnlineActivation? Activate(string? activationCode)
+    {
+        if (string.IsNullOrWhiteSpace(activationCode))
+        {
+            LastStatusCode = 0;
+            LastErrorCode = "no_activation_code";
+            return null;
+        }
+        return ToActivation(Post("/v1/activate", new JObject { ["code"] = activationCode.Trim(), ["instanceId"] = InstanceId }, null));
+    }
 
     /// <summary>Re-validates a lease; null when refused.</summary>
-    internal static OnlineActivation? Validate(string lid, string? clusterActivationId, string? leaseToken) => Refuse("validate");
+    internal static OnlineActivation? Validate(string lid, string? clusterActivationId, string? leaseToken)
+        => ToActivation(Post("/v1/validate", new JObject
+        {
+            ["lid"] = lid, ["instanceId"] = InstanceId, ["clusterActivationId"] = clusterActivationId
+        }, leaseToken));
 
     /// <summary>Releases a seat; false when refused.</summary>
-    internal static bool Deactivate(string lid, string? leaseToken) => Refuse("deactivate") is not null;
+    internal static bool Deactivate(string lid, string? leaseToken)
+        => Post("/v1/deactivate", new JObject { ["lid"] = lid, ["instanceId"] = InstanceId }, leaseToken) is not null;
 
     /// <summary>Reports usage for a lease; false when refused.</summary>
     internal static bool ReportTelemetry(string lid, string? clusterActivationId, int? memberCount,
-        Newtonsoft.Json.Linq.JObject? usage, string? leaseToken) => Refuse("telemetry") is not null;
+        JObject? usage, string? leaseToken)
+        => Post("/v1/telemetry", new JObject
+        {
+            ["lid"] = lid, ["instanceId"] = InstanceId, ["clusterActivationId"] = clusterActivationId,
+            ["memberCount"] = memberCount, ["usage"] = usage
+        }, leaseToken) is not null;
 
-    private static OnlineActivation? Refuse(string operation)
+    /// <summary>
+    /// POSTs <paramref name="body"/> to the authority and waits for the answer. Returns the answer's JSON object
+    /// (empty when it has no body) on a 2xx, else null with <see cref="LastStatusCode"/>/<see cref="LastErrorCode"/> set.
+    /// </summary>
+    private static JObject? Post(string path, JObject body, string? leaseToken)
     {
-        LastStatusCode = RefusedStatus;
-        LastErrorCode = RefusedCode;
-        Log.Debug("OnlineLicenseClient: {Operation} refused; the licensing authority ({Url}) is not available in this build.",
-            operation, AuthorityUrl);
-        return null;
+        var url = AuthorityUrl + path;
+        LastErrorCode = null;
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, url)
+            {
+                Content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json")
+            };
+            if (!string.IsNullOrEmpty(leaseToken))
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", leaseToken);
+
+            using var reply = Http.Send(request);
+            LastStatusCode = (int)reply.StatusCode;
+            using var reader = new StreamReader(reply.Content.ReadAsStream());
+            var text = reader.ReadToEnd();
+            JObject? answer = null;
+            try { answer = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text); }
+            catch (JsonException) { }
+
+            if (reply.IsSuccessStatusCode)
+            {
+                if (answer is null) LastErrorCode = "invalid_response";
+                return answer;
+            }
+
+            LastErrorCode = answer?.Value<string>("error");
+            Log.Debug("OnlineLicenseClient: {Url} refused (HTTP {Status} {Code}).", url, LastStatusCode, LastErrorCode);
+            return null;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException
+                                       or UriFormatException or IOException)
+        {
+            LastStatusCode = 0;
+            Log.Debug(ex, "OnlineLicenseClient: could not reach {Url}.", url);
+            return null;
+        }
+    }
+
+    /// <summary>A lease answer as an <see cref="OnlineActivation"/>; null when it lacks the lease id or token.</summary>
+    private static OnlineActivation? ToActivation(JObject? answer)
+    {
+        if (answer is null)
+            return null;
+        var lid = answer.Value<string>("lid");
+        var token = answer.Value<string>("token");
+        if (string.IsNullOrEmpty(lid) || string.IsNullOrEmpty(token))
+        {
+            LastErrorCode = "invalid_response";
+            return null;
+        }
+        return new OnlineActivation(lid, token, answer.Value<string>("enforcement") ?? "hard",
+            answer.Value<string>("clusterActivationId"), answer.Value<long?>("exp") ?? 0);
     }
 
     private static string LoadOrCreateInstanceId()
