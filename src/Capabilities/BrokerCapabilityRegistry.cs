@@ -12,7 +12,8 @@ public static class BrokerCapabilityRegistry
     /// Ordinal comparison means capability names must match exactly, including case.
     /// </summary>
     public static readonly FrozenSet<string> Names =
-        new[] { "explore_topics", "diagnose", "provision_data_source", "deploy_lot" }
+        new[] { "explore_topics", "diagnose", "provision_data_source", "deploy_lot", "run_connector", "query_connector",
+                "render_surface", "get_surface_values", "get_storage_locations" }
             .ToFrozenSet(StringComparer.Ordinal);
 
     /// <summary>
@@ -38,6 +39,21 @@ public static class BrokerCapabilityRegistry
             "place an agent after the LLM connector it uses); after each action, checks compile errors. " +
             "On first failure, removes everything this call added (reverse order) and returns rolled_back=true. " +
             "Write tool — not available in Insight mode.",
+        "run_connector" =>
+            "Run one event of a connector now and return its result, waiting up to wait_ms for the message on " +
+            "the event's destination topic. Write tool — not available in Insight mode.",
+        "query_connector" =>
+            "Run one read-only query (SELECT, WITH, SHOW, EXPLAIN or DESCRIBE) on a connector that sets AGENT_QUERIES, " +
+            "or list the tables and columns it can read (operation=schema). Rows are capped by the connector.",
+        "render_surface" =>
+            "Render a one-shot A2UI 1.0 surface (title, flat component list, optional bindings to topics and static " +
+            "data) and return its messages; the current values of bound topics are read with the caller's rights.",
+        "get_surface_values" =>
+            "Return the current values for a rendered surface's bindings ({ topic, json_path? } by JSON Pointer), " +
+            "read with the caller's rights. Used by the surface view to refresh itself.",
+        "get_storage_locations" =>
+            "List the storage folders the broker may write to, and the recommended STORAGE_DIR for a file-storage " +
+            "connector named route_name (default 'history').",
         _ => throw new ArgumentOutOfRangeException(nameof(name), name, "Unknown capability.")
     };
 }

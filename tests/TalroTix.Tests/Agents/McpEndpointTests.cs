@@ -80,6 +80,7 @@ public class McpEndpointTests
                 Assert.Contains("get_broker_info", tools);
                 Assert.Contains("list_connectors", tools);
                 Assert.Contains("explore_topics", tools);
+                Assert.Contains("get_storage_locations", tools);
                 Assert.Contains("calrorel://topics", (await client.ListResourcesAsync()).Select(r => r.Uri));
                 Assert.Contains("lot_authoring", (await client.ListPromptsAsync()).Select(p => p.Name));
 
@@ -88,6 +89,7 @@ public class McpEndpointTests
                 Assert.Contains("availableTools", ((TextContentBlock)info.Content[0]).Text);
                 var connectors = await client.CallToolAsync("list_connectors");
                 Assert.NotEqual(true, connectors.IsError);
+                Assert.NotEqual(true, (await client.CallToolAsync("get_storage_locations")).IsError);
 
                 var topics = await client.ReadResourceAsync("calrorel://topics");
                 Assert.Contains("p6/mcp/temp", ((TextResourceContents)topics.Contents[0]).Text);
