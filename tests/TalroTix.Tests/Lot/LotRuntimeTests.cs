@@ -41,6 +41,23 @@ public class LotRuntimeTests
 
     private static string Lines(params string[] lines) => string.Join("\n", lines);
 
+    /// <summary>Adds an action on lot/{name}/in, sends it the payload and returns what it publishes on lot/{name}/out.</summary>
+    private async Task<string> RunOnceAsync(string name, string payload, params string[] body)
+    {
+        await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+        await client.SubscribeAsync($"lot/{name}/out");
+        await AddAsync(Lines([$"-addAction DEFINE ACTION {name}", $"ON TOPIC \"lot/{name}/in\" DO", .. body]));
+        try
+        {
+            await client.PublishAsync($"lot/{name}/in", payload);
+            return await client.WaitForAsync($"lot/{name}/out");
+        }
+        finally
+        {
+            await CommandAsync("-removeAction " + name);
+        }
+    }
+
     [Fact]
     public async Task TopicActionRunsOnItsTopicAndPublishesItsResult()
     {
@@ -193,5 +210,31 @@ public class LotRuntimeTests
         var nb = await CommandAsync("-validateLotnb " + notebook);
         Assert.True(nb.GetProperty("data").GetProperty("valid").GetBoolean(), nb.ToString());
         Assert.Equal(1, nb.GetProperty("data").GetProperty("entities").GetInt32());
+    }
+
+    [Fact]
+    public async Task JsonMemberSetAppliesItsFilter()
+    {
+        Assert.Equal("123", await RunOnceAsync("LotJsonFilterJob", "abc123",
+            "    SET r AS OBJECT = {}",
+            "    SET r.x = FILTER PAYLOAD USING REGEX \"[0-9]+\"",
+            "    PUBLISH TOPIC \"lot/LotJsonFilterJob/out\" WITH r.x"));
+    }
+
+    [Fact]
+    public async Task EncodeOfBytesGivesTheirExactBase64()
+    {
+        Assert.Equal("aGVsbG8=", await RunOnceAsync("LotEncodeBytesJob", "x",
+            "    SET raw TO BYTES FROM BASE64 \"aGVsbG8=\"",
+            "    PUBLISH TOPIC \"lot/LotEncodeBytesJob/out\" WITH ENCODE {raw} TO BASE64"));
+    }
+
+    [Fact]
+    public async Task StringLiteralMayEndInAnEscapedQuote()
+    {
+        Assert.Equal("say \"hi\"", await RunOnceAsync("LotQuoteJob", "hi",
+            """
+                PUBLISH TOPIC "lot/LotQuoteJob/out" WITH "say \"" + PAYLOAD + "\""
+            """));
     }
 }
