@@ -82,7 +82,8 @@ internal sealed class AgentCalls
                 // anything.
                 if (!registry.TryGet(agentName, out var definingRegistration))
                 {
-                    return Failure("unknown_agent", $"Agent '{agentName}' is not running (status: {status}).", "rejected");
+                    var (code, message) = registry.NotRegisteredFailure(agentName, $"Agent '{agentName}' is not running (status: {status}).");
+                    return Failure(code, message, "rejected");
                 }
                 var defaultUser = definingRegistration!.Definition.DefaultUser;
                 // Blank or missing session_id clears the "default" session, not every session of
@@ -113,7 +114,8 @@ internal sealed class AgentCalls
     {
         if (!registry.TryGet(agentName, out var definingRegistration))
         {
-            return Rejected(agentName, arguments, "unknown_agent", $"Agent '{agentName}' is not running (status: {status}).");
+            var (code, message) = registry.NotRegisteredFailure(agentName, $"Agent '{agentName}' is not running (status: {status}).");
+            return Rejected(agentName, arguments, code, message);
         }
         var definition = definingRegistration!.Definition;
         // One deadline feeds both the envelope and the token budget, so they expire together. For

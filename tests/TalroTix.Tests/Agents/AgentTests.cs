@@ -163,6 +163,32 @@ public class AgentTests : IClassFixture<LlmStub>
     }
 
     [Fact]
+    public async Task CallAgentOnAnAgentWhoseLlmConnectorIsMissingAnswersConnectorMissing()
+    {
+        Assert.Contains("connector_missing", await Command("-addAgent DEFINE AGENT P6Orphan\n    USES LLM CONNECTOR P6NoLlm\n    WITH DEFAULT_USER \"root\""));
+        Assert.Contains("\"success\":true", await Command("""
+            -addAction DEFINE ACTION P6CallOrphan
+            ON TOPIC "p6/orphan/ask" DO
+                CALL AGENT "P6Orphan.execute"
+                    WITH (task = "hello")
+                    RETURN AS {result}
+                PUBLISH TOPIC "p6/orphan/answer" WITH {result}
+            """));
+        try
+        {
+            await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+            await client.SubscribeAsync("p6/orphan/answer");
+            await client.PublishAsync("p6/orphan/ask", "go");
+            Assert.Equal("connector_missing", Field(await client.WaitForAsync("p6/orphan/answer", seconds: 20), "code"));
+        }
+        finally
+        {
+            await Command("-removeAction P6CallOrphan");
+            await Command("-removeAgent P6Orphan");
+        }
+    }
+
+    [Fact]
     public async Task AgentSkillAndMemoryStoreCommandsAnswer()
     {
         await DefineAsync("");
