@@ -366,7 +366,7 @@ namespace TalroTix
 
                 // Clean-shutdown marker: started here and marked as stopping at the
                 // ApplicationStopping callback.
-                var lifecycle = Telemetry.ShutdownMarker.StartDefault();
+                var lifecycle = Telemetry.ShutdownMarker.StartDefault(app.Lifetime.ApplicationStarted);
                 // The marker may be null, so stopping is marked only when one was started.
                 app.Lifetime.ApplicationStopping.Register(() => lifecycle?.MarkStopping());
 

@@ -529,6 +529,7 @@ namespace TalroTix.MQTT
 
         public void SendGlobalStats()
         {
+            LogGlobalStats();
         }
 
         // Singular path for publishing Coflux internal MQTT messages
@@ -1177,6 +1178,7 @@ namespace TalroTix.MQTT
                 if (permitted)
                 {
                     context.ProcessPublish = true;
+                    _ = BrokerStatsAccumulator.IncrementPublishAsync(topic);
 
                     // A true result means a $SYS command handler consumed the message, so it is
                     // not delivered any further.

@@ -13,6 +13,7 @@ public class SendSystemInfo : IInvocable
     public Task Invoke()
     {
         StationRuntime.SendMQTTState();
+        Telemetry.ShutdownMarker.Current?.Touch();
         return Task.CompletedTask;
     }
 }

@@ -118,7 +118,7 @@ namespace TalroTix.Telemetry
     /// location is unwritable - accounting for a crash never takes the host
     /// down with it.
     /// </summary>
-    public static ShutdownMarker StartDefault()
+    public static ShutdownMarker StartDefault(CancellationToken hostStarted)
     {
       try
       {
@@ -142,7 +142,10 @@ namespace TalroTix.Telemetry
         // `unknown`. Registering these never changes whether the process
         // dies; it records the reason when a deliberate signal arrives
         // BEFORE the deadline-bound drain the graceful path still bought.
+        // Registered once the host has started: the newest registration runs first and the
+        // host's own cancels the rest, so these must come after it to be heard.
         if (!OperatingSystem.IsWindows())
+          hostStarted.Register(() =>
         {
           // Only notes the signal; the reason is written later by MarkStopping, so a signal whose
           // stop never completes still reads as "unknown".
@@ -152,7 +155,7 @@ namespace TalroTix.Telemetry
           _sigint = PosixSignalRegistration.Create(
             PosixSignal.SIGINT,
             _ => _current?.NoteSignal());
-        }
+        });
 
         return marker;
       }

@@ -65,4 +65,17 @@ public class BrokerStartTests
         Assert.StartsWith("{", version);
         await client.WaitForAsync("$SYS/Calrorel/Comms/Clients", seconds: 20);
     }
+
+    [Fact]
+    public async Task SystemInfoJobAdvancesTheLifecycleAliveMark()
+    {
+        await using var broker = await BrokerProcess.StartAsync();
+        var alive = Path.Combine(broker.DataPath, TalroTix.Telemetry.ShutdownMarker.AliveFileName);
+
+        DateTime Mark(string name) => Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(alive)).Value<DateTime>(name);
+
+        // SendSystemInfo runs every 7 seconds; each run rewrites lastAliveAt past startedAt.
+        for (var i = 0; i < 100 && Mark("lastAliveAt") == Mark("startedAt"); i++) await Task.Delay(200);
+        Assert.True(Mark("lastAliveAt") > Mark("startedAt"));
+    }
 }

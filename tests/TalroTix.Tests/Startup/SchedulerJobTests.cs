@@ -41,4 +41,26 @@ public class SchedulerJobTests
         }
         Assert.Contains(topic, File.ReadAllText(file));
     }
+
+    [Fact]
+    public async Task StatsFileJobWritesTodaysPublishCounts()
+    {
+        var topic = "stats/publish/" + Guid.NewGuid().ToString("N")[..8];
+        await using (var client = await MqttTestClient.ConnectAsync(_broker.MqttPort))
+            await client.PublishAsync(topic, "1");
+
+        await new StoreBrokerStatsFile().Invoke();
+        var file = Path.Combine(_broker.DataPath, "stats", $"FluxCapacitorStats_{DateTime.UtcNow:yyyyMMdd}.json");
+        Assert.Contains($"\"{topic}\": 1", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public async Task GlobalStatsJobPublishesTheBrokerStats()
+    {
+        await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+        await client.SubscribeAsync("$SYS/Calrorel/Stats");
+
+        await new StoreBrokerStats().Invoke();
+        Assert.Contains("topicSubscriptionCounts", await client.WaitForAsync("$SYS/Calrorel/Stats", seconds: 10));
+    }
 }

@@ -43,8 +43,8 @@ public class TelemetryTests
             Assert.True(File.Exists(Path.Combine(dataPath, ShutdownMarker.ShutdownFileName)));
             var next = new ShutdownMarker(dataPath);
             next.Start();
-            // A deliberate stop, not "unknown" (the SIGTERM note races the host's own stop, so either deliberate reason).
-            Assert.Contains(next.Previous.Reason, new[] { ShutdownMarker.ReasonSignal, ShutdownMarker.ReasonGraceful });
+            // A SIGTERM reads as an operator's stop, not "graceful" or "unknown".
+            Assert.Equal(ShutdownMarker.ReasonSignal, next.Previous.Reason);
         }
     }
 
