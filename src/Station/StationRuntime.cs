@@ -834,14 +834,15 @@ using TalroTix.Projects;
                 return MQTTUser.UserChangeFeedback.PermissionDenied;
             }
             
-            // The password is assigned before validation, so an invalid value stays on the
-            // in-memory user even though SettingsChangeFailed is returned.
+            // A refused password is undone, so the user keeps the old one.
+            var oldPassword = user.Password;
             user.Password = newPassword;
             
             var validationFeedback = user.IsValidUserSettings();
 
             if (validationFeedback != "OK!")
             {
+                user.Password = oldPassword;
                 return MQTTUser.UserChangeFeedback.SettingsChangeFailed;
             }
             

@@ -46,6 +46,23 @@ public class BrokerCommandTests
     }
 
     [Fact]
+    public async Task RefusedPasswordChangeKeepsTheOldPassword()
+    {
+        var user = Unique("p2pwd");
+        await _broker.CommandAsync($"-addUser {user} Pa55word");
+        try
+        {
+            Assert.Contains("\"success\":false", await _broker.CommandAsync($"-changeUserPassword {user}"));
+            var (client, result) = await MqttTestClient.TryConnectAsync(_broker.MqttPort, user, "Pa55word");
+            await using (client) Assert.Equal(MQTTnet.MqttClientConnectResultCode.Success, result);
+        }
+        finally
+        {
+            await _broker.CommandAsync($"-removeUser {user}");
+        }
+    }
+
+    [Fact]
     public async Task ModelIsAddedAndRemoved()
     {
         var model = Unique("P2Model");
