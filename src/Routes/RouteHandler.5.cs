@@ -89,6 +89,9 @@ namespace TalroTix.Routes
                 _connectionManager.RegisterConnection(route.Name, connection);
 
                 RegisterMonitoredRoute(route.Name, sqlClient);
+
+                // Scheduled events are run by RouteEventController, not started here.
+                sqlClient.StartAsync().Wait();
             }
             catch (Exception ex)
             {

@@ -1515,12 +1515,6 @@ namespace TalroTix.Routes.DB
             Status.RecordConnected();
             _cancellationTokenSource.CancelAfter(Timeout.Infinite);
             
-            // Start scheduled events
-            foreach (var evt in _events.Values.Where(e => e.Type == EventType.Scheduled))
-            {
-                StartScheduledEvent(evt);
-            }
-            
             await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "SQLClient", "Start", $"Started event-based SQL route '{Name}' with {_events.Count} events");
         }
 

@@ -157,6 +157,42 @@ public class SqlRouteTests
         }
     }
 
+    /// <summary>A route whose database is up stores every message of a burst sent right after it is added.</summary>
+    [Fact]
+    public async Task PostgresRoute_StoresABurstSentRightAfterItIsAdded()
+    {
+        var db = Postgres();
+        if (db == null) return;
+        Sql(db, "DROP TABLE IF EXISTS p5_burst");
+        Sql(db, "CREATE TABLE p5_burst (id VARCHAR(20))");
+        var added = RouteHandler.AddRoute(Route(db, "P5Burst", db.Password, """
+                ADD EVENT StoreRow
+                    WITH SOURCE_TOPIC "p5/burst/in"
+                    WITH QUERY "INSERT INTO p5_burst (id) VALUES ('{id}')"
+            """));
+        try
+        {
+            Assert.True(added.Success, added.Message + " " + string.Join(" | ", added.Errors));
+            await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+            for (var i = 0; i < 5; i++) await client.PublishAsync("p5/burst/in", $"{{\"id\":\"b{i}\"}}");
+            long count = 0;
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); count < 5 && DateTime.UtcNow < deadline; await Task.Delay(200))
+            {
+                using var c = db.Open();
+                c.Open();
+                using var cmd = c.CreateCommand();
+                cmd.CommandText = "SELECT COUNT(*) FROM p5_burst";
+                count = Convert.ToInt64(cmd.ExecuteScalar());
+            }
+            Assert.Equal(5, count);
+        }
+        finally
+        {
+            RouteHandler.RemoveRoute("P5Burst");
+            Sql(db, "DROP TABLE IF EXISTS p5_burst");
+        }
+    }
+
     private Task BadPassword(Db? db)
     {
         if (db == null) return Task.CompletedTask;
