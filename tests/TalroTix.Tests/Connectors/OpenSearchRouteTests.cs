@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net;
-using System.Text;
 using TalroTix.Routes;
 using TalroTix.Tests.Support;
 using Xunit;
@@ -13,40 +10,23 @@ public class OpenSearchRouteTests
     private readonly InProcessBroker _broker;
     public OpenSearchRouteTests(InProcessBroker broker) { _broker = broker; }
 
+    /// <summary>Against the OpenSearch stand-in (stubs/OpenSearch): an event indexes documents, a search event publishes the hits.</summary>
     [Fact]
-    public async Task OpenSearchRoute_StoresDocumentsIntoTheHttpEndpoint()
+    public async Task OpenSearchRoute_StoresDocumentsAndPublishesSearchHits()
     {
-        var port = BrokerProcess.FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var requests = new ConcurrentQueue<(string Method, string Path, string Body)>();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await listener.GetContextAsync(); } catch { return; }
-                using var reader = new StreamReader(ctx.Request.InputStream);
-                requests.Enqueue((ctx.Request.HttpMethod, ctx.Request.Url!.AbsolutePath, await reader.ReadToEndAsync()));
-                var body = ctx.Request.Url.AbsolutePath == "/"
-                    ? "{\"version\":{\"number\":\"2.11.0\"}}"
-                    : "{\"_index\":\"p5docs\",\"result\":\"created\"}";
-                var bytes = Encoding.UTF8.GetBytes(body);
-                ctx.Response.StatusCode = ctx.Request.HttpMethod == "PUT" ? 201 : 200;
-                ctx.Response.ContentType = "application/json";
-                await ctx.Response.OutputStream.WriteAsync(bytes);
-                ctx.Response.Close();
-            }
-        });
-
-        var added = RouteHandler.AddRoute($$$"""
+        var server = new StubProgram("OpenSearch", "OpenSearch stand-in");
+        await server.InitializeAsync();
+        var added = RouteHandler.AddRoute($$$$"""
             DEFINE ROUTE P5Search WITH TYPE OPENSEARCH
                 ADD OPENSEARCH_CONFIG
-                    WITH BASE_URL "http://127.0.0.1:{{{port}}}"
+                    WITH BASE_URL "http://127.0.0.1:{{{{server.Port}}}}"
                 ADD EVENT IndexDoc
                     WITH SOURCE_TOPIC "p5/search/in"
                     WITH QUERY "CLEAN:{index: p5docs; body: {value.json}}"
+                ADD EVENT FindDocs
+                    WITH SOURCE_TOPIC "p5/search/find"
+                    WITH DESTINATION_TOPIC "p5/search/found"
+                    WITH QUERY "CLEAN:{index: p5docs; query: {term: {machine: {machine}}}; size: 5}"
             """);
         try
         {
@@ -55,19 +35,26 @@ public class OpenSearchRouteTests
             Assert.True(check.Success, check.Message);
 
             await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+            await client.SubscribeAsync("p5/search/found");
             await client.PublishAsync("p5/search/in", "{\"machine\":\"m1\",\"temp\":71.5}");
-            var until = DateTime.UtcNow.AddSeconds(10);
-            while (DateTime.UtcNow < until && !requests.Any(r => r.Path.StartsWith("/p5docs/")))
-                await Task.Delay(50);
-            var stored = requests.FirstOrDefault(r => r.Path.StartsWith("/p5docs/"));
-            Assert.True(stored.Path != null, "no document reached the endpoint; got: " + string.Join(", ", requests.Select(r => r.Method + " " + r.Path)));
-            Assert.Contains("\"machine\":\"m1\"", stored.Body);
-            Assert.Contains("71.5", stored.Body);
+            await client.PublishAsync("p5/search/in", "{\"machine\":\"m2\",\"temp\":60}");
+            // What the route stored, as the server holds it.
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{server.Port}/") };
+            var stored = "";
+            for (var until = DateTime.UtcNow.AddSeconds(10); !stored.Contains("m2") || !stored.Contains("m1"); await Task.Delay(50))
+            {
+                Assert.True(DateTime.UtcNow < until, "the documents were not stored: " + stored);
+                stored = await (await http.PostAsync("p5docs/_search", new StringContent("{}"))).Content.ReadAsStringAsync();
+            }
+            Assert.Contains("\"_source\":{\"machine\":\"m1\",\"temp\":71.5}", stored);
+
+            await client.PublishAsync("p5/search/find", "{\"machine\":\"m1\"}");
+            Assert.Equal("[{\"machine\":\"m1\",\"temp\":71.5}]", await client.WaitForAsync("p5/search/found", seconds: 10));
         }
         finally
         {
             RouteHandler.RemoveRoute("P5Search");
-            listener.Stop();
+            await server.DisposeAsync();
         }
     }
 }
