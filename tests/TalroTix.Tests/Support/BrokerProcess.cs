@@ -18,19 +18,23 @@ public sealed class BrokerProcess : IAsyncDisposable
     private readonly Process _process;
     private readonly ConcurrentQueue<string> _lines = new();
 
-    public string DataPath { get; }
-    public int MqttPort { get; }
-    public int WebSocketPort { get; }
-    public int OpsPort { get; }
+    public string DataPath { get; private set; }
+    public int MqttPort { get; private set; }
+    public int WebSocketPort { get; private init; }
+    public int OpsPort { get; private init; }
     public string Output => string.Join("\n", _lines);
 
-    private BrokerProcess(Process process, string dataPath, int mqttPort, int webSocketPort, int opsPort)
+    /// <summary>Starts the child with telemetry off and the environment given, its output gathered as log lines.</summary>
+    private BrokerProcess(ProcessStartInfo info, IDictionary<string, string>? environment)
     {
-        _process = process;
-        DataPath = dataPath;
-        MqttPort = mqttPort;
-        WebSocketPort = webSocketPort;
-        OpsPort = opsPort;
+        info.RedirectStandardOutput = info.RedirectStandardError = true;
+        info.Environment["CALROREL_TELEMETRY"] = "off";
+        foreach (var (key, value) in environment ?? new Dictionary<string, string>()) info.Environment[key] = value;
+        _process = Process.Start(info)!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
     }
 
     public static int FreePort()
@@ -90,22 +94,40 @@ public sealed class BrokerProcess : IAsyncDisposable
         int mqttPort = FreePort(), webSocketPort = FreePort(), opsPort = FreePort();
         WriteConfig(dataPath, mqttPort, webSocketPort, opsPort, configure);
 
-        var info = new ProcessStartInfo("dotnet") { WorkingDirectory = dataPath, RedirectStandardOutput = true, RedirectStandardError = true };
+        var info = new ProcessStartInfo("dotnet") { WorkingDirectory = dataPath };
         info.ArgumentList.Add(typeof(TalroTix.Program).Assembly.Location);
         info.ArgumentList.Add("-dataPath");
         info.ArgumentList.Add(dataPath);
         foreach (var arg in args) info.ArgumentList.Add(arg);
-        info.Environment["CALROREL_TELEMETRY"] = "off";
         info.Environment["CALROREL_DATA_PATH"] = dataPath;
-        foreach (var (key, value) in environment ?? new Dictionary<string, string>()) info.Environment[key] = value;
 
-        var broker = new BrokerProcess(Process.Start(info)!, dataPath, mqttPort, webSocketPort, opsPort);
-        broker._process.OutputDataReceived += (_, e) => { if (e.Data != null) broker._lines.Enqueue(e.Data); };
-        broker._process.ErrorDataReceived += (_, e) => { if (e.Data != null) broker._lines.Enqueue(e.Data); };
-        broker._process.BeginOutputReadLine();
-        broker._process.BeginErrorReadLine();
+        var broker = new BrokerProcess(info, environment) { DataPath = dataPath, MqttPort = mqttPort, WebSocketPort = webSocketPort, OpsPort = opsPort };
         await broker.WaitForLogAsync("Application started", TimeSpan.FromSeconds(90));
         return broker;
+    }
+
+    /// <summary>
+    /// The test assembly itself as the child (InProcessBroker.Main): the broker behind the gate through the code's own
+    /// seams, in a process of its own for settings the program reads once per process (CALROREL_RUNNER_*).
+    /// </summary>
+    public static async Task<BrokerProcess> StartHostAsync(IDictionary<string, string> environment)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true };
+        info.ArgumentList.Add(typeof(BrokerProcess).Assembly.Location);
+        var host = new BrokerProcess(info, environment);
+        try
+        {
+            await host.WaitForLogAsync(InProcessBroker.Ready, TimeSpan.FromSeconds(90));
+        }
+        catch
+        {
+            host._process.Kill(entireProcessTree: true);
+            throw;
+        }
+        var ready = host._lines.First(l => l.StartsWith(InProcessBroker.Ready, StringComparison.Ordinal))[InProcessBroker.Ready.Length..].Split(' ', 2);
+        host.MqttPort = int.Parse(ready[0]);
+        host.DataPath = ready[1];
+        return host;
     }
 
     /// <summary>Waits until a line of the program's log contains the text.</summary>

@@ -22,6 +22,7 @@ namespace TalroTix.Tests.Support;
 /// </summary>
 public sealed class InProcessBroker : IAsyncLifetime
 {
+    public const string Ready = "InProcessBroker ready: ";
     private WebApplication? _app;
     public string DataPath { get; } = BrokerProcess.NewDataPath();
     public int MqttPort { get; } = BrokerProcess.FreePort();
@@ -66,6 +67,19 @@ public sealed class InProcessBroker : IAsyncLifetime
             await _app.StopAsync();
             await _app.DisposeAsync();
         }
+    }
+
+    /// <summary>
+    /// The test assembly's own entry point (the test host does not run it), for BrokerProcess.StartHostAsync: hosts one
+    /// broker, prints the ready line with its MQTT port and data folder, and runs until stdin closes.
+    /// </summary>
+    public static async Task Main()
+    {
+        var broker = new InProcessBroker();
+        await broker.InitializeAsync();
+        Console.WriteLine($"{Ready}{broker.MqttPort} {broker.DataPath}");
+        await Console.In.ReadToEndAsync();
+        await broker.DisposeAsync();
     }
 
     /// <summary>Publishes a broker command as root on $SYS/Calrorel/Command and returns its reply.</summary>
