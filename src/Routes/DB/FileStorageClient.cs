@@ -16,9 +16,9 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
     private readonly FileStorageConfig _config;
     /// <summary>
     /// The schema is recorded from the first stored record of each table and never updated. The
-    /// dictionary has no locking.
+    /// dictionary is concurrent, since events for one route store at the same time.
     /// </summary>
-    private readonly Dictionary<string, Dictionary<string, Type>> _schemaCache = new();
+    private readonly ConcurrentDictionary<string, Dictionary<string, Type>> _schemaCache = new();
     private bool _isRunning;
 
     public string Name { get; private set; } // Name of the file storage client
