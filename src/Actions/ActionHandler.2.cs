@@ -1063,6 +1063,13 @@ namespace TalroTix.Actions
                     return result;
                 }
 
+                if (action.Disabled)
+                {
+                    result.Success = false;
+                    result.Message = LotDisableDirective.DisabledActionMessage(action.Name);
+                    return result;
+                }
+
                 var parameters = VisuInteractionHandler.ParseJsonParameters(payload);
                 parameters.Remove("_sessionId");
 
@@ -1235,6 +1242,7 @@ namespace TalroTix.Actions
                     ClearEventRegistrations();
                     ClearActionNodes();
                     CompiledActionScripts.Clear();
+                    RouteHandler.Initialize();
                     LoadActionsFromFile(actionsFilePath);
                     RegisterActionsToEvents();
                     ScriptManager.RebuildTopicRoutingMap();
@@ -1319,6 +1327,7 @@ namespace TalroTix.Actions
                 ClearEventRegistrations();
                 ClearActionNodes();
                 CompiledActionScripts.Clear();
+                RouteHandler.Initialize();
                 LoadActionsFromFile(actionsFilePath);
                 RegisterActionsToEvents();
                 ScriptManager.RebuildTopicRoutingMap();
@@ -1359,8 +1368,9 @@ namespace TalroTix.Actions
         {
             foreach (var action in SnapshotActions())
             {
-                // Callable actions are not event-driven; they run only via JOB command
-                if (action.IsCallable)
+                // Callable actions are not event-driven; they run only via JOB command.
+                // Disabled actions receive no triggers.
+                if (action.IsCallable || action.Disabled)
                 {
                     continue;
                 }
