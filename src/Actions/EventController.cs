@@ -401,9 +401,12 @@ namespace TalroTix.Actions
         public static void UnregisterAction(string actionName)
         {
             RemoveRegistrations(action => string.Equals(action.Name, actionName, StringComparison.OrdinalIgnoreCase));
-            // Custom events are keyed by event name. This removes the entry whose event name
-            // equals the action name, as well as the name-matched bindings removed above.
-            customEventActions.TryRemove(actionName, out _);
+            // Custom events are keyed by event name, so name-matched bindings are removed from
+            // every event entry.
+            foreach (var eventName in customEventActions.Keys.ToList())
+            {
+                RemoveFrom(customEventActions, eventName, action => string.Equals(action.Name, actionName, StringComparison.OrdinalIgnoreCase));
+            }
         }
 
         /// <summary>Removes every registration of one compiled node (by reference), not just nodes sharing its name.</summary>
@@ -595,12 +598,12 @@ namespace TalroTix.Actions
                     timestampStr,
                     "dd-MM-yyyy HH:mm:ss",
                     CultureInfo.InvariantCulture,
-                    DateTimeStyles.AssumeUniversal,
+                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal,
                     out DateTime specificTime))
             {
                 // A one-time timestamp at or before the reference becomes DateTime.MaxValue.
                 // Because of this, nowSec never reaches it and the action never fires again.
-                return specificTime <= lastExecution ? DateTime.MaxValue : specificTime;
+                return specificTime <= lastExecution ? DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc) : specificTime;
             }
 
             // Daily execution at specific time: "HH:mm:ss" or "HH:mm"
