@@ -388,7 +388,8 @@ public sealed class AgentDispatcher
             // The cancellation entry is removed before its source is disposed, so a later Cancel
             // finds no entry; one that already looked it up gets ObjectDisposedException and
             // reports false.
-            _cancellations.TryRemove((agentName, envelope.TaskId), out _);
+            _cancellations.TryRemove(new KeyValuePair<(string agent, string task), TaskCancellation>(
+                (agentName, envelope.TaskId), cancellation));
             cancellation.Source.Dispose();
             slot.Dispose();
             // A task parked for approval keeps its session lock across the pause; the path that
@@ -468,6 +469,9 @@ public sealed class AgentDispatcher
             return Complete(completion, Fail(agentName, envelope.TaskId, "agent_failed",
                 "The task stopped without an approval to wait for.", replyTopic, run));
         }
+        // The task is now held by the suspended map, so this run's cancellation entry goes before any
+        // decision can resume it.
+        _cancellations.TryRemove((agentName, envelope.TaskId), out _);
         Log.Information("Agent task {AgentName}/{TaskId} is waiting for {Count} approval(s)",
             agentName, envelope.TaskId, approved.Count);
         _publisher.Status(agentName, envelope.TaskId, AgentTaskStatus.InputRequired);
