@@ -15,8 +15,9 @@ namespace TalroTix.Agents.Definition;
 /// "CREATE Agent &lt;name&gt;" statement produced.
 /// </summary>
 // Equality is by value (spec §15.5) so a hot-reload can tell "the definition changed" (replace
-// the running agent) from "the same definition, reloaded" (leave it alone). The record's
-// generated equality covers every field, the queue and history settings included.
+// the running agent) from "the same definition, reloaded" (leave it alone). The Equals below
+// covers every field, the queue and history settings included, and compares the Peers, Tools
+// (with each grant's Topics and Targets) and Skills lists element by element.
 public sealed record AgentDefinition(
     /// <summary>The agent's name — its FQN, `agent/&lt;Name&gt;`.</summary>
     string Name,
@@ -59,6 +60,45 @@ public sealed record AgentDefinition(
     /// <summary>Tool grants authored on the agent.</summary>
     IReadOnlyList<AgentToolGrant> Tools)
 {
+   public bool Equals(AgentDefinition? other) =>
+      other is not null
+      && string.Equals(Name, other.Name, StringComparison.Ordinal)
+      && string.Equals(LlmRoute, other.LlmRoute, StringComparison.Ordinal)
+      && string.Equals(Description, other.Description, StringComparison.Ordinal)
+      && string.Equals(DefaultUser, other.DefaultUser, StringComparison.Ordinal)
+      && string.Equals(SystemPrompt, other.SystemPrompt, StringComparison.Ordinal)
+      && string.Equals(Guardrails, other.Guardrails, StringComparison.Ordinal)
+      && SameList(Peers, other.Peers)
+      && string.Equals(CollabMode, other.CollabMode, StringComparison.Ordinal)
+      && MaxChainDepth == other.MaxChainDepth
+      && MaxIterations == other.MaxIterations
+      && MaxTokens == other.MaxTokens
+      && TaskTimeout == other.TaskTimeout
+      && MaxInFlight == other.MaxInFlight
+      && string.Equals(Memory, other.Memory, StringComparison.Ordinal)
+      && string.Equals(InteractionTopic, other.InteractionTopic, StringComparison.Ordinal)
+      && HubVisible == other.HubVisible
+      && string.Equals(Mode, other.Mode, StringComparison.Ordinal)
+      && string.Equals(ToolExecution, other.ToolExecution, StringComparison.Ordinal)
+      && ExternalAccess == other.ExternalAccess
+      && Tools.Count == other.Tools.Count && Tools.Zip(other.Tools).All(pair => SameGrant(pair.First, pair.Second))
+      && QueueSize == other.QueueSize
+      && QueueTimeout == other.QueueTimeout
+      && MaxHistoryTokens == other.MaxHistoryTokens
+      && SameList(Skills, other.Skills)
+      && string.Equals(LongTermMemory, other.LongTermMemory, StringComparison.Ordinal)
+      && string.Equals(OutputModel, other.OutputModel, StringComparison.Ordinal);
+
+   public override int GetHashCode() =>
+      HashCode.Combine(Name, LlmRoute, Description, DefaultUser, CollabMode, Memory, Mode, ToolExecution);
+
+   private static bool SameList<T>(IReadOnlyList<T>? a, IReadOnlyList<T>? b) =>
+      ReferenceEquals(a, b) || (a is not null && b is not null && a.SequenceEqual(b));
+
+   // A grant record compares its Topics and Targets lists by reference, so they are compared here by content.
+   private static bool SameGrant(AgentToolGrant a, AgentToolGrant b) =>
+      a with { Topics = b.Topics, Targets = b.Targets } == b && SameList(a.Topics, b.Topics) && SameList(a.Targets, b.Targets);
+
    /// <summary>
    /// Recomputed on every read from Tools, Mode and ToolExecution, so the stored Tools list always
    /// keeps the grants as authored.
