@@ -147,12 +147,13 @@ public sealed record AgentToolScope(
     {
         ArgumentNullException.ThrowIfNull(covers);
 
-        if (Unscoped)
+        if (Unscoped && Topics.Count == 0 && Targets.Count == 0)
         {
             return Level;
         }
 
-        AgentToolLevel? best = null;
+        // An unscoped scope's Level covers every value; a scoped value can only widen it.
+        AgentToolLevel? best = Unscoped ? Level : null;
         // Targets are consulted only when there are no topics. If any topic exists, a target match
         // contributes nothing.
         foreach (var entry in Topics.Count > 0 ? Topics : Targets)
@@ -176,6 +177,7 @@ public sealed record AgentToolScope(
         private readonly List<AgentScopedValue> _targets = new();
         private AgentToolLevel _level;
         private bool _unscoped;
+        private AgentToolLevel? _unscopedLevel;
 
         public Builder(AgentToolLevel level) => _level = level;
 
@@ -191,6 +193,7 @@ public sealed record AgentToolScope(
                 // This flag is sticky. Once any grant for the tool is unscoped, later scoped
                 // grants cannot clear it.
                 _unscoped = true;
+                _unscopedLevel = _unscopedLevel is { } current ? Broader(current, grant.Level) : grant.Level;
             }
 
             // Each value carries the level of the grant that named it, not the merged scope level.
@@ -201,9 +204,9 @@ public sealed record AgentToolScope(
         public AgentToolScope Build(string tool) => new(
             tool,
             _topics,
-            _unscoped ? new List<AgentScopedValue>() : _targets,
+            _targets,
             _unscoped,
-            _level);
+            _unscopedLevel ?? _level);
 
         /// <summary>Appends <paramref name="values"/> carrying <paramref name="level"/>, widening an
         /// already-present value rather than listing it twice.</summary>

@@ -1,4 +1,5 @@
 using TalroTix.Agents;
+using TalroTix.Agents.Definition;
 using TalroTix.Agents.Runtime.Middleware;
 using Xunit;
 
@@ -38,5 +39,15 @@ public class RbacToolGateTests
         };
         Assert.Equal("ran", await CallAsync(byTarget, new() { ["target"] = "routes" }));
         Assert.StartsWith("unauthorized:", (string)(await CallAsync(byTarget, new() { ["target"] = "users" }))!);
+    }
+
+    [Fact]
+    public void AnUnscopedReadGrantBesideAScopedWriteGrantKeepsOtherTopicsAtRead()
+    {
+        var scope = Assert.Single(AgentToolScope.Merge([
+            new AgentToolGrant("write_mqtt", [], [], AgentToolLevel.Read),
+            new AgentToolGrant("write_mqtt", ["plant/a"], [], AgentToolLevel.Write)]));
+        Assert.Equal(AgentToolLevel.Read, scope.LevelOf(granted => AgentScopeGate.Covers("write_mqtt", granted, "plant/b")));
+        Assert.Equal(AgentToolLevel.Write, scope.LevelOf(granted => AgentScopeGate.Covers("write_mqtt", granted, "plant/a")));
     }
 }
