@@ -155,7 +155,7 @@ public static class SkillCatalog
     /// case-sensitively.
     /// </summary>
     public static string LoadSkill(string name, IReadOnlyCollection<string>? attached, BrokerSkillStore? store = null) =>
-        LoadSkill(name, null, attached, store).Text;
+        LoadSkill(name, null, attached ?? Array.Empty<string>(), store).Text;
 
     /// <summary>
     /// The MCP meta-tools' read path: an attached custom library skill wins, then the built-in cards. A custom skill
