@@ -249,7 +249,7 @@ public sealed class AgentToolSurface
                         McpToolNames.CallTopic(server, tool));
                 // The dot must have text on both sides: "line.start" splits to "line" and "start",
                 // while ".x", "x." or "x" match no case.
-                case "execute_routes" when value.IndexOf('.', StringComparison.Ordinal) is > 0 and var dot
+                case "execute_routes" when value.LastIndexOf('.') is > 0 and var dot
                     && dot < value.Length - 1:
                     return AgentApprovalRequirement.TopicOperation(
                         OperationType.PublishSys,

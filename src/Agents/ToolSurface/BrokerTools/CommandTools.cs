@@ -61,10 +61,10 @@ internal static class ExecuteRoutesTool
     {
         route = string.Empty;
         eventName = string.Empty;
-        // Split at the FIRST dot. Route and connector names are written with dots
-        // ("MCP.demo.echo"), so the last dot would split a route name apart. Event names
+        // Split at the LAST dot. Route and connector names are written with dots
+        // ("MCP.demo.echo"), so the first dot would split a route name apart. Event names
         // never contain dots.
-        int dot = string.IsNullOrEmpty(target) ? -1 : target.IndexOf('.');
+        int dot = string.IsNullOrEmpty(target) ? -1 : target.LastIndexOf('.');
         // A dot at index 0 leaves an empty route and a trailing dot leaves an empty event, so both
         // count as having no separator. For example ".start" and "pump." are refused, while
         // "pump.start" splits into "pump" and "start".
