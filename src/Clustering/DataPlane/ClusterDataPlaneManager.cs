@@ -253,7 +253,7 @@ public sealed class ClusterDataPlaneManager
             To: link.PeerName,
             BrokerAddress: link.PeerHost,
             BrokerPort: port,
-            ClientId: Sanitize(_config.NodeName + "_" + link.PeerName),
+            ClientId: Sanitize(self + "_" + link.PeerName),
             Username: username,
             MessageValiditySec: MessageValiditySeconds,
             UseTls: _config.UseTls);
