@@ -67,7 +67,7 @@ namespace TalroTix.Clustering.Discovery
             if (string.IsNullOrWhiteSpace(seed)) return false;
 
             var idx = seed.LastIndexOf(':');
-            if (idx <= 0)
+            if (idx <= 0 || (seed.IndexOf(':') != idx && !seed.TrimStart().StartsWith("[")))
             {
                 host = seed.Trim();
                 return true;
