@@ -374,10 +374,11 @@ namespace TalroTix.Clustering.Federation
             if (_config.UseTls)
                 ApplyTls(builder);
 
-            // Also fires for an old client replaced during migration, which clears _connected; the
-            // next connect-loop pass reconnects.
+            // Also fires for an old client replaced during migration; only the installed client
+            // clears _connected and rotates the endpoint.
             client.DisconnectedAsync += _ =>
             {
+                if (!ReferenceEquals(_client, client)) return Task.CompletedTask;
                 _connected = false;
                 _endpointIndex++; // rotate to the next configured endpoint/VIP
                 return Task.CompletedTask;
@@ -518,9 +519,11 @@ namespace TalroTix.Clustering.Federation
         private async Task ShipStoreAsync(FederationStore store, FederationLane lane)
         {
             var now = DateTime.UtcNow;
+            var live = new HashSet<string>();
             foreach (var env in store.PendingSnapshot())
             {
                 var key = ((int)lane) + ":" + env.Sequence;
+                live.Add(key);
                 // A frame is resent only once the retry interval since its last successful publish
                 // has passed; a failed publish retries on the next pass.
                 if (_lastSentUtc.TryGetValue(key, out var lastSent) && (now - lastSent) < _retryInterval)
@@ -532,6 +535,13 @@ namespace TalroTix.Clustering.Federation
                 var ok = await PublishAsync(lane, env).ConfigureAwait(false);
                 if (ok)
                     _lastSentUtc[key] = DateTime.UtcNow;
+            }
+
+            var prefix = ((int)lane) + ":";
+            foreach (var k in _lastSentUtc.Keys)
+            {
+                if (k.StartsWith(prefix, StringComparison.Ordinal) && !live.Contains(k))
+                    _lastSentUtc.TryRemove(k, out _);
             }
         }
 
