@@ -103,7 +103,12 @@ public sealed class FederationDedup
             if (state.Seen.Count > _windowSize)
             {
                 // If the pocket is bigger than the window we're already
-                // past tolerance — clear and resync.
+                // past tolerance — advance the watermark past the pocket,
+                // clear and resync.
+                foreach (var s in state.Seen)
+                {
+                    if (s > state.HighWatermark) state.HighWatermark = s;
+                }
                 state.Seen.Clear();
             }
 

@@ -80,4 +80,14 @@ public class FederationLaneTests
             LicenseManager.ResetForTests();
         }
     }
+
+    [Fact]
+    public void AReplayAfterTheOutOfOrderWindowOverflowsIsStillADuplicate()
+    {
+        // Sequence 1 is lost for good; 2..66 arrive and overflow the 64-entry window.
+        var dedup = new FederationDedup("here", windowSize: 64);
+        FederationEnvelope Frame(long seq) => new() { OriginClusterId = "there", Lane = FederationLane.Data, Sequence = seq };
+        for (long seq = 2; seq <= 66; seq++) Assert.True(dedup.ShouldProcess(Frame(seq)));
+        Assert.False(dedup.ShouldProcess(Frame(30)));
+    }
 }
