@@ -182,7 +182,7 @@ public sealed class KeepStore : IDisposable
         }
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
             var tmp = _path + ".tmp";
             File.WriteAllBytes(tmp, JsonSerializer.SerializeToUtf8Bytes(model, Json));
             // Written to a temporary file and then moved over, so a crash mid-write leaves the
