@@ -183,11 +183,11 @@ public sealed class LotStatusReport
         // non-self member must be currently reachable AND report the same version the leader
         // commits to, with matching stored state.
         var reporting = peers?.ToList() ?? [];
-        // A member already marked Unreachable is excluded here; every other non-self member needs
-        // a fresh report, so one reachable but silent member makes this false.
+        // Every non-self member must be reachable and have a fresh report, so one unreachable or
+        // silent member makes this false.
         bool membersReporting = (cluster.Members ?? Array.Empty<ClusterMemberInfo>())
-            .Where(m => !m.IsSelf && m.Status != ClusterMemberStatus.Unreachable)
-            .All(m => reporting.Any(p => p.Node == m.Name && !p.Stale));
+            .Where(m => !m.IsSelf)
+            .All(m => m.Status != ClusterMemberStatus.Unreachable && reporting.Any(p => p.Node == m.Name && !p.Stale));
         // Stale peers are skipped here because membersReporting already counts them against sync;
         // a fresh peer must be in sync at the leader's exact version, e.g. local 42 and peer 41
         // gives false.
