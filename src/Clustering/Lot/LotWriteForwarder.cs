@@ -92,12 +92,20 @@ public sealed class LotWriteForwarder : ILotWriteSender
                 }
                 catch (Exception ex)
                 {
-                    // A send failure means the request never left, so it is reported as not
-                    // handled rather than uncertain.
+                    // A send failure means this attempt never left. On the first attempt it is reported
+                    // as not handled; after an earlier send the request may be applied, so it is uncertain.
+                    if (attempt > 0)
+                    {
+                        break;
+                    }
                     return LotWriteReply.NotHandled($"could not send to {leaderNode}: {ex.Message}", retryable: true);
                 }
                 if (!sent)
                 {
+                    if (attempt > 0)
+                    {
+                        break;
+                    }
                     return LotWriteReply.NotHandled($"{leaderNode} is not reachable", retryable: true);
                 }
 
