@@ -158,6 +158,16 @@ namespace TalroTix.Clustering.Partitioning
                     .ThenBy(n => n, StringComparer.Ordinal)
                     .FirstOrDefault();
 
+                // A node above the ceiling with none below the floor: give to the least loaded
+                // node below the ceiling.
+                if (donor != null && underLoaded == null)
+                {
+                    underLoaded = alive.Where(n => ownedCount[n] < ceil && n != donor)
+                        .OrderBy(n => ownedCount[n])
+                        .ThenBy(n => n, StringComparer.Ordinal)
+                        .FirstOrDefault();
+                }
+
                 // No node above the ceiling: take from the most loaded node above the floor.
                 if (donor == null && underLoaded != null)
                 {
@@ -169,8 +179,8 @@ namespace TalroTix.Clustering.Partitioning
                         .FirstOrDefault();
                 }
 
-                // Each move lowers a count above the floor and raises one below it, so the loop
-                // ends.
+                // Each move shrinks either the excess above the ceiling or the shortfall below
+                // the floor, so the loop ends.
                 if (donor == null || underLoaded == null || donor == underLoaded)
                 {
                     break;

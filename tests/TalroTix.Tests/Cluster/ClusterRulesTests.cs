@@ -123,4 +123,19 @@ public class ClusterRulesTests
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
     }
+
+    [Fact]
+    public void OrphansFilledOntoOneSurvivorAreSpreadAgain()
+    {
+        // "e"'s partitions are replicated only on "a", so the orphan fill hands "a" four of ten.
+        var owners = new[] { "a", "a", "b", "b", "c", "c", "d", "d", "e", "e" };
+        var map = new PartitionMap
+        {
+            Version = 1, PartitionCount = 10, ReplicationFactor = 2,
+            Assignments = owners.Select((o, p) => new PartitionAssignment
+                { PartitionId = p, Owner = o, Epoch = 1, Replicas = new List<string> { o, o == "e" ? "a" : "e" } }).ToList(),
+        };
+        var next = PartitionAssigner.ComputeMap(map, new[] { "a", "b", "c", "d" }, 10, 2);
+        Assert.All(new[] { "a", "b", "c", "d" }, n => Assert.InRange(next.Assignments.Count(a => a.Owner == n), 2, 3));
+    }
 }
