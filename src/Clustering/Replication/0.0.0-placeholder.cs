@@ -1657,6 +1657,7 @@ namespace TalroTix.Clustering.Replication
             }
             long covered;
             PartitionSnapshot snapshot;
+            MqttWal wal;
             lock (log.Lock)
             {
                 if (log.Disposed || log.Compacting)
@@ -1675,10 +1676,10 @@ namespace TalroTix.Clustering.Replication
                 snapshot = BuildSnapshot(partition, log);
                 log.Compacting = true;
                 log.AppendsSinceCompaction = 0;
+                // Captured so that a commit finishing after a reset does not move the base of the new
+                // log.
+                wal = log.Wal;
             }
-            // Captured so that a commit finishing after a reset does not move the base of the new
-            // log.
-            MqttWal wal = log.Wal;
 
             void CommitCheckpoint()
             {
