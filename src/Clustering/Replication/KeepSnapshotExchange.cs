@@ -184,7 +184,10 @@ public sealed class KeepSnapshotExchange
                 Log.Warning(ex, "A KEEP value for '{Topic}' in a snapshot from {Origin} could not be applied.", entry.Topic, env.OriginNode);
             }
         }
-        _answered[env.OriginNode] = true;
+        if (env.Ok == true)
+        {
+            _answered[env.OriginNode] = true;
+        }
         if (applied > 0)
         {
             Interlocked.Add(ref LotMetrics.KeepSnapshotEntriesApplied, applied);
