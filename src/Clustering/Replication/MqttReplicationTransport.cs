@@ -226,9 +226,11 @@ public sealed class MqttReplicationTransport : IReplicationTransport, IAsyncDisp
 
     internal async Task ReconcilePeersAsync(CancellationToken ct)
     {
-        // A null status or null member list leaves the views and readiness as they were, while
-        // desired stays empty and every existing client is retired below.
+        // A null status or an empty member list leaves the views, readiness and peer clients as
+        // they were; the next pass tries again.
         var status = _controlPlane.GetStatus();
+        if (status?.Members is not { Count: > 0 })
+            return;
         var desired = new Dictionary<string, string>(StringComparer.Ordinal); // peerName -> host
         var unresolvedPeers = new List<string>();
         int remoteMembers = 0;
