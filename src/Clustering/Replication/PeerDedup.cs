@@ -89,12 +89,13 @@ public sealed class PeerDedup
 
         // Example: with watermark 5 and Seen {7}, sequence 6 is new, and 7 or 3 go on to the epoch
         // check.
-        if (sequence > state.HighWatermark && !state.Seen.Contains(sequence))
+        if (sequence > state.HighWatermark && !state.Seen.Contains(sequence)
+            && !(originEpoch != 0 && originEpoch > state.Epoch))
         {
             return true;
         }
 
-        // A sequence number already seen - or at/below the high watermark. The epoch distinguishes "re-delivery of something I processed" from
+        // A sequence number already seen, at/below the high watermark, or from a newer epoch. The epoch distinguishes "re-delivery of something I processed" from
         // "the origin restarted and is counting from 1 again", and only the latter is genuinely new.
         if (originEpoch != 0 && originEpoch > state.Epoch)
         {

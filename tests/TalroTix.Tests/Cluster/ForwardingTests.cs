@@ -72,4 +72,15 @@ public class ForwardingTests
             foreach (var dir in dirs) try { Directory.Delete(dir, true); } catch (IOException) { }
         }
     }
+
+    [Fact]
+    public void AnOriginRestartedUnderANewEpochIsNotTakenForItsOldSequences()
+    {
+        var dedup = new PeerDedup();
+        // Epoch 1: sequence 2 arrived, 1 never did.
+        Assert.True(dedup.ShouldProcess("node-a", 1, 2));
+        // node-a restarts as epoch 2 and counts from 1 again: both are new messages.
+        Assert.True(dedup.ShouldProcess("node-a", 2, 1));
+        Assert.True(dedup.ShouldProcess("node-a", 2, 2));
+    }
 }
