@@ -93,7 +93,7 @@ public sealed class GateRecord
     public void Set(int partition, long sequence, long ticks)
     {
         // Clear the tag first, then write the data, then publish the tag.
-        Volatile.Write(ref _ticks, 0);
+        Interlocked.Exchange(ref _ticks, 0);
         _partition = partition;
         _sequence = sequence;
         Volatile.Write(ref _ticks, ticks);
@@ -103,10 +103,21 @@ public sealed class GateRecord
     {
         get
         {
-            var ticks = Volatile.Read(ref _ticks);
-            // Both the tag and the sequence must be positive; a slot set with a zero sequence
-            // reads as null.
-            return ticks > 0 && _sequence > 0 ? new RecordId(_partition, _sequence, ticks) : null;
+            while (true)
+            {
+                var ticks = Volatile.Read(ref _ticks);
+                var partition = _partition;
+                var sequence = _sequence;
+                Interlocked.MemoryBarrier();
+                if (ticks != Volatile.Read(ref _ticks))
+                {
+                    continue;
+                }
+
+                // Both the tag and the sequence must be positive; a slot set with a zero sequence
+                // reads as null.
+                return ticks > 0 && sequence > 0 ? new RecordId(partition, sequence, ticks) : null;
+            }
         }
     }
 }
