@@ -315,8 +315,7 @@ namespace TalroTix.Clustering.Replication
             {
                 return false;
             }
-            // Format 2 frames carry no target section, so target stays null for them. The hash
-            // section is still read for both formats.
+            // Format 2 frames carry no target or hash section, so both stay null for them.
             bool hasTailPair = data[1] >= EnvelopeFormat;
             try
             {
@@ -364,9 +363,9 @@ namespace TalroTix.Clustering.Replication
                 {
                     return false;
                 }
-                // A frame must carry a hash section, even a -1 null one, or the whole decode
+                // A format 3 frame must carry a hash section, even a -1 null one, or the whole decode
                 // fails.
-                if (!ReadField(data, ref o, out hash))
+                if (hasTailPair && !ReadField(data, ref o, out hash))
                 {
                     return false;
                 }

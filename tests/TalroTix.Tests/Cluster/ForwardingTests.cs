@@ -83,4 +83,17 @@ public class ForwardingTests
         Assert.True(dedup.ShouldProcess("node-a", 2, 1));
         Assert.True(dedup.ShouldProcess("node-a", 2, 2));
     }
+
+    [Fact]
+    public void AFormat2FrameWithoutTargetAndHashSectionsDecodes()
+    {
+        // A format 3 frame with null target and hash, minus those two -1 sections, is the format 2 layout.
+        var frame = ReplicationCodec.Encode(new ReplicationEnvelope { Type = ReplicationMessageType.Data, OriginNode = "node-a", Topic = "t/1", Sequence = 7 });
+        var v2 = frame[..^8];
+        v2[1] = 2;
+        var env = ReplicationCodec.Decode(v2);
+        Assert.NotNull(env);
+        Assert.Equal("t/1", env.Topic);
+        Assert.Equal(7, env.Sequence);
+    }
 }
