@@ -129,12 +129,14 @@ public sealed partial class MqttWal
             // EnsureDurable already covered part of this.
             AdvanceDurable(Volatile.Read(ref _writtenSequence));
         }
-        catch
+        catch (Exception e)
         {
-            // ignore flush failure; dispose path covers the rest
+            // the old segment is not sealed; surface the failure instead of rolling past it
+            Log.Warning(e, "MqttWal[{Dir}]: fsync failed while sealing segment", _dir);
+            throw;
         }
 
-        // Runs even if the flush failed, so the new segment always replaces the old handle.
+        // Runs only after the old segment is sealed, so the new segment then replaces the old handle.
         _writer.Dispose();
         _current.Dispose();
 

@@ -41,7 +41,12 @@ public sealed partial class MqttWal
             Interlocked.Add(ref _bytesWritten, encoded.Length + Environment.NewLine.Length);
 
             // Rolling happens after the write, so a segment can grow past the limit by one record.
-            if (_current.Length >= _maxSegmentBytes) RollSegment();
+            // A failed roll (already logged) does not fail this written record; the segment stays
+            // current and the next append or fsync tries again.
+            if (_current.Length >= _maxSegmentBytes)
+            {
+                try { RollSegment(); } catch (IOException) { }
+            }
         }
 
         // Runs outside _lock so other appenders can keep writing while this one waits; one fsync
