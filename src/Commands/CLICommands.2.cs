@@ -990,7 +990,7 @@ namespace TalroTix.Commands
         /// tested in a fixed order, and the first matching option wins; the rest are ignored.
         /// Moving a branch changes which command runs when several options are given together.
         /// </summary>
-        private async void OnExecuteAsync()
+        private async Task OnExecuteAsync()
         {
             // The caller client id is restored from the -requestClientId option, because this runs
             // in a new parse context, apart from the one Main opened.
@@ -1841,10 +1841,15 @@ namespace TalroTix.Commands
                     throw new ArgumentOutOfRangeException(nameof(actionType), actionType, null);
             }
 
+            bool succeeded = feedback is Users.MQTTUser.UserChangeFeedback.Ok
+                or Users.MQTTUser.UserChangeFeedback.OkRemoved
+                or Users.MQTTUser.UserChangeFeedback.PasswordChangeSuccessful
+                or Users.MQTTUser.UserChangeFeedback.SettingsChangeSuccessful;
+
             // The log call is not awaited, so the reply below does not wait for logging.
             _ = Station.Logger.LogActionAsync(
-                feedback == Users.MQTTUser.UserChangeFeedback.Ok ? Station.Logger.Level.Information : failureLevel,
-                feedback == Users.MQTTUser.UserChangeFeedback.Ok
+                succeeded ? Station.Logger.Level.Information : failureLevel,
+                succeeded
                     ? Station.Logger.Outcome.Success
                     : Station.Logger.Outcome.Fail,
                 actionType.ToString(),

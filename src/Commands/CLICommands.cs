@@ -898,11 +898,11 @@ namespace TalroTix.Commands
         }
 
         /// <summary>
-        /// async void means the library cannot observe exceptions thrown after the first await. The
+        /// Returns a Task, so the library observes exceptions thrown after the first await. The
         /// if-chain runs in source order and stops at the first match, so moving a branch changes
         /// which command wins when several options are set.
         /// </summary>
-        private async void OnExecuteAsync()
+        private async Task OnExecuteAsync()
         {
             // The scope lasts for the whole method, including awaited dispatches, so ManageUser
             // and every dispatch see the client id.
@@ -1675,7 +1675,7 @@ namespace TalroTix.Commands
 
         /// <summary>
         /// Runs the user change synchronously and logs it. Each case picks its own success feedback
-        /// for the log level. The outcome is Success only for Ok.
+        /// for the log level and the outcome.
         /// </summary>
         private void ManageUser(UserActionType actionType, string username, string data, string requester)
         {
@@ -1695,7 +1695,7 @@ namespace TalroTix.Commands
                 case UserActionType.RemoveUser:
                     feedback = Station.StationRuntime.RemoveUser(username, requester);
                     action = "Removing user: " + username;
-                    logLevel = feedback == Users.MQTTUser.UserChangeFeedback.Ok ? Station.Logger.Level.Information : Station.Logger.Level.Error;
+                    logLevel = feedback == Users.MQTTUser.UserChangeFeedback.OkRemoved ? Station.Logger.Level.Information : Station.Logger.Level.Error;
                     break;
 
                 case UserActionType.ChangePassword:
@@ -1719,7 +1719,9 @@ namespace TalroTix.Commands
             // Determine the outcome and log
             Station.Logger.LogActionAsync(
                 logLevel,
-                feedback == Users.MQTTUser.UserChangeFeedback.Ok ? Station.Logger.Outcome.Success : Station.Logger.Outcome.Fail,
+                feedback is Users.MQTTUser.UserChangeFeedback.Ok or Users.MQTTUser.UserChangeFeedback.OkRemoved
+                    or Users.MQTTUser.UserChangeFeedback.PasswordChangeSuccessful
+                    or Users.MQTTUser.UserChangeFeedback.SettingsChangeSuccessful ? Station.Logger.Outcome.Success : Station.Logger.Outcome.Fail,
                 actionType.ToString(),
                 action,
                 "Requested by: " + requester
