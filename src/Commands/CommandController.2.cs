@@ -164,9 +164,10 @@ namespace TalroTix.Commands
         Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success,
             "ProcessCloudCLICommand", $"Processing MQTT command: {LotCommandDispatcher.RedactCommandForLog(command)}", "Command received via MQTT");
 
-        // Embedded base64 payloads (ZIP/LOT imports) pass through verbatim; every other
-        // command has its inline comments stripped.
-        var isEmbeddedPayload = command.Contains("zip64:", StringComparison.OrdinalIgnoreCase) ||
+        // Code commands and embedded base64 payloads (ZIP/LOT imports) pass through verbatim;
+        // every other command has its inline comments stripped.
+        var isEmbeddedPayload = IsCodeCommand(command) ||
+                                command.Contains("zip64:", StringComparison.OrdinalIgnoreCase) ||
                                 command.Contains("lot64:", StringComparison.OrdinalIgnoreCase);
         if (!isEmbeddedPayload)
         {

@@ -273,11 +273,12 @@ namespace TalroTix.Commands
                 $"Command received via MQTT");
 
             // json64 payloads carry arbitrary content. Markdown commands keep fenced bodies verbatim too.
-            bool isCodeCommand = command.Contains("zip64:", StringComparison.OrdinalIgnoreCase) ||
+            bool isCodeCommand = IsCodeCommand(command) ||
+                                 command.Contains("zip64:", StringComparison.OrdinalIgnoreCase) ||
                                  command.Contains("lot64:", StringComparison.OrdinalIgnoreCase);
-            // Comments are stripped only when the command has neither a "zip64:" nor a "lot64:"
-            // marker and does not start with a markdown-body verb. Otherwise "#" inside a payload
-            // or body would be cut away.
+            // Comments are stripped only when the command is not a code command, has neither a
+            // "zip64:" nor a "lot64:" marker and does not start with a markdown-body verb.
+            // Otherwise "#" inside a payload or body would be cut away.
             if (!isCodeCommand && !MqttCommandParser.StartsWithMarkdownBodyVerb(command))
             {
                 command = MqttCommandParser.StripInlineComments(command);
