@@ -120,11 +120,12 @@ namespace TalroTix.Commands
                 return command;
 
             var output = new StringBuilder();
+            var inBlockComment = false;
             // Splitting only on '\n' leaves any '\r' on the line; the TrimEnd in the line stripper
             // removes it.
             foreach (var line in command.Split('\n'))
             {
-                var stripped = StripInlineCommentsFromLine(line);
+                var stripped = StripInlineCommentsFromLine(line, ref inBlockComment);
                 if (!string.IsNullOrWhiteSpace(stripped))
                     output.AppendLine(stripped);
             }
@@ -134,12 +135,17 @@ namespace TalroTix.Commands
 
         internal static string StripInlineCommentsFromLine(string line)
         {
+            var inBlockComment = false;
+            return StripInlineCommentsFromLine(line, ref inBlockComment);
+        }
+
+        private static string StripInlineCommentsFromLine(string line, ref bool inBlockComment)
+        {
             if (string.IsNullOrEmpty(line))
                 return line;
 
             var builder = new StringBuilder(line.Length);
             var inQuote = false;
-            var inBlockComment = false;
             var i = 0;
             while (i < line.Length)
             {
