@@ -151,9 +151,10 @@ internal static class MqttCommandParser
         var sb = new StringBuilder();
         // Splitting only on '\n' leaves a trailing '\r' on CRLF lines; StripInlineCommentsFromLine
         // trims it with the other trailing whitespace.
+        bool inBlockComment = false;
         foreach (string line in command.Split('\n'))
         {
-            string stripped = StripInlineCommentsFromLine(line);
+            string stripped = StripInlineCommentsFromLine(line, ref inBlockComment);
             if (!string.IsNullOrWhiteSpace(stripped))
                 sb.AppendLine(stripped);
         }
@@ -171,11 +172,17 @@ internal static class MqttCommandParser
     /// </summary>
     internal static string StripInlineCommentsFromLine(string line)
     {
+        bool inBlockComment = false;
+        return StripInlineCommentsFromLine(line, ref inBlockComment);
+    }
+
+    /// <summary>Same as above, carrying an open block comment from one line to the next.</summary>
+    private static string StripInlineCommentsFromLine(string line, ref bool inBlockComment)
+    {
         if (string.IsNullOrEmpty(line)) return line;
 
         var sb = new StringBuilder(line.Length);
         bool inQuotes = false;
-        bool inBlockComment = false;
         int i = 0;
 
         while (i < line.Length)

@@ -345,10 +345,11 @@ namespace TalroTix.LOT {
             // Splitting on '\n' leaves any '\r' at the end of a line. The TrimEnd in
             // ProcessLineForComments removes it.
             string[] lines = sourceCode.Split('\n');
+            bool inBlockComment = false;
 
             foreach (string line in lines)
             {
-                string processedLine = ProcessLineForComments(line);
+                string processedLine = ProcessLineForComments(line, ref inBlockComment);
                 // Lines that held only a comment or whitespace become empty lines rather than
                 // being dropped.
                 if (!string.IsNullOrWhiteSpace(processedLine))
@@ -364,20 +365,20 @@ namespace TalroTix.LOT {
             return result.ToString();
         }
 
-        private string ProcessLineForComments(string line)
+        // An open block comment is carried from one line to the next.
+        private string ProcessLineForComments(string line, ref bool inBlockComment)
         {
             if (string.IsNullOrEmpty(line)) return line;
 
             StringBuilder result = new StringBuilder();
             bool inString = false;
-            bool inBlockComment = false;
             int i = 0;
 
             while (i < line.Length)
             {
                 // A quote toggles string mode unless a backslash comes right before it. Comment
                 // markers inside a string are then copied as text.
-                if (line[i] == '"' && (i == 0 || line[i - 1] != '\\'))
+                if (!inBlockComment && line[i] == '"' && (i == 0 || line[i - 1] != '\\'))
                 {
                     inString = !inString;
                     result.Append(line[i]);

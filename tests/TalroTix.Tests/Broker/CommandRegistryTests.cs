@@ -32,6 +32,12 @@ public class CommandRegistryTests
         Assert.DoesNotContain(problems, p => p.StartsWith("-good:"));
     }
 
+    [Fact]
+    public void ABlockCommentSpanningLinesIsStrippedWhole()
+    {
+        Assert.Equal("-listRoutes", MqttCommandParser.StripInlineComments("-listRoutes /* off for now\n-removeRoute r1\nend */"));
+    }
+
     private sealed class BadOptions
     {
         [Option("-good|--good", Description = "fine")]

@@ -29,6 +29,9 @@ public class LotLanguageTests
             Assert.Contains(keyword, types);
         Assert.Equal(types.Count(t => t == TokenType.INDENT), types.Count(t => t == TokenType.DEDENT));
         Assert.Equal(TokenType.DEDENT, types[^1]);
+
+        var spanning = new Lexer().Tokenize("DEFINE ACTION A /* a note\nON \"x\" */\nON TOPIC \"t\" DO\n    SET n TO 1\n");
+        Assert.Equal(new[] { TokenType.DEFINE, TokenType.ACTION, TokenType.IDENTIFIER, TokenType.ON, TokenType.TOPIC }, spanning.Take(5).Select(t => t.Type));
     }
 
     [Fact]
