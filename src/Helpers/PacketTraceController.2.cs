@@ -279,7 +279,7 @@ namespace TalroTix.Helpers
                 record.PacketIdentifier,
                 record.Retain,
                 record.Dup,
-                Base64 = record.RawBytes == null ? null : Convert.ToHexString(record.RawBytes)
+                Base64 = record.RawBytes == null ? null : Convert.ToBase64String(record.RawBytes)
             };
 
             // One topic per client and direction, e.g. client "app" inbound goes to
