@@ -556,6 +556,10 @@ namespace TalroTix.LOT
                         // give ["a","b"].
                         value = Newtonsoft.Json.JsonConvert.SerializeObject(list);
                     }
+                    // The block path consumes its own DEDENT, so it stores the value and skips the
+                    // shared ConsumeToken further down.
+                    config.Settings[key] = value;
+                    continue;
                 }
                 else if (CurrentToken.Type == TokenType.IDENTIFIER)
                 {

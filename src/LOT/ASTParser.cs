@@ -685,6 +685,10 @@ public partial class ASTParser
                             ConsumeToken();
                             value = JsonConvert.SerializeObject(values);
                         }
+                        // The block consumed its own DEDENT, so continue skips the shared
+                        // ConsumeToken below.
+                        config.Settings[key] = value;
+                        continue;
                     }
                     else if (CurrentToken.Type == TokenType.IDENTIFIER)
                     {

@@ -57,6 +57,17 @@ public class LotLanguageTests
     }
 
     [Fact]
+    public void ConfigBlockValueKeepsTheEntryAfterIt()
+    {
+        var code = "DEFINE ROUTE R WITH TYPE REST_API\n    ADD REST_API_CONFIG\n        WITH DEFAULT_HEADERS\n            ADD \"Accept\" \"text/plain\"\n        WITH BASE_URL \"http://x\"\n";
+
+        var route = (RouteProvider)new ASTParser(new Lexer().Tokenize(code)).Parse(code, ParseType.Route).RunActions;
+
+        Assert.Equal("{\"Accept\":\"text/plain\"}", route.Configs[0].Settings["DEFAULT_HEADERS"]);
+        Assert.Equal("http://x", route.Configs[0].Settings["BASE_URL"]);
+    }
+
+    [Fact]
     public void GeneratorEmitsCompilableCodeForEveryControlFlowStatement()
     {
         // IF / ELSE IF / ELSE, SWITCH, LOOP ... UNTIL, BREAK and CONTINUE in FOR EACH, TRY / CATCH, ON ERROR.
