@@ -12,6 +12,7 @@ using Routes.SysClock;
 using Assets.MQTTGateway;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using TalroTix.Routes.HTTP;
 using TalroTix.Routes.HTTPListener;
 using TalroTix.Routes.Kafka;
@@ -82,10 +83,10 @@ public partial class ASTParser
             else if (CurrentToken.Type == TokenType.SCALING)
             {
                 ConsumeToken();
-                // double.Parse and int.Parse use the current culture and throw FormatException or
+                // double.Parse here uses the invariant culture; it and int.Parse throw FormatException or
                 // OverflowException rather than a syntax error on bad or out-of-range text, e.g.
                 // "70000" fits int but "3000000000" does not.
-                tag.Scaling = double.Parse(ExpectToken(TokenType.NUMBER).Value);
+                tag.Scaling = double.Parse(ExpectToken(TokenType.NUMBER).Value, CultureInfo.InvariantCulture);
                 ConsumeToken();
             }
             else if (CurrentToken.Type == TokenType.OFFSET)
@@ -110,7 +111,7 @@ public partial class ASTParser
             else if (CurrentToken.Type == TokenType.DEADBAND)
             {
                 ConsumeToken();
-                tag.Deadband = double.Parse(ExpectToken(TokenType.NUMBER).Value);
+                tag.Deadband = double.Parse(ExpectToken(TokenType.NUMBER).Value, CultureInfo.InvariantCulture);
                 ConsumeToken();
             }
             else if (CurrentToken.Type == TokenType.STRING_SIZE)
