@@ -773,8 +773,10 @@ namespace TalroTix.LOT {
                     // result. For example, INT + None gives DOUBLE, and INT + INT gives INT. This
                     // check must stay ahead of the INT branch, because that branch also accepts
                     // None.
-                    if (leftType == ExpressionVarHolder.KeywordType.DOUBLE || leftType == ExpressionVarHolder.KeywordType.None ||
-                        rightType == ExpressionVarHolder.KeywordType.DOUBLE || rightType == ExpressionVarHolder.KeywordType.None)
+                    if ((leftType == ExpressionVarHolder.KeywordType.DOUBLE || leftType == ExpressionVarHolder.KeywordType.None ||
+                        rightType == ExpressionVarHolder.KeywordType.DOUBLE || rightType == ExpressionVarHolder.KeywordType.None) &&
+                        !(leftType == ExpressionVarHolder.KeywordType.TIME_STRING && rightType == ExpressionVarHolder.KeywordType.DOUBLE) &&
+                        !(leftType == ExpressionVarHolder.KeywordType.DOUBLE && rightType == ExpressionVarHolder.KeywordType.TIME_STRING))
                         binExpr.Acumulator.Type = ExpressionVarHolder.KeywordType.DOUBLE;
                     else if ((leftType == ExpressionVarHolder.KeywordType.INT || leftType == ExpressionVarHolder.KeywordType.None) &&
                              (rightType == ExpressionVarHolder.KeywordType.INT || rightType == ExpressionVarHolder.KeywordType.None))

@@ -206,9 +206,10 @@ namespace TalroTix.LOT
                 {
                      // None counts as numeric and widens the result to DOUBLE. For example INT +
                      // INT gives INT, INT + DOUBLE gives DOUBLE, and INT + (untyped) gives DOUBLE.
-                     // Because this test comes first, any DOUBLE or None operand wins over the
-                     // TIME_STRING rules below.
-                     if (leftType == ExpressionVarHolder.KeywordType.DOUBLE || leftType == ExpressionVarHolder.KeywordType.None || rightType == ExpressionVarHolder.KeywordType.DOUBLE || rightType == ExpressionVarHolder.KeywordType.None)
+                     // A TIME_STRING with a DOUBLE is left to the TIME_STRING rules below.
+                     if ((leftType == ExpressionVarHolder.KeywordType.DOUBLE || leftType == ExpressionVarHolder.KeywordType.None || rightType == ExpressionVarHolder.KeywordType.DOUBLE || rightType == ExpressionVarHolder.KeywordType.None) &&
+                         !(leftType == ExpressionVarHolder.KeywordType.TIME_STRING && rightType == ExpressionVarHolder.KeywordType.DOUBLE) &&
+                         !(leftType == ExpressionVarHolder.KeywordType.DOUBLE && rightType == ExpressionVarHolder.KeywordType.TIME_STRING))
                     {
                         binop.Acumulator.Type = ExpressionVarHolder.KeywordType.DOUBLE;
                     }
