@@ -284,9 +284,9 @@ namespace TalroTix.LOT
                 // FLOAT maps to DOUBLE here. Callers record the float distinction separately in
                 // ProtoScalar.
                 case TokenType.FLOAT_TYPE: return KeywordType.DOUBLE;
-                // This matches the TIMESTAMP token, not TIMESTAMP_TYPE, so a TIMESTAMP_TYPE field
-                // falls to the default case and gets None.
+                // Both the TIMESTAMP token and TIMESTAMP_TYPE map to a time string.
                 case TokenType.TIMESTAMP: return KeywordType.TIME_STRING;
+                case TokenType.TIMESTAMP_TYPE: return KeywordType.TIME_STRING;
                 case TokenType.ARRAY_TYPE: return KeywordType.ARRAY;
                 case TokenType.OBJECT_TYPE: return KeywordType.OBJECT;
                 case TokenType.BYTES: return KeywordType.BYTES;
@@ -930,9 +930,9 @@ namespace TalroTix.LOT
                     }
                     ConsumeToken();
                 }
-                // This dereferences CurrentToken, so input that ends inside the body reaches it
-                // with a null token.
-                if (CurrentToken.Type == TokenType.DEDENT)
+                // Input that ends inside the body reaches this point with a null token, which is
+                // accepted without a closing DEDENT.
+                if (CurrentToken?.Type == TokenType.DEDENT)
                 {
                     ConsumeToken();
                 }
