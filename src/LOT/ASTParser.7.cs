@@ -886,8 +886,9 @@ namespace TalroTix.LOT {
                 case TokenType.DOUBLE_TYPE: return ExpressionVarHolder.KeywordType.DOUBLE;
                 // FLOAT maps to DOUBLE. There is no separate float keyword type.
                 case TokenType.FLOAT_TYPE: return ExpressionVarHolder.KeywordType.DOUBLE;
-                // This case checks TokenType.TIMESTAMP, the trigger keyword, and not
-                // TIMESTAMP_TYPE, which IsTypeToken accepts.
+                // This case checks TIMESTAMP_TYPE, which IsTypeToken accepts, as well as
+                // TokenType.TIMESTAMP, the trigger keyword.
+                case TokenType.TIMESTAMP_TYPE:
                 case TokenType.TIMESTAMP: return ExpressionVarHolder.KeywordType.TIME_STRING;
                 case TokenType.ARRAY_TYPE: return ExpressionVarHolder.KeywordType.ARRAY;
                 case TokenType.OBJECT_TYPE: return ExpressionVarHolder.KeywordType.OBJECT;
