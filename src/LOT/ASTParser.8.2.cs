@@ -116,6 +116,8 @@ namespace TalroTix.LOT
                 switch (CurrentToken.Type)
                 {
                     case TokenType.TIMESTAMP_TYPE:
+                        expr.SpecificType = ExpressionVarHolder.KeywordType.TIME_STRING;
+                        ConsumeToken();
                         break;
                     case TokenType.INT_TYPE:
                         expr.SpecificType = ExpressionVarHolder.KeywordType.INT;
