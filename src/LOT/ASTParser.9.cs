@@ -970,7 +970,7 @@ namespace TalroTix.LOT
                 }
 
                 // A missing DEDENT at the end of input is tolerated.
-                if (CurrentToken!.Type == TokenType.DEDENT)
+                if (CurrentToken?.Type == TokenType.DEDENT)
                     ConsumeToken();
             }
             else
