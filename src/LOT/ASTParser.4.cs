@@ -686,10 +686,8 @@ namespace TalroTix.LOT {
                     }
                     else if (CurrentToken.Type == TokenType.ELSE) {
                         ConsumeToken();
-                        // In the inline form, the INDENT after ELSE is consumed here before
-                        // ParseBlock, unlike the indented form above.
+                        // As in the indented form, ParseBlock is handed the INDENT itself.
                         if (CurrentToken.Type == TokenType.INDENT) {
-                            ConsumeToken();
                             falseBody = ParseBlock();
                         }
                         else {

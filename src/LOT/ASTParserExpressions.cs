@@ -84,7 +84,7 @@ namespace TalroTix.LOT
                     {
                         ConsumeToken();
 
-                        elseIfStatement = ParseIfStatement();
+                        elseIfStatement = ParseIfStatement(true);
                     }
                     else if (CurrentToken.Type == TokenType.ELSE)
                     {
@@ -92,8 +92,6 @@ namespace TalroTix.LOT
 
                         if (CurrentToken.Type == TokenType.INDENT)
                         {
-                            ConsumeToken();
-
                             falseBody = ParseBlock();
 
                         }
