@@ -192,7 +192,8 @@ namespace TalroTix.LOT
                     else
                     {
                         // Fallback to regex filtering
-                        return $"globals.ApplyRegexFilter({inputVar}?.ToString() ?? \"\", \"{transformation.FilterPattern}\")";
+                        var regexPattern = GenerateRegexPattern(transformation.FilterPattern);
+                        return $"globals.ApplyRegexFilter({inputVar}?.ToString() ?? \"\", {regexPattern})";
                     }
                     
                 case TransformationKind.Trim:

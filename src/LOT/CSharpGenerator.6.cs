@@ -69,7 +69,8 @@ namespace TalroTix.LOT
                     else
                     {
                         // Default to RegexFilter for backward compatibility
-                        return $"{tempString} = globals.ApplyRegexFilter({tempString}?.ToString() ?? \"\", \"{transform.FilterPattern}\");";
+                        var pattern = GenerateRegexPattern(transform.FilterPattern);
+                        return $"{tempString} = globals.ApplyRegexFilter({tempString}?.ToString() ?? \"\", {pattern});";
                     }
                 case TransformationKind.Trim:
                     return $"{tempString} = globals.ApplyTrim({tempString});";
