@@ -499,11 +499,14 @@ namespace TalroTix.LOT
                              leftType == ExpressionVarHolder.KeywordType.DOUBLE)
                     {
                         var rightNodeTime = rightNode as TimestampExpression;
+                        string rightTimeFormat = rightNodeTime != null
+                            ? $"{rightNodeTime.TimeFormat}"
+                            : $"\"{rightNode.Acumulator.ExpressionTypeAdditionalInfo} \"";
                         
                         // Mirror case: the result lives in rightCode, leftCode is blanked and the
-                        // operator becomes NOTHING; rightNode must be a TimestampExpression, since
-                        // the cast result is dereferenced without a check.
-                        rightCode = $"globals.PerformTimeStringArithmetic({rightCode}, (double){leftCode}, \"{GetOperatorSymbol(operatorType)}\",{rightNodeTime.TimeFormat} )";
+                        // operator becomes NOTHING; a non-timestamp rightNode supplies its format
+                        // from its accumulator, as the left case does.
+                        rightCode = $"globals.PerformTimeStringArithmetic({rightCode}, (double){leftCode}, \"{GetOperatorSymbol(operatorType)}\",{rightTimeFormat} )";
                         rightType = ExpressionVarHolder.KeywordType.TIME_STRING;
                         leftCode = "";
                         operatorType = TokenType.NOTHING;
