@@ -154,7 +154,7 @@ public partial class CSharpGenerator
 
                     if (field.IsNested && field.Fields.Count > 0)
                     {
-                        string itemPath = $"\"{{{parentTopicVar}}}/{field.Name}\"";
+                        string itemPath = level < 2 ? $"\"{{{parentTopicVar}}}/{field.Name}\"" : $"\"{parentTopicVar}/{field.Name}\"";
                         // Collapsed keeps the item's subfields from publishing on topics of their
                         // own.
                         sb.AppendLine(GenerateNestedArraySubfields(field, container, fullFieldPath, $"new_{varName}_item", itemPath,level,ModelProvider.ModelTypeBehaviour.Collapsed));
@@ -287,7 +287,7 @@ public partial class CSharpGenerator
                     }
                     // The variable keeps its declared type so the dictionary assignment and
                     // publish below see one type whether or not transforms ran.
-                    sb.AppendLine($"{varName}_value = ({GetCSharpType(field.SpecificType.Type)}){varName}_transformed;");
+                    sb.AppendLine($"{varName}_value = ({GetCSharpType(field.SpecificType.Type)})System.Convert.ChangeType({varName}_transformed, typeof({GetCSharpType(field.SpecificType.Type)}), System.Globalization.CultureInfo.InvariantCulture);");
 
                 }
                 // 4. assign the local variable to its JSON dictionary parent
@@ -343,7 +343,7 @@ public partial class CSharpGenerator
                     {
                         sb.AppendLine(GenerateTransformationStep(transform, varName + "_transformed",showTopics));
                     }
-                    sb.AppendLine($"{varName}_value = ({GetCSharpType(field.SpecificType.Type)}){varName}_transformed;");
+                    sb.AppendLine($"{varName}_value = ({GetCSharpType(field.SpecificType.Type)})System.Convert.ChangeType({varName}_transformed, typeof({GetCSharpType(field.SpecificType.Type)}), System.Globalization.CultureInfo.InvariantCulture);");
                 }
                 // Written after any transformation, so the dictionary and the publish below carry
                 // the same final value.

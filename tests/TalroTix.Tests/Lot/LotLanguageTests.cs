@@ -101,4 +101,14 @@ public class LotLanguageTests
 
         Assert.True(result.Valid, string.Join("\n", result.Diagnostics.Select(d => $"{d.Code} {d.Stage} {d.Message}")));
     }
+
+    [Fact]
+    public void GeneratorCompilesATransformedIntModelField()
+    {
+        var code = "DEFINE MODEL TransformedInt WITH TOPIC \"t/int\"\n    ADD INT \"n\" WITH 42 TRIM\n    ADD STRING \"s\" WITH TOPIC \"t/int/in\" AS TRIGGER\n";
+
+        var result = LotValidator.ValidateSnippet(code, includeLive: false);
+
+        Assert.True(result.Valid, string.Join("\n", result.Diagnostics.Select(d => $"{d.Code} {d.Stage} {d.Message}")));
+    }
 }
