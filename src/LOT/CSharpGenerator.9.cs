@@ -44,6 +44,7 @@ namespace TalroTix.LOT
                 bool hoistLong = NodeNeedsInt64Math(mathExpr.Target)
                                  || ExpressionContainsConnectorStatusIntCounter(mathExpr.Target);
                 string conv = hoistLong ? "ConvertToInt64ForMath" : "ConvertToIntForMath";
+                string ConvInt(int i) => $"globals.{conv}({Generate(mathExpr.Arguments[i], int.MaxValue)})";
                 var targetCode = $"globals.{conv}({Generate(mathExpr.Target, int.MaxValue)})";
                 string fullCode = method switch
                 {
@@ -55,10 +56,10 @@ namespace TalroTix.LOT
                             : $"globals.LotRoundInt({targetCode}, {Conv(0)})")
                         : $"({targetCode})",
                     "CLAMP" => hoistLong
-                        ? $"globals.LotClampLong({targetCode}, {Conv(0)}, {Conv(1)})"
-                        : $"globals.LotClampInt({targetCode}, {Conv(0)}, {Conv(1)})",
+                        ? $"globals.LotClampLong({targetCode}, {ConvInt(0)}, {ConvInt(1)})"
+                        : $"globals.LotClampInt({targetCode}, {ConvInt(0)}, {ConvInt(1)})",
                     "MIN" or "MAX" => FoldMinMax(method, targetCode,
-                        Enumerable.Range(0, mathExpr.Arguments.Count).Select(i => Conv(i))),
+                        Enumerable.Range(0, mathExpr.Arguments.Count).Select(i => ConvInt(i))),
                     _ => throw new Exception($"Unsupported math method: {mathExpr.Method}"),
                 };
                 return fullCode;

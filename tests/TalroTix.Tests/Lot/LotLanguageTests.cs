@@ -111,4 +111,14 @@ public class LotLanguageTests
 
         Assert.True(result.Valid, string.Join("\n", result.Diagnostics.Select(d => $"{d.Code} {d.Stage} {d.Message}")));
     }
+
+    [Fact]
+    public void GeneratorCompilesIntegerMinMax()
+    {
+        var code = "DEFINE ACTION IntMinMax\nON TOPIC \"t/mm\" DO\n    SET a TO 5\n    SET m TO MAX({a}, 2, 3)\n    PUBLISH TOPIC \"t/mm/out\" WITH {m}\n";
+
+        var result = LotValidator.ValidateSnippet(code, includeLive: false);
+
+        Assert.True(result.Valid, string.Join("\n", result.Diagnostics.Select(d => $"{d.Code} {d.Stage} {d.Message}")));
+    }
 }
