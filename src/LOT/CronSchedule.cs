@@ -238,7 +238,7 @@ public static class CronSchedule
             var utcOcc = cron.GetNextOccurrence(from, TimeZoneInfo.Utc, inclusive: false);
             return utcOcc.HasValue
                 ? DateTime.SpecifyKind(utcOcc.Value, DateTimeKind.Utc)
-                : default;
+                : (DateTime?)null;
         }
         return GetNextUtcInZone(cron, unrestricted: fieldsForHours.Hours.Count == 24, from, tz);
     }

@@ -57,6 +57,15 @@ public class LotLanguageTests
     }
 
     [Fact]
+    public void CronWithBothDayFieldsSkipsTheHalfThatNeverFires()
+    {
+        // Day 31 of February never comes, so only the Monday half fires.
+        var next = CronSchedule.GetNextUtc("0 0 31 2 1", new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc));
+
+        Assert.Equal(new DateTime(2027, 2, 1, 0, 0, 0, DateTimeKind.Utc), next);
+    }
+
+    [Fact]
     public void ConfigBlockValueKeepsTheEntryAfterIt()
     {
         var code = "DEFINE ROUTE R WITH TYPE REST_API\n    ADD REST_API_CONFIG\n        WITH DEFAULT_HEADERS\n            ADD \"Accept\" \"text/plain\"\n        WITH BASE_URL \"http://x\"\n";
