@@ -627,7 +627,7 @@ namespace TalroTix.LOT
                         }
                     }
                 }
-                else if (routeType.Equals("FILESTORAGE", StringComparison.OrdinalIgnoreCase))
+                else if (routeType.Equals("FILE_STORAGE", StringComparison.OrdinalIgnoreCase))
                 {
                     if (RouteHandler.TryGetStorableRoute(routeName, out var route))
                     {
@@ -2186,7 +2186,7 @@ namespace TalroTix.LOT
         // Async method that can be called from scripts
         public async Task<string> SubscribeAsync(string topic)
         {
-            return ScriptManager.GetTopicSnapshot()[topic];
+            return ScriptManager.GetTopicSnapshot().TryGetValue(topic, out var payload) ? payload : null;
         }
 
         /// <summary>

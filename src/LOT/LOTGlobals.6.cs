@@ -425,7 +425,7 @@ namespace TalroTix.LOT
         public async Task<string> SubscribeAsync(string topic)
         {
             var snapshot = ScriptManager.GetTopicSnapshot();
-            return snapshot[topic];
+            return snapshot.TryGetValue(topic, out var payload) ? payload : null;
         }
         
         /// <summary>
