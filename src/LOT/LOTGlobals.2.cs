@@ -197,7 +197,7 @@ namespace TalroTix.LOT {
                         return task.Result;
                     }
                 }
-                else if (routeType.Equals("FILESTORAGE", StringComparison.OrdinalIgnoreCase))
+                else if (routeType.Equals("FILE_STORAGE", StringComparison.OrdinalIgnoreCase))
                 {
                     if (TalroTix.Routes.RouteHandler.TryGetStorableRoute(routeName, out var route) && route is TalroTix.Routes.DB.FileStorageClient fileClient)
                     {
@@ -625,9 +625,10 @@ namespace TalroTix.LOT {
 
             // The retained pass shares the same topics counter as the cache pass, so the LIMIT
             // covers both sources together. A topic present in both the cache index and the
-            // retained index is visited once per source and takes two slots.
+            // retained index is counted only by the cache pass and takes one slot.
             TopicKeyIndex.ForEachMatch(retainedKeys, filter, t =>
             {
+                if (cacheKeys.Contains(t)) return true;
                 if (topics++ >= limit) return false;
                 if (MQTT.RetainedTopicIndex.TryGetPayload(t, out string payload) && TryParseAggregateNumber(payload, out double v))
                     stats.Add(v);

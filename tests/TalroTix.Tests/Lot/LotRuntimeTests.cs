@@ -237,4 +237,25 @@ public class LotRuntimeTests
                 PUBLISH TOPIC "lot/LotQuoteJob/out" WITH "say \"" + PAYLOAD + "\""
             """));
     }
+
+    [Fact]
+    public async Task TopicAggregateCountsACachedRetainedTopicOnce()
+    {
+        await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+        await client.SubscribeAsync("lot/agg/sum");
+        await AddAsync(Lines("-addAction DEFINE ACTION LotAggregateJob",
+            "ON TOPIC \"lot/agg/in/+\" DO",
+            "    PUBLISH TOPIC \"lot/agg/sum\" WITH SUM OF TOPIC \"lot/agg/in/+\""));
+        try
+        {
+            // The retained trigger is both in the topic cache and in the retained store.
+            await client.PublishAsync("lot/agg/in/a", "5", retain: true);
+            Assert.Equal("5", await client.WaitForAsync("lot/agg/sum"));
+        }
+        finally
+        {
+            await CommandAsync("-removeAction LotAggregateJob");
+            await client.PublishAsync("lot/agg/in/a", "", retain: true);
+        }
+    }
 }
