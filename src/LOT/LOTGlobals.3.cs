@@ -472,9 +472,9 @@ namespace TalroTix.LOT
                         idx++;
                     }
 
-                    // When fieldName is given, every ARRAY field writes to that same key, so only
-                    // the last one visited survives.
-                    result[string.IsNullOrEmpty(fieldName) ? fieldName_ : fieldName] = nestedArray;
+                    // When fieldName is given, the first ARRAY field visited writes to that key;
+                    // any later ARRAY field keeps its own name.
+                    result[string.IsNullOrEmpty(fieldName) || result.ContainsKey(fieldName) ? fieldName_ : fieldName] = nestedArray;
                 }
                 else
                 {
