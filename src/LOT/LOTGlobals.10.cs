@@ -2531,10 +2531,10 @@ namespace TalroTix.LOT
             
             if (DateTime.TryParseExact(span, "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed))
                 return (parsed - UnixEpoch).TotalSeconds;
-            if (DateTime.TryParseExact(span, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var utcParsed))
+            if (DateTime.TryParseExact(span, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var utcParsed))
                 return (utcParsed - UnixEpoch).TotalSeconds;
             if (DateTime.TryParse(span, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsedFallback))
-                return (parsedFallback - UnixEpoch).TotalSeconds;
+                return ((parsedFallback.Kind == DateTimeKind.Local ? parsedFallback.ToUniversalTime() : parsedFallback) - UnixEpoch).TotalSeconds;
                 
             return 0.0;
         }

@@ -52,14 +52,14 @@ namespace TalroTix.LOT
             // Audit date format, read as UTC.
             if (DateTime.TryParseExact(input, "yyyy-MM-dd HH:mm:ss",
                     System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.AssumeUniversal, out var audit))
+                    System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var audit))
                 return (audit - UnixEpoch).TotalSeconds;
             // Last-chance parse for any other invariant-culture form. RoundtripKind keeps a zone
             // designator, but text without one comes back unspecified and is subtracted from
             // UnixEpoch as if it were already UTC.
             if (DateTime.TryParse(input, System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.RoundtripKind, out var generic))
-                return (generic - UnixEpoch).TotalSeconds;
+                return ((generic.Kind == DateTimeKind.Local ? generic.ToUniversalTime() : generic) - UnixEpoch).TotalSeconds;
             // Zero is also the value of a genuine epoch timestamp, so callers cannot tell an
             // unparsable string from 1970-01-01T00:00:00Z.
             return 0;
