@@ -1209,7 +1209,7 @@ namespace TalroTix.LOT
             if (!HasConnectActions || context == null)
                 return;
 
-            DispatchClientLifecycleActions(_connectActions, context);
+            DispatchClientLifecycleActions(_connectActions.ToArray(), context);
         }
 
         public static void DispatchDisconnectActions(ClientSessionContext context)
@@ -1217,7 +1217,7 @@ namespace TalroTix.LOT
             if (!HasDisconnectActions || context == null)
                 return;
 
-            DispatchClientLifecycleActions(_disconnectActions, context);
+            DispatchClientLifecycleActions(_disconnectActions.ToArray(), context);
         }
 
         public static void DispatchSubscribeActions(ClientSessionContext context)
@@ -1234,9 +1234,9 @@ namespace TalroTix.LOT
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             void Add(ActionNode a) { if (seen.Add(a.Name)) candidates.Add(a); }
 
-            foreach (var a in _subscribeAllActions) Add(a);
+            foreach (var a in _subscribeAllActions.ToArray()) Add(a);
             if (_exactSubscribeActions.TryGetValue(context.SubscribeTopic, out var exactBucket))
-                foreach (var a in exactBucket) Add(a);
+                foreach (var a in exactBucket.ToArray()) Add(a);
 
             lock (_subscribeMapLock)
             {
