@@ -24,6 +24,11 @@ namespace TalroTix.LOT.Validation
                 if (node is CallActionStatement call && !string.IsNullOrEmpty(call.ActionName))
                     calls.Add(call.ActionName);
             });
+            if (root is ActionNode action)
+            {
+                foreach (var handler in action.ErrorHandler ?? new List<ASTNode>())
+                    CollectCalls(handler, calls);
+            }
         }
 
         /// <summary>

@@ -20,6 +20,13 @@ internal static partial class LotLint
                 calls.Add(ca.ActionName);
             }
         });
+        if (root is ActionNode action)
+        {
+            foreach (var handler in action.ErrorHandler ?? new List<ASTNode>())
+            {
+                CollectCalls(handler, calls);
+            }
+        }
     }
 
     /// <summary>
