@@ -739,7 +739,7 @@ public static class LotValidator
 
         diagnostics.Add(Diagnostic("error", "notebook", "LOT5005",
             outcome.Message ?? "Python syntax error.", "Python", entity.Name, cell,
-            outcome.Line < 1 ? DefineLine(entity) : outcome.Line,
+            outcome.Line < 1 ? DefineLine(entity) : DefineLine(entity) + outcome.Line - 1,
             outcome.Column < 1 ? 1 : outcome.Column,
             LineAt(entity.Content, outcome.Line)));
     }
