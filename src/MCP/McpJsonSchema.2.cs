@@ -373,7 +373,7 @@ public static class McpJsonSchema
     {
         var doc = JsonDocument.Parse(json);
         var root = doc.RootElement.Clone();
-        AssertSafe(root);
+        Walk(root, depth: 0, new Stopwatch());
         return root;
     }
 
@@ -431,7 +431,7 @@ public static class McpJsonSchema
                             "Boolean subschemas are rejected by MCP clients that type Tool.properties " +
                             "as a map of objects (Cursor, Claude Desktop, 2025-11-25).");
                     }
-                    Walk(prop.Value, depth + 1, sw, prop.Name);
+                    Walk(prop.Value, depth + 1, sw, propsUnderKeyword ? null : prop.Name);
                 }
                 break;
             case JsonValueKind.Array:
