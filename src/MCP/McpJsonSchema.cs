@@ -591,9 +591,10 @@ namespace TalroTix.MCP
         {
             using var doc = JsonDocument.Parse(json);
             var clone = doc.RootElement.Clone();
-            // Built-in schemas pass the same guard as sanitised ones; a bad constant throws while
-            // the static properties below are initialised, which fails the type initialiser.
-            AssertSafe(clone);
+            // Built-in schemas pass the same shape and depth checks as sanitised ones, without the
+            // time budget; a bad constant throws while the static properties below are
+            // initialised, which fails the type initialiser.
+            Walk(clone, depth: 0, new Stopwatch());
             return clone;
         }
 
@@ -649,8 +650,8 @@ namespace TalroTix.MCP
                             $"JSON Schema property '{prop.Name}' must be an object schema. " +
                             "Boolean subschemas are rejected by MCP clients that type Tool.properties as a map of objects (Cursor, Claude Desktop, 2025-11-25).");
                     // The key is passed as parentKey so the child knows whether it is itself a
-                    // property map.
-                    Walk(prop.Value, depth + 1, sw, prop.Name);
+                    // property map; keys inside a map are names, not keywords, so none is passed.
+                    Walk(prop.Value, depth + 1, sw, mapOfProperties ? null : prop.Name);
                 }
             }
             else if (node.ValueKind == JsonValueKind.Array)

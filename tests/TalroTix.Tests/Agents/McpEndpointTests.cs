@@ -127,4 +127,11 @@ public class McpEndpointTests
         Assert.True(McpTokenStore.Revoke(minted.Record!.Id));
         Assert.Equal(McpAuthOutcome.InvalidCredentials, McpTokenAuthenticator.Authenticate("Bearer " + token).Outcome);
     }
+
+    [Fact]
+    public void AParameterNamedPropertiesIsAnOrdinarySchema()
+    {
+        using var doc = JsonDocument.Parse("""{"type":"object","properties":{"properties":{"type":"string"}}}""");
+        McpJsonSchema.AssertSafe(doc.RootElement);
+    }
 }
