@@ -539,6 +539,7 @@ namespace TalroTix.MQTT
             }
             catch (Exception ex)
             {
+                context.ReasonCode = MqttConnectReasonCode.UnspecifiedError;
                 await Logger.LogActionAsync(Logger.Level.Error, Logger.Outcome.Fail, action, "An error occurred during Validation of User", "Message: {Message}", ex.Message);
             }
         }
@@ -814,6 +815,7 @@ namespace TalroTix.MQTT
             }
             catch (Exception Ex)
             {
+                context.ProcessPublish = false;
                 return Logger.LogActionAsync(Logger.Level.Error, Logger.Outcome.Fail, "MQTT Broker Publish Received", "An error occurred in MQTT Broker during Publish from ", "Error: {Message} , Client: {client} , Topic: {topic}", Ex.Message, context.ClientId, context.ApplicationMessage.Topic);
             }
         }

@@ -1001,8 +1001,8 @@ namespace TalroTix.MQTT
             catch (Exception ex)
             {
                 // Errors are logged and the returned task is the logging task, so an exception
-                // does not fault MQTTnet's interceptor; ProcessPublish keeps whatever value it had
-                // when the exception was thrown.
+                // does not fault MQTTnet's interceptor; the publish is not delivered.
+                context.ProcessPublish = false;
                 return Logger.LogActionAsync(Logger.Level.Error, Logger.Outcome.Fail,
                     "MQTT Broker Publish Received", "An error occurred in MQTT Broker during Publish from ",
                     "Error: {Message} , Client: {client} , Topic: {topic}",
