@@ -667,8 +667,13 @@ namespace TalroTix.MQTT
                     BuildDisconnectSessionContext(e, userName));
             }
 
-            _clientConnectionSnapshots.TryRemove(e.ClientId, out _);
-            _oidcExpiry.Cancel(e.ClientId);
+            // On takeover the client id already belongs to the new connection, so its snapshot
+            // and expiry stay in place.
+            if (e.DisconnectType != MqttClientDisconnectType.Takeover)
+            {
+                _clientConnectionSnapshots.TryRemove(e.ClientId, out _);
+                _oidcExpiry.Cancel(e.ClientId);
+            }
             VisuInteractionHandler.ClearClientSubscriptions(e.ClientId);
         }
 
@@ -1126,6 +1131,8 @@ namespace TalroTix.MQTT
                 {
                     NewConfig(Encoding.UTF8.GetString(context.ApplicationMessage.Payload.ToArray()));
                 }
+                context.ApplicationMessage.Payload = new ReadOnlySequence<byte>(Encoding.UTF8.GetBytes(
+                    MaskConfigSecretsInJson(Encoding.UTF8.GetString(context.ApplicationMessage.Payload.ToArray()))));
                 return false;
             }
 

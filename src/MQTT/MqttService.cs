@@ -668,6 +668,7 @@ namespace TalroTix.MQTT
             }
             catch (Exception ex)
             {
+                context.ReasonCode = MQTTnet.Protocol.MqttConnectReasonCode.UnspecifiedError;
                 await Logger.LogActionAsync(Logger.Level.Error, Logger.Outcome.Fail, action, "An error occurred during Validation of User", "Message: {Message}", ex.Message);
             }
         }
@@ -772,8 +773,13 @@ namespace TalroTix.MQTT
 
             // Sessions is not cleared on disconnect, so the user mapping outlives the connection
             // until the client id reconnects.
-            _clientConnectionSnapshots.TryRemove(e.ClientId, out _);
-            _oidcExpiry.Cancel(e.ClientId);
+            // On takeover the client id already belongs to the new connection, so its snapshot
+            // and expiry stay in place.
+            if (e.DisconnectType != MQTTnet.Server.MqttClientDisconnectType.Takeover)
+            {
+                _clientConnectionSnapshots.TryRemove(e.ClientId, out _);
+                _oidcExpiry.Cancel(e.ClientId);
+            }
 
             // Drop any panel-view subscription this client was holding.
             Visus.VisuInteractionHandler.ClearClientSubscriptions(e.ClientId);
@@ -1464,7 +1470,9 @@ namespace TalroTix.MQTT
                     NewConfig(Encoding.UTF8.GetString(context.ApplicationMessage.Payload.ToArray()));
 
                 // Returns false even on success, so the Config/New payload is still delivered; its
-                // secrets are not masked by this handler.
+                // secrets are masked first.
+                context.ApplicationMessage.Payload = new ReadOnlySequence<byte>(Encoding.UTF8.GetBytes(
+                    MaskConfigSecretsInJson(Encoding.UTF8.GetString(context.ApplicationMessage.Payload.ToArray()))));
                 return false;
             }
 

@@ -38,4 +38,22 @@ public class ConfigNewTests
             await root.WaitForAsync(Topic + "/Result", p => p.Contains("\"AnonymousLogin\":true"), seconds: 10);
         }
     }
+
+    [Fact]
+    public async Task DeliveredPatchHasItsSecretsMasked()
+    {
+        await using var root = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+        await root.SubscribeAsync(Topic);
+        try
+        {
+            await root.PublishAsync(Topic, "{\"ServerCertificatePassword\": \"p8-config-secret\"}");
+            var delivered = await root.WaitForAsync(Topic, seconds: 10);
+            Assert.DoesNotContain("p8-config-secret", delivered);
+            Assert.Contains("ServerCertificatePassword", delivered);
+        }
+        finally
+        {
+            await root.PublishAsync(Topic, "{\"ServerCertificatePassword\": \"\"}");
+        }
+    }
 }
