@@ -126,6 +126,7 @@ public static class DependencyManager
         {
             // Process pending models
             var processedModels = new List<PendingItem>();
+            bool modelRegistered = false;
             // Iterates over a copy because ready items are removed from the list later in the same
             // call.
             foreach (var pendingItem in PendingModels.ToList())
@@ -194,6 +195,7 @@ public static class DependencyManager
                     // Removal happens only after every registration step succeeded, so a failure
                     // leaves the item queued for another try.
                     PendingModels.Remove(pendingItem);
+                    modelRegistered = true;
 
                     Logger.LogEventAsync(
                         Logger.Level.Information,
@@ -257,7 +259,7 @@ public static class DependencyManager
                     // action enters the handler with its dependent topics already set.
                     action.DependentTopics = ScriptManager.CollectDependentTopics(parsedScript.RunActions);
                     ActionHandler.AddActionNode(action);
-                    ActionHandler.CompiledActionScripts.Add(action.Name ?? "UnknownAction", generatedScript);
+                    ActionHandler.CompiledActionScripts[action.Name ?? "UnknownAction"] = generatedScript;
 
                     PendingActions.Remove(pendingItem);
 
@@ -285,6 +287,12 @@ public static class DependencyManager
             {
                 ScriptManager.RebuildTopicRoutingMap();
                 ScriptManager.RegisterTopics();
+            }
+
+            // A model registered in this pass may satisfy other pending models checked earlier.
+            if (modelRegistered && PendingModels.Any())
+            {
+                ProcessPendingItems();
             }
         }
     }

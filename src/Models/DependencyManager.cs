@@ -115,6 +115,7 @@ namespace TalroTix.Models
             {
                 var processedModels = new List<PendingItem>();
                 var processedActions = new List<PendingItem>();
+                bool modelRegistered = false;
 
                 // Process pending models
                 foreach (var pendingModel in PendingModels.ToList())
@@ -223,6 +224,7 @@ namespace TalroTix.Models
                             // Removal happens only after registration succeeds, so an exception
                             // above leaves the item pending.
                             PendingModels.Remove(pendingModel);
+                            modelRegistered = true;
 
                             Logger.LogEventAsync(
                                 Logger.Level.Information,
@@ -285,10 +287,8 @@ namespace TalroTix.Models
                             actionNode.DependentTopics = ScriptManager.CollectDependentTopics(actionScript.RunActions);
 
                             ActionHandler.AddActionNode(actionNode);
-                            // Dictionary Add throws if a script with this name already exists; the
-                            // catch below then logs it and the action stays pending even though
-                            // its node was already added above.
-                            ActionHandler.CompiledActionScripts.Add(actionNode.Name ?? "UnknownAction", actionLOTScript);
+                            // A script already stored under this name is replaced with the new one.
+                            ActionHandler.CompiledActionScripts[actionNode.Name ?? "UnknownAction"] = actionLOTScript;
 
                             PendingActions.Remove(pendingAction);
 
@@ -318,6 +318,12 @@ namespace TalroTix.Models
                 {
                     ScriptManager.RebuildTopicRoutingMap();
                     ScriptManager.RegisterTopics();
+                }
+
+                // A model registered in this pass may satisfy other pending models checked earlier.
+                if (modelRegistered && PendingModels.Any())
+                {
+                    ProcessPendingItems();
                 }
             }
         }
