@@ -385,8 +385,8 @@ namespace TalroTix.Python
                     return Path.Combine(pythonDir, "lib", "libpython3.9.dylib");
                 }
 
-                // On Linux, search for any libpython*.so file
-                var pythonSos = Directory.GetFiles(pythonDir, "libpython*.so", SearchOption.AllDirectories);
+                // On Linux, search for any libpython*.so* file, versioned names included
+                var pythonSos = Directory.GetFiles(pythonDir, "libpython*.so*", SearchOption.AllDirectories);
                 if (pythonSos.Length > 0)
                 {
                     return pythonSos[0];
