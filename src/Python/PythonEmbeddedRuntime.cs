@@ -618,10 +618,9 @@ namespace TalroTix.Python
                 }
                 else
                 {
-                    // Unlike GetNativePythonLibraries this pattern has no trailing "*", so a
-                    // runtime holding only versioned names like libpython3.11.so.1.0 falls to the
-                    // default path.
-                    var sos = Directory.GetFiles(pythonDir, "libpython*.so", SearchOption.AllDirectories);
+                    // Same pattern as GetNativePythonLibraries, so a runtime holding only
+                    // versioned names like libpython3.11.so.1.0 is found as well.
+                    var sos = Directory.GetFiles(pythonDir, "libpython*.so*", SearchOption.AllDirectories);
                     if (sos.Length > 0)
                         return sos[0];
                     
