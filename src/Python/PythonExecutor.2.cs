@@ -1044,6 +1044,8 @@ namespace TalroTix.Python
           }
         }
 
+        string? previousCode = null;
+        List<string>? previousFunctions = null;
         lock (_lock)
         {
           if (_pythonScripts.ContainsKey(scriptName))
@@ -1068,6 +1070,8 @@ namespace TalroTix.Python
             }
 
             // Clean up managed state
+            previousCode = _pythonScripts[scriptName];
+            previousFunctions = _scriptFunctions.TryGetValue(scriptName, out var oldFunctions) ? oldFunctions : null;
             _pythonScripts.Remove(scriptName);
             // Old function names are dropped so functions removed from the new code are not kept.
             _scriptFunctions.Remove(scriptName);
@@ -1146,10 +1150,19 @@ namespace TalroTix.Python
             // Remove invalid script
             lock (_lock)
             {
-              // On import failure the script is dropped from both registries and the combined
-              // scripts file is rewritten without it.
-              _pythonScripts.Remove(scriptName);
-              _scriptFunctions.Remove(scriptName);
+              // On import failure a replaced script is restored to its previous version; a new
+              // script is dropped from both registries. The combined scripts file is then rewritten.
+              if (previousCode != null)
+              {
+                _pythonScripts[scriptName] = previousCode;
+                _scriptFunctions[scriptName] = previousFunctions ?? ExtractFunctionNames(previousCode);
+                File.WriteAllText(Path.Combine(_scriptsDirectory!, scriptName + ".py"), previousCode);
+              }
+              else
+              {
+                _pythonScripts.Remove(scriptName);
+                _scriptFunctions.Remove(scriptName);
+              }
               SavePythonScriptsToFile();
             }
 
@@ -1293,13 +1306,15 @@ namespace TalroTix.Python
           return result;
         }
 
-        var stdOut = process.StandardOutput.ReadToEnd();
-        var stdErr = process.StandardError.ReadToEnd();
-        // Both streams are read to the end before waiting. If pip is still running after 60 s,
+        var stdOutTask = process.StandardOutput.ReadToEndAsync();
+        var stdErrTask = process.StandardError.ReadToEndAsync();
+        // Both streams are read concurrently while waiting. If pip is still running after 60 s,
         // reading ExitCode throws, and the catch below reports it.
         process.WaitForExit(60000);
 
         var success = process.ExitCode == 0;
+        var stdOut = stdOutTask.Result;
+        var stdErr = stdErrTask.Result;
         result.Success = success;
         // On success the message is just the spec. On failure stderr is preferred, falling back to
         // stdout when stderr is blank.
@@ -1754,9 +1769,9 @@ namespace TalroTix.Python
     }
 
     /// Splits the scripts file into one chunk per `# Script Name:` header.
-    /// The look-ahead keeps the header at the start of each chunk.
+    /// The look-ahead keeps the header, and any comment lines directly above it, at the start of each chunk.
     private static readonly System.Text.RegularExpressions.Regex ScriptRecordBoundary =
-      new(@"(?=^[ \t]*#[ \t]*Script[ \t]+Name[ \t]*:[ \t]*[A-Za-z_][A-Za-z0-9_]*[ \t]*\r?$)",
+      new(@"(?<!^[ \t]*#[^\r\n]*\r?\n)(?=^(?:[ \t]*#[^\r\n]*\r?\n)*[ \t]*(?:#[^\r\n]*)?#[ \t]*Script[ \t]+Name[ \t]*:[ \t]*[A-Za-z_])",
           System.Text.RegularExpressions.RegexOptions.IgnoreCase |
           System.Text.RegularExpressions.RegexOptions.Multiline |
           System.Text.RegularExpressions.RegexOptions.Compiled);
