@@ -493,7 +493,7 @@ namespace TalroTix.Python
 
             // Cross-platform script to get Python library path
             string[] librarySearchScripts = {
-                "import sysconfig, os, sys;lib=sysconfig.get_config_var('LDLIBRARY') or '';libdir=sysconfig.get_config_var('BINDIR') or sysconfig.get_config_var('LIBDIR') or '';if not lib: lib=f'python{sys.version_info.major}{sys.version_info.minor}.dll';print(os.path.join(libdir, lib) if libdir else lib)"
+                "import sysconfig, os, sys;lib=sysconfig.get_config_var('LDLIBRARY') or '';libdir=sysconfig.get_config_var('BINDIR') or sysconfig.get_config_var('LIBDIR') or '';lib=lib or f'python{sys.version_info.major}{sys.version_info.minor}.dll';print(os.path.join(libdir, lib) if libdir else lib)"
             };
 
             foreach (string exeName in possibleExecutables)
@@ -1596,12 +1596,14 @@ namespace TalroTix.Python
                     }
                 }
 
+                string? previousCode = null;
                 lock (_lock)
                 {
                     // Remove existing script if it exists
                     if (_pythonScripts.ContainsKey(scriptName))
                     {
                         Log.Information("Replacing existing Python script: {ScriptName}", scriptName);
+                        previousCode = _pythonScripts[scriptName];
 
                         if (_isInitialized)
                         {
@@ -1694,11 +1696,22 @@ namespace TalroTix.Python
                     }
                     catch (Exception ex)
                     {
-                        // Remove from memory and File since import failed
+                        // Remove from memory and File since import failed, restoring any replaced script
                         lock (_lock)
                         {
                             _pythonScripts.Remove(scriptName);
                             _scriptFunctions.Remove(scriptName);
+                            string failedPath = Path.Combine(_scriptsDirectory!, scriptName + ".py");
+                            if (previousCode != null)
+                            {
+                                _pythonScripts[scriptName] = previousCode;
+                                _scriptFunctions[scriptName] = ExtractFunctionNames(previousCode);
+                                File.WriteAllText(failedPath, previousCode);
+                            }
+                            else
+                            {
+                                TryDeleteFileSafe(failedPath);
+                            }
                             SavePythonScriptsToFile();
                         }
 
@@ -2906,11 +2919,11 @@ namespace TalroTix.Python
         // blank lines, so records are never split on anything else.
         //
         // The boundary requires a known comment name (so an ordinary code
-        // comment can never split on its own); anything before the first
-        // recognized header (e.g. a hand-written shebang) is not a record and
-        // is skipped by the caller.
+        // comment can never split on its own); comment lines directly above a
+        // header stay with its record, and anything else before the first
+        // recognized header is not a record and is skipped by the caller.
         private static readonly Regex ScriptRecordBoundary = new(
-            @"(?=^[ \t]*#[ \t]*Script[ \t]+Name[ \t]*:[ \t]*[A-Za-z_][A-Za-z0-9_]*[ \t]*\r?$)",
+            @"(?<!^[ \t]*#[^\r\n]*\r?\n)(?=^(?:[ \t]*#[^\r\n]*\r?\n)*[ \t]*(?:#[^\r\n]*)?#[ \t]*Script[ \t]+Name[ \t]*:[ \t]*[A-Za-z_])",
             RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
 
         private static void ParsePythonScriptsFromFile(string scriptsContent)
