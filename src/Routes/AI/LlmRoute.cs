@@ -281,8 +281,8 @@ namespace TalroTix.Routes.AI
         {
             payload = payload ?? "";
             var prompt = payload;
-            // "chat" turns history on only for a non-JSON payload. A JSON object without
-            // use_history sets it back to false.
+            // "chat" turns history on by default. A JSON object without use_history keeps
+            // that default.
             var useHistory = string.Equals(mappingName, "chat", StringComparison.OrdinalIgnoreCase);
             try
             {
@@ -294,7 +294,7 @@ namespace TalroTix.Routes.AI
                     prompt = data.GetValueOrDefault("prompt", payload)?.ToString() ?? payload;
                     // Both a boolean true and the string "true" in any case enable history. Any
                     // other value disables it.
-                    useHistory = data.GetValueOrDefault("use_history", false)
+                    useHistory = data.GetValueOrDefault("use_history", useHistory)
                                      ?.ToString()?.ToLowerInvariant() == "true";
                 }
             }
