@@ -48,7 +48,15 @@ namespace TalroTix.Routes.AI
                 return;
 
             _isRunning = true;
-            await ConnectToMcpServerAsync();
+            try
+            {
+                await ConnectToMcpServerAsync();
+            }
+            catch
+            {
+                _isRunning = false;
+                throw;
+            }
             await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, nameof(McpClientRoute), nameof(StartAsync),
                 $"MCP route '{Name}' started with {_availableTools.Count} available tools");
         }
@@ -80,6 +88,20 @@ namespace TalroTix.Routes.AI
                         "Error stopping MCP client task: " + ex.Message);
                 }
             }
+
+            try
+            {
+                if (_mcpClient is IAsyncDisposable asyncClient)
+                    await asyncClient.DisposeAsync();
+                else if (_mcpClient is IDisposable disposableClient)
+                    disposableClient.Dispose();
+            }
+            catch (Exception disposeEx)
+            {
+                await Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, nameof(McpClientRoute), nameof(StopAsync),
+                    "Error disposing MCP client: " + disposeEx.Message);
+            }
+            _mcpClient = null;
 
             _transport = null;
             _isConnected = false;
