@@ -43,7 +43,7 @@ public class McpClientRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableRou
     private readonly McpConfig config;
     private readonly Dictionary<string, DatabaseEvent> events = new();
     private readonly SemaphoreSlim refreshLock = new(1, 1);
-    private readonly CancellationTokenSource cancellationTokenSource = new();
+    private CancellationTokenSource cancellationTokenSource = new();
     private readonly Action<string, string, bool> publish;
     private readonly ConcurrentDictionary<string, ToolCapability> toolCapabilities = new();
 
@@ -96,10 +96,20 @@ public class McpClientRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableRou
         if (isRunning)
             return;
 
-        // This is set before connecting, so a failed connect still leaves the route marked
-        // running. A later StartAsync then returns at once; StopAsync must run first to reset it.
+        // This is set before connecting and cleared again when the connect fails, so a later
+        // StartAsync retries.
         isRunning = true;
-        await ConnectToMcpServerAsync();
+        if (cancellationTokenSource.IsCancellationRequested)
+            cancellationTokenSource = new CancellationTokenSource();
+        try
+        {
+            await ConnectToMcpServerAsync();
+        }
+        catch
+        {
+            isRunning = false;
+            throw;
+        }
         await LogEventAsync(Level.Information, Outcome.Success, nameof(McpClientRoute), nameof(StartAsync),
             $"MCP route '{Name}' started with {tools.Count} available tools");
     }
@@ -111,9 +121,8 @@ public class McpClientRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableRou
 
         isRunning = false;
         // Cancelling first aborts an in-flight tool listing or tool call. Their cancellation
-        // handlers then leave state alone instead of reporting errors. The token source is never
-        // recreated, so once this route is stopped, a later start creates its client and lists
-        // tools with an already-cancelled token.
+        // handlers then leave state alone instead of reporting errors. A later start replaces the
+        // cancelled token source with a fresh one.
         cancellationTokenSource.Cancel();
 
         try
@@ -541,6 +550,9 @@ public class McpClientRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableRou
         try
         {
             var resultJson = await ExecuteToolAsync(targetName, arguments);
+            var envelopeError = EnvelopeError(resultJson);
+            if (envelopeError != null)
+                throw new InvalidOperationException(envelopeError);
             var destination = AiTriggerSupport.DestinationTopic(events, mappingName);
             if (destination != null)
                 StationRuntime.SendPublishOfTopic(destination, resultJson ?? "", nameof(McpClientRoute));
@@ -559,6 +571,25 @@ public class McpClientRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableRou
             if (evt != null)
                 RouteEventController.TryRunOnErrorHandler(Name, mappingName, evt, ex, evt.SourceTopic);
         }
+    }
+
+    /// <summary>
+    /// Returns the error text of a result envelope whose success flag is false, or null otherwise.
+    /// </summary>
+    private static string? EnvelopeError(string? json)
+    {
+        if (string.IsNullOrEmpty(json))
+            return null;
+        try
+        {
+            if (JsonNode.Parse(json) is JsonObject node && node["success"] is JsonValue flag
+                && flag.TryGetValue<bool>(out var ok) && !ok)
+                return node["error"]?.ToString() ?? "the tool reported an error";
+        }
+        catch (System.Text.Json.JsonException)
+        {
+        }
+        return null;
     }
 
     /// <summary>

@@ -51,4 +51,38 @@ public class McpRouteTests
             await host.StopAsync();
         }
     }
+
+    /// <summary>An MCP route stopped and started again reconnects and still calls a tool.</summary>
+    [Fact]
+    public async Task McpRoute_StoppedAndStartedAgain_StillCallsATool()
+    {
+        var config = new McpConfiguration { Enabled = true, Port = BrokerProcess.FreePort(), BindIP = "127.0.0.1" };
+        var host = new McpServerHost(config);
+        McpTokenStore.Load();
+        await host.StartAsync();
+        try
+        {
+            var token = Regex.Match(McpTokenCommands.CreateTokenCommand("root p5-mcp-restart").Message, @"cfx_mcp_[A-Za-z0-9_\-]+").Value;
+            var added = RouteHandler.AddRoute($"""
+                DEFINE ROUTE P5McpRestart WITH TYPE MCP
+                    ADD MCP_CONFIG
+                        WITH SERVER_URL "http://127.0.0.1:{config.Port}/mcp"
+                        WITH SERVER_HEADER "Authorization" "Bearer {token}"
+                """);
+            Assert.True(added.Success, added.Message + " " + string.Join(" | ", added.Errors));
+            var route = Assert.IsType<McpClientRoute>(TalroTix.Routes.AI.McpToolCatalog.Find("P5McpRestart"));
+
+            await route.StopAsync();
+            await route.StartAsync();
+
+            var call = await route.CallToolAsync("get_broker_info", new Dictionary<string, object>(), CancellationToken.None);
+            _out.WriteLine(call.Json);
+            Assert.True(call.Success, call.Json);
+        }
+        finally
+        {
+            RouteHandler.RemoveRoute("P5McpRestart");
+            await host.StopAsync();
+        }
+    }
 }
