@@ -227,7 +227,7 @@ public sealed class OutboundAuthOptions
     public IEnumerable<string> SecretValues()
     {
         foreach (var value in new[] { ApiKey, BearerToken, Password, ClientSecret, RefreshToken,
-            AwsSecretAccessKey, AwsSessionToken, ClientAssertionKey })
+            AwsSecretAccessKey, AwsSessionToken, ClientAssertionKey, ServiceAccountJson })
         {
             if (!string.IsNullOrEmpty(value)) yield return value;
         }
