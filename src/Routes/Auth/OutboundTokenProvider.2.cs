@@ -162,10 +162,13 @@ public sealed class OutboundTokenProvider : IDisposable
 
         // The extra headers are written from the list the most recent login filled, so they always
         // match that login's response.
-        foreach (var (name, value) in _extraAuthHeaders)
+        lock (_extraAuthHeaders)
         {
-            request.Headers.Remove(name);
-            request.Headers.TryAddWithoutValidation(name, value);
+            foreach (var (name, value) in _extraAuthHeaders)
+            {
+                request.Headers.Remove(name);
+                request.Headers.TryAddWithoutValidation(name, value);
+            }
         }
     }
 
@@ -268,8 +271,11 @@ public sealed class OutboundTokenProvider : IDisposable
                 if (!string.IsNullOrEmpty(_cachedToken))
                     AddMetadata(metadata, _options.LoginTokenHeader.ToLowerInvariant(),
                         _options.LoginTokenPrefix + _cachedToken);
-                foreach (var (name, value) in _extraAuthHeaders)
-                    AddMetadata(metadata, name.ToLowerInvariant(), value);
+                lock (_extraAuthHeaders)
+                {
+                    foreach (var (name, value) in _extraAuthHeaders)
+                        AddMetadata(metadata, name.ToLowerInvariant(), value);
+                }
                 return;
         }
 
@@ -469,22 +475,26 @@ public sealed class OutboundTokenProvider : IDisposable
 
         // Cleared before extraction so a failed login leaves no headers from the previous login
         // behind.
-        _extraAuthHeaders.Clear();
-        var token = ExtractToken(_options.TokenPath, body, response);
-        if (!string.IsNullOrWhiteSpace(_options.TokenHeaders))
+        string token;
+        lock (_extraAuthHeaders)
         {
-            // Entry format is name=path, with path using the same syntax as TOKEN_PATH. Entries
-            // with no name or no path are skipped.
-            foreach (var part in _options.TokenHeaders.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            _extraAuthHeaders.Clear();
+            token = ExtractToken(_options.TokenPath, body, response);
+            if (!string.IsNullOrWhiteSpace(_options.TokenHeaders))
             {
-                int eq = part.IndexOf('=');
-                if (eq <= 0)
-                    continue;
-                var name = part[..eq].Trim();
-                var path = part[(eq + 1)..].Trim();
-                if (name.Length == 0 || path.Length == 0)
-                    continue;
-                _extraAuthHeaders.Add((name, ExtractToken(path, body, response)));
+                // Entry format is name=path, with path using the same syntax as TOKEN_PATH. Entries
+                // with no name or no path are skipped.
+                foreach (var part in _options.TokenHeaders.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                {
+                    int eq = part.IndexOf('=');
+                    if (eq <= 0)
+                        continue;
+                    var name = part[..eq].Trim();
+                    var path = part[(eq + 1)..].Trim();
+                    if (name.Length == 0 || path.Length == 0)
+                        continue;
+                    _extraAuthHeaders.Add((name, ExtractToken(path, body, response)));
+                }
             }
         }
         // Login responses have no standard expiry field, so the lifetime comes from
