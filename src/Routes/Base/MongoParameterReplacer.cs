@@ -159,7 +159,7 @@ namespace TalroTix.Routes.Base
             if (value != null && value.Type == JTokenType.String)
             {
                 string text = (string)value;
-                return inString ? EscapeStringContent(text) : PlaceUnquoted(text);
+                return inString ? EscapeStringContent(text) : JsonConvert.ToString(text);
             }
 
             // Objects, arrays, numbers, booleans and null are written as compact JSON. Inside a
