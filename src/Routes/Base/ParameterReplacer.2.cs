@@ -736,9 +736,10 @@ namespace TalroTix.Routes.Base
             return regex.Replace(query, match =>
             {
                 string format = match.Groups[1].Value;
+                string baseFormat = format.EndsWith(UrlModifier, StringComparison.Ordinal) ? format[..^UrlModifier.Length] : format;
 
                 // Handle standard timestamp formats
-                if (format == "utc" || format == "unix" || format == "unix_ms" || format == "iso")
+                if (baseFormat == "utc" || baseFormat == "unix" || baseFormat == "unix_ms" || baseFormat == "iso")
                 {
                     // These are already handled by the standard parameter replacement
                     return match.Value;
