@@ -126,7 +126,9 @@ namespace TalroTix.Routes.Base
                 JTokenType.Float => token.Value<double>().ToString(CultureInfo.InvariantCulture),
                 JTokenType.Boolean => token.ToString().ToLowerInvariant(),
                 JTokenType.Null => "",
-                JTokenType.Date => token.ToObject<DateTime>().ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
+                JTokenType.Date => (token.ToObject<DateTime>() is var date && date.Kind == DateTimeKind.Unspecified
+                        ? DateTime.SpecifyKind(date, DateTimeKind.Utc)
+                        : date.ToUniversalTime()).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
                 JTokenType.Object or JTokenType.Array => token.ToString(Formatting.None),
                 _ => token.ToString()
             };
@@ -713,7 +715,7 @@ namespace TalroTix.Routes.Base
                 // Validate the JSON to catch errors early
                 try
                 {
-                    var testResult = JsonConvert.DeserializeObject<JObject>(resultStr);
+                    var testResult = JsonConvert.DeserializeObject<JToken>(resultStr);
                     return resultStr;
                 }
                 catch (JsonReaderException jsonEx)

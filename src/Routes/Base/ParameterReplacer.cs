@@ -154,7 +154,9 @@ namespace TalroTix.Routes.Base
                 JTokenType.Float => token.Value<double>().ToString(CultureInfo.InvariantCulture),
                 JTokenType.Boolean => token.ToString().ToLowerInvariant(), // JSON true/false (not capital-T for InfluxDB bool fields)
                 JTokenType.Null => "",
-                JTokenType.Date => token.ToObject<DateTime>().ToUniversalTime()
+                JTokenType.Date => (token.ToObject<DateTime>() is var date && date.Kind == DateTimeKind.Unspecified
+                        ? DateTime.SpecifyKind(date, DateTimeKind.Utc)
+                        : date.ToUniversalTime())
                     .ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture), // ISO / Unix-parsed dates (e.g. Timestamp field)
                 _ => token.Type == JTokenType.Object || token.Type == JTokenType.Array
                     ? token.ToString(Newtonsoft.Json.Formatting.None)
@@ -825,7 +827,7 @@ namespace TalroTix.Routes.Base
                 // Validate the JSON
                 try
                 {
-                    Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(transformedJson);
+                    Newtonsoft.Json.JsonConvert.DeserializeObject<JToken>(transformedJson);
                     return transformedJson;
                 }
                 catch (JsonReaderException jsonEx)
@@ -856,9 +858,10 @@ namespace TalroTix.Routes.Base
             return timestampRegex.Replace(query, match =>
             {
                 var format = match.Groups[1].Value;
+                var baseFormat = format.EndsWith(UrlModifier, StringComparison.Ordinal) ? format[..^UrlModifier.Length] : format;
                 
                 // Handle standard formats
-                if (format == "utc" || format == "unix" || format == "unix_ms" || format == "iso")
+                if (baseFormat == "utc" || baseFormat == "unix" || baseFormat == "unix_ms" || baseFormat == "iso")
                 {
                     return match.Value; // Let standard timestamp handling take care of it
                 }
