@@ -272,8 +272,7 @@ public sealed class RouteStatus
         // Build JSON for dashboard display
         var sb = new StringBuilder(512);
         sb.Append('{');
-        // Values are appended without JSON escaping, so a quote or backslash in a name or message
-        // produces invalid JSON.
+        // Values are JSON-escaped, so a quote or backslash in a name or message stays valid JSON.
         AppendJsonString(sb, "name", routeName, first: true);
         if (routeType != null) AppendJsonString(sb, "type", routeType);
         AppendJsonString(sb, "connection", ConnectionState.ToString());
@@ -387,7 +386,8 @@ public sealed class RouteStatus
     private static void AppendJsonString(StringBuilder sb, string key, string value, bool first = false)
     {
         if (!first) sb.Append(',');
-        sb.Append('"').Append(key).Append("\":\"").Append(value).Append('"');
+        sb.Append('"').Append(key).Append("\":\"")
+            .Append(System.Text.Json.JsonEncodedText.Encode(value ?? string.Empty).ToString()).Append('"');
     }
 
     private static void AppendJsonLong(StringBuilder sb, string key, long value, bool first = false)
