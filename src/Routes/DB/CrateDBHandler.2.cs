@@ -98,7 +98,7 @@ public class CrateDBHandler : IStorableRoute, IEventBasedRoute, IMonitoredRoute
             return;
         }
 
-        CrateDbStoreAsync(tableName, payload, fields).Wait();
+        StoreAsync(tableName, payload, fields).Wait();
     }
 
     public async Task StoreAsync(string tableName, string payload, Dictionary<string, LOT.ModelProvider.ModelField>? fields = null)
