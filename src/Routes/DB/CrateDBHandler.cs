@@ -83,9 +83,9 @@ namespace TalroTix.Routes.DB
 
             if (config.UseSsl)
             {
-                // With certificate trust enabled, SSL is required; otherwise it is only preferred
-                // and a plain connection is accepted.
-                builder.SslMode = config.TrustServerCertificate ? SslMode.Require : SslMode.Prefer;
+                // With certificate trust enabled, SSL is required; otherwise SSL is required
+                // and the server certificate and host name are verified.
+                builder.SslMode = config.TrustServerCertificate ? SslMode.Require : SslMode.VerifyFull;
                 builder["Trust Server Certificate"] = config.TrustServerCertificate;
             }
             else
@@ -289,8 +289,9 @@ namespace TalroTix.Routes.DB
         {
             // The agent timeout is the smaller of the command timeout and the caller's deadline,
             // but never below one second. Example: command timeout 30 and a 0.4 s deadline gives 1
-            // s. A command timeout of 0 gives 1 s too.
-            double seconds = Math.Max(1d, Math.Min(Config.CommandTimeout, deadline.TotalSeconds));
+            // s. A command timeout of 0 is unbounded, so the caller's deadline alone applies.
+            double limit = Config.CommandTimeout == 0 ? deadline.TotalSeconds : Math.Min(Config.CommandTimeout, deadline.TotalSeconds);
+            double seconds = Math.Max(1d, limit);
             return TimeSpan.FromSeconds(seconds);
         }
 
@@ -332,7 +333,7 @@ namespace TalroTix.Routes.DB
 
             // The synchronous entry point blocks on the async store, so failures inside it are
             // logged and recorded rather than thrown.
-            CrateDbStoreAsync(tableName, payload, fields).Wait();
+            StoreAsync(tableName, payload, fields).Wait();
         }
 
         public async Task StoreAsync(string tableName, string payload, Dictionary<string, ModelField> fields = null)

@@ -288,7 +288,7 @@ namespace TalroTix.Routes.DB
 
             if (config.UseSsl)
             {
-                builder.SslMode = config.TrustServerCertificate ? SslMode.Require : SslMode.Prefer;
+                builder.SslMode = config.TrustServerCertificate ? SslMode.Require : SslMode.VerifyFull;
                 builder["Trust Server Certificate"] = config.TrustServerCertificate;
             }
             else
@@ -846,7 +846,7 @@ namespace TalroTix.Routes.DB
         /// statement; the runner's cancellation is a backstop behind it.
         /// </summary>
         private TimeSpan AgentTimeout(TimeSpan deadline)
-            => TimeSpan.FromSeconds(Math.Max(1, Math.Min(_config.CommandTimeout, deadline.TotalSeconds)));
+            => TimeSpan.FromSeconds(Math.Max(1, _config.CommandTimeout == 0 ? deadline.TotalSeconds : Math.Min(_config.CommandTimeout, deadline.TotalSeconds)));
 
         private DbConnection CreateAgentConnection()
         {
