@@ -179,8 +179,9 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
         // Flatten model fields and JSON data to handle nested structures
         var flattenedFields = fields != null && fields.Any() ? FlattenModelFields(fields) : null;
         var flattenedData = FlattenJObject(data);
-        // Headers come from the model fields when given, otherwise from the flattened record;
-        // every row is written in this header order, and keys not in the header are dropped.
+        // For a new file, headers come from the model fields when given, otherwise from the
+        // flattened record; an existing file keeps its header line. Every row is written in this
+        // header order, and keys not in the header are dropped.
         List<string> headers = flattenedFields?.Keys.ToList() ?? flattenedData.Keys.ToList();
 
         // Get or create file lock
@@ -193,7 +194,15 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
             // Add headers if file is new or empty
             if (!File.Exists(filePath) || new FileInfo(filePath).Length == 0)
             {
+                if (_config.IncludeTimestamp && !headers.Any(h => h.Equals("timestamp", StringComparison.OrdinalIgnoreCase)))
+                {
+                    headers.Add("timestamp");
+                }
                 csvLine.AppendLine(string.Join(_config.CsvDelimiter, headers));
+            }
+            else
+            {
+                headers = File.ReadLines(filePath).First().Split(_config.CsvDelimiter).ToList();
             }
 
             // Add timestamp if configured and not already present in fields
@@ -583,21 +592,6 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
             result = ApplySort(result, query["sort"]);
         }
 
-        // Apply limit
-        if (query.ContainsKey("limit") && query["limit"].Type == JTokenType.Integer)
-        {
-            int limit = query["limit"].Value<int>();
-            if (limit > 0 && result.Count > limit)
-            {
-                JArray limited = new JArray();
-                for (int i = 0; i < limit; i++)
-                {
-                    limited.Add(result[i]);
-                }
-                result = limited;
-            }
-        }
-
         // Apply skip
         if (query.ContainsKey("skip") && query["skip"].Type == JTokenType.Integer)
         {
@@ -612,6 +606,21 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                     skipped.Add(result[i]);
                 }
                 result = skipped;
+            }
+        }
+
+        // Apply limit
+        if (query.ContainsKey("limit") && query["limit"].Type == JTokenType.Integer)
+        {
+            int limit = query["limit"].Value<int>();
+            if (limit > 0 && result.Count > limit)
+            {
+                JArray limited = new JArray();
+                for (int i = 0; i < limit; i++)
+                {
+                    limited.Add(result[i]);
+                }
+                result = limited;
             }
         }
 
@@ -970,9 +979,9 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
         }
 
         // If the value contains the delimiter or quotes, we need to escape it
-        string strValue = value.ToString(Formatting.None);
+        string strValue = value.Type == JTokenType.String ? value.ToString() : value.ToString(Formatting.None);
         // Values are quoted when they hold the delimiter, a quote or a newline. Example: a"b
-        // becomes "a""b"; string tokens keep their JSON quotes from Formatting.None.
+        // becomes "a""b"; string tokens are written without their JSON quotes.
         if (strValue.Contains(_config.CsvDelimiter) || strValue.Contains("\"") || strValue.Contains("\n"))
         {
             // Escape quotes by doubling them and wrap the entire value in quotes
@@ -1220,9 +1229,18 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 {
                     // Due time is zero, so the first run happens immediately on start, then every
                     // scheduleSeconds. The callback is async void through the lambda, so an
-                    // exception from the event is not observed by the timer.
+                    // exception from the event is caught here; ExecuteEventAsync logs it.
                     var timer = new System.Threading.Timer(
-                        async _ => await ExecuteEventAsync(eventName),
+                        async _ =>
+                        {
+                            try
+                            {
+                                await ExecuteEventAsync(eventName);
+                            }
+                            catch (Exception)
+                            {
+                            }
+                        },
                         null,
                         TimeSpan.Zero,
                         TimeSpan.FromSeconds(scheduleSeconds)
