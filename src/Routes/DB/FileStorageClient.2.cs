@@ -288,8 +288,8 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                     }
                     catch (JsonReaderException)
                     {
-                        // If file doesn't contain valid JSON array, start fresh
-                        jsonArray = new JArray();
+                        // A single stored object is kept as the first row; unparsable content throws
+                        jsonArray = new JArray { JObject.Parse(existingContent) };
                     }
                 }
             }

@@ -290,9 +290,10 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                     {
                         jsonArray = JArray.Parse(existingContent); // Parse the existing content as a JSON array
                     }
-                    catch (JsonReaderException) // Existing content is corrupted or empty
+                    catch (JsonReaderException) // Existing content is not an array
                     {
-                        // Existing content is corrupted or empty, start with empty array
+                        // A single stored object is kept as the first row; unparsable content throws
+                        jsonArray = new JArray { JObject.Parse(existingContent) };
                     }
                 }
             }
@@ -600,6 +601,23 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
             result = ApplySort(result, query["sort"]); // Apply sorting to the data
         }
         
+        // Apply skip if defined (for pagination)
+        if (query.ContainsKey("skip") && query["skip"].Type == JTokenType.Integer)
+        {
+            var skip = query["skip"].Value<int>(); // Get the skip value
+            // A skip equal to or greater than the row count empties the result. For example,
+            // skip 10 over 10 rows returns no rows.
+            if (skip > 0)
+            {
+                var skippedResult = new JArray(); // Create a new array with the skipped results
+                for (int i = skip; i < result.Count; i++)
+                {
+                    skippedResult.Add(result[i]); // Add the item to the skipped results
+                }
+                result = skippedResult; // Update the result with the skipped results
+            }
+        }
+        
         // Apply limit if defined
         if (query.ContainsKey("limit") && query["limit"].Type == JTokenType.Integer)
         {
@@ -612,23 +630,6 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                     limitedResult.Add(result[i]); // Add the item to the limited results
                 }
                 result = limitedResult; // Update the result with the limited results
-            }
-        }
-        
-        // Apply skip if defined (for pagination)
-        if (query.ContainsKey("skip") && query["skip"].Type == JTokenType.Integer)
-        {
-            var skip = query["skip"].Value<int>(); // Get the skip value
-            // A skip equal to or greater than the row count leaves the result unchanged instead of
-            // emptying it. For example, skip 10 over 10 rows still returns all 10.
-            if (skip > 0 && skip < result.Count)
-            {
-                var skippedResult = new JArray(); // Create a new array with the skipped results
-                for (int i = skip; i < result.Count; i++)
-                {
-                    skippedResult.Add(result[i]); // Add the item to the skipped results
-                }
-                result = skippedResult; // Update the result with the skipped results
             }
         }
         
@@ -1402,7 +1403,7 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
         if (isStoreOperation)
         {
             // This is a store operation
-            return await ExecuteStoreOperationAsync(query);
+            return await ExecuteStoreOperationAsync(queryObj?.ToString(Formatting.None) ?? query);
         }
         else
         {

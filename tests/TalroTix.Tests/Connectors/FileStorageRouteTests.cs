@@ -60,4 +60,30 @@ public class FileStorageRouteTests
             RouteHandler.RemoveRoute(name);
         }
     }
+
+    [Fact]
+    public async Task FileStorageRoute_AppendsToAJsonFileHoldingOneObject_KeepingIt()
+    {
+        const string name = "P5FilesOneObject", dir = "p5filesoneobject";
+        var path = Path.Combine(_broker.DataPath, "storage", dir, "readings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "{\"machine\":\"m0\",\"temp\":1}");
+        var added = RouteHandler.AddRoute(Route(name, "JSON", dir));
+        try
+        {
+            Assert.True(added.Success, added.Message + " " + string.Join(" | ", added.Errors));
+            await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+            await client.PublishAsync($"p5/{dir}/in", "{\"machine\":\"m1\",\"temp\":2}");
+
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (DateTime.UtcNow < until && !File.ReadAllText(path).Contains("m1"))
+                await Task.Delay(50);
+            var rows = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(path));
+            Assert.Equal(new[] { "m0", "m1" }, rows.Select(r => (string?)r["machine"]));
+        }
+        finally
+        {
+            RouteHandler.RemoveRoute(name);
+        }
+    }
 }
