@@ -10,6 +10,7 @@ using TalroTix.Routes.Base;
 using TalroTix.Routes.DB;
 using TalroTix.Station;
 using MongoDB.Bson;
+using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using Newtonsoft.Json;
@@ -128,7 +129,7 @@ namespace TalroTix.Routes.DB
                 var document = BsonDocument.Parse(payload);
 
                 // No need to add timestamp if it's already in fields
-                bool hasTimestamp = fields != null && fields.Any(f => f.Key.Equals("timestamp", StringComparison.OrdinalIgnoreCase));
+                bool hasTimestamp = document.Contains("timestamp") || (fields != null && fields.Any(f => f.Key.Equals("timestamp", StringComparison.OrdinalIgnoreCase)));
                 if (!hasTimestamp)
                 {
                     document.Add("timestamp", DateTime.UtcNow);
@@ -421,9 +422,9 @@ namespace TalroTix.Routes.DB
                 var resultsArray = new JArray();
                 foreach (var doc in results)
                 {
-                    // ToJson writes the driver's shell-style JSON. Values such as ObjectId or
-                    // dates may not be valid JSON for this parse, and that failure returns "[]".
-                    resultsArray.Add(JsonConvert.DeserializeObject<JObject>(doc.ToJson()));
+                    // ToJson writes relaxed extended JSON, so values such as ObjectId or
+                    // dates stay valid JSON for this parse.
+                    resultsArray.Add(JsonConvert.DeserializeObject<JObject>(doc.ToJson(new JsonWriterSettings { OutputMode = JsonOutputMode.RelaxedExtendedJson })));
                 }
 
                 return JsonConvert.SerializeObject(resultsArray);
