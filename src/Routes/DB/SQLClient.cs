@@ -26,7 +26,7 @@ namespace TalroTix.Routes.DB
         private readonly SQLConfig _config;
         private readonly Dictionary<string, DatabaseEvent> _events = new Dictionary<string, DatabaseEvent>();
         private readonly Dictionary<string, Timer> _scheduledTimers = new Dictionary<string, Timer>();
-        private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+        private CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
         public RouteStatus Status { get; } = new RouteStatus(20);
 
         public string Name { get; }
@@ -40,7 +40,7 @@ namespace TalroTix.Routes.DB
         private bool _isRunning;
 
         // Optional caps on in-flight event-triggered writes (SQLClient) — not a pool size.
-        private readonly SqlWriteGate _writeGate;
+        private SqlWriteGate _writeGate;
 
         /// <summary>
         /// Test-support: number of mirror writes shed by an active
@@ -831,6 +831,9 @@ namespace TalroTix.Routes.DB
 
         public async Task<AgentQueryResult> DescribeSchemaAsync(TimeSpan timeout, CancellationToken cancellationToken)
         {
+            if (AgentQueries == AgentQueryAccess.Off)
+                return AgentQueryResult.Refused("out_of_scope",
+                    $"Connector '{Name}' does not allow agent queries.");
             var result = await AgentQueryRunner.RunAsync(
                 CreateAgentConnection, Dialect, AgentQueryRunner.HasReadOnlyTransactions(Dialect, isCrateDb: false),
                 AgentQueryRunner.SchemaQuery(Dialect, isCrateDb: false), ReconnectProbeIntervalMs,
@@ -1378,9 +1381,10 @@ namespace TalroTix.Routes.DB
             }
 
             var entered = true;
-            if (_writeGate != null)
+            var writeGate = _writeGate;
+            if (writeGate != null)
             {
-                entered = await _writeGate.TryEnterAsync(_cancellationTokenSource.Token).ConfigureAwait(false);
+                entered = await writeGate.TryEnterAsync(_cancellationTokenSource.Token).ConfigureAwait(false);
                 if (!entered)
                     return;
             }
@@ -1428,8 +1432,8 @@ namespace TalroTix.Routes.DB
             }
             finally
             {
-                if (entered && _writeGate != null)
-                    _writeGate.Exit();
+                if (entered && writeGate != null)
+                    writeGate.Exit();
             }
         }
 
@@ -1513,6 +1517,11 @@ namespace TalroTix.Routes.DB
 
             _isRunning = true;
             Status.RecordConnected();
+            if (_cancellationTokenSource.IsCancellationRequested)
+            {
+                _cancellationTokenSource = new CancellationTokenSource();
+                _writeGate = CreateWriteGate(_config, Name);
+            }
             _cancellationTokenSource.CancelAfter(Timeout.Infinite);
             
             await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "SQLClient", "Start", $"Started event-based SQL route '{Name}' with {_events.Count} events");
