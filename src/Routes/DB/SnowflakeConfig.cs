@@ -143,7 +143,7 @@ namespace TalroTix.Routes.DB
             {
                 Status.RecordError(ex);
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "SnowflakeClient", "QueryAsync", $"Error querying Snowflake for route '{Name}': {ex.Message}");
-                return "[]";
+                throw;
             }
         }
 
