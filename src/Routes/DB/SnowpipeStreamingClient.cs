@@ -955,10 +955,11 @@ namespace TalroTix.Routes.DB
         }
 
         /// <summary>
-        /// Batches are keyed case-insensitively, with surrounding whitespace trimmed. Quoted names
-        /// that differ only in case therefore share a batch.
+        /// Batches are keyed by each name part under Snowflake identifier rules: unquoted parts are
+        /// upper-cased, while quoted parts keep their case, so quoted names that differ only in case
+        /// get separate batches.
         /// </summary>
-        private static string TargetKey(string table) => table.Trim().ToUpperInvariant();
+        private static string TargetKey(string table) => string.Join(".", table.Split('.').Select(Identifier));
 
         private static string Required(Dictionary<string, string> cs, string key)
         {
