@@ -210,7 +210,8 @@ namespace TalroTix.Routes.DB
                 }
 
                 string resultJson = null;
-                if (query.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
+                if (System.Text.RegularExpressions.Regex.IsMatch(query, @"^\s*(?:(?:--|//)[^\n]*(?:\n|$)\s*|/\*.*?(?:\*/|$)\s*)*(?:SELECT|WITH|SHOW)",
+                        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline))
                 {
                     var result = await QueryAsync(query);
                     resultJson = result;

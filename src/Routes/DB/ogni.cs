@@ -709,9 +709,9 @@ namespace TalroTix.Routes.DB
 
                 string resultJson = null;
 
-                // Only statements starting with SELECT return rows. Any other statement, including
-                // WITH or SHOW, runs as a non-query and publishes {"success":true}.
-                if (query.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
+                // Statements starting with SELECT, WITH or SHOW (after any leading comments) return
+                // rows. Any other statement runs as a non-query and publishes {"success":true}.
+                if (ReturnsRows(query))
                 {
                     resultJson = await QueryAsync(query);
                 }
@@ -752,6 +752,31 @@ namespace TalroTix.Routes.DB
                     $"Failed to execute event '{eventName}' in route '{Name}': {ex.Message}");
                 throw;
             }
+        }
+
+        private static bool ReturnsRows(string query)
+        {
+            string text = query.TrimStart();
+            while (true)
+            {
+                if (text.StartsWith("--", StringComparison.Ordinal) || text.StartsWith("//", StringComparison.Ordinal))
+                {
+                    int end = text.IndexOf('\n');
+                    text = end < 0 ? string.Empty : text.Substring(end + 1).TrimStart();
+                }
+                else if (text.StartsWith("/*", StringComparison.Ordinal))
+                {
+                    int end = text.IndexOf("*/", 2, StringComparison.Ordinal);
+                    text = end < 0 ? string.Empty : text.Substring(end + 2).TrimStart();
+                }
+                else
+                {
+                    break;
+                }
+            }
+
+            return new[] { "SELECT", "WITH", "SHOW" }
+                .Any(k => text.StartsWith(k, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerable<DatabaseEvent> GetEvents() => _events.Values;
