@@ -145,7 +145,7 @@ internal sealed class SecretScrubber
             if (settings.TryGetValue("USERNAME", out var username) &&
                 settings.TryGetValue("PASSWORD", out var password) &&
                 !string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
-                Add(OutboundAuthOptions.BasicCredential(username, password));
+                Add(OutboundAuthOptions.BasicCredential(RouteHandler.ResolveConfigValue(username), RouteHandler.ResolveConfigValue(password)));
 
             // A header set by value carries its credential inline. Only credential-shaped
             // names qualify; an unreadable list is skipped.
