@@ -584,7 +584,7 @@ private async Task EncodeBarcode(string payload, DatabaseEvent dbEvent)
             
             // Calculate safe drawing area
             double maxWidth = encodeData.PdfOptions.PageWidth - (encodeData.PdfOptions.XPosition * 2);
-            double maxHeight = encodeData.PdfOptions.PageHeight - (encodeData.PdfOptions.YPosition * 2);
+            double maxHeight = encodeData.PdfOptions.PageHeight - encodeData.PdfOptions.YPosition;
             
             // Calculate scaled dimensions while maintaining aspect ratio
             double imageWidth = ximage.PixelWidth;
