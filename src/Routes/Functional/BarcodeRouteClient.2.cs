@@ -203,6 +203,7 @@ namespace TalroTix.Routes.Functional
                     int newHeight = (int)((float)image.Height / image.Width * newWidth);
                     imageToAnalyze = new Bitmap(image, new Size(newWidth, newHeight));
                 }
+                using Image? resizedImage = imageToAnalyze != image ? imageToAnalyze : null;
                 
                 var reader = new BarcodeReader<Bitmap>(bitmap => new BitmapLuminanceSource(bitmap))
                 {
@@ -465,8 +466,8 @@ private async Task EncodeBarcode(string payload, DatabaseEvent dbEvent)
                     pdfOptions.PageHeight = float.TryParse(pdfObj["page_height"]?.ToString(), out var ph) ? ph : 842f;
                     pdfOptions.XPosition = float.TryParse(pdfObj["x_position"]?.ToString(), out var x) ? x : 50f;
                     pdfOptions.YPosition = float.TryParse(pdfObj["y_position"]?.ToString(), out var y) ? y : 750f;
-                    pdfOptions.IncludeText = pdfObj["include_text"]?.ToString().ToLower() == "true";
-                    pdfOptions.TextBelow = pdfObj["text_below"]?.ToString().ToLower() == "true";
+                    pdfOptions.IncludeText = (pdfObj["include_text"]?.ToString().ToLower() ?? "true") == "true";
+                    pdfOptions.TextBelow = (pdfObj["text_below"]?.ToString().ToLower() ?? "true") == "true";
                     pdfOptions.FontSize = float.TryParse(pdfObj["font_size"]?.ToString(), out var fs) ? fs : 12f;
                 }
             }

@@ -208,6 +208,7 @@ public class BarcodeRouteClient : IEventBasedRoute, IMonitoredRoute, ITriggerabl
                 var newHeight = (int)((float)image.Height / image.Width * maxWidth);
                 processImage = new Bitmap(image, new Size(maxWidth, newHeight));
             }
+            using Image? resizedImage = processImage != image ? processImage : null;
 
             var barcodeReader = new BarcodeReader<Bitmap>(
                 bitmap => new BitmapLuminanceSource(bitmap))
@@ -489,8 +490,8 @@ public class BarcodeRouteClient : IEventBasedRoute, IMonitoredRoute, ITriggerabl
                 options.PageHeight   = ReadPdfFloat(pdfOptionsJObject["page_height"], 842f);
                 options.XPosition    = ReadPdfFloat(pdfOptionsJObject["x_position"],  50f);
                 options.YPosition    = ReadPdfFloat(pdfOptionsJObject["y_position"],  750f);
-                options.IncludeText  = pdfOptionsJObject["include_text"]?.ToString().ToLower() == "true";
-                options.TextBelow    = pdfOptionsJObject["text_below"]?.ToString().ToLower()   == "true";
+                options.IncludeText  = (pdfOptionsJObject["include_text"]?.ToString().ToLower() ?? "true") == "true";
+                options.TextBelow    = (pdfOptionsJObject["text_below"]?.ToString().ToLower()   ?? "true") == "true";
                 options.FontSize     = ReadPdfFloat(pdfOptionsJObject["font_size"],   12f);
             }
         }
@@ -643,7 +644,7 @@ public class BarcodeRouteClient : IEventBasedRoute, IMonitoredRoute, ITriggerabl
         
         // --- Calculate Size (page minus margins + auto scale) ---
         double availableWidth = encodeData.PdfOptions.PageWidth - (encodeData.PdfOptions.XPosition * 2);
-        double availableHeight = encodeData.PdfOptions.PageHeight - (encodeData.PdfOptions.YPosition * 2);
+        double availableHeight = encodeData.PdfOptions.PageHeight - encodeData.PdfOptions.YPosition;
         
         double origWidth = xImage.PixelWidth;
         double origHeight = xImage.PixelHeight;
