@@ -437,8 +437,8 @@ namespace TalroTix.Routes.OT
                     var symbolsLoaded = false;
                     try
                     {
-                        // Try both standard index groups for symbol upload info
-                        uint[] indexGroupsToTry = { 0xF00B, 0xF008 }; // Try 0xF00B first, then 0xF008
+                        // Read symbol upload info from the standard upload-info index group
+                        uint[] indexGroupsToTry = { 0xF00C }; // Upload info: symbol count, then symbol table size
 
                         // Index groups are tried in order and each buffer size in turn; the first
                         // pair giving plausible counts and a non-empty data read ends both loops.
@@ -473,7 +473,7 @@ namespace TalroTix.Routes.OT
                                         {
                                             Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, GetLogName(), "GetSymbolsAsync", $"Valid symbol info found! Reading {symbolSize} bytes of symbol data...");
                                             var symbolData = new byte[symbolSize];
-                                            bytesRead = client.Read(0xF00C, 0, symbolData);
+                                            bytesRead = client.Read(0xF00B, 0, symbolData);
 
                                             Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, GetLogName(), "GetSymbolsAsync", $"Symbol data read: {bytesRead} bytes");
 
