@@ -73,10 +73,14 @@ namespace TalroTix.Routes.OT
                 case OTDataType.CHAR: return 1;
                 case OTDataType.INT16:
                 case OTDataType.UINT16:
+                case OTDataType.WCHAR:
                 case OTDataType.WORD: return 2;
                 case OTDataType.INT32:
                 case OTDataType.UINT32:
                 case OTDataType.FLOAT:
+                case OTDataType.TIME:
+                case OTDataType.DATE:
+                case OTDataType.TOD:
                 case OTDataType.DWORD: return 4;
                 case OTDataType.INT64:
                 case OTDataType.UINT64:
@@ -122,8 +126,7 @@ namespace TalroTix.Routes.OT
                     // For struct reading, Length property contains the total size of the struct in bytes
                     return tag.Length > 1 ? tag.Length : 256; // Default fallback
                     
-                // Types with no size listed here, such as WCHAR, TIME, DATE and TOD, fall through
-                // to 1 byte.
+                // Types with no size listed here fall through to 1 byte.
                 default: return 1;
             }
         }
@@ -238,7 +241,7 @@ namespace TalroTix.Routes.OT
                     _stringValueCache[tag.Name] = arrayJson; // Reuse string cache mechanism
                     
                     // The 0 returned here is not the published value. PublishTag replaces it with
-                    // the cached JSON, but only for ARRAY, STRING and STRUCT.
+                    // the cached JSON, but only for ARRAY, CHAR, STRING and STRUCT.
                     return 0; // Placeholder value for base class
                 }
                 else if (tag.DataType == OTDataType.STRUCT)
@@ -264,9 +267,7 @@ namespace TalroTix.Routes.OT
                     
                     // Store as string value (will be converted to JSON string by OTContinuousPolling)
                     _stringValueCache[tag.Name] = stringValue;
-                    // CHAR is not among the types PublishTag reads from the cache. The cached
-                    // character stays in _stringValueCache and is overwritten on the next parse,
-                    // while 0 is what gets published.
+                    // PublishTag replaces this placeholder with the cached character.
                     return 0; // Placeholder
                 }
                 else if (tag.DataType == OTDataType.STRING)
@@ -295,6 +296,10 @@ namespace TalroTix.Routes.OT
                     OTDataType.UINT64 => data.Length >= 8 ? BitConverter.ToUInt64(data, 0) : 0UL,
                     OTDataType.FLOAT => data.Length >= 4 ? BitConverter.ToSingle(data, 0) : 0f,
                     OTDataType.DOUBLE => data.Length >= 8 ? BitConverter.ToDouble(data, 0) : 0d,
+                    OTDataType.WORD => data.Length >= 2 ? BitConverter.ToUInt16(data, 0) : 0,
+                    OTDataType.DWORD or OTDataType.TIME or OTDataType.DATE or OTDataType.TOD => data.Length >= 4 ? BitConverter.ToUInt32(data, 0) : 0,
+                    OTDataType.LWORD => data.Length >= 8 ? BitConverter.ToUInt64(data, 0) : 0UL,
+                    OTDataType.WCHAR => data.Length >= 2 ? System.Text.Encoding.Unicode.GetString(data, 0, 2) : "",
                     _ => 0
                 };
             }
@@ -522,8 +527,8 @@ namespace TalroTix.Routes.OT
             {
                 // Check if string uses double-byte encoding (common in TwinCAT UTF-16)
                 bool isDoubleByteEncoding = false;
-                // Only the first 20 bytes are sampled. Characters outside 32..126 and non-zero
-                // count toward neither tally.
+                // Only the first 20 bytes are sampled. A NUL counts only when it follows a
+                // printable byte, and other bytes outside 32..126 count toward neither tally.
                 int singleByteCount = 0;
                 int nullByteCount = 0;
                 
@@ -533,15 +538,14 @@ namespace TalroTix.Routes.OT
                     // UTF-16 text of ASCII characters alternates a printable byte with a NUL. "AB"
                     // in UTF-16 is 41 00 42 00, which gives 2 printable and 2 null bytes.
                     if (data[i] >= 32 && data[i] <= 126) singleByteCount++;
-                    else if (data[i] == 0) nullByteCount++;
+                    else if (data[i] == 0 && i > 0 && data[i - 1] >= 32 && data[i - 1] <= 126) nullByteCount++;
                 }
                 
                 // If we have many null bytes, likely double-byte encoding
                 if (singleByteCount > 2 && nullByteCount >= singleByteCount)
                 {
-                    // At least 3 printable bytes are needed. Shorter UTF-16 strings, and
-                    // single-byte strings followed by a long run of NUL padding, can be classified
-                    // the other way.
+                    // At least 3 printable bytes are needed, so shorter UTF-16 strings can be
+                    // classified the other way.
                     isDoubleByteEncoding = true;
                 }
                 
@@ -621,10 +625,10 @@ namespace TalroTix.Routes.OT
         /// </summary>
         protected override void PublishTag(OTTag tag, object value)
         {
-            // Handle STRING, ARRAY, and STRUCT types that were cached for JSON formatting
-            if (tag.DataType == OTDataType.STRING || tag.DataType == OTDataType.ARRAY || tag.DataType == OTDataType.STRUCT)
+            // Handle STRING, CHAR, ARRAY, and STRUCT types that were cached for JSON formatting
+            if (tag.DataType == OTDataType.STRING || tag.DataType == OTDataType.CHAR || tag.DataType == OTDataType.ARRAY || tag.DataType == OTDataType.STRUCT)
             {
-                // For these three types the cached value takes priority over the value argument,
+                // For these types the cached value takes priority over the value argument,
                 // which is only a placeholder. With no cache entry, the placeholder is published.
                 if (_stringValueCache.TryGetValue(tag.Name, out object cachedStringValue))
                 {
@@ -705,7 +709,7 @@ namespace TalroTix.Routes.OT
                                 // Example: with the pattern "plant/+/cmd", the topic
                                 // "plant/line1/cmd" and the query {"symbol_path":"{topic[1]}"},
                                 // the path becomes "line1".
-                                queryToSend = queryToSend.Replace(placeholder, actualTopicParts[i]);
+                                queryToSend = queryToSend.Replace(placeholder, EscapeJsonText(actualTopicParts[i]));
                             }
                         }
                         
@@ -718,7 +722,7 @@ namespace TalroTix.Routes.OT
                             {
                                 if (sourceTopicParts[i] == "+")
                                 {
-                                    queryToSend = queryToSend.Replace("{+}", actualTopicParts[i]);
+                                    queryToSend = queryToSend.Replace("{+}", EscapeJsonText(actualTopicParts[i]));
                                     break;
                                 }
                             }
@@ -769,6 +773,12 @@ namespace TalroTix.Routes.OT
             }
         }
 
+        private static string EscapeJsonText(string text)
+        {
+            string quoted = JsonConvert.ToString(text);
+            return quoted.Substring(1, quoted.Length - 2);
+        }
+
         /// <summary>
         /// Execute ADS operation from JSON payload
         /// </summary>
@@ -811,12 +821,11 @@ namespace TalroTix.Routes.OT
                 // A payload of the literal null deserializes to null, and the lines below then
                 // throw a NullReferenceException that ends up in the error JSON.
                 var operation = JsonConvert.DeserializeObject<Dictionary<string, object>>(correctedJson);
-                // Missing fields default to READ, an empty symbol path and INT32. INT32 is not a
-                // case in GetDataTypeSize, ParseAdsData or ConvertValueToAdsBytes, so it takes
-                // their default paths.
+                // Missing fields default to READ, an empty symbol path and DINT, the 32-bit
+                // signed integer type.
                 string operationType = operation.GetValueOrDefault("operation", "READ").ToString().ToUpper();
                 string symbolPath = operation.GetValueOrDefault("symbol_path", "").ToString();
-                string dataType = operation.GetValueOrDefault("data_type", "INT32").ToString().ToUpper();
+                string dataType = operation.GetValueOrDefault("data_type", "DINT").ToString().ToUpper();
                 
                 switch (operationType)
                 {

@@ -416,14 +416,15 @@ namespace TalroTix.Routes.OT
                 int printableCount = 0;
                 
                 // Only the first 20 bytes are sampled. A buffer is read as UTF-16 when it has more
-                // than 2 printable ASCII bytes and at least as many zero bytes. For example,
-                // "ABCD" in UTF-16 has 4 printable bytes and 4 zeros, so it is read as UTF-16. A
-                // result with exactly 2 printable bytes is always read as ASCII.
+                // than 2 printable ASCII bytes and at least as many zero bytes that follow a
+                // printable byte. For example, "ABCD" in UTF-16 has 4 printable bytes and 4 such
+                // zeros, so it is read as UTF-16. A result with exactly 2 printable bytes is always
+                // read as ASCII.
                 for (int i = 0; i < Math.Min(20, data.Length); i++)
                 {
                     if (data[i] >= 32 && data[i] <= 126)
                         printableCount++;
-                    else if (data[i] == 0)
+                    else if (data[i] == 0 && i > 0 && data[i - 1] >= 32 && data[i - 1] <= 126)
                         nullByteCount++;
                 }
                 
@@ -658,12 +659,12 @@ namespace TalroTix.Routes.OT
                 var operation = JsonConvert.DeserializeObject<Dictionary<string, object>>(processedJson);
                 
                 // A missing "operation" defaults to READ, and a missing "data_type" defaults to
-                // INT32. Both are upper-cased, so matching ignores case.
+                // DINT. Both are upper-cased, so matching ignores case.
                 string operationType = operation.GetValueOrDefault("operation", "READ").ToString().ToUpper();
                 string symbolPath = operation.GetValueOrDefault("symbol_path", "").ToString();
                 // A type name that is not matched in GetDataTypeSize is read as 4 bytes and
                 // returned as a hex string by ParseAdsData.
-                string dataType = operation.GetValueOrDefault("data_type", "INT32").ToString().ToUpper();
+                string dataType = operation.GetValueOrDefault("data_type", "DINT").ToString().ToUpper();
                 
                 switch (operationType)
                 {
