@@ -88,8 +88,9 @@ namespace TalroTix.Routes.OT
             {
                 OTDataType.BOOL => 1,
                 OTDataType.INT8 or OTDataType.UINT8 or OTDataType.CHAR => 1,
-                OTDataType.INT16 or OTDataType.UINT16 or OTDataType.WORD => 2,
-                OTDataType.INT32 or OTDataType.UINT32 or OTDataType.FLOAT or OTDataType.DWORD => 4,
+                OTDataType.INT16 or OTDataType.UINT16 or OTDataType.WORD or OTDataType.WCHAR => 2,
+                OTDataType.INT32 or OTDataType.UINT32 or OTDataType.FLOAT or OTDataType.DWORD
+                    or OTDataType.TIME or OTDataType.DATE or OTDataType.TOD => 4,
                 OTDataType.INT64 or OTDataType.UINT64 or OTDataType.DOUBLE or OTDataType.LWORD => 8,
                 OTDataType.STRING => tag.Length > 1 ? tag.Length : 256,
                 OTDataType.STRUCT => tag.Length > 1 ? tag.Length : 256,
@@ -229,6 +230,13 @@ namespace TalroTix.Routes.OT
                     OTDataType.UINT64 => data.Length >= 8 ? BitConverter.ToUInt64(data, 0) : 0L,
                     OTDataType.FLOAT => data.Length >= 4 ? BitConverter.ToSingle(data, 0) : 0.0f,
                     OTDataType.DOUBLE => data.Length >= 8 ? BitConverter.ToDouble(data, 0) : 0.0,
+                    OTDataType.WORD => data.Length >= 2 ? BitConverter.ToUInt16(data, 0) : 0,
+                    OTDataType.DWORD => data.Length >= 4 ? BitConverter.ToUInt32(data, 0) : 0u,
+                    OTDataType.LWORD => data.Length >= 8 ? BitConverter.ToUInt64(data, 0) : 0UL,
+                    OTDataType.WCHAR => data.Length >= 2 ? System.Text.Encoding.Unicode.GetString(data, 0, 2) : "",
+                    OTDataType.TIME => data.Length >= 4 ? BitConverter.ToUInt32(data, 0) : 0u,
+                    OTDataType.DATE => data.Length >= 4 ? DateTimeOffset.FromUnixTimeSeconds(BitConverter.ToUInt32(data, 0)).UtcDateTime.ToString("yyyy-MM-dd") : "1970-01-01",
+                    OTDataType.TOD => data.Length >= 4 ? TimeSpan.FromMilliseconds(BitConverter.ToUInt32(data, 0)).ToString(@"hh\:mm\:ss\.fff") : "00:00:00.000",
                     _ => 0
                 };
             }
@@ -503,6 +511,12 @@ namespace TalroTix.Routes.OT
             return ParseTwinCATStringWithEncoding(data);
         }
 
+        private static string EscapeJsonSegment(string value)
+        {
+            string quoted = JsonConvert.ToString(value);
+            return quoted.Substring(1, quoted.Length - 2);
+        }
+
         public override async Task StopAsync()
         {
             await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success,
@@ -560,7 +574,7 @@ namespace TalroTix.Routes.OT
                                 // {topic[i]} takes the i-th segment of the real topic. For the
                                 // pattern "plc/+/read" and the topic "plc/line1/read", {topic[1]}
                                 // becomes "line1".
-                                operationJson = operationJson.Replace(indexPlaceholder, actualSegments[i]);
+                                operationJson = operationJson.Replace(indexPlaceholder, EscapeJsonSegment(actualSegments[i]));
                             }
                         }
 
@@ -573,7 +587,7 @@ namespace TalroTix.Routes.OT
                             {
                                 if (patternSegments[i] == "+")
                                 {
-                                    operationJson = operationJson.Replace("{+}", actualSegments[i]);
+                                    operationJson = operationJson.Replace("{+}", EscapeJsonSegment(actualSegments[i]));
                                     break;
                                 }
                             }
@@ -778,8 +792,8 @@ namespace TalroTix.Routes.OT
                     results[0] = BitConverter.ToDouble(data, 0);
                     break;
                 case "STRING":
-                    // Unlike tag parsing, this keeps the prefix byte as the first character.
-                    results[0] = System.Text.Encoding.ASCII.GetString(data).TrimEnd('\0');
+                    // Like tag parsing, this skips the length prefix byte.
+                    results[0] = ParseTwinCATStringWithLengthPrefix(data);
                     break;
                 case "CHAR":
                     results[0] = data.Length >= 1 ? ((char)data[0]).ToString() : "";
