@@ -519,7 +519,7 @@ namespace TalroTix.Routes.OT
                             var wildcardIndex = $"{{topic[{i}]}}";
                             if (processedQuery.Contains(wildcardIndex))
                             {
-                                processedQuery = processedQuery.Replace(wildcardIndex, incomingTopicParts[i]);
+                                processedQuery = processedQuery.Replace(wildcardIndex, EscapeTopicSegment(incomingTopicParts[i]));
                             }
                         }
 
@@ -532,7 +532,7 @@ namespace TalroTix.Routes.OT
                             {
                                 if (mappingTopicParts[i] == "+")
                                 {
-                                    processedQuery = processedQuery.Replace("{+}", incomingTopicParts[i]);
+                                    processedQuery = processedQuery.Replace("{+}", EscapeTopicSegment(incomingTopicParts[i]));
                                     break;
                                 }
                             }
@@ -578,6 +578,15 @@ namespace TalroTix.Routes.OT
                 // The error is logged and then rethrown so the caller also sees the failure.
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Escapes a topic segment for use inside a JSON string value.
+        /// </summary>
+        private static string EscapeTopicSegment(string segment)
+        {
+            var quoted = JsonConvert.ToString(segment);
+            return quoted.Substring(1, quoted.Length - 2);
         }
 
         /// <summary>
@@ -956,7 +965,7 @@ namespace TalroTix.Routes.OT
                     // Handle T# notation (e.g., "T#1000ms", "T#5s") and direct integer values
                     if (value.StartsWith("T#", StringComparison.OrdinalIgnoreCase))
                     {
-                        var timeMs = ParseAllenBradleyTimeString(value);
+                        var timeMs = ParseTimeLiteral(value);
                         return BitConverter.GetBytes(timeMs);
                     }
                     else
