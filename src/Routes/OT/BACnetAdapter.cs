@@ -153,10 +153,19 @@ public class BACnetAdapter : IOTAdapter
                 Retries = Math.Max(0, _config.Retries)
             };
 
-            client.Start();
+            BacnetAddress? foundAddress;
+            try
+            {
+                client.Start();
 
-            // Resolve device: targeted Who-Is or direct IP before any read.
-            BacnetAddress? foundAddress = await ResolveDeviceAddressAsync(client).ConfigureAwait(false);
+                // Resolve device: targeted Who-Is or direct IP before any read.
+                foundAddress = await ResolveDeviceAddressAsync(client).ConfigureAwait(false);
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
             if (foundAddress == null)
             {
                 client.Dispose();
