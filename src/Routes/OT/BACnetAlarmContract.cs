@@ -321,12 +321,12 @@ public static class BACnetAlarmHelper
         if (!TryResolveAddress(json, out var address, out error))
             return false;
 
-        // The fields are tried in priority order. A field that is present but empty still wins the
-        // ?? chain and normalizes to "NORMAL".
-        var eventState = NormalizeEventStateShort(
-            json["event_state"]?.ToString() ?? json["event_state_to_ack"]?.ToString() ?? json["to_state_short"]?.ToString());
-        // to_state is used only when all three direct fields are empty, which overrides the
-        // "NORMAL" default that a blank input produces.
+        // The fields are tried in priority order. A field that is present but empty is skipped, and
+        // an absent state stays "" so the error below can report it.
+        var stateToken = new[] { json["event_state"]?.ToString(), json["event_state_to_ack"]?.ToString(), json["to_state_short"]?.ToString() }
+            .FirstOrDefault(s => !string.IsNullOrEmpty(s));
+        var eventState = string.IsNullOrEmpty(stateToken) ? "" : NormalizeEventStateShort(stateToken);
+        // to_state is used only when all three direct fields are empty.
         if (string.IsNullOrEmpty(json["event_state"]?.ToString())
             && string.IsNullOrEmpty(json["event_state_to_ack"]?.ToString())
             && string.IsNullOrEmpty(json["to_state_short"]?.ToString()))
@@ -335,8 +335,7 @@ public static class BACnetAlarmHelper
                 eventState = DeriveEventStateToAck(json["to_state"]?.ToString());
         }
 
-        // In practice this check rarely fires, because NormalizeEventStateShort returns "NORMAL"
-        // rather than "" for blank input.
+        // This fires when none of the state fields is filled.
         if (string.IsNullOrEmpty(eventState))
         {
             error = "ACK JSON requires event_state, event_state_to_ack, or to_state";
