@@ -834,7 +834,7 @@ namespace TalroTix.Routes.OT
 
         /// <summary>
         /// A heuristic match on the raw text. JSON with any ack-style field name, or with an
-        /// "operation" key together with "ACK" anywhere in the text, counts as an ACK payload.
+        /// "operation" key together with a quoted "ACK" value, counts as an ACK payload.
         /// </summary>
         private static bool LooksLikeAckPayload(string trimmed)
         {
@@ -848,7 +848,7 @@ namespace TalroTix.Routes.OT
                    trimmed.Contains("event_state_to_ack", StringComparison.OrdinalIgnoreCase) ||
                    trimmed.Contains("to_state_short", StringComparison.OrdinalIgnoreCase) ||
                    (trimmed.Contains("\"operation\"", StringComparison.OrdinalIgnoreCase) &&
-                    trimmed.Contains("ACK", StringComparison.OrdinalIgnoreCase));
+                    trimmed.Contains("\"ACK\"", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
