@@ -617,27 +617,36 @@ public class EthernetIPAdapter : IOTAdapter
             int instanceID = int.Parse(addressParts[1]);
             int attributeID = int.Parse(addressParts[2]);
             
-            // Optional: attribute index for array elements (default to 0)
-            int attributeIndex = 0;
+            // Optional: attribute index for array elements (default -1: whole attribute)
+            int attributeIndex = -1;
             if (addressParts.Length >= 4)
             {
                 attributeIndex = int.Parse(addressParts[3]);
             }
             
-            var stream = _stream;
-            // ConnectAsync may have succeeded while another task dropped the connection since;
-            // this catches that window.
-            if (stream == null || !stream.Socket.Connected)
+            await _streamLock.WaitAsync().ConfigureAwait(false);
+            (byte[] header, byte[] payload) data;
+            try
             {
-                return Array.Empty<byte>();
+                var stream = _stream;
+                // ConnectAsync may have succeeded while another task dropped the connection since;
+                // this catches that window.
+                if (stream == null || !stream.Socket.Connected)
+                {
+                    return Array.Empty<byte>();
+                }
+                
+                // Build CIP read request
+                byte[] cipRequest = BuildReadRequest(classID, instanceID, attributeID, attributeIndex, length);
+                
+                // Encapsulate CIP request (timeout-guarded and error-checked)
+                var encapsulatedRequest = EncapsulateMessage(cipRequest);
+                data = await ExchangeAsync(stream, encapsulatedRequest).ConfigureAwait(false);
             }
-            
-            // Build CIP read request
-            byte[] cipRequest = BuildReadRequest(classID, instanceID, attributeID, attributeIndex, length);
-            
-            // Encapsulate CIP request (timeout-guarded and error-checked)
-            var encapsulatedRequest = EncapsulateMessage(cipRequest);
-            var data = await ExchangeAsync(stream, encapsulatedRequest).ConfigureAwait(false);
+            finally
+            {
+                _streamLock.Release();
+            }
             
             // Extract data from response payload
             var responseData = ExtractDataFromResponse(data.payload);
@@ -709,29 +718,38 @@ public class EthernetIPAdapter : IOTAdapter
             int instanceID = int.Parse(addressParts[1]);
             int attributeID = int.Parse(addressParts[2]);
             
-            // Optional: attribute index for array elements (default to 0)
-            int attributeIndex = 0;
+            // Optional: attribute index for array elements (default -1: whole attribute)
+            int attributeIndex = -1;
             if (addressParts.Length >= 4)
             {
                 attributeIndex = int.Parse(addressParts[3]);
             }
             
-            var stream = _stream;
-            if (stream == null || !stream.Socket.Connected)
+            await _streamLock.WaitAsync().ConfigureAwait(false);
+            (byte[] header, byte[] payload) reply;
+            try
             {
-                return;
-            }
-            
-            // Build CIP write request
-            byte[] cipRequest = BuildWriteRequest(classID, instanceID, attributeID, attributeIndex, data);
+                var stream = _stream;
+                if (stream == null || !stream.Socket.Connected)
+                {
+                    return;
+                }
+                
+                // Build CIP write request
+                byte[] cipRequest = BuildWriteRequest(classID, instanceID, attributeID, attributeIndex, data);
 
-            // Encapsulate CIP request (timeout-guarded and error-checked)
-            var encapsulatedRequest = EncapsulateMessage(cipRequest);
-            var reply = await ExchangeAsync(stream, encapsulatedRequest).ConfigureAwait(false);
+                // Encapsulate CIP request (timeout-guarded and error-checked)
+                var encapsulatedRequest = EncapsulateMessage(cipRequest);
+                reply = await ExchangeAsync(stream, encapsulatedRequest).ConfigureAwait(false);
+            }
+            finally
+            {
+                _streamLock.Release();
+            }
 
             // A write that is refused in the CIP reply (device under HMI control,
             // illegal address, bad service) must not be reported as success
-            var writeResponse = reply.payload;
+            var writeResponse = GetCipReplyItem(reply.payload);
             var header = ParseCipReplyHeader(writeResponse);
             // General status 0x06 with additional status words is logged here and then treated as
             // success rather than rejected.
@@ -824,6 +842,10 @@ public class EthernetIPAdapter : IOTAdapter
         AddCipSegment(message, 0x20, 0x21, classID);
         AddCipSegment(message, 0x24, 0x25, instanceID);
         AddCipSegment(message, 0x30, 0x31, attributeID);
+        if (attributeIndex >= 0)
+        {
+            AddCipSegment(message, 0x28, 0x29, attributeIndex);
+        }
 
         // Message Router Request header: service 0x0E (Read Attribute Single) +
         // path size in words, then the path itself
@@ -848,6 +870,10 @@ public class EthernetIPAdapter : IOTAdapter
         AddCipSegment(message, 0x20, 0x21, classID);
         AddCipSegment(message, 0x24, 0x25, instanceID);
         AddCipSegment(message, 0x30, 0x31, attributeID);
+        if (attributeIndex >= 0)
+        {
+            AddCipSegment(message, 0x28, 0x29, attributeIndex);
+        }
 
         // Message Router Request header: service 0x10 (Write Attribute Single) +
         // path size in words, then the path and the data being written
@@ -928,6 +954,38 @@ public class EthernetIPAdapter : IOTAdapter
         }
 
         return new CipReplyHeader(generalStatus, additional, 4 + available * 2);
+    }
+
+    /// <summary>
+    /// Returns the CIP reply carried in the first connected or unconnected data item of an
+    /// encapsulated reply payload, or an empty array when there is none.
+    /// </summary>
+    private static byte[] GetCipReplyItem(byte[] response)
+    {
+        if (response.Length < 8)
+        {
+            return Array.Empty<byte>();
+        }
+
+        ushort itemCount = BitConverter.ToUInt16(response, 6);
+        int index = 8;
+        for (int i = 0; i < itemCount && index + 4 <= response.Length; i++)
+        {
+            ushort typeID = BitConverter.ToUInt16(response, index);
+            ushort itemLength = BitConverter.ToUInt16(response, index + 2);
+            index += 4;
+            if (index + itemLength > response.Length)
+            {
+                break;
+            }
+            if (typeID == 0x00B1 || typeID == 0x00B2)
+            {
+                return response.AsSpan(index, itemLength).ToArray();
+            }
+            index += itemLength;
+        }
+
+        return Array.Empty<byte>();
     }
 
     /// <summary>
