@@ -673,7 +673,7 @@ namespace TalroTix.Routes.OT
                             var placeholder = $"{{topic[{i}]}}";
                             if (query.Contains(placeholder) == true)
                             {
-                                query = query.Replace(placeholder, partsReceived[i]);
+                                query = query.Replace(placeholder, EscapeTopicSegment(partsReceived[i]));
                             }
                         }
 
@@ -685,7 +685,7 @@ namespace TalroTix.Routes.OT
                                 {
                                     // Only the first "+" segment of the template is used, and
                                     // every {+} in the query is replaced with that one value.
-                                    query = query.Replace("{+}", partsReceived[j]);
+                                    query = query.Replace("{+}", EscapeTopicSegment(partsReceived[j]));
                                     break;
                                 }
                             }
@@ -740,6 +740,21 @@ namespace TalroTix.Routes.OT
                 // The error is logged and then rethrown, so callers still see the failure.
                 throw;
             }
+        }
+
+        // Topic segments keep letters, digits, '-', '_' and '.'; any other character is written
+        // as a JSON \uXXXX escape so it stays inside the value it is placed in.
+        private static string EscapeTopicSegment(string segment)
+        {
+            var sb = new StringBuilder(segment.Length);
+            foreach (var c in segment)
+            {
+                if (char.IsLetterOrDigit(c) || c == '-' || c == '_' || c == '.')
+                    sb.Append(c);
+                else
+                    sb.Append("\\u").Append(((int)c).ToString("x4"));
+            }
+            return sb.ToString();
         }
 
         protected override async Task<string> ExecuteLegacyQuery(string query)
