@@ -55,6 +55,10 @@ namespace TalroTix.Routes.OT
 		/// shared stream both rely on this.
 		/// </summary>
 		private readonly SemaphoreSlim _commandLock = new SemaphoreSlim(1, 1);
+		/// <summary>
+		/// Holds a read-modify-write sequence together, so two of them cannot interleave on one word.
+		/// </summary>
+		private readonly SemaphoreSlim _readModifyWriteLock = new SemaphoreSlim(1, 1);
 
 		private TcpClient _tcpClient;
 		private NetworkStream _networkStream;
@@ -687,8 +691,11 @@ namespace TalroTix.Routes.OT
 
 				if (useReadModifyWrite)
 				{
-					// This read is a separate call. It takes and releases _commandLock itself, so
-					// it is not locked together with the write-back below.
+					await _readModifyWriteLock.WaitAsync(safetyCts.Token).ConfigureAwait(false);
+					try
+					{
+					// This read is a separate call. It takes and releases _commandLock itself;
+					// _readModifyWriteLock keeps it together with the write-back below.
 					byte[] readData = await ReadAsync(dataAddress.ToString(), 2, addressType).ConfigureAwait(false);
 					ushort currentWord = (ushort)((readData[0] << 8) | readData[1]);
 
@@ -718,11 +725,23 @@ namespace TalroTix.Routes.OT
 					var rmwWriteResponse = await SendFinsCommandWithRetriesAsync(rmwWriteCommand, safetyCts.Token).ConfigureAwait(false);
 					ValidateWriteResponse(rmwWriteResponse);
 					return;
+					}
+					finally
+					{
+						_readModifyWriteLock.Release();
+					}
 				}
 				else
 				{
 					// Standard write (native bit access for CIO/WR/AR/HR, word writes otherwise)
-					var writeCommand = BuildFinsWriteCommand(memoryType, dataAddress, data, isBitAccess ? bitOffset : (byte)0);
+					// Word writes go out in whole words; an odd byte count is padded with a zero byte.
+					var writeData = data;
+					if (!isBitAccess && writeData.Length % 2 != 0)
+					{
+						writeData = new byte[data.Length + 1];
+						Array.Copy(data, writeData, data.Length);
+					}
+					var writeCommand = BuildFinsWriteCommand(memoryType, dataAddress, writeData, isBitAccess ? bitOffset : (byte)0);
 					var writeResponse = await SendFinsCommandWithRetriesAsync(writeCommand, safetyCts.Token).ConfigureAwait(false);
 					ValidateWriteResponse(writeResponse);
 					return;
