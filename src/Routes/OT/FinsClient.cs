@@ -65,8 +65,8 @@ namespace TalroTix.Routes.OT
             {
                 OTDataType.BOOL => 1, // FINS/Omron: 1 bool = 1 byte
                 OTDataType.INT8 or OTDataType.UINT8 or OTDataType.CHAR => 2,
-                OTDataType.INT16 or OTDataType.UINT16 or OTDataType.WORD => 2,
-                OTDataType.INT32 or OTDataType.UINT32 or OTDataType.FLOAT or OTDataType.DWORD => 4,
+                OTDataType.INT16 or OTDataType.UINT16 or OTDataType.WORD or OTDataType.WCHAR => 2,
+                OTDataType.INT32 or OTDataType.UINT32 or OTDataType.FLOAT or OTDataType.DWORD or OTDataType.TIME or OTDataType.DATE or OTDataType.TOD => 4,
                 OTDataType.INT64 or OTDataType.UINT64 or OTDataType.DOUBLE or OTDataType.LWORD => 8,
                 OTDataType.STRING => (tag.Length > 1 ? tag.Length : 256) + 2, // STRING: pad to even bytes (+2 reserved)
                 _ => 1 // FINS/Omron: 1 bool/byte tag = 1 byte
@@ -396,16 +396,17 @@ namespace TalroTix.Routes.OT
                 OTDataType.INT8 => data.Length >= 2 ? (sbyte)data[1] : data.Length >= 1 ? (sbyte)data[0] : (sbyte)0,
                 OTDataType.UINT8 => data.Length >= 2 ? (byte)data[1] : data.Length >= 1 ? (byte)data[0] : (byte)0,
                 OTDataType.INT16 => data.Length >= 2 ? (short)((data[0] << 8) | data[1]) : 0,
-                OTDataType.UINT16 => data.Length >= 2 ? (ushort)((data[0] << 8) | data[1]) : 0,
-                OTDataType.INT32 => data.Length >= 4 ? (int)((data[0] << 24) | (data[1] << 16) | (data[2] << 8) | data[3]) : 0,
-                OTDataType.UINT32 => data.Length >= 4 ? (uint)((data[0] << 24) | (data[1] << 16) | (data[2] << 8) | data[3]) : (uint)0,
+                OTDataType.UINT16 or OTDataType.WORD => data.Length >= 2 ? (ushort)((data[0] << 8) | data[1]) : 0,
+                OTDataType.INT32 or OTDataType.TIME => data.Length >= 4 ? (int)((data[0] << 24) | (data[1] << 16) | (data[2] << 8) | data[3]) : 0,
+                OTDataType.UINT32 or OTDataType.DWORD or OTDataType.DATE or OTDataType.TOD => data.Length >= 4 ? (uint)((data[0] << 24) | (data[1] << 16) | (data[2] << 8) | data[3]) : (uint)0,
                 OTDataType.INT64 => data.Length >= 8 ? (long)((long)data[0] << 56 | (long)data[1] << 48 | (long)data[2] << 40 | (long)data[3] << 32 |
                                                                (long)data[4] << 24 | (long)data[5] << 16 | (long)data[6] << 8 | data[7]) : 0L,
-                OTDataType.UINT64 => data.Length >= 8 ? (ulong)((long)data[0] << 56 | (long)data[1] << 48 | (long)data[2] << 40 | (long)data[3] << 32 |
+                OTDataType.UINT64 or OTDataType.LWORD => data.Length >= 8 ? (ulong)((long)data[0] << 56 | (long)data[1] << 48 | (long)data[2] << 40 | (long)data[3] << 32 |
                                                                (long)data[4] << 24 | (long)data[5] << 16 | (long)data[6] << 8 | data[7]) : (ulong)0,
                 OTDataType.FLOAT => data.Length >= 4 ? BitConverter.ToSingle(SwapWordsForFloat(data, 4), 0) : 0.0f,
                 OTDataType.DOUBLE => data.Length >= 8 ? BitConverter.ToDouble(SwapWordsForFloat(data, 8), 0) : 0.0,
                 OTDataType.CHAR => data.Length >= 2 ? ((char)data[1]).ToString() : data.Length >= 1 ? ((char)data[0]).ToString() : "\0",
+                OTDataType.WCHAR => data.Length >= 2 ? ((char)((data[0] << 8) | data[1])).ToString() : "\0",
                 _ => 0
             };
             }
@@ -509,7 +510,7 @@ namespace TalroTix.Routes.OT
                 {
                     OTDataType.BOOL   => (data[o] & 0x01) != 0,
                     OTDataType.INT8   => data.Length >= o + 2 ? (sbyte)data[o + 1] : (sbyte)data[o],
-                    OTDataType.UINT8  => data.Length >= o + 2 ? (byte)data[o + 1] : data[o],
+                    OTDataType.UINT8 or OTDataType.CHAR => data.Length >= o + 2 ? (byte)data[o + 1] : data[o],
                     OTDataType.INT16  => (short)((data[o] << 8) | data[o + 1]),
                     OTDataType.UINT16 or OTDataType.WORD => (ushort)((data[o] << 8) | data[o + 1]),
                     OTDataType.INT32  => (int)((data[o] << 24) | (data[o + 1] << 16) | (data[o + 2] << 8) | data[o + 3]),
@@ -740,7 +741,8 @@ namespace TalroTix.Routes.OT
             try
             {
                 // Check if it's a colon-separated format: OPERATION:MEMORY_TYPE:ADDRESS:DATA_TYPE[:VALUE]
-                if (operationJson.Contains(":") && !operationJson.TrimStart().StartsWith("{"))
+                var firstField = operationJson.Split(':')[0].Trim().ToUpper();
+                if (operationJson.Contains(":") && !operationJson.TrimStart().StartsWith("{") && (firstField == "READ" || firstField == "WRITE"))
                 {
                     return await ExecuteColonSeparatedCommand(operationJson);
                 }
