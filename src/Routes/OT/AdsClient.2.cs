@@ -21,7 +21,7 @@ namespace TalroTix.Routes.OT
         private readonly AdsAdapter _adsAdapter;
         /// <summary>
         /// Keyed by mapping name. A second StartContinuousPolling call with the same name replaces
-        /// the stored timer without disposing the old one, so both keep firing.
+        /// the stored timer and disposes the old one.
         /// </summary>
         private readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Threading.Timer> _continuousPollingTimers = new();
         /// <summary>
@@ -1647,7 +1647,7 @@ namespace TalroTix.Routes.OT
                 
                 // Polling starts at once, since dueTime is zero. The timer is kept here so
                 // StopAsync can dispose it.
-                _continuousPollingTimers[mappingName] = timer;
+                _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
             }
         }
     }

@@ -1434,7 +1434,7 @@ namespace TalroTix.Routes.OT
             }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
 
             // Entries are keyed by mapping name so that StopAsync can dispose them all.
-            _continuousPollingTimers[mappingName] = timer;
+            _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
         }
     }
 }

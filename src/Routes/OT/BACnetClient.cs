@@ -1130,8 +1130,8 @@ namespace TalroTix.Routes.OT
                 }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
 
                 // Stored so StopAsync can dispose it. Reusing a mapping name replaces the stored
-                // reference.
-                _continuousPollingTimers[mappingName] = timer;
+                // reference and disposes the old timer.
+                _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
             }
         }
     }

@@ -639,8 +639,8 @@ namespace TalroTix.Routes.OT
                     }
                 }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
 
-                // TryAdd keeps an existing entry when the mapping name is already registered.
-                _continuousPollingTimers.TryAdd(mappingName, timer);
+                // An existing entry for the mapping name is replaced and its timer disposed.
+                _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
                 Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, nameof(EthernetIPClient), nameof(StartContinuousPolling),
                     $"Registered timer for mapping '{mappingName}'").Wait();
             }

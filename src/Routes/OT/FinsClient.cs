@@ -1212,7 +1212,7 @@ namespace TalroTix.Routes.OT
                 }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
 
                 // Stored by mapping name so StopAsync can dispose it.
-                _continuousPollingTimers[mappingName] = timer;
+                _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
             }
         }
     }

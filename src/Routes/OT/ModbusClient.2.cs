@@ -476,9 +476,8 @@ namespace TalroTix.Routes.OT
 
                     case ModbusOperation.WRITE_SINGLE_REGISTER:
                         ushort registerValue = ushort.Parse(operationData.GetValueOrDefault("value", "0").ToString());
-                        // BitConverter.GetBytes yields host-order bytes, unlike
-                        // ConvertRegistersToBytes, which always produces big-endian.
-                        byte[] registerBytes = BitConverter.GetBytes(registerValue);
+                        // ConvertRegistersToBytes always produces big-endian wire order, whatever the host order.
+                        byte[] registerBytes = ConvertRegistersToBytes(new[] { registerValue });
                         await _modbusAdapter.WriteAsync(startAddress.ToString(), registerBytes, addressType);
                         return FormatModbusWriteResponse(operationType, startAddress, 1, true);
 
@@ -939,9 +938,9 @@ namespace TalroTix.Routes.OT
                     }
                 }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
 
-                // Assigning an existing mappingName replaces the stored timer without disposing
-                // the old one, so the old timer keeps firing.
-                _continuousPollingTimers[mappingName] = timer;
+                // Assigning an existing mappingName replaces the stored timer and disposes the
+                // old one.
+                _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
             }
         }
 

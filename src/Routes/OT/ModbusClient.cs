@@ -896,7 +896,7 @@ public class ModbusClient : OTRouteBase
                 }
             }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
 
-            _continuousPollingTimers[mappingName] = timer;
+            _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
         }
     }
 }

@@ -446,7 +446,7 @@ namespace TalroTix.Routes.OT
                     }
                 }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
                 
-                _scheduledTimers[mappingName] = pollingTimer;
+                _scheduledTimers.AddOrUpdate(mappingName, pollingTimer, (_, old) => { old?.Dispose(); return pollingTimer; });
             }
         }
 

@@ -1136,9 +1136,8 @@ namespace TalroTix.Routes.OT
                 }
             }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
 
-            // Reusing a mappingName overwrites the entry without disposing the old timer, so the
-            // earlier timer keeps firing.
-            _continuousPollingTimers[mappingName] = timer;
+            // Reusing a mappingName replaces the entry and disposes the old timer.
+            _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
         }
     }
 }

@@ -941,7 +941,7 @@ namespace TalroTix.Routes.OT
 
             // Entries are keyed by mapping name, so starting the same mapping again replaces the
             // stored timer entry.
-            _continuousPollingTimers[mappingName] = timer;
+            _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
         }
     }
 }

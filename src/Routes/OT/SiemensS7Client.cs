@@ -1108,9 +1108,9 @@ namespace TalroTix.Routes.OT
                     }
                 }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(intervalMs));
 
-                // Reusing a mapping name overwrites the dictionary entry without disposing the
-                // earlier timer, which keeps firing.
-                _continuousPollingTimers[mappingName] = timer;
+                // Reusing a mapping name replaces the dictionary entry and disposes the earlier
+                // timer.
+                _continuousPollingTimers.AddOrUpdate(mappingName, timer, (_, old) => { old?.Dispose(); return timer; });
                 Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "SiemensS7Client", "StartContinuousPolling", $"Timer successfully registered for mapping '{mappingName}'");
             }
         }
