@@ -463,7 +463,7 @@ public class ModbusClient : OTRouteBase
                 case ModbusOperation.WRITE_SINGLE_REGISTER:
                     {
                         var value = ushort.Parse(operationData.GetValueOrDefault("value", "0").ToString());
-                        var bytes = BitConverter.GetBytes(value);
+                        var bytes = ConvertRegistersToBytes(new[] { value });
                         await _modbusAdapter.WriteAsync(startAddress.ToString(), bytes, addressType);
                         return FormatModbusWriteResponse(operationType, startAddress, 1, true);
                     }

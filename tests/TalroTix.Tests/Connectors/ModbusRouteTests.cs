@@ -79,4 +79,53 @@ public class ModbusRouteTests
             RouteHandler.RemoveRoute("P5MbServer");
         }
     }
+
+    [Fact]
+    public async Task ModbusTcpRoute_WriteSingleRegisterOperation_WritesTheValueInModbusByteOrder()
+    {
+        var port = BrokerProcess.FreePort();
+        var server = RouteHandler.AddRoute($"""
+            DEFINE ROUTE P5MbwServer WITH TYPE MODBUS_SERVER
+                ADD MODBUS_SERVER_CONFIG
+                    WITH HOST "127.0.0.1"
+                    WITH PORT {port}
+                    WITH UNIT_ID 1
+                ADD MAPPING Regs
+                    WITH EVERY 200 MILLISECONDS
+                    WITH SOURCE_TOPIC "p5/mbws"
+                    ADD TAG Reg
+                        WITH ADDRESS "30"
+                        WITH ADDRESS_TYPE "HOLDING_REGISTER"
+                        WITH DATA_TYPE "UINT16"
+                        WITH WRITABLE "true"
+                        WITH DESTINATION_TOPIC "p5/mbws/written"
+            """);
+        var client = RouteHandler.AddRoute($"""
+            DEFINE ROUTE P5MbwClient WITH TYPE MODBUS_TCP
+                ADD MODBUS_CONFIG
+                    WITH IP "127.0.0.1"
+                    WITH PORT {port}
+                    WITH SLAVE_ID 1
+                ADD EVENT WriteOne
+                    WITH SOURCE_TOPIC "p5/mbwc/cmd"
+                    WITH DESTINATION_TOPIC "p5/mbwc/result"
+                    WITH QUERY "{"{"}operation: WRITE_SINGLE_REGISTER; start_address: 30; value: 2{"}"}"
+            """);
+        try
+        {
+            Assert.True(server.Success, server.Message + " " + string.Join(" | ", server.Errors));
+            Assert.True(client.Success, client.Message + " " + string.Join(" | ", client.Errors));
+            await using var mqtt = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+            await mqtt.SubscribeAsync("p5/#");
+            await mqtt.PublishAsync("p5/mbwc/cmd", "go");
+            var written = await mqtt.WaitForAsync("p5/mbws/written", _ => true, seconds: 15);
+            _out.WriteLine("written: " + written);
+            Assert.Equal("2", written.Trim());
+        }
+        finally
+        {
+            RouteHandler.RemoveRoute("P5MbwClient");
+            RouteHandler.RemoveRoute("P5MbwServer");
+        }
+    }
 }
