@@ -68,6 +68,7 @@ namespace TalroTix.Routes.OT
         private int _lastConnectionCount;
 
         private readonly ConcurrentDictionary<string, object> _lastSynced = new ConcurrentDictionary<string, object>();
+        private readonly object _syncLock = new object();
 
         public ModbusServerEngine(ModbusConfig config, string name, IEnumerable<OTTag> tags,
             Action<OTTag, object> publish)
@@ -309,22 +310,28 @@ namespace TalroTix.Routes.OT
             {
                 TagPointSource<bool> src = bank == BankKind.Coil ? _store.Coils : _store.Discretes;
                 bool v = ParseBool(payload);
-                src.SetInternal(baseAddress, v);
-                // This also records the broker value for coils, so PollAndPublish does not
-                // republish it.
-                _lastSynced[tag.Name] = v;
+                lock (_syncLock)
+                {
+                    src.SetInternal(baseAddress, v);
+                    // This also records the broker value for coils, so PollAndPublish does not
+                    // republish it.
+                    _lastSynced[tag.Name] = v;
+                }
                 return;
             }
 
             TagPointSource<ushort> reg = bank == BankKind.Holding ? _store.Holding : _store.Input;
             ushort[] regs = EncodeRegisters(tag, payload);
-            for (int i = 0; i < regs.Length; i++)
-                reg.SetInternal((ushort)(baseAddress + i), regs[i]);
+            lock (_syncLock)
+            {
+                for (int i = 0; i < regs.Length; i++)
+                    reg.SetInternal((ushort)(baseAddress + i), regs[i]);
 
-            // The snapshot is taken from the decoded table rather than the payload. That way the
-            // next poll sees no change and broker values are not echoed back out as master writes,
-            // even when parsing clamped or defaulted the input.
-            _lastSynced[tag.Name] = ReadTagValue(tag);
+                // The snapshot is taken from the decoded table rather than the payload. That way the
+                // next poll sees no change and broker values are not echoed back out as master writes,
+                // even when parsing clamped or defaulted the input.
+                _lastSynced[tag.Name] = ReadTagValue(tag);
+            }
         }
 
         /// <summary>Scans the (writable) table for changes a master made and
@@ -340,16 +347,20 @@ namespace TalroTix.Routes.OT
                 if (bank == BankKind.Unknown || bank == BankKind.Input || bank == BankKind.Discrete)
                     continue; // not master-writable
 
-                object current = ReadTagValue(tag);
-                // The value is compared as a boxed object. Equals holds only when the runtime type
-                // also matches, so ReadTagValue must keep returning the same type for a given tag,
-                // or every scan will republish.
-                bool changed = !_lastSynced.TryGetValue(tag.Name, out var previous) || !Equals(previous, current);
-                if (!changed)
-                    continue;
-                // The snapshot is updated before publishing, so a failed publish is logged once
-                // and not retried on the next scan unless a master changes the value again.
-                _lastSynced[tag.Name] = current;
+                object current;
+                lock (_syncLock)
+                {
+                    current = ReadTagValue(tag);
+                    // The value is compared as a boxed object. Equals holds only when the runtime type
+                    // also matches, so ReadTagValue must keep returning the same type for a given tag,
+                    // or every scan will republish.
+                    bool changed = !_lastSynced.TryGetValue(tag.Name, out var previous) || !Equals(previous, current);
+                    if (!changed)
+                        continue;
+                    // The snapshot is updated before publishing, so a failed publish is logged once
+                    // and not retried on the next scan unless a master changes the value again.
+                    _lastSynced[tag.Name] = current;
+                }
 
                 try { _publish?.Invoke(tag, current); }
                 catch (Exception ex)
@@ -515,6 +526,8 @@ namespace TalroTix.Routes.OT
                     System.Buffers.Binary.BinaryPrimitives.WriteDoubleBigEndian(bytes, ParseDouble(payload)); break;
                 case OTDataType.STRING:
                     EncodeString(payload, bytes); break;
+                case OTDataType.BOOL:
+                    System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(bytes, ParseBool(payload) ? (ushort)1 : (ushort)0); break;
                 default:
                     System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(bytes, ParseUShort(payload)); break;
             }
@@ -545,7 +558,7 @@ namespace TalroTix.Routes.OT
                 {
                     JObject obj = JObject.Parse(payload);
                     if (obj.TryGetValue("value", out JToken value))
-                        return value.ToString();
+                        return value is JValue jv ? jv.ToString(null, CultureInfo.InvariantCulture) : value.ToString();
                 }
                 catch { }
             }
