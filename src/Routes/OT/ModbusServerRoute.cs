@@ -224,6 +224,10 @@ namespace TalroTix.Routes.OT
 
             try
             {
+                // A previous StopAsync disposed and dropped the writer; bring it back.
+                if (_persistenceEnabled && _persistWriter == null)
+                    _persistWriter = new RoutePersistenceWriter(entry => _persistStore!.Upsert(Name, entry));
+
                 // Start the server FIRST
                 await StartServerAsync();
                 // _isRunning only turns true after StartServerAsync succeeds, so ExecuteEventAsync
@@ -436,17 +440,24 @@ namespace TalroTix.Routes.OT
         /// </summary>
         private void RecordSelfPublished(string topic, string payload)
         {
-            _selfPublished[topic] = (payload, DateTime.UtcNow);
+            var now = DateTime.UtcNow;
+            foreach (var kv in _selfPublished)
+            {
+                if (now - kv.Value.At > SelfPublishTtl)
+                    _selfPublished.TryRemove(kv.Key, out _);
+            }
+            _selfPublished[topic + '\0' + payload] = (payload, now);
         }
 
         /// <summary>
-        /// True only when the most recent publication of this route on this topic is the
+        /// True only when a recent publication of this route on this topic is the
         /// same message being delivered again. A different payload is a genuine new value
         /// and must be applied.
         /// </summary>
         private bool ConsumeSelfPublished(string topic, string payload)
         {
-            if (_selfPublished.TryGetValue(topic, out var captured))
+            var key = topic + '\0' + payload;
+            if (_selfPublished.TryGetValue(key, out var captured))
             {
                 // The echo is treated as our own only while it is inside the TTL and its text is
                 // byte-identical to what was captured. For example, publishing "21.5" at t=0 and
@@ -457,14 +468,14 @@ namespace TalroTix.Routes.OT
                 {
                     // The entry is removed on a match, so a second identical delivery on the same
                     // topic is applied as a real update rather than swallowed again.
-                    _selfPublished.TryRemove(topic, out _);
+                    _selfPublished.TryRemove(key, out _);
                     return true;
                 }
 
                 // Expired entries have no reason to linger once seen, matched or not.
                 if (DateTime.UtcNow - captured.At > SelfPublishTtl)
                 {
-                    _selfPublished.TryRemove(topic, out _);
+                    _selfPublished.TryRemove(key, out _);
                 }
             }
 
