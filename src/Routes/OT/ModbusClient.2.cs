@@ -169,8 +169,8 @@ namespace TalroTix.Routes.OT
                 tag.DataType == OTDataType.WSTRING)
                 return base.ConvertValueToBytes(value, tag);
 
-            // MODBUS device memory order is fixed, so we ask the base for the plain BIG-endian
-            // image and apply ByteOrder/WordOrder client-side.
+            // MODBUS device memory order is fixed, so we ask the base for the BIG-endian image
+            // (word-swapped as WordOrder asks) and apply ByteOrder client-side.
             var savedByteOrder = tag.ByteOrder;
             // The base is forced to produce a big-endian image so the swaps below are applied
             // exactly once. If the tag's own ByteOrder were left in place, a little-endian tag
@@ -188,12 +188,10 @@ namespace TalroTix.Routes.OT
                 tag.ByteOrder = savedByteOrder; // restore caller-visible state
             }
 
-            // Apply byte order inside each word first, then word order.
-            if (savedByteOrder == ByteOrder.LittleEndian) SwapBytesInEachWordInPlace(bytes);
-            // The swaps run in the reverse order of ParseTagValue (bytes first, then words). Each
+            // Apply byte order inside each word; the base already applied word order. Each
             // swap is its own inverse and the two commute on whole words, so
             // ParseTagValue(ConvertValueToBytes(v)) returns v.
-            if (bytes.Length >= 4 && tag.WordOrder == WordOrder.LittleEndian) SwapWordsInPlace(bytes);
+            if (savedByteOrder == ByteOrder.LittleEndian) SwapBytesInEachWordInPlace(bytes);
 
             return bytes;
         }

@@ -158,9 +158,9 @@ public class ModbusClient : OTRouteBase
     /// <summary>
     /// Encodes a telemetry value into register bytes. Mirrors the parse path's
     /// transform in reverse:
-    ///   1. Build value bytes big-endian.
+    ///   1. Build value bytes big-endian; the base applies the WORD swap (4- and 8-byte
+    ///      multi-register values).
     ///   2. BYTE swap-within-each-word.
-    ///   3. WORD swap (4- and 8-byte multi-register values).
     /// </summary>
     protected override byte[] ConvertValueToBytes(double value, OTTag tag)
     {
@@ -174,8 +174,8 @@ public class ModbusClient : OTRouteBase
         var originalByteOrder = tag.ByteOrder;
         try
         {
-            // Forcing BigEndian makes the base produce plain big-endian bytes. Both swaps are then
-            // applied here, exactly once.
+            // Forcing BigEndian makes the base produce big-endian bytes, word-swapped as the tag
+            // asks. The byte swap is then applied here, exactly once.
             tag.ByteOrder = ByteOrder.BigEndian;
             byte[] data = base.ConvertValueToBytes(value, tag);
 
@@ -184,10 +184,6 @@ public class ModbusClient : OTRouteBase
             if (originalByteOrder == ByteOrder.LittleEndian)
             {
                 SwapBytesInEachWordInPlace(data);
-            }
-            if (data.Length >= 4 && tag.WordOrder == WordOrder.LittleEndian)
-            {
-                SwapWordsInPlace(data);
             }
 
             return data;

@@ -1547,8 +1547,18 @@ namespace TalroTix.Routes.OT
 
             try
             {
-                // Connect to protocol
-                bool connected = await _adapter.ConnectAsync(_connectCts.Token);
+                // Connect to protocol. A connect that throws counts as a failed connect.
+                bool connected;
+                try
+                {
+                    connected = await _adapter.ConnectAsync(_connectCts.Token);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    await Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, "OTRouteBase", "StartAsync",
+                        $"Initial connection attempt for route '{Name}' threw: {ex.Message}");
+                    connected = false;
+                }
                 if (connected)
                 {
                     Status.RecordConnected();
@@ -1638,7 +1648,14 @@ namespace TalroTix.Routes.OT
                             {
                                 var timer = new Timer(async _ => 
                                 {
-                                    await ExecuteEventAsync(eventName, null);
+                                    try
+                                    {
+                                        await ExecuteEventAsync(eventName, null);
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // Already logged by ExecuteEventAsync.
+                                    }
                                 }, null, TimeSpan.Zero, TimeSpan.FromSeconds(scheduleSeconds));
                                 
                                 _scheduledTimers[eventName] = timer;
@@ -1752,8 +1769,11 @@ namespace TalroTix.Routes.OT
                 }
                 else if (tag.DataType == OTDataType.WORD || tag.DataType == OTDataType.DWORD || tag.DataType == OTDataType.LWORD)
                 {
-                    // Raw bit-field values are written unscaled.
-                    data = ConvertValueToBytes(Convert.ToDouble(typedValue), tag);
+                    // Raw bit-field values are written unscaled. LWORD hands its full 64 bits to the
+                    // conversion, as a double cannot hold them.
+                    _exactLWordWrite = tag.DataType == OTDataType.LWORD ? Convert.ToUInt64(typedValue) : null;
+                    try { data = ConvertValueToBytes(Convert.ToDouble(typedValue), tag); }
+                    finally { _exactLWordWrite = null; }
                 }
                 else
                 {
@@ -1994,11 +2014,13 @@ namespace TalroTix.Routes.OT
                     // TIME: accept milliseconds (integer) or IEC T# format
                     if (payload.StartsWith("T#", StringComparison.OrdinalIgnoreCase))
                     {
-                        // This accepts "T#500ms" or "T#500s", but the number is always read as
-                        // milliseconds, so "T#5s" gives 5. Mixed units such as "T#1m30s" do not
+                        // This accepts "T#500ms" or "T#5s"; seconds are converted to
+                        // milliseconds, so "T#5s" gives 5000. Mixed units such as "T#1m30s" do not
                         // parse.
-                        string tVal = payload.Substring(2).TrimEnd('s', 'm');
-                        try { return int.Parse(tVal, System.Globalization.CultureInfo.InvariantCulture); }
+                        string tVal = payload.Substring(2);
+                        int tScale = tVal.EndsWith("ms", StringComparison.OrdinalIgnoreCase) || !tVal.EndsWith("s", StringComparison.OrdinalIgnoreCase) ? 1 : 1000;
+                        tVal = tVal.TrimEnd('s', 'm');
+                        try { return checked(int.Parse(tVal, System.Globalization.CultureInfo.InvariantCulture) * tScale); }
                         catch { throw new ArgumentException($"Invalid TIME value: '{payload}'"); }
                     }
                     try { return int.Parse(payload, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture); }
@@ -2085,6 +2107,9 @@ namespace TalroTix.Routes.OT
             return encoded;
         }
 
+        /// <summary>The exact LWORD value of the tag write in progress on this thread.</summary>
+        [ThreadStatic] private static ulong? _exactLWordWrite;
+
         /// <summary>
         /// Convert numeric value to bytes based on data type and endianness
         /// </summary>
@@ -2100,7 +2125,7 @@ namespace TalroTix.Routes.OT
                 OTDataType.INT32 => BitConverter.GetBytes((int)value),
                 OTDataType.UINT32 or OTDataType.DWORD => BitConverter.GetBytes((uint)value),
                 OTDataType.INT64 => BitConverter.GetBytes((long)value),
-                OTDataType.UINT64 or OTDataType.LWORD => BitConverter.GetBytes((ulong)value),
+                OTDataType.UINT64 or OTDataType.LWORD => BitConverter.GetBytes(_exactLWordWrite ?? (ulong)value),
                 OTDataType.FLOAT => BitConverter.GetBytes((float)value),
                 OTDataType.DOUBLE => BitConverter.GetBytes(value),
                 OTDataType.WCHAR => BitConverter.GetBytes((ushort)value),
@@ -2110,7 +2135,25 @@ namespace TalroTix.Routes.OT
                 _ => BitConverter.GetBytes((ushort)value) // DATETIME, ARRAY, ENUM, and remaining complex types
             };
 
-            // Apply endianness (big-endian = reverse on little-endian systems)
+            // Apply word order and endianness (big-endian = reverse on little-endian systems)
+            return ApplyWriteByteOrder(bytes, tag);
+        }
+
+        /// <summary>
+        /// Inverse of the read-side word and byte ordering in ParseTagValue.
+        /// </summary>
+        private static byte[] ApplyWriteByteOrder(byte[] bytes, OTTag tag)
+        {
+            if ((bytes.Length == 4 || bytes.Length == 8) && tag.WordOrder == WordOrder.LittleEndian)
+            {
+                byte[] swapped = new byte[bytes.Length];
+                for (int w = 0; w < bytes.Length / 2; w++)
+                {
+                    Array.Copy(bytes, w * 2, swapped, bytes.Length - 2 - w * 2, 2);
+                }
+                bytes = swapped;
+            }
+
             if (tag.ByteOrder == ByteOrder.BigEndian && BitConverter.IsLittleEndian)
             {
                 Array.Reverse(bytes);
