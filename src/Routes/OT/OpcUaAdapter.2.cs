@@ -708,9 +708,20 @@ namespace TalroTix.Routes.OT
             var nodesToRead = new ReadValueIdCollection(reads.Count);
             foreach (var (address, _, _) in reads)
             {
+                NodeId nodeId;
+                try
+                {
+                    nodeId = ParseNodeId(address);
+                }
+                catch
+                {
+                    // An address that cannot be resolved reads back as Bad, so only this tag is marked BAD.
+                    nodeId = NodeId.Null;
+                }
+
                 nodesToRead.Add(new ReadValueId
                 {
-                    NodeId = ParseNodeId(address),
+                    NodeId = nodeId,
                     AttributeId = Attributes.Value
                 });
             }
@@ -972,8 +983,8 @@ namespace TalroTix.Routes.OT
                 return _browsePathCache.GetOrAdd(fullPath, path => TranslateBrowsePathToNodeId(path));
             }
 
-            // Auto-detect browse path format (contains '/')
-            if (address.Contains("/"))
+            // Auto-detect browse path format (contains '/' and is not written in NodeId form)
+            if (address.Contains("/") && !IsNodeIdFormat(address))
             {
                 return _browsePathCache.GetOrAdd(address, path => TranslateBrowsePathToNodeId(path));
             }
@@ -989,6 +1000,19 @@ namespace TalroTix.Routes.OT
                 // This handles cases where the address is just an identifier string
                 return new NodeId(address, 2); // Assume namespace 2 for custom namespaces
             }
+        }
+
+        private static bool IsNodeIdFormat(string address)
+        {
+            foreach (var prefix in new[] { "ns=", "nsu=", "i=", "s=", "g=", "b=" })
+            {
+                if (address.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         private NodeId TranslateBrowsePathToNodeId(string browsePath)

@@ -1282,9 +1282,12 @@ namespace TalroTix.Routes.OT
             foreach (var (address, _, _) in reads)
             {
                 // Addresses are parsed before the timeout starts, so a slow browse-path lookup
-                // does not use up the read's time. A lookup failure throws from here, outside the
-                // try, and is not logged or counted.
-                readValueIds.Add(new ReadValueId { NodeId = ParseNodeId(address), AttributeId = Attributes.Value });
+                // does not use up the read's time. An address that cannot be resolved reads back
+                // as Bad, so only this tag is marked BAD.
+                NodeId nodeId;
+                try { nodeId = ParseNodeId(address); }
+                catch { nodeId = NodeId.Null; }
+                readValueIds.Add(new ReadValueId { NodeId = nodeId, AttributeId = Attributes.Value });
             }
 
             using var cts = new CancellationTokenSource(_config.Timeout);
