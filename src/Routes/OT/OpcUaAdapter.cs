@@ -1634,8 +1634,8 @@ namespace TalroTix.Routes.OT
                 return _browsePathCache.GetOrAdd(browsePath, path => TranslateBrowsePathToNodeId(path));
             }
             
-            // If it contains "/", it's likely already a browse path even without UseBrowsePath flag
-            if (address.Contains("/"))
+            // If it contains "/" and is not a namespace-qualified NodeId, it's likely already a browse path even without UseBrowsePath flag
+            if (address.Contains("/") && !address.StartsWith("ns=", StringComparison.OrdinalIgnoreCase))
             {
                 // Check cache first
                 return _browsePathCache.GetOrAdd(address, path => TranslateBrowsePathToNodeId(path));
