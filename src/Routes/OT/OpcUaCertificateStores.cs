@@ -34,6 +34,6 @@ namespace TalroTix.Routes.OT
 
         /// <summary>Resolves the absolute PKI base directory, or an empty string when none.</summary>
         private static string ResolveAbsolutePkiBase(string? pkiDir) =>
-            OpcUaPkiPath.Resolve(pkiDir).AbsolutePath ?? "";
+            OpcUaPkiPath.Resolve(pkiDir)?.AbsolutePath ?? "";
     }
 }
