@@ -1581,7 +1581,7 @@ namespace TalroTix.Routes.OT
                                 await PublishToTopic(destinationTopic, jsonResult);
                                 
                                 // Fast micro delay to prevent CPU overload but maintain speed
-                                await Task.Delay(10, _cancellationTokenSource.Token);
+                                await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
                             }
                             catch (OperationCanceledException)
                             {

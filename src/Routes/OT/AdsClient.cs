@@ -1370,7 +1370,7 @@ namespace TalroTix.Routes.OT
                                 await PublishToTopic(destinationTopic, result);
                                 
                                 // Minimal delay to prevent overwhelming the system
-                                await Task.Delay(10, _cancellationTokenSource.Token);
+                                await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
                             }
                             catch (OperationCanceledException)
                             {

@@ -1079,7 +1079,7 @@ namespace TalroTix.Routes.OT
                                 var result = await ExecuteBACnetOperationAsync(query).ConfigureAwait(false);
                                 var message = result;
                                 PublishToTopic(destinationTopic, message);
-                                await Task.Delay(10, _cancellationTokenSource.Token).ConfigureAwait(false);
+                                await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token).ConfigureAwait(false);
                             }
                             catch (OperationCanceledException)
                             {

@@ -1160,7 +1160,7 @@ namespace TalroTix.Routes.OT
                                 var result = await ExecuteFinsOperationAsync(query);
                                 await PublishToTopic(destinationTopic, result);
 
-                                await Task.Delay(10, _cancellationTokenSource.Token);
+                                await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
                             }
                             catch (OperationCanceledException)
                             {

@@ -892,7 +892,7 @@ namespace TalroTix.Routes.OT
                                 await PublishToTopic(destinationTopic, result);
                                 
                                 // Small delay for fast polling
-                                await Task.Delay(10, _cancellationTokenSource.Token);
+                                await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
                             }
                             catch (OperationCanceledException)
                             {

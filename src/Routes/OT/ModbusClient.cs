@@ -844,7 +844,7 @@ public class ModbusClient : OTRouteBase
                             await PublishToTopic(destinationTopic, result);
 
                             // Small delay to prevent overwhelming the device
-                            await Task.Delay(10, _cancellationTokenSource.Token);
+                            await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
                         }
                         catch (OperationCanceledException)
                         {

@@ -141,12 +141,11 @@ namespace TalroTix.Routes.OT
         protected override void PublishTag(OTTag tag, object value)
         {
             // For string data, check if we have the actual string value cached for efficient publishing
-            if (tag.DataType == OTDataType.STRING || tag.IsArray)
+            if (tag.DataType == OTDataType.STRING || tag.DataType == OTDataType.CHAR || tag.IsArray)
             {
                 // The cached text is used once and then removed, so a second publish of the same
                 // tag without a new parse falls back to the placeholder value. CHAR tags are
-                // cached by ParseTagValue but never looked up here, so they publish the
-                // placeholder.
+                // cached by ParseTagValue and looked up here the same way.
                 if (_stringValueCache.TryGetValue(tag.Name, out var cachedStringValue))
                 {
                     // Call base implementation with cached actual string value
@@ -384,7 +383,7 @@ namespace TalroTix.Routes.OT
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "OpcUaClient", "ExecuteOpcUaOperationAsync",
                     $"Error executing OPC UA operation: {ex.Message}");
                 // Every failure, including parse, connection and unsupported operation, is turned
-                // into a JSON error payload rather than rethrown. Callers such as the pollers
+                // into a JSON error payload rather than rethrown. Callers such as the timer poller
                 // therefore publish the error payload as a normal result.
                 return JsonConvert.SerializeObject(new { success = false, connector = Name, error = ex.Message, timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") });
             }
@@ -1072,10 +1071,12 @@ namespace TalroTix.Routes.OT
                             try
                             {
                                 var result = await ExecuteOpcUaOperationAsync(query);
+                                if (result.StartsWith("{\"success\":false", StringComparison.Ordinal))
+                                    throw new InvalidOperationException(result);
                                 await PublishToTopic(destinationTopic, result);
 
                                 // Small delay to prevent overwhelming
-                                await Task.Delay(10, _cancellationTokenSource.Token);
+                                await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
                             }
                             catch (OperationCanceledException)
                             {

@@ -354,8 +354,8 @@ namespace TalroTix.Routes.OT
             {
                 await Logger.LogEventAsync(Level.Error, Outcome.Fail,
                     "OpcUaClient", "ExecuteOpcUaOperationAsync", $"Error executing OPC UA operation: {ex.Message}");
-                // Failures return an error JSON document instead of throwing. This is why polling
-                // loops publish errors to the destination topic rather than stopping.
+                // Failures return an error JSON document instead of throwing. This is why the timer
+                // poller publishes errors to the destination topic rather than stopping.
                 return JsonConvert.SerializeObject(new { success = false, route = Name, error = ex.Message, timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") });
             }
         }
@@ -877,10 +877,12 @@ namespace TalroTix.Routes.OT
                             try
                             {
                                 var response = await ExecuteOpcUaOperationAsync(query);
+                                if (response.StartsWith("{\"success\":false", StringComparison.Ordinal))
+                                    throw new InvalidOperationException(response);
                                 await PublishToTopic(destinationTopic, response);
                                 
-                                // Use minimal delay of 10ms
-                                await Task.Delay(10, _cancellationTokenSource.Token);
+                                // Wait the configured interval, at least 10ms
+                                await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
                             }
                             catch (OperationCanceledException)
                             {

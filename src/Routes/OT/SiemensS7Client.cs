@@ -1063,7 +1063,7 @@ namespace TalroTix.Routes.OT
                             {
                                 string result = await ExecuteS7OperationAsync(query);
                                 await PublishToTopic(destinationTopic, result);
-                                await Task.Delay(10, _cancellationTokenSource.Token);
+                                await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
                             }
                             catch (OperationCanceledException)
                             {
