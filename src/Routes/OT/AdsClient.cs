@@ -511,12 +511,6 @@ namespace TalroTix.Routes.OT
             return ParseTwinCATStringWithEncoding(data);
         }
 
-        private static string EscapeJsonSegment(string value)
-        {
-            string quoted = JsonConvert.ToString(value);
-            return quoted.Substring(1, quoted.Length - 2);
-        }
-
         public override async Task StopAsync()
         {
             await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success,

@@ -585,7 +585,7 @@ namespace TalroTix.Routes.OT
                             var placeholder = $"{{topic[{i}]}}";
                             if (query.Contains(placeholder))
                             {
-                                query = query.Replace(placeholder, publishTopicParts[i]);
+                                query = query.Replace(placeholder, EscapeJsonSegment(publishTopicParts[i]));
                             }
                         }
 
@@ -597,7 +597,7 @@ namespace TalroTix.Routes.OT
                             {
                                 if (sourceTopicParts[i] == "+")
                                 {
-                                    query = query.Replace("{+}", publishTopicParts[i]);
+                                    query = query.Replace("{+}", EscapeJsonSegment(publishTopicParts[i]));
                                     break;
                                 }
                             }

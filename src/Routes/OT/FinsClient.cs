@@ -673,7 +673,7 @@ namespace TalroTix.Routes.OT
                             var indexPlaceholder = $"{{topic[{k}]}}";
                             if (query.Contains(indexPlaceholder))
                             {
-                                query = query.Replace(indexPlaceholder, topicPartsForIndex[k]);
+                                query = query.Replace(indexPlaceholder, EscapeJsonSegment(topicPartsForIndex[k]));
                             }
                         }
 
@@ -687,7 +687,7 @@ namespace TalroTix.Routes.OT
                                     // Only the first '+' in the source pattern is used.
                                     // String.Replace substitutes that segment for every {+} in the
                                     // query.
-                                    query = query.Replace("{+}", topicPartsForIndex[k]);
+                                    query = query.Replace("{+}", EscapeJsonSegment(topicPartsForIndex[k]));
                                     break;
                                 }
                             }

@@ -346,7 +346,7 @@ namespace TalroTix.Routes.OT
                             var topicPattern = $"{{topic[{i}]}}";
                             if (operation.Contains(topicPattern))
                             {
-                                operation = operation.Replace(topicPattern, topicValueParts[i]);
+                                operation = operation.Replace(topicPattern, EscapeJsonSegment(topicValueParts[i]));
                             }
                         }
                         
@@ -359,7 +359,7 @@ namespace TalroTix.Routes.OT
                                 {
                                     // Only the first "+" level is used, and Replace substitutes
                                     // every "{+}" in the operation with that single value.
-                                    operation = operation.Replace("{+}", topicValueParts[i]);
+                                    operation = operation.Replace("{+}", EscapeJsonSegment(topicValueParts[i]));
                                     break; // Replace first occurrence
                                 }
                             }

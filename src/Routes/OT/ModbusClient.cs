@@ -327,7 +327,7 @@ public class ModbusClient : OTRouteBase
                         // "plant/+/cmd" and topic "plant/p7/cmd", {topic[1]} becomes "p7".
                         var topicPlaceholder = $"{{topic[{i}]}}";
                         if (query.Contains(topicPlaceholder))
-                            query = query.Replace(topicPlaceholder, incomingParts[i]);
+                            query = query.Replace(topicPlaceholder, EscapeJsonSegment(incomingParts[i]));
                     }
                     if (query.Contains("{+}"))
                     {
@@ -337,7 +337,7 @@ public class ModbusClient : OTRouteBase
                             {
                                 // Every {+} receives the value at the first '+' in the pattern.
                                 // Later '+' segments are reachable only through {topic[i]}.
-                                query = query.Replace("{+}", incomingParts[i]);
+                                query = query.Replace("{+}", EscapeJsonSegment(incomingParts[i]));
                                 break;
                             }
                         }

@@ -2140,6 +2140,15 @@ namespace TalroTix.Routes.OT
         }
 
         /// <summary>
+        /// Escapes a topic segment so it can sit inside a JSON string value.
+        /// </summary>
+        protected static string EscapeJsonSegment(string segment)
+        {
+            string quoted = JsonConvert.ToString(segment);
+            return quoted.Substring(1, quoted.Length - 2);
+        }
+
+        /// <summary>
         /// Inverse of the read-side word and byte ordering in ParseTagValue.
         /// </summary>
         private static byte[] ApplyWriteByteOrder(byte[] bytes, OTTag tag)

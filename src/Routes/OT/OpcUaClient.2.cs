@@ -259,7 +259,7 @@ namespace TalroTix.Routes.OT
                             string placeholder = $"{{topic[{i}]}}";
                             if (queryJson.Contains(placeholder))
                             {
-                                queryJson = queryJson.Replace(placeholder, topicParts[i]);
+                                queryJson = queryJson.Replace(placeholder, EscapeJsonSegment(topicParts[i]));
                             }
                         }
 
@@ -272,7 +272,7 @@ namespace TalroTix.Routes.OT
                                 {
                                     // Replace swaps every {+} for the segment at the first + in
                                     // the pattern. Later + wildcards cannot be reached with {+}.
-                                    queryJson = queryJson.Replace("{+}", topicParts[i]);
+                                    queryJson = queryJson.Replace("{+}", EscapeJsonSegment(topicParts[i]));
                                     break;
                                 }
                             }

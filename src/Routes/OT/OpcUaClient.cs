@@ -234,7 +234,7 @@ namespace TalroTix.Routes.OT
                             var placeholder = $"{{topic[{i}]}}";
                             if (query.Contains(placeholder))
                             {
-                                query = query.Replace(placeholder, mqttParts[i]);
+                                query = query.Replace(placeholder, EscapeJsonSegment(mqttParts[i]));
                             }
                         }
                         
@@ -246,7 +246,7 @@ namespace TalroTix.Routes.OT
                             {
                                 if (sourceParts[i] == "+")
                                 {
-                                    query = query.Replace("{+}", mqttParts[i]);
+                                    query = query.Replace("{+}", EscapeJsonSegment(mqttParts[i]));
                                     break;
                                 }
                             }

@@ -477,7 +477,7 @@ namespace TalroTix.Routes.OT
                             string wildcardReference = $"{{topic[{i}]}}";
                             if (query.Contains(wildcardReference))
                             {
-                                query = query.Replace(wildcardReference, sourceParts[i]);
+                                query = query.Replace(wildcardReference, EscapeJsonSegment(sourceParts[i]));
                             }
                         }
 
@@ -489,7 +489,7 @@ namespace TalroTix.Routes.OT
                             {
                                 if (mappingParts[i] == "+")
                                 {
-                                    query = query.Replace("{+}", sourceParts[i]);
+                                    query = query.Replace("{+}", EscapeJsonSegment(sourceParts[i]));
                                     break;
                                 }
                             }
