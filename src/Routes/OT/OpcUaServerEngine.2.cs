@@ -339,8 +339,10 @@ namespace TalroTix.Routes.OT
 
             if (policies.Count == 0)
             {
-                // A server with no accepted identity rejects every session; fall back to anonymous.
-                policies.Add(new UserTokenPolicy(UserTokenType.Anonymous));
+                // A server with no accepted identity rejects every session; refuse to start.
+                throw new InvalidOperationException(
+                    $"OPC UA server route '{_routeName}' accepts no user identity: enable anonymous access, " +
+                    "configure a user name or enable certificate authentication.");
             }
 
             return policies;
