@@ -362,7 +362,9 @@ public class OpcUaServerEngine
 
         if (policies.Count == 0)
         {
-            policies.Add(new UserTokenPolicy(UserTokenType.Anonymous));
+            throw new InvalidOperationException(
+                $"OPC UA server route '{_routeName}' has anonymous access disabled and no user or certificate " +
+                "authentication configured; at least one user identity method is required.");
         }
 
         return policies;
