@@ -580,6 +580,16 @@ namespace TalroTix.Routes.OT
                     case "WRITE":
                         string valueToWrite = request.GetValueOrDefault("value", "").ToString();
                         byte[] writeBytes = ConvertValueToS7Bytes(valueToWrite, dataType);
+                        if (dataType == "STRING")
+                        {
+                            // Keep the target's declared capacity and write only header plus text.
+                            byte[] header = await _s7Adapter.ReadRawBytesAsync(address, 2, addressType);
+                            int capacity = header[0];
+                            int strLen = Math.Min(writeBytes[1], capacity);
+                            writeBytes[0] = (byte)capacity;
+                            writeBytes[1] = (byte)strLen;
+                            Array.Resize(ref writeBytes, strLen + 2);
+                        }
                         await _s7Adapter.WriteAsync(address, writeBytes, addressType);
                         return FormatS7WriteResponse(operationType, address, true);
 
@@ -612,6 +622,7 @@ namespace TalroTix.Routes.OT
                 "DWORD" or "DINT" or "UDINT" or "FLOAT" or "REAL" or "UINT32" or "TIME" or "TOD" or "TIME_OF_DAY" => 4,
                 "LWORD" or "LINT" or "ULINT" or "DOUBLE" or "LREAL" => 8,
                 "DATETIME" or "DTL" or "DATE_AND_TIME" => 12,
+                "STRING" => 256,
                 _ => 2
             };
         }
@@ -904,8 +915,8 @@ namespace TalroTix.Routes.OT
                 case "STRING":
                     {
                         byte[] strBytes = System.Text.Encoding.ASCII.GetBytes(value);
-                        // A STRING write always sends 256 bytes: capacity 254, the current length,
-                        // then the text. This ignores the size of the target variable.
+                        // The buffer holds capacity 254, the current length, then the text. The
+                        // WRITE path trims it to the size of the target variable.
                         int maxDataLength = 254;
                         int copyLen = Math.Min(strBytes.Length, maxDataLength);
                         byte[] bytes = new byte[maxDataLength + 2];
