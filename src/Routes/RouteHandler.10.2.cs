@@ -460,7 +460,10 @@ namespace TalroTix.Routes
                         // The hit list is created once and reused to avoid allocating per publish.
                         // It is cleared before each Collect so results from the bucket and the
                         // always-wild trie do not mix.
-                        var hits = _wildcardHits ??= new List<Func<string, byte[], object>>(8);
+                        // It is detached from the thread while in use, so a handler that publishes
+                        // on this thread gets its own list instead of this one.
+                        var hits = _wildcardHits ?? new List<Func<string, byte[], object>>(8);
+                        _wildcardHits = null;
                         if (hasBucket)
                         {
                             hits.Clear();
@@ -473,6 +476,7 @@ namespace TalroTix.Routes
                             index.AlwaysWild.Trie.Collect(parts, hits);
                             for (int i = 0; i < hits.Count; i++) hits[i]!(topicStr, payloadBytes);
                         }
+                        _wildcardHits = hits;
                     }
                 }
             }

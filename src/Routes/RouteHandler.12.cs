@@ -192,7 +192,10 @@ private static void HandleMessage(ReadOnlySpan<char> topic, ReadOnlySpan<byte> p
                     // The hit list is created once per thread and reused, so it is cleared before
                     // each Collect; otherwise the root-route stage would fire the bucket handlers
                     // a second time.
-                    var hits = _wildcardHits ??= new List<Func<string, byte[], object>>(8);
+                    // The list is detached from the thread while in use, so a handler that publishes
+                    // on this thread gets its own list instead of this one.
+                    var hits = _wildcardHits ?? new List<Func<string, byte[], object>>(8);
+                    _wildcardHits = null;
                     if (segmentsMatched)
                     {
                         hits.Clear();
@@ -211,6 +214,7 @@ private static void HandleMessage(ReadOnlySpan<char> topic, ReadOnlySpan<byte> p
                             hits[i](topicStr, payloadArray);
                         }
                     }
+                    _wildcardHits = hits;
                 }
             }
     }
