@@ -439,14 +439,14 @@ public static partial class RouteHandler
                 if (storableRoute is SQLClient sqlClient)
                 {
                     var testTask = sqlClient.TestConnectionAsync();
-                    testTask.Wait(TimeSpan.FromSeconds(10));
+                    var success = testTask.Wait(TimeSpan.FromSeconds(10)) && testTask.Result;
 
                     return new
                     {
-                        success = true,
+                        success,
                         name = route.Name,
                         type = route.Type,
-                        message = $"Database connection successful.",
+                        message = success ? "Database connection successful." : "Database connection failed or timed out.",
                         details = new
                         {
                             host,
@@ -519,14 +519,14 @@ public static partial class RouteHandler
                 if (storableRoute is MongoDBClient mongoClient)
                 {
                     var testTask = mongoClient.TestConnectionAsync();
-                    testTask.Wait(TimeSpan.FromSeconds(10));
+                    var success = testTask.Wait(TimeSpan.FromSeconds(10)) && testTask.Result.Success;
 
                     return new
                     {
-                        success = true,
+                        success,
                         name = route.Name,
                         type = route.Type,
-                        message = $"MongoDB connection successful.",
+                        message = success ? "MongoDB connection successful." : "MongoDB connection failed or timed out.",
                         details = new
                         {
                             database,
