@@ -381,8 +381,8 @@ public static partial class RouteHandler
                 // Note: This may cause brief port lock, but the test connection is disposed immediately
                 // Get config with correct settings - RouteConfig already has COM_PORT/BAUD_RATE properly set
                 var config = ModbusClient.GetModbusConfig(route);
-                // This adapter opens the COM port itself and releases it only through
-                // DisconnectAsync on success; the failure branch does not disconnect it.
+                // This adapter opens the COM port itself and releases it through
+                // DisconnectAsync on both the success and the failure branch.
                 var testHandler = new ModbusAdapter(config, route.Name);
 
                 var connectTask = testHandler.ConnectAsync();
@@ -395,6 +395,7 @@ public static partial class RouteHandler
                 }
                 else
                 {
+                    try { testHandler.DisconnectAsync().Wait(TimeSpan.FromSeconds(2)); } catch { }
                     return new { success = false, connectorName = route.Name, connectorType = route.Type, message = "MODBUS Serial connection failed.", details = new { comPort, baudRate, slaveId } };
                 }
             }
