@@ -592,10 +592,10 @@ public static partial class RouteHandler
                     var testTask = snowflakeClient.TestConnectionAsync();
                     // Snowflake is given 30 seconds here, longer than the 10 seconds the other
                     // database clients receive.
-                    testTask.Wait(TimeSpan.FromSeconds(30));
+                    var completed = testTask.Wait(TimeSpan.FromSeconds(30));
                     // Unlike the SQL and MongoDB branches, success and message here come from the
                     // client's own test result.
-                    var (success, message) = testTask.Result;
+                    var (success, message) = completed ? testTask.Result : (false, "Snowflake connection test timed out after 30 seconds.");
 
                     return new
                     {

@@ -61,9 +61,9 @@ namespace TalroTix.Routes
                     var modbusConfig = OT.ModbusClient.GetModbusConfig(route);
                     var adapter = new OT.ModbusAdapter(modbusConfig, route.Name);
                     var connectTask = adapter.ConnectAsync();
-                    connectTask.Wait(TimeSpan.FromSeconds(10));
+                    var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
-                    if (connectTask.Result && adapter.IsConnected)
+                    if (completed && connectTask.Result && adapter.IsConnected)
                     {
                         adapter.DisconnectAsync().Wait();
                         return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "MODBUS TCP connection successful.", connection = new { ip, port, slaveId } };
@@ -97,9 +97,9 @@ namespace TalroTix.Routes
                     var modbusConfig = OT.ModbusClient.GetModbusConfig(route);
                     var adapter = new OT.ModbusAdapter(modbusConfig, route.Name);
                     var connectTask = adapter.ConnectAsync();
-                    connectTask.Wait(TimeSpan.FromSeconds(10));
+                    var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
-                    if (connectTask.Result && adapter.IsConnected)
+                    if (completed && connectTask.Result && adapter.IsConnected)
                     {
                         adapter.DisconnectAsync().Wait();
                         return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "MODBUS Serial connection successful.", connection = new { comPort, baudRate, slaveId } };
@@ -131,9 +131,9 @@ namespace TalroTix.Routes
                 var s7Config = OT.SiemensS7Client.GetS7Config(route);
                 var adapter = new OT.SiemensS7Adapter(s7Config, route.Name);
                 var connectTask = adapter.ConnectAsync();
-                connectTask.Wait(TimeSpan.FromSeconds(10));
+                var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
-                if (connectTask.Result && adapter.IsConnected)
+                if (completed && connectTask.Result && adapter.IsConnected)
                 {
                     adapter.DisconnectAsync().Wait();
                     return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "Siemens S7 connection successful.", connection = new { ip, rack, slot } };
@@ -163,9 +163,9 @@ namespace TalroTix.Routes
                 var eipConfig = OT.EthernetIPClient.GetEIPConfig(route);
                 var adapter = new OT.EthernetIPAdapter(eipConfig, route.Name);
                 var connectTask = adapter.ConnectAsync();
-                connectTask.Wait(TimeSpan.FromSeconds(10));
+                var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
-                if (connectTask.Result && adapter.IsConnected)
+                if (completed && connectTask.Result && adapter.IsConnected)
                 {
                     adapter.DisconnectAsync().Wait();
                     return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "EtherNet/IP connection successful.", connection = new { ip, port } };
@@ -240,9 +240,9 @@ namespace TalroTix.Routes
                 var finsConfig = OT.FinsClient.GetFinsConfig(route);
                 var adapter = new OT.FinsAdapter(finsConfig, route.Name);
                 var connectTask = adapter.ConnectAsync();
-                connectTask.Wait(TimeSpan.FromSeconds(10));
+                var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
-                if (connectTask.Result && adapter.IsConnected)
+                if (completed && connectTask.Result && adapter.IsConnected)
                 {
                     adapter.DisconnectAsync().Wait();
                     return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "OMRON FINS connection successful.", connection = new { ip, port } };
@@ -365,9 +365,9 @@ namespace TalroTix.Routes
                 var opcUaConfig = OT.OpcUaClient.GetOpcUaConfig(route);
                 var adapter = new OT.OpcUaAdapter(opcUaConfig, route.Name);
                 var connectTask = adapter.ConnectAsync();
-                connectTask.Wait(TimeSpan.FromSeconds(15));
+                var completed = connectTask.Wait(TimeSpan.FromSeconds(15));
 
-                if (connectTask.Result && adapter.IsConnected)
+                if (completed && connectTask.Result && adapter.IsConnected)
                 {
                     adapter.DisconnectAsync().Wait();
                     return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "OPC UA connection successful.", connection = new { endpointUrl, authMode, user } };
@@ -436,10 +436,10 @@ namespace TalroTix.Routes
                 var adsConfig = OT.AdsClient.GetAdsConfig(route);
                 var adapter = new OT.AdsAdapter(adsConfig, route.Name);
                 var connectTask = adapter.ConnectAsync();
-                connectTask.Wait(TimeSpan.FromSeconds(10));
+                var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
                 stopwatch.Stop();
 
-                if (connectTask.Result && adapter.IsConnected)
+                if (completed && connectTask.Result && adapter.IsConnected)
                 {
                     adapter.DisconnectAsync().Wait();
                     return new

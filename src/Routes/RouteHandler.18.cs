@@ -258,11 +258,8 @@ public static partial class RouteHandler
 
             if (_storableRoutes.TryGetValue(route.Name, out var storableRoute) && storableRoute is SnowflakeClient snowflakeClient)
             {
-                var task = snowflakeClient.TestConnectionAsync();
-                // The return value of the 30s wait is ignored, so if the probe is still running,
-                // Result keeps blocking until it completes; this test is not strictly bounded.
-                task.Wait(TimeSpan.FromSeconds(30));
-                var (success, message) = task.Result;
+                var (success, message) = AwaitConnectionProbe(
+                    snowflakeClient.TestConnectionAsync(), TimeSpan.FromSeconds(30), "Snowflake");
 
                 // Details show at most the first 50 characters of the connection string plus "..."
                 // when longer, e.g. 80 characters become 50 plus the ellipsis.
@@ -326,13 +323,12 @@ public static partial class RouteHandler
                 var adapter = new ModbusAdapter(config, route.Name);
 
                 var connectTask = adapter.ConnectAsync();
-                // A false return from this wait is not checked; Result below then blocks until
-                // ConnectAsync finishes, so the 10s limit does not cap the test.
-                connectTask.Wait(TimeSpan.FromSeconds(10));
+                // A connect still running after 10s counts as a failure.
+                var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
                 // Both the connect result and IsConnected must hold; a connect that reports true
                 // but leaves the adapter disconnected counts as a failure.
-                if (connectTask.Result && adapter.IsConnected)
+                if (completed && connectTask.Result && adapter.IsConnected)
                 {
                     // Waited without a limit so the test connection is closed before the result is
                     // returned.
@@ -386,9 +382,9 @@ public static partial class RouteHandler
                 var testHandler = new ModbusAdapter(config, route.Name);
 
                 var connectTask = testHandler.ConnectAsync();
-                connectTask.Wait(TimeSpan.FromSeconds(10));
+                var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
-                if (connectTask.Result && testHandler.IsConnected)
+                if (completed && connectTask.Result && testHandler.IsConnected)
                 {
                     testHandler.DisconnectAsync().Wait();
                     return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "MODBUS Serial connection successful.", details = new { comPort, baudRate, slaveId } };
@@ -431,11 +427,9 @@ public static partial class RouteHandler
 
             // Try to connect with a short timeout
             var connectTask = adapter.ConnectAsync();
-            // As with the other controller tests, the wait's result is ignored and Result blocks
-            // until the connect task completes.
-            connectTask.Wait(TimeSpan.FromSeconds(10));
+            var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
-            if (connectTask.Result && adapter.IsConnected)
+            if (completed && connectTask.Result && adapter.IsConnected)
             {
                 adapter.DisconnectAsync().Wait();
                 return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "Siemens S7 connection successful.", details = new { host, rack, slot } };
@@ -475,10 +469,9 @@ public static partial class RouteHandler
 
             // Try to connect with a short timeout
             var connectTask = adapter.ConnectAsync();
-            // The wait's result is ignored; Result still blocks until the connect task completes.
-            connectTask.Wait(TimeSpan.FromSeconds(10));
+            var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
-            if (connectTask.Result && adapter.IsConnected)
+            if (completed && connectTask.Result && adapter.IsConnected)
             {
                 adapter.DisconnectAsync().Wait();
                 return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "EtherNet/IP connection successful.", details = new { host, port } };
@@ -518,10 +511,9 @@ public static partial class RouteHandler
 
             // Try to connect with a short timeout
             var connectTask = adapter.ConnectAsync();
-            // The wait's result is ignored; Result still blocks until the connect task completes.
-            connectTask.Wait(TimeSpan.FromSeconds(10));
+            var completed = connectTask.Wait(TimeSpan.FromSeconds(10));
 
-            if (connectTask.Result && adapter.IsConnected)
+            if (completed && connectTask.Result && adapter.IsConnected)
             {
                 adapter.DisconnectAsync().Wait();
                 return new { success = true, connectorName = route.Name, connectorType = route.Type, message = "OMRON FINS connection successful.", details = new { host, port } };

@@ -43,9 +43,9 @@ public static partial class RouteHandler
             // Create OPC-UA client with full config
             var adapter = new OpcUaAdapter(configObj, route.Name);
             var connectTask = adapter.ConnectAsync();
-            connectTask.Wait(TimeSpan.FromSeconds(15));
+            var completed = connectTask.Wait(TimeSpan.FromSeconds(15));
 
-            if (connectTask.Result && adapter.IsConnected)
+            if (completed && connectTask.Result && adapter.IsConnected)
             {
                 adapter.DisconnectAsync().Wait();
                 return new { success = true, name = route.Name, type = route.Type, message = "OPC UA connection successful.", details = new { ENDPOINT_URL = endpointUrl, AUTH_MODE = authMode, USER = user } };
@@ -87,7 +87,8 @@ public static partial class RouteHandler
             // Create ADS client with fresh configuration (with 10 second timeout)
             var adapter = new AdsAdapter(configObj, route.Name);
             var connectTask = adapter.ConnectAsync();
-            connectTask.Wait(TimeSpan.FromSeconds(10));
+            if (!connectTask.Wait(TimeSpan.FromSeconds(10)))
+                throw new TimeoutException();
             stopwatch.Stop();
 
             if (connectTask.Result && adapter.IsConnected)
