@@ -68,9 +68,8 @@ namespace TalroTix.Routes
             // Only start cluster processing when an MQTT_CLUSTER route is present.
             if (clusterFoundInRoutes)
                 StartClusterProcessing();
-            // This passes whether any agent definition exists in the current snapshot, across all
-            // routes and not just this batch.
-            ClearStaleAgentRetains(SnapshotRoutes().Any(IsAgentDefinition));
+            // This passes whether an MQTT_CLUSTER route was found in this batch.
+            ClearStaleAgentRetains(clusterFoundInRoutes);
         }
 
         // Clears the retained topics under this node's agent tree that belong
