@@ -735,9 +735,13 @@ namespace TalroTix.Routes
                     }
                     else
                     {
-                        // The setting must read "true" or "false" (in any letter case). bool.Parse
-                        // throws on any other value rather than adding an error to the result.
-                        var oneBased = bool.Parse(GetResolvedSetting(serverConfig.Settings, "ONE_BASED_ADDRESSES", "false") ?? "false");
+                        // The setting must read "true" or "false" (in any letter case). Any other
+                        // value adds an error to the result and is treated as false.
+                        if (!bool.TryParse(GetResolvedSetting(serverConfig.Settings, "ONE_BASED_ADDRESSES", "false") ?? "false", out var oneBased))
+                        {
+                            result.Errors.Add("ONE_BASED_ADDRESSES must be true or false.");
+                            result.Success = false;
+                        }
                         var pdu = Routes.OT.ModbusAdapter.ToPduAddress(tag.Address, oneBased);
                         // Only the upper bound of the resolved offset is checked here; negative
                         // input was already rejected above.
