@@ -57,7 +57,7 @@ namespace TalroTix.Routes
 
                 // Names are captured before the runtime is torn down, so the system topics can
                 // still be retracted after Initialize rebuilds the route list.
-                var removedNames = allConnectors.Select(r => r.Name).Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
+                var removedNames = allConnectors.Where(r => !ownedSet.Contains(r)).Select(r => r.Name).Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
 
                 foreach (var route in allConnectors)
                 {
