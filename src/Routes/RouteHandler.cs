@@ -926,6 +926,8 @@ namespace TalroTix.Routes
             // Only stops clients. Starting them again is left to ResumeAfterRegistration.
             if (!LicenseManager.IsMqttBlocked) return;
             StopAllRouteClients("unregistered");
+            // The stopped routes are captured again so ResumeAfterRegistration starts them.
+            _routesAwaitingStart = SnapshotRoutes().ToList();
         }
 
         /// <summary>
@@ -944,7 +946,7 @@ namespace TalroTix.Routes
 
                 // The captured set is discarded before the start, so any later caller finds
                 // nothing pending.
-                Interlocked.Exchange(ref _routesAwaitingStart, null);
+                if (Interlocked.Exchange(ref _routesAwaitingStart, null) is null) return;
 
                 // Start every route, not just the cluster set.
                 StartRoutes(SnapshotRoutes());
