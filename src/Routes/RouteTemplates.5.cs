@@ -100,7 +100,7 @@ namespace TalroTix.Routes
         /// that continues it.
         /// </summary>
         private static readonly Regex MetadataHeaderRegex = new(
-            @"^[ \t]*(?:#|#!)\s*(CALROREL_|DEFINE_|UDI_REFERENCE|UDI_NAME|UDI_ICON|UDI_CATEGORY|UDI_DESCRIPTION)\b",
+            @"^[ \t]*(?:#|#!)\s*(CALROREL_|DEFINE_|(?:UDI_REFERENCE|UDI_NAME|UDI_ICON|UDI_CATEGORY|UDI_DESCRIPTION)\b)",
             RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.Multiline);
 
         /// <summary>
