@@ -281,7 +281,7 @@ namespace TalroTix.Routes
         WITH SERVER_CA_CERT_PATH #CACert,string,Path to CA certificate file,,false#
         WITH CLIENT_CERT_PATH #ClientCert,string,Path to client certificate (.crt or combined PEM with cert+key),,false#
         WITH CLIENT_KEY_PATH #ClientKey,string,Path to separate private key file (omit if combined PEM),,false#
-        WITH CLIENT_CERT_PASS #ClientCertPass,string,Client certificate password (for encrypted key),,true#
+        WITH CLIENT_CERT_PASS #ClientCertPass,string,Client certificate password (for encrypted key),,false#
         WITH RECONNECTION_RETRIES #Retries,int,Number of reconnection attempts (default: 20),^[0-9]+$,false#
     ADD ROUTE_CONFIG
         WITH OVERLOAD_POLICY #OverloadPolicy,string,Behaviour when the route channel is full: lossless (wait indefinitely) / balanced (wait then shed newest) / realtime (shed immediately),^(lossless|balanced|realtime)$,false#

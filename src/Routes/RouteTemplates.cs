@@ -312,8 +312,9 @@ public static partial class RouteTemplates
         "        WITH DOCLINK \"https://docs.calrorel.example/lot-language/routes/system/mqtt-bridge\"";
 
     /// <summary>
-    /// USERNAME, PASSWORD, SECRET_KEY and CLIENT_CERT_PASS are all marked required. A fill that
-    /// leaves any of them empty is incomplete even when the key is not encrypted. The default for
+    /// USERNAME, PASSWORD and SECRET_KEY are all marked required. A fill that leaves any of them
+    /// empty is incomplete. CLIENT_CERT_PASS is optional and may stay empty when the key is not
+    /// encrypted. The default for
     /// RECONNECTION_RETRIES is 20 here, against 5 for MQTT_BRIDGE_TEMPLATE. MESSAGE_VALIDITY_SEC
     /// defaults to 30 s.
     /// </summary>
@@ -332,7 +333,7 @@ public static partial class RouteTemplates
         "        WITH SERVER_CA_CERT_PATH #CACert,string,Path to CA certificate file,,false#\n" +
         "        WITH CLIENT_CERT_PATH #ClientCert,string,Path to client certificate (.crt or combined PEM with cert+key),,false#\n" +
         "        WITH CLIENT_KEY_PATH #ClientKey,string,Path to separate private key file (omit if combined PEM),,false#\n" +
-        "        WITH CLIENT_CERT_PASS #ClientCertPass,string,Client certificate password (for encrypted key),,true#\n" +
+        "        WITH CLIENT_CERT_PASS #ClientCertPass,string,Client certificate password (for encrypted key),,false#\n" +
         "        WITH RECONNECTION_RETRIES #Retries,int,Number of reconnection attempts (default: 20),^[0-9]+$,false#\n" +
         "    ADD ROUTE_CONFIG\n" +
         "        WITH OVERLOAD_POLICY #OverloadPolicy,string,Behaviour when the route channel is full: lossless (wait indefinitely) / balanced (wait then shed newest) / realtime (shed immediately),^(lossless|balanced|realtime)$,false#\n" +
