@@ -1053,6 +1053,7 @@ public sealed partial class GrpcRouteClient : IEventBasedRoute, IMonitoredRoute,
         }
         catch (Exception ex)
         {
+            answered = false;
             await Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, "GrpcRouteClient", "CloseSessionAsync",
                 $"Error closing gRPC call on route '{Name}': {_tokenProvider.Redact(ex.Message)}", Array.Empty<object>()).ConfigureAwait(false);
         }
