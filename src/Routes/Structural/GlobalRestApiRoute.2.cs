@@ -29,7 +29,7 @@ namespace TalroTix.Routes.Structural
         private readonly string _routeName;
         private readonly List<DatabaseEvent> _events = new();
         private readonly RestApiServer _server;
-        private readonly RestApiClient _client;
+        private RestApiClient _client;
         private readonly ConcurrentDictionary<string, RestApiEndpoint> _endpoints = new();
         private bool _isRunning;
 
@@ -156,9 +156,10 @@ namespace TalroTix.Routes.Structural
                     await _server.StopAsync();
                 }
 
-                // The client is disposed on stop but never recreated, so events executed after a
-                // stop and restart go to a disposed client.
+                // The client is disposed on stop and replaced with a fresh one, so events executed
+                // after a stop and restart use a live client.
                 _client.Dispose();
+                _client = new RestApiClient(_config);
                 _isRunning = false;
                 Status.RecordDisconnected();
 
@@ -572,17 +573,18 @@ namespace TalroTix.Routes.Structural
         }
 
         /// <summary>
-        /// A missing content key returns null, meaning no body. Objects and arrays are reserialised
+        /// A missing content or body key returns null, meaning no body. Objects and arrays are reserialised
         /// as indented JSON before placeholders are replaced.
         /// </summary>
         private string TransformContent(Dictionary<string, object> requestData, Dictionary<string, object> parameters)
         {
-            if (!requestData.ContainsKey("content"))
+            var contentKey = requestData.ContainsKey("content") ? "content" : "body";
+            if (!requestData.ContainsKey(contentKey))
                 return null;
 
             try
             {
-                var content = requestData["content"];
+                var content = requestData[contentKey];
                 
                 if (content is string stringContent)
                 {

@@ -600,13 +600,14 @@ namespace TalroTix.Routes.Structural
 
         private string TransformContent(Dictionary<string, object> requestData, Dictionary<string, object>? parameters)
         {
-            // A missing content key gives a null body rather than an empty string.
-            if (!requestData.ContainsKey("content"))
+            // A missing content or body key gives a null body rather than an empty string.
+            var contentKey = requestData.ContainsKey("content") ? "content" : "body";
+            if (!requestData.ContainsKey(contentKey))
                 return null;
 
             try
             {
-                var content = requestData["content"];
+                var content = requestData[contentKey];
 
                 // Handle different content formats
                 string transformedContent;

@@ -48,6 +48,24 @@ public class RestApiRouteTests
             RouteHandler.RemoveRoute("RestT");
         }
     }
+
+    [Fact]
+    public async Task AnEventAfterAStopAndStartStillReachesTheEndpoint()
+    {
+        using var http = new TestHttpEndpoint();
+        var config = TalroTix.Routes.Structural.GlobalRestApiRoute.GetRestApiConfig(RouteHandler.ParseRouteBlock(
+            $"DEFINE ROUTE RestRestartT WITH TYPE REST_API\n    ADD REST_API_CONFIG\n        WITH BASE_ADDRESS \"{http.BaseUrl}\""));
+        var route = new TalroTix.Routes.Structural.GlobalRestApiRoute(config, "RestRestartT");
+        route.AddEvent(new TalroTix.Routes.Base.DatabaseEvent { Name = "call", Query = "{\"method\":\"GET\",\"endpoint\":\"/again\"}" });
+
+        await route.StartAsync();
+        await route.StopAsync();
+        await route.StartAsync();
+        await route.ExecuteEventAsync("call");
+        await route.StopAsync();
+
+        Assert.Contains(http.Requests, r => r.StartsWith("GET /again"));
+    }
 }
 
 [Collection("broker")]
