@@ -23,7 +23,7 @@ namespace TalroTix.Routes.Structural
         private readonly RestApiConfig _config;
         private readonly string _routeName;
         private readonly RestApiServer _server;
-        private readonly RestApiClient _client;
+        private RestApiClient _client;
         private bool _isRunning;
         private readonly List<DatabaseEvent> _events = new();
         private readonly ConcurrentDictionary<string, RestApiEndpoint> _endpoints = new();
@@ -148,6 +148,7 @@ namespace TalroTix.Routes.Structural
 
                 // The client is disposed on stop, after the server has stopped accepting requests.
                 _client.Dispose();
+                _client = new RestApiClient(_config);
                 _isRunning = false;
                 Status.RecordDisconnected();
                 await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "GlobalRestApiRoute", "Stop", $"Global REST API route '{_routeName}' stopped successfully");
