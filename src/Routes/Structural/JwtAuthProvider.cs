@@ -227,7 +227,7 @@ namespace TalroTix.Routes.Structural
                 _jwksUrl = jwksUrl;
                 _jwksManager = new ConfigurationManager<OpenIdConnectConfiguration>(
                     jwksUrl,
-                    new OpenIdConnectConfigurationRetriever(),
+                    new JwksConfigurationRetriever(),
                     new HttpDocumentRetriever());
             }
 
@@ -236,6 +236,25 @@ namespace TalroTix.Routes.Structural
                 .ConfigureAwait(false).GetAwaiter().GetResult();
 
             return config.SigningKeys;
+        }
+
+        /// <summary>
+        /// Accepts either a bare JWKS document or an OpenID discovery document.
+        /// </summary>
+        private sealed class JwksConfigurationRetriever : IConfigurationRetriever<OpenIdConnectConfiguration>
+        {
+            public async Task<OpenIdConnectConfiguration> GetConfigurationAsync(string address, IDocumentRetriever retriever, System.Threading.CancellationToken cancel)
+            {
+                var json = await retriever.GetDocumentAsync(address, cancel).ConfigureAwait(false);
+                if (!JObject.Parse(json).ContainsKey("keys"))
+                    return await OpenIdConnectConfigurationRetriever.GetAsync(address, retriever, cancel).ConfigureAwait(false);
+
+                var keySet = new JsonWebKeySet(json);
+                var oidc = new OpenIdConnectConfiguration { JsonWebKeySet = keySet };
+                foreach (var key in keySet.GetSigningKeys())
+                    oidc.SigningKeys.Add(key);
+                return oidc;
+            }
         }
     }
 }
