@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using MQTTnet;
 using MQTTnet.Formatter;
@@ -174,9 +175,11 @@ public class MqttBridgeClient : IMonitoredRoute
                 }
                 else if (caCerts.Count > 0)
                 {
-                    // The broker's chain must end at one of the configured CAs.
+                    // The broker's chain must end at one of the configured CAs, and the
+                    // certificate must be issued for the broker's host name.
                     tls.WithCertificateValidationHandler(context =>
                     {
+                        if ((context.SslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0) return false;
                         using var chain = new X509Chain();
                         chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                         chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;

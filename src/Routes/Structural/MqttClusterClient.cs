@@ -3,6 +3,7 @@ using MQTTnet.Formatter;
 using MQTTnet.Protocol;
 using MQTTnet.Server;
 using System.Collections.Concurrent;
+using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using TalroTix.Routes.Base;
 using TalroTix.Station;
@@ -121,6 +122,13 @@ public class MqttClusterClient : IMonitoredRoute
                             {
                                 foreach (var status in chain.ChainStatus)
                                     _ = Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, "Certificate Validation", "Chain error", $"{status.StatusInformation.Trim()}");
+                            }
+
+                            // Reject a certificate that was issued for a different host name.
+                            if ((context.SslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+                            {
+                                _ = Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, "Certificate Validation", "Name mismatch", "Broker certificate does not match the broker host name.");
+                                return false;
                             }
 
                             return isChainValid;
