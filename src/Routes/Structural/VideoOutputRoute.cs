@@ -167,7 +167,7 @@ namespace TalroTix.Routes.Structural
                 // A config with no topic from either the event or the config is skipped entirely,
                 // so it gets no buffer and no listener.
                 if (string.IsNullOrEmpty(sourceTopic)) continue;
-                _frameBuffers[sourceTopic] = new Queue<byte[]>();
+                lock (_frameBuffers) _frameBuffers[sourceTopic] = new Queue<byte[]>();
 
                 // Frame output is realtime — stale video frames are worthless.
                 var policy = OverloadPolicy.Create("realtime", null, null, Name, out _);
@@ -177,6 +177,7 @@ namespace TalroTix.Routes.Structural
                 if (policyError != null) await Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, "VideoOutput", "OverloadPolicy", policyError);
                 RouteHandler.RegisterTopicHandler(sourceTopic, (topic, payload) =>
                 {
+                    lock (_frameBuffers)
                     if (_frameBuffers.TryGetValue(topic, out var buffer))
                     {
                         buffer.Enqueue(payload);
@@ -261,11 +262,16 @@ namespace TalroTix.Routes.Structural
                     // so an idle stream keeps the connection open.
                     while (context.Response.IsClientConnected() && _isRunning)
                     {
-                        if (_frameBuffers.TryGetValue(topic, out var frames) && frames.Count > 0)
+                        byte[] frame = null;
+                        lock (_frameBuffers)
                         {
                             // Dequeuing consumes the frame, so two viewers of the same topic would
                             // receive alternating frames rather than copies.
-                            var frame = frames.Dequeue();
+                            if (_frameBuffers.TryGetValue(topic, out var frames) && frames.Count > 0)
+                                frame = frames.Dequeue();
+                        }
+                        if (frame != null)
+                        {
                             var header = Encoding.ASCII.GetBytes("--frame\r\nContent-Type: image/jpeg\r\n\r\n");
 
                             await response.WriteAsync(header, 0, header.Length, _cancellationTokenSource.Token);
