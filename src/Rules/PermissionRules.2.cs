@@ -1200,6 +1200,7 @@ DEFINE RULE AllowActionRun WITH PRIORITY 1000000 FOR ActionManagementRun
                     PublishRuleSet(rules, scripts);
                 }
 
+                ScriptManager.RebuildTopicRoutingMap();
                 result.Success = true;
                 result.EntityName = GetRuleName(ruleText);
                 result.Message = result.EntityName;

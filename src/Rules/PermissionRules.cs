@@ -1815,6 +1815,7 @@ DEFINE RULE AllowActionRun WITH PRIORITY 1000000 FOR ActionManagementRun
                         PublishRuleSet(rules, scripts);
                 }
 
+                ScriptManager.RebuildTopicRoutingMap();
                 result.Success = true;
                 result.EntityName = GetRuleName(ruleText);
                 result.Message = result.EntityName;
@@ -2391,6 +2392,7 @@ DEFINE RULE AllowActionRun WITH PRIORITY 1000000 FOR ActionManagementRun
             {
                 // If topic-based, filter the candidate list to rules whose topic matches.
                 if (operation == OperationType.Publish ||
+                    operation == OperationType.Subscribe ||
                     operation == OperationType.PublishSys ||
                     operation == OperationType.Unknown ||
                     operation == OperationType.SubscribeSys)

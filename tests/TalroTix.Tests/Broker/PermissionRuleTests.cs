@@ -77,6 +77,26 @@ public class PermissionRuleTests
     }
 
     [Fact]
+    public async Task AddedSubscribeRuleDecidesOnlyTheTopicItNames()
+    {
+        var name = "P2SubDeny" + Guid.NewGuid().ToString("N")[..6];
+        var root = MQTTUsers.GetUserByUsername("root");
+        LicenseManager.ApplyTierForTests(LicenseType.Growth);
+        try
+        {
+            var added = await _broker.CommandAsync($"-addRule DEFINE RULE {name} WITH PRIORITY 100 FOR Subscribe TO TOPIC \"p2subblocked/{name}/#\"\n    DENY");
+            Assert.True(added.Contains("\"success\":true"), added);
+            Assert.False(PermissionRules.CheckPermission(OperationType.Subscribe, root, $"p2subblocked/{name}/x", "me"));
+            Assert.True(PermissionRules.CheckPermission(OperationType.Subscribe, root, $"p2subfree/{name}/x", "me"));
+        }
+        finally
+        {
+            await _broker.CommandAsync($"-removeRule {name}");
+            LicenseManager.ApplyTierForTests(LicenseType.Community);
+        }
+    }
+
+    [Fact]
     public void ClientMayReadOnlyItsOwnCommandOutput()
     {
         var root = MQTTUsers.GetUserByUsername("root");
