@@ -37,6 +37,8 @@ namespace TalroTix.Rules
         private readonly Dictionary<string, List<Entry>> _byFirstLiteral =
             new Dictionary<string, List<Entry>>(StringComparer.Ordinal);
         private readonly List<Entry> _wildcardCatchAll = new List<Entry>();
+        private readonly Dictionary<RuleProvider, int> _order =
+            new Dictionary<RuleProvider, int>(ReferenceEqualityComparer.Instance);
         private int _count;
 
         public int Count => _count;
@@ -144,6 +146,7 @@ namespace TalroTix.Rules
                 index._count++;
                 var filter = TrimQuotes(rule.Topic ?? "");
                 var entry = new Entry(filter, rule, order);
+                index._order[rule] = order;
                 if (filter.IndexOf('+') < 0 && filter.IndexOf('#') < 0)
                 {
                     Add(index._exact, filter, entry);
@@ -204,7 +207,7 @@ namespace TalroTix.Rules
             {
                 var key = into[i];
                 var j = i - 1;
-                while (j >= firstAdded && into[j].Priority > key.Priority)
+                while (j >= firstAdded && _order[into[j]] > _order[key])
                 {
                     into[j + 1] = into[j];
                     j--;
