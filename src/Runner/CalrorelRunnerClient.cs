@@ -169,8 +169,8 @@ namespace TalroTix.Runner
         private async Task<ExecOutcome> ExecuteAsync(ExecuteRequest request, string artifactPath,
             CancellationToken cancellationToken)
         {
-            var stdout = new StringBuilder();
-            var stderr = new StringBuilder();
+            var stdout = new MemoryStream();
+            var stderr = new MemoryStream();
             var artifactChunks = new SortedDictionary<ulong, byte[]>();
             Finished finished = null;
 
@@ -185,10 +185,10 @@ namespace TalroTix.Runner
                     switch (ev.EventCase)
                     {
                         case ExecuteEvent.EventOneofCase.Stdout:
-                            stdout.Append(ev.Stdout.Data.ToStringUtf8());
+                            ev.Stdout.Data.WriteTo(stdout);
                             break;
                         case ExecuteEvent.EventOneofCase.Stderr:
-                            stderr.Append(ev.Stderr.Data.ToStringUtf8());
+                            ev.Stderr.Data.WriteTo(stderr);
                             break;
                         case ExecuteEvent.EventOneofCase.Artifact:
                             // Only chunks for the requested path are kept; other artifacts are
@@ -231,7 +231,8 @@ namespace TalroTix.Runner
                 ? null
                 : artifactChunks.Values.SelectMany(b => b).ToArray();
 
-            return new ExecOutcome(stdout.ToString(), stderr.ToString(), artifact, finished);
+            return new ExecOutcome(Encoding.UTF8.GetString(stdout.ToArray()),
+                Encoding.UTF8.GetString(stderr.ToArray()), artifact, finished);
         }
 
         private static void ThrowIfNotCompleted(ExecOutcome outcome, string what)
