@@ -129,9 +129,16 @@ namespace TalroTix.Serialization
                     if (data.TryGetValue(field.Name, out var value) && value != null)
                     {
                         // Each item of a repeated field becomes its own tag and value, with no
-                        // packing. A repeated field whose value is not an IEnumerable<object> is
-                        // written once as a single value.
-                        if (field.IsRepeated && value is IEnumerable<object> collection)
+                        // packing. A repeated field whose value is not an IEnumerable<object>, nor
+                        // a non-string collection for a numeric or bool field, is written once as
+                        // a single value.
+                        if (field.IsRepeated && value is System.Collections.IEnumerable collection && !(value is string)
+                            && (value is IEnumerable<object>
+                                || field.Type == ExpressionVarHolder.KeywordType.INT
+                                || field.Type == ExpressionVarHolder.KeywordType.BOOL
+                                || field.Type == ExpressionVarHolder.KeywordType.DOUBLE
+                                || field.Type == ExpressionVarHolder.KeywordType.TIME_DOUBLE_SECONDS
+                                || field.Type == ExpressionVarHolder.KeywordType.TIME_DOUBLE_MILISECONDS))
                         {
                             foreach (var item in collection)
                             {
@@ -298,19 +305,21 @@ namespace TalroTix.Serialization
 
                 case ExpressionVarHolder.KeywordType.MODEL:
                     // Nested model
-                    if (!string.IsNullOrEmpty(field.NestedModelName) && value is Dictionary<string, object> nestedData)
+                    if (!string.IsNullOrEmpty(field.NestedModelName))
                     {
                         var nestedModel = Models.ModelHandler.FindModel(m => m.Name == field.NestedModelName);
                         if (nestedModel != null)
                         {
+                            var nestedData = value as Dictionary<string, object>
+                                ?? Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(Newtonsoft.Json.JsonConvert.SerializeObject(value));
                             var nestedBytes = ProtobufService.SerializeToProtobuf(nestedModel, nestedData);
                             WriteVarint(stream, (uint)nestedBytes.Length);
                             stream.Write(nestedBytes, 0, nestedBytes.Length);
                             break;
                         }
                     }
-                    // A model field that is not a dictionary, has no model name, or whose model is
-                    // not found is written as JSON bytes instead.
+                    // A model field that has no model name, or whose model is not found, is
+                    // written as JSON bytes instead.
                     goto case ExpressionVarHolder.KeywordType.ARRAY;
 
                 case ExpressionVarHolder.KeywordType.ARRAY:
