@@ -161,7 +161,8 @@ namespace TalroTix.Serialization
                     {
                         // Repeated items are written as one tagged record each, never packed. A
                         // repeated field whose value is not a JSON array string, JArray or
-                        // IEnumerable<object> is written once as a single value.
+                        // IEnumerable (other than byte[] or a dictionary) is written once as a
+                        // single value.
                         if (field.IsRepeated && TryRepeatedItems(value, out IEnumerable<object> items))
                         {
                             foreach (object item in items)
@@ -195,6 +196,9 @@ namespace TalroTix.Serialization
                     return true;
                 case IEnumerable<object> enumerable:
                     items = enumerable;
+                    return true;
+                case IEnumerable values when value is not string && value is not byte[] && value is not IDictionary:
+                    items = values.Cast<object>();
                     return true;
                 default:
                     items = Array.Empty<object>();
