@@ -172,8 +172,8 @@ namespace TalroTix.Station
                     client.ConnectedTimestamp,
                     client.BytesSent,
                     client.BytesReceived,
-                    client.SentApplicationMessagesCount,
-                    client.ReceivedApplicationMessagesCount);
+                    client.ReceivedApplicationMessagesCount,
+                    client.SentApplicationMessagesCount);
 
                 connectedClients++;
 
