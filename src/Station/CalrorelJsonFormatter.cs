@@ -252,9 +252,9 @@ public sealed class CalrorelJsonFormatter : ITextFormatter
                 // through to a quoted string.
                 if (v is byte or sbyte or short or ushort or int or uint or long or ulong)
                     sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture));
-                else if (v is float f)
+                else if (v is float f && float.IsFinite(f))
                     sb.Append(f.ToString("R", CultureInfo.InvariantCulture));
-                else if (v is double d)
+                else if (v is double d && double.IsFinite(d))
                     sb.Append(d.ToString("R", CultureInfo.InvariantCulture));
                 else if (v is decimal m)
                     sb.Append(m.ToString(CultureInfo.InvariantCulture));
