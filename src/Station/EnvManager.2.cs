@@ -290,8 +290,8 @@ namespace TalroTix.Station
             try
             {
                 // A parse failure returns false and allows a new key to be minted. LoadSecrets
-                // later fails the same way and keeps no entries, so nothing readable is lost by
-                // minting.
+                // later fails the same way and stops initialization, so nothing readable is lost
+                // by minting.
                 file = JsonConvert.DeserializeObject<SecretsFile>(File.ReadAllText(secretsFilePath));
             }
             catch (Exception ex)
@@ -497,10 +497,12 @@ namespace TalroTix.Station
                         if ((value.StartsWith("\"") && value.EndsWith("\"")) ||
                             (value.StartsWith("'") && value.EndsWith("'")))
                         {
-                            // Only the outer quotes are removed. Escaped quotes that SaveEnvFile
-                            // writes as \" are not unescaped, so such a value gains backslashes on
-                            // each save-and-load round.
+                            // The outer quotes are removed. Inside a double-quoted value, the
+                            // escaped quotes that SaveEnvFile writes as \" are unescaped.
+                            var quote = value[0];
                             value = value.Substring(1, value.Length - 2);
+                            if (quote == '"')
+                                value = value.Replace("\\\"", "\"");
                         }
 
                         // Later lines overwrite earlier ones, and because the dictionary ignores
@@ -725,6 +727,7 @@ namespace TalroTix.Station
             catch (Exception ex)
             {
                 Log.Error(ex, "Failed to load secrets.json");
+                throw;
             }
 
             // Re-encrypt any secret stored with a now-stale key into the current
