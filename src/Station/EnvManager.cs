@@ -536,10 +536,14 @@ namespace TalroTix.Station
                         if ((value.StartsWith("\"", StringComparison.Ordinal) && value.EndsWith("\"", StringComparison.Ordinal)) ||
                             (value.StartsWith("'", StringComparison.Ordinal) && value.EndsWith("'", StringComparison.Ordinal)))
                         {
-                            // Quotes are stripped as-is; the \" escapes that SaveEnvFile writes
-                            // are not unescaped, so a value containing a double quote gains a
-                            // backslash on each save/load cycle.
+                            // Quotes are stripped, and inside double quotes the \" escapes that
+                            // SaveEnvFile writes are turned back into plain double quotes.
+                            var doubleQuoted = value.StartsWith("\"", StringComparison.Ordinal);
                             value = value.Substring(1, value.Length - 2);
+                            if (doubleQuoted)
+                            {
+                                value = value.Replace("\\\"", "\"");
+                            }
                         }
 
                         _envVars[key] = value;
@@ -760,6 +764,7 @@ namespace TalroTix.Station
             catch (Exception ex)
             {
                 Log.Error(ex, "Failed to load secrets.json");
+                throw;
             }
 
             MigrateSecrets();
