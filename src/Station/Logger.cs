@@ -86,32 +86,38 @@ namespace TalroTix.Station
         };
         
         /// <summary>
-        /// A plain shared list: commands and TracePointSink.Emit both change it, with no lock in
-        /// this code.
+        /// A plain shared list: commands and TracePointSink.Emit both change it, always under a
+        /// lock on the list itself.
         /// </summary>
         public static List<TracePoint> tracePoints = new List<TracePoint>();
 
         public static string ListTracePoints()
         {
-            if (!tracePoints.Any())
+            lock (tracePoints)
             {
-                return "No active trace points.";
+                if (!tracePoints.Any())
+                {
+                    return "No active trace points.";
+                }
+
+                System.Text.StringBuilder tracePointStrings = new System.Text.StringBuilder();
+                tracePointStrings.AppendLine("Active Trace Points:");
+
+                foreach (var tracePoint in tracePoints)
+                {
+                    tracePointStrings.AppendLine($"Topic: {tracePoint.MqttTopic}, Level: {tracePoint.LogLevel}, Format: {tracePoint.Format}, Expires: {tracePoint.ExpiryUtc}");
+                }
+
+                return tracePointStrings.ToString();
             }
-
-            System.Text.StringBuilder tracePointStrings = new System.Text.StringBuilder();
-            tracePointStrings.AppendLine("Active Trace Points:");
-
-            foreach (var tracePoint in tracePoints)
-            {
-                tracePointStrings.AppendLine($"Topic: {tracePoint.MqttTopic}, Level: {tracePoint.LogLevel}, Format: {tracePoint.Format}, Expires: {tracePoint.ExpiryUtc}");
-            }
-
-            return tracePointStrings.ToString();
         }
 
         public static string RemoveAllTracePoints()
         {
-            tracePoints.Clear();
+            lock (tracePoints)
+            {
+                tracePoints.Clear();
+            }
             return "All trace points have been removed.";
         }
 
@@ -119,7 +125,11 @@ namespace TalroTix.Station
         {
             // Removal ignores case, but AddTracePoint replaces only on an exact match, so topics
             // that differ by case can both be added and then removed together.
-            var removedCount = tracePoints.RemoveAll(tp => tp.MqttTopic.Equals(mqttTopic, StringComparison.OrdinalIgnoreCase));
+            int removedCount;
+            lock (tracePoints)
+            {
+                removedCount = tracePoints.RemoveAll(tp => tp.MqttTopic.Equals(mqttTopic, StringComparison.OrdinalIgnoreCase));
+            }
             if (removedCount > 0)
             {
                 return $"Removed trace point(s) for topic {mqttTopic}.";
@@ -129,11 +139,14 @@ namespace TalroTix.Station
 
         public static void AddTracePoint(TracePoint tracePoint)
         {
-            // Replace any trace point with the same topic
-            tracePoints.RemoveAll(tp => tp.MqttTopic == tracePoint.MqttTopic);
+            lock (tracePoints)
+            {
+                // Replace any trace point with the same topic
+                tracePoints.RemoveAll(tp => tp.MqttTopic == tracePoint.MqttTopic);
 
-            // Add the new trace point
-            tracePoints.Add(tracePoint);
+                // Add the new trace point
+                tracePoints.Add(tracePoint);
+            }
         }
         
         public static CommandResult AddTracePointCommand(string argument)
@@ -263,7 +276,10 @@ namespace TalroTix.Station
         {
             // Called from Emit before the loop, so expired points stop publishing at the next log
             // event without any timer.
-            tracePoints.RemoveAll(tp => tp.ExpiryUtc < DateTime.UtcNow);
+            lock (tracePoints)
+            {
+                tracePoints.RemoveAll(tp => tp.ExpiryUtc < DateTime.UtcNow);
+            }
         }
     }
 
@@ -316,12 +332,17 @@ namespace TalroTix.Station
         public void Emit(Serilog.Events.LogEvent logEvent)
         {
             // Returns early so events pay nothing when no trace points exist.
-            if (Logger.tracePoints.Count == 0) return;
-            // Removal happens before the foreach, since changing the list while iterating it would
-            // throw.
-            Logger.CheckAndRemoveExpiredTracePoints();
+            List<TracePoint> snapshot;
+            lock (Logger.tracePoints)
+            {
+                if (Logger.tracePoints.Count == 0) return;
+                // Removal happens before the foreach, since changing the list while iterating it would
+                // throw.
+                Logger.CheckAndRemoveExpiredTracePoints();
+                snapshot = Logger.tracePoints.ToList();
+            }
             
-            foreach (var tracePoint in Logger.tracePoints)
+            foreach (var tracePoint in snapshot)
             {
                 // Create a LogContext from the LogEvent
                 var context = new LogContext
