@@ -40,7 +40,7 @@ public static class ProcessGlobalization
     public static bool IsInvariantMode =>
         IsInvariant(
             AppContext.TryGetSwitch(InvariantSwitch, out bool switchValue) && switchValue,
-            Environment.GetEnvironmentVariable(InvariantEnvironmentVariable),
+            AppContext.TryGetSwitch(InvariantSwitch, out _) ? null : Environment.GetEnvironmentVariable(InvariantEnvironmentVariable),
             RuntimeHasCultureData);
 
     /// <summary>
