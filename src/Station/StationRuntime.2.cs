@@ -152,12 +152,14 @@ namespace TalroTix.Station
                 // Copying to a temporary name first means the current name only ever appears as a
                 // whole file; a crash mid-copy leaves only the .tmp behind.
                 var temporaryPath = currentPath + ".migrating.tmp";
+                var migrated = false;
                 try
                 {
                     File.Copy(legacyPath, temporaryPath, overwrite: true);
                     // Move without overwrite throws if the destination appeared meanwhile, which
                     // routes into the cleanup below.
                     File.Move(temporaryPath, currentPath);
+                    migrated = true;
                     Log.Information(
                         "Migrated state file {LegacyPath} to {CurrentPath}; the legacy file is retained for downgrade safety.",
                         legacyPath,
@@ -174,9 +176,9 @@ namespace TalroTix.Station
                         if (File.Exists(temporaryPath))
                             File.Delete(temporaryPath);
 
-                        // A destination created concurrently by another writer
-                        // must not survive as a partial migration result.
-                        if (File.Exists(currentPath))
+                        // A destination written by this migration is removed; one created
+                        // concurrently by another writer is kept.
+                        if (migrated && File.Exists(currentPath))
                             File.Delete(currentPath);
                     }
                     catch (Exception cleanupError)
@@ -838,7 +840,7 @@ namespace TalroTix.Station
                     }
                 }
             }
-            catch (Exception e) when (e is FileNotFoundException or JsonException)
+            catch (Exception)
             {
                 if (withBackupRecovery && File.Exists(backupPath))
                 {
@@ -1044,13 +1046,17 @@ namespace TalroTix.Station
             if (!permission)
                 return MQTTUser.UserChangeFeedback.PermissionDenied;
 
-            // The password is assigned before validation; when validation fails the in-memory user
-            // keeps the invalid password even though nothing is saved.
+            // The password is assigned before validation; when validation fails the previous
+            // password is put back and nothing is saved.
+            var previousPassword = userToUpdate.Password;
             userToUpdate.Password = newPassword;
 
             var passCheck = userToUpdate.IsValidUserSettings();
             if (passCheck != "OK!")
+            {
+                userToUpdate.Password = previousPassword;
                 return MQTTUser.UserChangeFeedback.SettingsChangeFailed;
+            }
 
             MQTTUsers.Save(false);
 
@@ -1091,14 +1097,19 @@ namespace TalroTix.Station
 
             try
             {
-                // As with passwords, a changed value that later fails validation stays on the
-                // in-memory user; only saving is skipped.
+                // As with passwords, a changed value that later fails validation is reverted on
+                // the in-memory user and nothing is saved.
+                PropertyInfo changedProp = userToChange.GetType().GetProperty(settingName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                object previousValue = changedProp?.GetValue(userToChange);
                 if (!ChangeProperty(userToChange, settingName, value))
                     return MQTTUser.UserChangeFeedback.SettingsChangeFailed;
 
                 var settingsCheck = userToChange.IsValidUserSettings();
                 if (settingsCheck != "OK!")
+                {
+                    changedProp.SetValue(userToChange, previousValue);
                     return MQTTUser.UserChangeFeedback.SettingsChangeFailed;
+                }
 
                 MQTTUsers.Save(true);
                 return MQTTUser.UserChangeFeedback.SettingsChangeSuccessful;

@@ -185,10 +185,12 @@ using TalroTix.Projects;
                 {
                     return current;
                 }
+                var migrated = false;
                 try
                 {
                     File.Copy(legacy, temporary, overwrite: true);
                     File.Move(temporary, current);
+                    migrated = true;
                     Serilog.Log.Information(
                         "Migrated state file {LegacyPath} to {CurrentPath}; the legacy file is retained for downgrade safety.",
                         legacy,
@@ -198,13 +200,14 @@ using TalroTix.Projects;
                 {
                     Serilog.Log.Error(ex,
                         "Failed to migrate state file {LegacyPath} to {CurrentPath}", legacy, current);
-                    // After a failure both the temporary and any current file are removed so the
-                    // next call retries the migration from the legacy file, which is never
-                    // touched.
+                    // After a failure the temporary file, and a current file that this migration
+                    // moved into place, are removed so the next call retries the migration from
+                    // the legacy file, which is never touched. One that another writer created is
+                    // kept.
                     try
                     {
                         if (File.Exists(temporary)) File.Delete(temporary);
-                        if (File.Exists(current)) File.Delete(current);
+                        if (migrated && File.Exists(current)) File.Delete(current);
                     }
                     catch (Exception cleanup)
                     {
@@ -902,8 +905,12 @@ using TalroTix.Projects;
             try
             {
                 // Property lookup ignores case, so "allowedusermanagement" matches
-                // AllowedUserManagement. A change rejected by validation is still left on the
+                // AllowedUserManagement. A change rejected by validation is undone on the
                 // in-memory user.
+                var changedProperty = user.GetType().GetProperty(propertyToChange,
+                    System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance |
+                    System.Reflection.BindingFlags.IgnoreCase);
+                var previousValue = changedProperty?.GetValue(user);
                 var innerResult = ChangeProperty(user, propertyToChange, value);
                 if (!innerResult)
                 {
@@ -914,6 +921,7 @@ using TalroTix.Projects;
 
                 if (validationFeedback != "OK!")
                 {
+                    changedProperty.SetValue(user, previousValue);
                     return MQTTUser.UserChangeFeedback.SettingsChangeFailed;
                 }
                 

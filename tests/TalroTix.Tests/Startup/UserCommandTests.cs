@@ -31,6 +31,10 @@ public class UserCommandTests
             Assert.NotEqual(MqttClientConnectResultCode.Success, await ConnectAsAsync(user, "first-pass"));
             Assert.Equal(MqttClientConnectResultCode.Success, await ConnectAsAsync(user, "second-pass"));
 
+            // A setting that fails validation, here an empty password, leaves the user as it was.
+            Assert.DoesNotContain("\"success\":true", await _broker.CommandAsync($"-changeUserSettings {user} \"Password \""));
+            Assert.Equal(MqttClientConnectResultCode.Success, await ConnectAsAsync(user, "second-pass"));
+
             Assert.Contains("\"success\":true", await _broker.CommandAsync($"-removeUser {user}"));
             // With anonymous login on (the test config), an unknown name would still get in: ask the user store.
             Assert.Null(TalroTix.Users.MQTTUsers.GetUserByUsername(user));
