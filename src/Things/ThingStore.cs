@@ -158,8 +158,9 @@ public sealed class ThingStore
                 {
                     var (existing, existingError, existingFailure) = TryRead(Path);
                     // A read error on the live file stops the save, since it is unknown whether
-                    // the file is readable and a backup would have to be taken first.
-                    if (existingFailure == ReadFailure.Io)
+                    // the file is readable and a backup would have to be taken first. A file
+                    // written by a newer broker stops it too: replacing it would roll the store back.
+                    if (existingFailure == ReadFailure.Io || existingFailure == ReadFailure.Newer)
                     {
                         error = $"The Thing store at {Path} could not be read before replacing it: {existingError}";
                         DeleteTemp();

@@ -1,6 +1,7 @@
 using TalroTix.Capabilities;
 using TalroTix.Commands;
 using TalroTix.Tests.Support;
+using TalroTix.Things;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -67,6 +68,21 @@ public class ThingsJobsTests
         Assert.False(add.Success);
         Assert.Contains("required param \\u0027setpoint\\u0027 of \\u0027P8Valve\\u0027 is not supplied", add.Message);
         Assert.DoesNotContain("P8Line", Run("-listThings").Message);
+    }
+
+    [Fact]
+    public void ThingStore_SaveLeavesAStoreThatANewerBrokerWroteAfterLoad()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "p8store-" + Guid.NewGuid().ToString("N"), ThingStore.FileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var store = new ThingStore(path);
+        Assert.True(store.Save(store.Load(), out _));
+
+        var newer = TalroTix.Helpers.AesOperation.EncryptString("{\"version\":2}");
+        File.WriteAllText(path, newer);
+        Assert.False(store.Save(ThingStoreState.Empty, out _));
+        Assert.Equal(newer, File.ReadAllText(path));
+        Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
     }
 }
 
