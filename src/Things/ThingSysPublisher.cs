@@ -314,6 +314,7 @@ public sealed class ThingSysPublisher
             {
                 _things.Remove(change.Name);
                 _lastStatus.Remove(change.Name);
+                _degradedRoots.Remove(change.Name);
                 // Clearing a retained topic is a zero-length payload.
                 _publish(SourceTopic(change.Name), string.Empty);
                 _publish(TreeTopic(change.Name), string.Empty);
