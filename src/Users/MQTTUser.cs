@@ -65,7 +65,7 @@ namespace TalroTix.Users
             {
                 topicAcessible = true;
             }
-            else if (topic.StartsWith(AllowedBaseTopic))
+            else if (topic.Equals(AllowedBaseTopic) || topic.StartsWith(AllowedBaseTopic.EndsWith("/") ? AllowedBaseTopic : AllowedBaseTopic + "/"))
             {
                 topicAcessible = true;
             }
