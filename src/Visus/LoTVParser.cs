@@ -1883,9 +1883,14 @@ namespace TalroTix.Visus
         {
             while (!string.IsNullOrEmpty(rest))
             {
-                var tok = ConsumeToken(ref rest);
+                var tok = PeekToken(rest);
                 if (tok == null) break;
-                switch (tok.ToUpperInvariant())
+                var upTok = tok.ToUpperInvariant();
+                // Stop at the first token that is not part of the AT clause, so the caller can read it.
+                // A leading AT is part of it: ADD PANEL hands the clause over with its keyword.
+                if (upTok != "AT" && upTok != "COLUMN" && upTok != "ROW" && upTok != "SPAN") break;
+                ConsumeToken(ref rest);
+                switch (upTok)
                 {
                     case "COLUMN":
                         if (int.TryParse(ConsumeToken(ref rest), out var col)) comp.Column = col;

@@ -22,7 +22,9 @@ public class LoTVParserTests
             "            ELSE\n" +
             "                INVOKE ACTION \"Manual\"\n" +
             "    ADD COMPONENT switch \"sw\"\n" +
-            "        ON TOGGLE PUBLISH TOPIC \"pump/sw\" WITH 1\n");
+            "        ON TOGGLE PUBLISH TOPIC \"pump/sw\" WITH 1\n" +
+            "    ADD COMPONENT gauge AT COLUMN 1 ROW 2 WITH ID \"level\"\n" +
+            "    ADD PANEL Inner AT COLUMN 3 ROW 4\n");
         Assert.True(r.Success, string.Join("; ", r.Errors));
         var p = r.Panel;
         Assert.Equal(("Pumps", "Pump room", VisibilityMode.Public, VisuState.Published), (p.Name, p.Title, p.Visibility, p.State));
@@ -35,6 +37,9 @@ public class LoTVParserTests
         // ON without DO before an action verb still runs, with a warning.
         Assert.Equal("pump/sw", p.Components.Single(c => c.Id == "sw").EventHandlers.Single().Actions.Single().Topic);
         Assert.Contains(r.Warnings, w => w.Contains("'DO'"));
+        // WITH clauses after an AT placement are still read, and ADD PANEL keeps its AT placement.
+        Assert.Equal((1, 2), p.Components.Where(c => c.Id == "level").Select(c => (c.Column, c.Row)).Single());
+        Assert.Equal((3, 4), p.Components.Where(c => c.Id == "Inner").Select(c => (c.Column, c.Row)).Single());
 
         Assert.False(LoTVParser.Parse("PANEL X").Success);
         Assert.False(LoTVParser.Parse("DEFINE PANEL").Success);
