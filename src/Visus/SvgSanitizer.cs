@@ -467,6 +467,13 @@ namespace TalroTix.Visus
                     removed.Add("non-local " + name);
                     continue;
                 }
+                // Listed attributes may be read as CSS by the consumer, so backslashes are
+                // stripped here as in SanitizeCss and no CSS escape can spell url( later.
+                if (decoded.Contains('\\') && Attributes.ContainsKey(name))
+                {
+                    removed.Add("CSS escape");
+                    decoded = decoded.Replace("\\", string.Empty, StringComparison.Ordinal);
+                }
                 // For style, the rewritten CSS replaces the value instead of the whole attribute
                 // being refused.
                 if (name == "style")
