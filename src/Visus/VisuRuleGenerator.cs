@@ -60,13 +60,17 @@ public static class VisuRuleGenerator
     {
         var rules = new List<string>();
         string panelEsc = EscapeName(panel.Name);
+        if (!IsSafeName(panel.Name))
+            return rules;
 
         switch (panel.Visibility)
         {
             case VisibilityMode.Shared:
                 foreach (string group in panel.SharedGroups)
                 {
-                    string groupEsc = EscapeName(group);
+                    if (!IsSafeName(group))
+                        continue;
+                    string groupEsc = PrincipalId("G", group);
                     // Each principal gets a Subscribe rule on the view topic and a Publish rule on
                     // its Interact/+ children, at priority 100.
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{groupEsc}_View", 100, "Subscribe",
@@ -76,7 +80,9 @@ public static class VisuRuleGenerator
                 }
                 foreach (string user in panel.SharedUsers)
                 {
-                    string userEsc = EscapeName(user);
+                    if (!IsSafeName(user))
+                        continue;
+                    string userEsc = PrincipalId("U", user);
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{userEsc}_View", 100, "Subscribe",
                         $"Visu/Users/{user}/{panel.Name}", $"USER EQUALS \"{user}\"", null));
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{userEsc}_Interact", 100, "Publish",
@@ -87,7 +93,9 @@ public static class VisuRuleGenerator
             case VisibilityMode.Private:
                 foreach (string user in panel.SharedUsers)
                 {
-                    string userEsc = EscapeName(user);
+                    if (!IsSafeName(user))
+                        continue;
+                    string userEsc = PrincipalId("U", user);
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{userEsc}_View", 100, "Subscribe",
                         $"Visu/Users/{user}/{panel.Name}", $"USER EQUALS \"{user}\"", null));
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{userEsc}_Interact", 100, "Publish",
@@ -128,5 +136,15 @@ public static class VisuRuleGenerator
         return string.IsNullOrEmpty(name)
             ? "Unknown"
             : Regex.Replace(name, "[^A-Za-z0-9_]", "_");
+    }
+
+    private static string PrincipalId(string kind, string name)
+    {
+        return kind + "_" + EscapeName(name) + "_" + Convert.ToHexString(Encoding.UTF8.GetBytes(name ?? string.Empty));
+    }
+
+    private static bool IsSafeName(string name)
+    {
+        return name == null || name.IndexOfAny(new[] { '"', '\\', '\r', '\n', '+', '#' }) < 0;
     }
 }
