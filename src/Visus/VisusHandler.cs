@@ -399,6 +399,7 @@ namespace TalroTix.Visus
                 var oldState = meta.State;
                 meta.State = newState.Value;
                 meta.Definition.State = newState.Value;
+                meta.SourceText = SetSourceStateClause(meta.SourceText, newState.Value);
                 meta.LastUpdated = DateTime.UtcNow;
 
                 // Topics and rules change only on a transition into or out of Published. Setting
@@ -1025,6 +1026,15 @@ namespace TalroTix.Visus
         }
 
         private static string UnescapeVisuText(string text) => text.Replace("\\n", "\n");
+
+        private static string SetSourceStateClause(string source, VisuState state)
+        {
+            var clause = "WITH STATE " + state.ToString().ToUpperInvariant();
+            var any = new Regex(@"WITH\s+STATE\s+(?:""[^""]*""|'[^']*'|\w+)", RegexOptions.IgnoreCase);
+            if (any.IsMatch(source)) return any.Replace(source, clause, 1);
+            var m = AgentFirstAddComponent.Match(source);
+            return m.Success ? source.Insert(m.Index, clause + "\n") : source;
+        }
     }
 
 }

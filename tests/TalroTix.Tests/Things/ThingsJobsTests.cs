@@ -2,6 +2,7 @@ using TalroTix.Capabilities;
 using TalroTix.Commands;
 using TalroTix.Tests.Support;
 using TalroTix.Things;
+using TalroTix.Visus;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -124,6 +125,10 @@ public class PanelThemeJobsTests
             await viewer.SubscribeAsync("$Visu/Public/P8Panel");
             await viewer.PublishAsync("$Visu/Public/P8Panel/Interact/go", "{\"action\":\"click\",\"value\":1}");
             Assert.Equal("yes", await client.WaitForAsync("p8/panel/clicked", seconds: 10));
+
+            // A state change reaches the stored source, which is what a restart reloads.
+            Assert.True(Run("-updateVisuState", "P8Panel DRAFT").Success);
+            Assert.Equal(VisuState.Draft, LoTVParser.Parse(Run("-panelCode", "P8Panel").Message).Panel.State);
         }
         finally
         {
