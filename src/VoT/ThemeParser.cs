@@ -201,7 +201,7 @@ namespace TalroTix.VoT
                         theme.Tokens[key] = value ?? string.Empty;
                     }
                 }
-                else if (currentMode == null && indent > bodyIndent)
+                else if (currentMode == null && indent >= bodyIndent)
                 {
                     ApplySubSetting(theme, content);
                 }

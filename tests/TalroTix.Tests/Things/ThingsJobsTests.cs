@@ -149,6 +149,8 @@ public class PanelThemeJobsTests
             var theme = await client.WaitForAsync("$SYS/Calrorel/VoT/Themes/P8Ocean", seconds: 10);
             _out.WriteLine(theme);
             Assert.Contains("#3b5bdb", theme);
+            // The meta line at body indent, as the theme grammar writes it, sets the mode.
+            Assert.Contains("\"mode\":\"light\"", theme);
             Assert.Matches("Published [1-9][0-9]* theme", Run("-listThemes").Message);
         }
         finally
