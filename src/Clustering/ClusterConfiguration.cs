@@ -70,8 +70,8 @@ namespace TalroTix.Clustering
         public int KubernetesPeerPort { get; set; } = 0;
 
         /// <summary>
-        /// Lower bound of the randomized (per-node RandomNumberGenerator.GetInt32(lower, upper),
-        /// ENG-377) election timeout, in milliseconds. Keep this comfortably larger than the RTT
+        /// Lower bound of the randomized (per-node RandomNumberGenerator.GetInt32(lower, upper))
+        /// election timeout, in milliseconds. Keep this comfortably larger than the RTT
         /// of a complete vote round of election RPCs in flight, so candidates who time out close to one
         /// another still hear each other. Shorter means faster failover but more spurious elections.
         /// </summary>
@@ -81,7 +81,7 @@ namespace TalroTix.Clustering
         public int ElectionTimeoutUpperMs { get; set; } = 300;
 
         /// <summary>
-        /// Per-peer timeout for election vote round-trips, in milliseconds (ENG-470). Must stay
+        /// Per-peer timeout for election vote round-trips, in milliseconds. Must stay
         /// SHORTER than ElectionTimeoutLowerMs, otherwise one silent peer's connect-retry can
         /// outlive the whole election round and the cluster cannot elect a leader.
         /// 0 - derive ElectionTimeoutLowerMs * 2 / 3 instead.
@@ -114,7 +114,7 @@ namespace TalroTix.Clustering
         public double HeartbeatThreshold { get; set; } = 0.25;
 
         /// <summary>
-        /// Peer-link framing (ENG-574). `Protobuf` is the only implementation
+        /// Peer-link framing. `Protobuf` is the only implementation
         /// and is therefore always in effect regardless of this field's value;
         /// declared as a configuration PARSE COMPATIBILITY CARRIER only so a leftover
         /// `"RaftTransport": "JsonLine"` line in an old config/secret does not
@@ -124,21 +124,21 @@ namespace TalroTix.Clustering
 
         /// <summary>
         /// Wall-clock grace before an unreachable peer is dropped and auto-removed from the
-        /// Raft configuration (ENG-417). Default 5 minutes. Set 0 to disable auto-removal
+        /// Raft configuration. Default 5 minutes. Set 0 to disable auto-removal
         /// entirely - peers then stay for the process lifetime.
         /// </summary>
         public int MemberRemovalGraceSeconds { get; set; } = 300;
 
         /// <summary>
         /// Shorter removal grace (seconds) used ONLY when the peer is authoritatively absent
-        /// from Kubernetes discovery (ENG-483): a broker pod deleted by a rewrite/scale-down
+        /// from Kubernetes discovery: a broker pod deleted by a rewrite/scale-down
         /// has no live endpoint, so there is nothing to wait for beyond the heartbeat-failure
         /// grace. Default 120s. Ignored unless Discovery = Kubernetes.
         /// </summary>
         public int MemberAbsentFromDiscoverySeconds { get; set; } = 120;
 
         /// <summary>
-        /// Bounded timeout (ENG-583) applied to every ADD-direction membership
+        /// Bounded timeout applied to every ADD-direction membership
         /// reconfiguration (add-learner and promote): the request resigns after this long
         /// instead of retrying forever, so a minority/partitioned leader can never strand the peer
         /// indefinitely. 0 disables.
@@ -146,7 +146,7 @@ namespace TalroTix.Clustering
         public int MemberAddResignSeconds { get; set; } = 60;
 
         /// <summary>
-        /// Capacity of the storage-agnostic distributed-trace ring (ENG-396):
+        /// Capacity of the storage-agnostic distributed-trace ring:
         /// ~200 bytes per record, default ~512 MiB. Tracing must always be cheaper than the
         /// problem it diagnoses.
         /// </summary>
@@ -158,14 +158,14 @@ namespace TalroTix.Clustering
         public int BootstrapGraceSeconds { get; set; } = 30;
 
         /// <summary>
-        /// ENG-620: require EVERY configured peer to be probed fresh during bootstrap, not merely
+        /// Require EVERY configured peer to be probed fresh during bootstrap, not merely
         /// any one. Default true; set false so a broker booting after its peers joins the quorum
         /// that already exists instead of waiting.
         /// </summary>
         public bool BootstrapPeerCheck { get; set; } = true;
 
         /// <summary>
-        /// Cluster-owned peer-port override (ENG-496): the port OTHER nodes use to reach
+        /// Cluster-owned peer-port override: the port OTHER nodes use to reach
         /// this node's ops/data-plane RPCs. 0 - reuse this node's own Port.
         /// Must be a valid port number (0..65535); Validate() enforces bounds.
         /// </summary>
@@ -187,7 +187,7 @@ namespace TalroTix.Clustering
         public string DataPlaneUsername { get; set; }
 
         /// <summary>
-        /// Cluster topology (ENG-625). "mesh" (default) opens the peer
+        /// Cluster topology. "mesh" (default) opens the peer
         /// transports to every node. "star" opens them only on the hub and the hub
         /// relays between leaves.
         /// </summary>
@@ -200,7 +200,7 @@ namespace TalroTix.Clustering
         public int EffectiveAdvertisedPort => this.AdvertisedPort > 0 ? this.AdvertisedPort : this.Port;
 
         /// <summary>
-        /// Fixed number of logical partitions every node computes routes for (ENG-418). A deployment
+        /// Fixed number of logical partitions every node computes routes for. A deployment
         /// property - changing it re-maps every channel at once. Must lie within 1..4096.
         /// </summary>
         public int PartitionCount { get; set; } = 32;
@@ -223,44 +223,44 @@ namespace TalroTix.Clustering
             }
         }
 
-        /// <summary>Master switch for channel-owner replication (ENG-439): records published by NON-owner nodes toward a remote owner's durable channel are replicated through the owner's Raft log. Off - every replication node reverts to the best-effort forward.</summary>
+        /// <summary>Master switch for channel-owner replication: records published by NON-owner nodes toward a remote owner's durable channel are replicated through the owner's Raft log. Off - every replication node reverts to the best-effort forward.</summary>
         public bool ReplicationEnabled { get; set; } = true;
 
         /// <summary>
-        /// Replication commit window (ENG-439): a forwarding node waits at most this long for the entry it just replicated to reach majority commit before replying success. Must lie within 100..60000.
+        /// Replication commit window: a forwarding node waits at most this long for the entry it just replicated to reach majority commit before replying success. Must lie within 100..60000.
         /// </summary>
         public int ReplicationTimeoutMs { get; set; } = 5000;
 
         /// <summary>
-        /// Max consensus entries a non-owner may have in flight toward ONE channel owner (ENG-594).
+        /// Max consensus entries a non-owner may have in flight toward ONE channel owner.
         /// Must lie within 1..65536.
         /// </summary>
         public int ReplicationWindow { get; set; } = 1024;
 
         /// <summary>
-        /// Quorum gate (ENG-610). On a REPLICATED cluster, write leases admit only on live
+        /// Quorum gate. On a REPLICATED cluster, write leases admit only on live
         /// quorum support; below quorum every write kind refuses. Default true - set false ONLY
         /// to opt a cluster back into the earlier eligibility.
         /// </summary>
         public bool QuorumGateEnabled { get; set; } = true;
 
-        /// <summary>Owner-side replication-log compaction threshold in records (ENG-431). Must lie within 1000..10000000.</summary>
+        /// <summary>Owner-side replication-log compaction threshold in records. Must lie within 1000..10000000.</summary>
         public int ReplicationCompactEveryRecords { get; set; } = 50000;
 
-        /// <summary>Replay-horizon half (ENG-448): the leader's background durable-replay cycle in seconds; 0 disables the cycle.</summary>
+        /// <summary>Replay-horizon half: the leader's background durable-replay cycle in seconds; 0 disables the cycle.</summary>
         public int ReplicationReplaySeconds { get; set; } = 300;
 
-        /// <summary>Replay-horizon half (ENG-448): remember delivered records per durable-replay subject so a drained backlog is not re-delivered.</summary>
+        /// <summary>Replay-horizon half: remember delivered records per durable-replay subject so a drained backlog is not re-delivered.</summary>
         public bool ReplicationDedupDelivered { get; set; } = true;
 
         /// <summary>
-        /// Max entries in one forwarding node's in-memory forward queue (ENG-459).
+        /// Max entries in one forwarding node's in-memory forward queue.
         /// Must lie within 64..1000000.
         /// </summary>
         public int ReplicationForwardQueueEntries { get; set; } = 8192;
 
         /// <summary>
-        /// Cluster replication log + term durability directory (ENG-431), relative to
+        /// Cluster replication log + term durability directory, relative to
         /// the broker working directory. Cluster-only state.
         /// </summary>
         public string DataDir { get; set; }
@@ -280,7 +280,7 @@ namespace TalroTix.Clustering
 
         /// <summary>
         /// Shared secret a joining node has to echo before the cluster hands it a
-        /// snapshot (ENG-436). Empty disables the check.
+        /// snapshot. Empty disables the check.
         /// </summary>
         public string SharedSecret { get; set; } = null;
 
@@ -370,7 +370,7 @@ namespace TalroTix.Clustering
         }
 
         /// <summary>
-        /// Record cluster events into the bounded trace ring (ENG-415). Default off.
+        /// Record cluster events into the bounded trace ring. Default off.
         /// </summary>
         public bool ReplicationTrace { get; set; } = false;
 

@@ -5,7 +5,7 @@ namespace TalroTix.Clustering
 {
     /// <summary>
     /// Single, shared answer to "does this broker process run the clustering subsystem?"
-    /// (ENG-600: one definition for every gate that must agree).
+    /// (one definition for every gate that must agree).
     /// True iff the config block is present, the cluster switch is on (after environment
     /// overrides), AND the license actually grants clustering; a configured-but-unlicensed
     /// cluster block stays a standalone broker.
