@@ -7,14 +7,14 @@ using Serilog;
 namespace TalroTix.Agents.Bus;
 
 /// <summary>
-/// Rollups de rendimiento por agente (issue #1061). Acumula el resultado de cada run en
+/// Rollups de rendimiento por agente. Acumula el resultado de cada run en
 /// un ring de muestras sobre 24h y publica el resumen retained a `$ai/agent/{name}/metrics`
 /// con throttle de 10s: 100 agentes activos no generan 100 publishes por minuto.
 /// Process-wide y no persistido: un reinicio vacía los contadores. Thread-safe.
 /// </summary>
 public sealed class AgentMetrics
 {
-    /// <summary>Un agente no publica el rollup más de una vez cada este intervalo (#1061).</summary>
+    /// <summary>Un agente no publica el rollup más de una vez cada este intervalo.</summary>
     public static readonly TimeSpan MinInterval = TimeSpan.FromSeconds(10);
 
     private static readonly TimeSpan Hour = TimeSpan.FromHours(1);

@@ -1,7 +1,7 @@
 namespace TalroTix.Agents.Bus;
 
 /// <summary>
-/// Precio por token del modelo de un agente (issue #1061), para el coste de sus rollups.
+/// Precio por token del modelo de un agente, para el coste de sus rollups.
 /// Unidades: precio por millón de tokens.
 /// </summary>
 public sealed record AgentPricing(decimal? PriceInput, decimal? PriceOutput)

@@ -1,6 +1,6 @@
 namespace TalroTix.Agents.Bus;
 
-/// <summary>Resultado de una action de agente: vocabulario #1051.</summary>
+/// <summary>Resultado de una action de agente.</summary>
 public sealed record AgentRunResult(bool Success, string? Status = null, string? Code = null, string? Message = null, string? Text = null)
 {
     /// <summary>Arma un resultado done, con éxito, con texto.</summary>

@@ -3,7 +3,7 @@ using System.Threading;
 namespace TalroTix.Agents.Bus;
 
 /// <summary>
-/// Traza de un run del runtime (issue #1050): publica <c>run_start</c> al arrancar y
+/// Traza de un run del runtime: publica <c>run_start</c> al arrancar y
 /// <c>run_end</c> al cerrar — una sola vez, por más que un run muera por varios caminos —
 /// con lo que el chat acumuló en <see cref="Usage"/>.
 /// </summary>
@@ -62,7 +62,7 @@ internal sealed class AgentRunTrace
         // latency.
         var elapsedMs = (long)System.Diagnostics.Stopwatch.GetElapsedTime(_started).TotalMilliseconds;
         _publisher.Stream(_agent, _envelope.TaskId, AgentStreamEvents.RunEnd(_envelope, _agent, status, tokensIn, tokensOut, cost, elapsedMs));
-        // El MISMO resultado que `run_end` (issue #1061): una sola medición del run.
+        // El MISMO resultado que `run_end`: una sola medición del run.
         _metrics?.Record(_agent, status, tokensIn, tokensOut, cost, elapsedMs);
     }
 }
