@@ -1,7 +1,7 @@
 namespace TalroTix.Clustering.Federation;
 
 /// <summary>
-/// Scheduling priority for federated traffic (Phase 5 S5.5). The peer TCP link has
+/// Scheduling priority for federated traffic. The peer TCP link has
 /// ONE serial writer, so an oversized batch frame would head-of-line-block
 /// consensus and discovery on that link. Frames therefore carry their lane and the
 /// writer dequeues by priority: heartbeats and discovery first, consensus RPC

@@ -3,7 +3,7 @@ namespace TalroTix.Clustering.Replication;
 /// <summary>
 /// Peer delivery port for the replication host. Routes addressed replication and
 /// federation/log-sync envelopes to a specific peer by node id so the core SDK stays
-/// independent of Phase 5 peer-link and discovery implementations.
+/// independent of peer-link and discovery implementations.
 /// </summary>
 public interface IReplicationTransport
 {
