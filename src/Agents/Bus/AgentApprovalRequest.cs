@@ -42,7 +42,7 @@ public sealed record AgentApprovalRequirement(string? CommandToken, OperationTyp
 }
 
 /// <summary>
-/// One locked proposal in the human decision queue (ROADMAP 1.L).
+/// One locked proposal in the human decision queue.
 ///
 /// <para>
 /// ENDPOINT-SOURCED, exactly like a privilege-expansion request and for the same reason — a turn is the

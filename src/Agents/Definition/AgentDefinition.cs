@@ -10,7 +10,7 @@ using TalroTix.Routes;
 namespace TalroTix.Agents.Definition;
 
 /// <summary>
-/// A Lot Agent's static definition (PB-70/L00 §15.2): its identity, persona, LLM route, grants and
+/// A Lot Agent's static definition: its identity, persona, LLM route, grants and
 /// limits, parsed once at definition load from the AGENT and TOOL Configs that its LOT Route's
 /// "CREATE Agent &lt;name&gt;" statement produced.
 /// </summary>
@@ -51,9 +51,9 @@ public sealed record AgentDefinition(
     string? InteractionTopic,
     /// <summary>HUB_VISIBLE — whether the static roster mirror creates/updates this agent's row.</summary>
     bool HubVisible,
-    /// <summary>AGENT_MODE — "agent" or "insight" (PB‑72 §7.1).</summary>
+    /// <summary>AGENT_MODE — "agent" or "insight".</summary>
     string Mode,
-    /// <summary>TOOL_EXECUTION_MODE — "auto" or "confirm" default for write_confirm tools (PB‑72 §7.1).</summary>
+    /// <summary>TOOL_EXECUTION_MODE — "auto" or "confirm" default for write_confirm tools.</summary>
     string ToolExecution,
     /// <summary>EXTERNAL_ACCESS — only false is accepted until slice S7.</summary>
     bool ExternalAccess,
@@ -144,20 +144,20 @@ public sealed record AgentDefinition(
       return effective;
    }
 
-   /// <summary>QUEUE_SIZE — pending runs beyond MAX_IN_FLIGHT before admission refuses (spec §15.3, PB‑72 §7.1).</summary>
+   /// <summary>QUEUE_SIZE — pending runs beyond MAX_IN_FLIGHT before admission refuses (spec §15.3).</summary>
    public int QueueSize { get; init; } = 64;
 
-   /// <summary>QUEUE_TIMEOUT — how long a run may wait in the pending queue before it fails (PB‑72 §7.1).</summary>
+   /// <summary>QUEUE_TIMEOUT — how long a run may wait in the pending queue before it fails.</summary>
    public System.TimeSpan QueueTimeout { get; init; } = AgentConcurrencyLimiter.DefaultQueueTimeout;
 
-   /// <summary>MAX_HISTORY_TOKENS — the interaction-history token window the assembly selects under (PB‑72 §7.1).</summary>
+   /// <summary>MAX_HISTORY_TOKENS — the interaction-history token window the assembly selects under.</summary>
    public int MaxHistoryTokens { get; init; } = 12000;
 
-   /// <summary>SKILLS — the reusable routines (PB-72 §10) this agent may invoke.
+   /// <summary>SKILLS — the reusable routines this agent may invoke.
    /// Validated as skill names at definition load; it does not require the routines to exist yet.</summary>
    public IReadOnlyList<string> Skills { get; init; } = System.Array.Empty<string>();
 
-   /// <summary>LONG_TERM_MEMORY — where durable distilled context lives (PB-72 §7.1): null (absent), "individual" or "shared:&lt;store&gt;".</summary>
+   /// <summary>LONG_TERM_MEMORY — where durable distilled context lives: null (absent), "individual" or "shared:&lt;store&gt;".</summary>
    public string? LongTermMemory { get; init; }
 
    /// <summary>
@@ -176,7 +176,7 @@ public sealed record AgentDefinition(
 
    /// <summary>AGENT_MODE value: reasoning agent (default).</summary>
    public const string ModeAgent = "agent";
-   /// <summary>AGENT_MODE value: read-only insight mode (PB‑72 §7.1).</summary>
+   /// <summary>AGENT_MODE value: read-only insight mode.</summary>
    public const string ModeInsight = "insight";
 
    public const string ToolExecutionAuto = "auto";
@@ -238,7 +238,7 @@ public sealed record AgentDefinition(
    private static readonly HashSet<string> AcceptedClauseSet =
       new(AcceptedClauses, StringComparer.OrdinalIgnoreCase);
 
-   // Clauses of the first configuration format (PB-70/L00 slice 2). Each is refused with a pointer
+   // Clauses of the first configuration format. Each is refused with a pointer
    // to the tool-grant model (ADD TOOL / USES LLM ROUTE) that replaced it, so a definition written
    // against the old format cannot silently drop a grant.
    private static readonly IReadOnlyDictionary<string, string> LegacyClauses =
@@ -269,7 +269,7 @@ public sealed record AgentDefinition(
    internal const string McpWildcard = "*";
 
    /// <summary>
-   /// The target kinds a <c>create_lot</c> tool grant may name in WITH TARGET (PB-107).
+   /// The target kinds a <c>create_lot</c> tool grant may name in WITH TARGET.
    /// </summary>
    private static readonly IReadOnlyList<string> CreateLotTargetKinds =
    [
@@ -289,7 +289,7 @@ public sealed record AgentDefinition(
    private const string LevelSetting = "LEVEL";
 
    /// <summary>
-   /// Builds the definition of the agent `route` materialises (PB-70/L00 §15.2).
+   /// Builds the definition of the agent `route` materialises.
    /// </summary>
    /// <remarks>
    /// The clauses come from the route's one AGENT Config; absent clauses leave their defaults, and
@@ -364,7 +364,7 @@ public sealed record AgentDefinition(
             taskTimeout, maxInFlight, memory, interactionTopic, hubVisible, mode, toolExecution,
             externalAccess, tools)
          {
-            // PB-72 §7.1 / PB-70/L00 slice 5c-3 item 13: queue depth, timeout and history
+            // Queue depth, timeout and history
             // window are read here.
             QueueSize = GetNonNegativeInt(settings, QueueSizeClause, 64),
             QueueTimeout = TimeSpan.FromSeconds(GetNonNegativeInt(
@@ -410,7 +410,7 @@ public sealed record AgentDefinition(
    }
 
    /// <summary>
-   /// A required clause the definition refuses to materialise without (PB-70/L00 §15.2), resolved.
+   /// A required clause the definition refuses to materialise without, resolved.
    /// </summary>
    private static string GetRequired(Dictionary<string, string> settings, string clause, string agentName)
    {
@@ -454,7 +454,7 @@ public sealed record AgentDefinition(
    }
 
    /// <summary>
-   /// Parses a clause holding a single word out of a fixed set of allowed words (PB-70/L00 §15.2),
+   /// Parses a clause holding a single word out of a fixed set of allowed words,
    /// defaulted when unset.
    /// </summary>
    private static string ParseChoice(
@@ -495,7 +495,7 @@ public sealed record AgentDefinition(
    }
 
    /// <summary>
-   /// LONG_TERM_MEMORY — where durable distilled context lives (PB-70/L00 §15.2): absent, "individual"
+   /// LONG_TERM_MEMORY — where durable distilled context lives: absent, "individual"
    /// or "shared:&lt;store&gt;".
    /// </summary>
    private static string? ParseLongTermMemory(string agentName, Dictionary<string, string> settings)
@@ -539,7 +539,7 @@ public sealed record AgentDefinition(
    }
 
    /// <summary>
-   /// SKILLS — the reusable routines (PB-72 §10) this agent may invoke, comma-separated
+   /// SKILLS — the reusable routines this agent may invoke, comma-separated
    /// ("rounds, winding-up"). Validated as skill names at definition load; it does not require the
    /// routines to exist yet. Repeated names are kept once.
    /// </summary>
@@ -599,7 +599,7 @@ public sealed record AgentDefinition(
       throw new ArgumentException($"{clause} must be \"true\" or \"false\", got \"{raw}\".");
    }
 
-   /// <summary>A plain boolean clause: unset → <paramref name="defaultValue"/>; "true"/"false"; non-boolean → refused (PB-93 twelfth-hardening item 21).</summary>
+   /// <summary>A plain boolean clause: unset → <paramref name="defaultValue"/>; "true"/"false"; non-boolean → refused.</summary>
    private static bool ParseBool(Dictionary<string, string> settings, string clause, bool defaultValue)
    {
       var raw = RouteHandler.GetResolvedSetting(settings, clause, defaultValue ? "true" : "false")!;
@@ -656,7 +656,7 @@ public sealed record AgentDefinition(
 
    /// <summary>
    /// A mcp grant's TARGET — "<c>&lt;Conn&gt;.&lt;tool&gt;</c>" or "<c>&lt;Conn&gt;.*</c>" — normalised
-   /// to the form the grant is keyed by (PB-106). A bare "<c>&lt;Conn&gt;</c>" stands for all of its
+   /// to the form the grant is keyed by. A bare "<c>&lt;Conn&gt;</c>" stands for all of its
    /// tools. Any other spelling is refused at definition load.
    /// </summary>
    /// <remarks>
@@ -828,7 +828,7 @@ public sealed record AgentDefinition(
    }
 
    /// <summary>
-   /// WITH TARGET(s): refused for read_mqtt and write_mqtt, which name no target (PB-103); required
+   /// WITH TARGET(s): refused for read_mqtt and write_mqtt, which name no target; required
    /// for execute_routes, execute_actions, create_lot and query_connector, optional otherwise.
    /// create_lot's target items name kinds, which must be among <see cref="CreateLotTargetKinds"/>.
    /// </summary>
@@ -861,7 +861,7 @@ public sealed record AgentDefinition(
       var targets = SplitList(raw);
       if (tool == "create_lot")
       {
-         // PB-107: TARGET items name kinds; an unknown kind is refused at definition load like an
+         // TARGET items name kinds; an unknown kind is refused at definition load like an
          // unknown ADD TOOL name.
          foreach (var target in targets)
          {
@@ -918,7 +918,7 @@ public sealed record AgentDefinition(
    }
 
    /// <summary>
-   /// An MCP grant's TOPICS / TARGET / LEVEL (PB-106): TOPICS is refused; TARGET is required —
+   /// An MCP grant's TOPICS / TARGET / LEVEL: TOPICS is refused; TARGET is required —
    /// one or more "&lt;Connection&gt;.&lt;tool&gt;" / "&lt;Connection&gt;.*", normalized per
    /// <see cref="NormalizeMcpTarget"/> and kept once each. LEVEL must be "read", "write" or
    /// "write_confirm" when written, defaulting to WriteConfirm.

@@ -2,7 +2,7 @@ namespace TalroTix.Agents.Definition;
 
 /// <summary>
 /// Every grant on <b>one tool</b> collapsed into a single flat set — the runtime half of the
-/// <b>multi-profile union</b> (ROADMAP 1.O).
+/// <b>multi-profile union</b>.
 ///
 /// <para>
 /// Grants do not compose by nesting. Two <c>devices.write</c> grants on disjoint ranges are both
@@ -29,7 +29,7 @@ public sealed record AgentToolScope(
     /// <summary>
     /// Order-independent merge of <paramref name="grants"/>, one scope per tool. Every input grant
     /// contributes — the union runs over <i>all</i> configured grants, not over whichever one a task
-    /// happens to name (ROADMAP 1.O, the decided "D2").
+    /// happens to name.
     /// </summary>
     public static IReadOnlyList<AgentToolScope> Merge(IReadOnlyList<AgentToolGrant> grants)
     {
@@ -101,7 +101,7 @@ public sealed record AgentToolScope(
 
     /// <summary>
     /// The closest single grant expressing this scope, for the approval gate — which evaluates one
-    /// grant's clause against one mutation (ROADMAP 1.O closure / ANALYSIS §3.6).
+    /// grant's clause against one mutation.
     ///
     /// <para>
     /// Lossy in the direction that is SAFE for an enforcement floor: every topic and target here comes
