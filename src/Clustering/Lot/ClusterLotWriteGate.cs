@@ -175,13 +175,13 @@ public sealed class ClusterLotWriteGate : ILotWriteGate
             var forwarded = _forward(spec, argument, user);
             // Any answer other than NowTheLeaderResult, success or failure, is the leader's
             // verdict and is passed back unchanged.
-            if (forwarded is not LotForwardingClient.NowTheLeaderResult committed)
+            if (forwarded is not LotForwardingClient.NowTheLeaderResult nowLeader)
                 return forwarded;
 
             // A forwarded write returns the leader's own answer.  If this node
             // has become the leader meanwhile, it runs the write itself under
             // the request the forward carried.
-            requestScope = LotRequestContext.Enter(committed.RequestId);
+            requestScope = LotRequestContext.Enter(nowLeader.RequestId);
         }
 
         // One write at a time: this capture → run → commit is tied to this
@@ -193,9 +193,9 @@ public sealed class ClusterLotWriteGate : ILotWriteGate
         {
             // Checked again here, with the lock held, so a write is refused
             // rather than committed when a majority cannot be reached.
-            var capabilities = _canCommit();
-            if (!capabilities.Ok)
-                return Refused("Refused: the cluster cannot commit this change (" + capabilities.Reason + ").");
+            var commitCheck = _canCommit();
+            if (!commitCheck.Ok)
+                return Refused("Refused: the cluster cannot commit this change (" + commitCheck.Reason + ").");
 
             // A write whose batch the cluster has already applied on this
             // node is being retried — by a client that timed out, by a loader
