@@ -31,8 +31,7 @@ public sealed class BudgetGuard
         if (!(usage is not null ? usage.TryBeginIteration(_fallback.MaxIterations) : budget.TryBeginIteration()))
             return $"budget_exhausted: iteration limit reached before calling '{toolName}'";
 
-        var value = await next(cancellationToken).ConfigureAwait(false);
-        return value;
+        return await next(cancellationToken).ConfigureAwait(false);
     }
 
     public ValueTask<object?> InvokeAsync(AIAgent agent, FunctionInvocationContext context,
