@@ -107,8 +107,7 @@ namespace TalroTix.MCP
             // target even though the loop variable changes.
             Func<string, Task<McpActionToolResult>> handler = async (string payload) =>
             {
-                var result = await ExecuteActionAsync(actionName, payload);
-                return result;
+                return await ExecuteActionAsync(actionName, payload);
             };
 
             // The output schema must match McpActionToolResult, because UseStructuredContent makes
