@@ -1315,8 +1315,7 @@ namespace TalroTix.Python
 
             // The transport timeout is capped by the run's remaining budget. When there is no
             // ambient run, it is used unchanged.
-            var capped = run.GetPythonDispatchWait(callTimeout);
-            return capped;
+            return run.GetPythonDispatchWait(callTimeout);
         }
 
         /// <summary>
