@@ -12,7 +12,7 @@ using Serilog;
 namespace TalroTix.Clustering.Replication;
 
 /// <summary>
-/// State transfer for a KEEP cache after a partition heals (issue 131460).
+/// State transfer for a KEEP cache after a partition heals.
 ///
 /// A KEEP value is overwritten in place: the hash for a topic carries no ordinal or sequence, only a
 /// timestamp, and the store applies whichever record arrives last. On a heal both sides hold a locally

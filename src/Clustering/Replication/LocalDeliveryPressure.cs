@@ -133,7 +133,7 @@ public static class LocalDeliveryPressure
         }
         // The session list also holds departed sessions. Only connected clients are this node's
         // own delivery pressure; a disconnected session's backlog must not hold a remote
-        // subscription for the whole backpressure timeout (bug 130255).
+        // subscription for the whole backpressure timeout.
         var clients = await server.GetClientsAsync().ConfigureAwait(false);
         if (clients is null || clients.Count == 0)
         {
