@@ -311,9 +311,9 @@ public class MongoDBClient : IStorableRoute, IEventBasedRoute, IMonitoredRoute, 
             // operation's exception stays first and becomes the fallback message.
             foreach (ServerDescription server in _client.Cluster.Description.Servers)
             {
-                for (Exception? fear = server.HeartbeatException; fear != null; fear = fear.InnerException)
+                for (Exception? heartbeatCause = server.HeartbeatException; heartbeatCause != null; heartbeatCause = heartbeatCause.InnerException)
                 {
-                    causes.Add(fear);
+                    causes.Add(heartbeatCause);
                 }
             }
         }
