@@ -259,7 +259,7 @@ namespace TalroTix.LOT
             sb.AppendLine("{");
             sb.AppendLine("    try");
             sb.AppendLine("    {");
-            // HOTFIX 3.0: prevent Newtonsoft from auto-converting ISO-8601 strings into
+            // Prevent Newtonsoft from auto-converting ISO-8601 strings into
             // DateTime / DateTimeOffset. Without this, the value re-emitted on publish becomes
             // a culture-localised date string (e.g. "13/02/2025 09:00:00") that fails the
             // constraint validator. Only enabled when the model carries constraint metadata,
@@ -338,7 +338,7 @@ namespace TalroTix.LOT
         // then process assignments that map to them
         sb.AppendLine(GenerateModelInitialization(model, "modelData_" + uniqueSuffix, uniqueSuffix, publishStmt.FieldAssignments, useStjDeserializer: isShapeless));
 
-        // HOTFIX 3.0: constraint payload validation. No-op for unconstrained models.
+        // Constraint payload validation. No-op for unconstrained models.
         if (model.HasConstraintVocabulary)
         {
             // Keys explicitly assigned in this publish statement (dot/bracket paths kept as-is;

@@ -14,7 +14,7 @@ public enum RouteClass
     PerNodeClient,   // MQTT, REST: per-node connection, circuit breaker, local buffering
     SingleOwner,     // KAFKA, OPENSEARCH: one cluster-wide instance
     GroupConsumer,   // future sharded sources: partition ownership
-    Server,          // MQTT_SERVER/OPCUA_SERVER/MODBUS_SERVER/GRPC_SERVER/MCP_SERVER (ADR-027): owner-hosted carriers, one active listener cluster-wide
+    Server,          // MQTT_SERVER/OPCUA_SERVER/MODBUS_SERVER/GRPC_SERVER/MCP_SERVER: owner-hosted carriers, one active listener cluster-wide
     /// <summary>
     /// LocalTransform is for action nodes, not routes with a connection.
     /// </summary>

@@ -46,7 +46,7 @@ internal static partial class LotLint
         if (root is ActionNode action)
         {
             WarnSys(action.Topic, "trigger", entityType, entityName, source, startLine, cellIndex, into);
-            // ENG-605: route-event handlers skip the string interpolation lint.
+            // Route-event handlers skip the string interpolation lint.
             if (!action.IsRouteEvent) ApplyActionStrings(action, entityType, entityName, source, startLine, cellIndex, into);
         }
 
@@ -87,7 +87,7 @@ internal static partial class LotLint
         });
     }
 
-    /// <summary>ENG-296: braces and method calls written inside string literals are literal text.</summary>
+    /// <summary>Braces and method calls written inside string literals are literal text.</summary>
     private static void ApplyActionStrings(
         ActionNode action,
         string entityType,
@@ -103,7 +103,7 @@ internal static partial class LotLint
         void check(ASTNode node, int sourceLine, string what)
         {
             // "…" + {update}.LENGTH() → concatenation yields one BinaryExp, not a LiteralExp[0]
-            // LoT-NB-103 / LRN-024: "a" + {b} + "c" is BinaryExp(BinaryExp(lit,Ident),lit) — flatten leaves in order.
+            // "a" + {b} + "c" is BinaryExp(BinaryExp(lit,Ident),lit) — flatten leaves in order.
             foreach (var text in ConcatenatedLiterals(node))
             {
                 // Only text beginning with ".name(" counts, i.e. the literal directly after a
@@ -146,7 +146,7 @@ internal static partial class LotLint
             }
         }
 
-        // ENG-600 r9: every declared trigger spec is checked, not just Triggers[0].
+        // Every declared trigger spec is checked, not just Triggers[0].
         var seen = new HashSet<string>(StringComparer.Ordinal);
         // Duplicate trigger topics after trimming quotes are checked once, so one diagnostic per
         // distinct topic.
@@ -158,7 +158,7 @@ internal static partial class LotLint
                 continue;
             }
 
-            // ENG-467: a concrete-looking path that still carries ${x} / {x} / + is a literal
+            // A concrete-looking path that still carries ${x} / {x} / + is a literal
             // pattern, so the value never lands — the real level is read with TOPIC POSITION.
             if (t.Contains("${", StringComparison.Ordinal) || LiteralBraces().IsMatch(t))
             {
@@ -284,7 +284,7 @@ internal static partial class LotLint
             var line = ClauseLine(source, "FETCH", fetchIndex++, startLine);
             // A null connection name is looked up as the empty string.
             var routeType = routeTypeOf?.Invoke(clause.ConnectionName ?? "");
-            // ENG-417: FETCH FROM does not execute at deploy — the model proceeds as if
+            // FETCH FROM does not execute at deploy — the model proceeds as if
             // query succeeded, so this is an error, not a lint warning.
             into.Add(Make("LOT4005", FetchNotImplementedMessage(clause.ConnectionName, routeType),
                 entityType, entityName, source, line, cellIndex, severity: "error"));
@@ -293,7 +293,7 @@ internal static partial class LotLint
         }
     }
 
-    /// <summary>ENG-417: same text for LOT4005 and runtime errors when editor skips stage-1 validate.</summary>
+    /// <summary>Same text for LOT4005 and runtime errors when editor skips stage-1 validate.</summary>
     public static string FetchNotImplementedMessage(string? connectionName, string? routeType)
     {
         // A type of "UNKNOWN" in any case is treated like no type and falls through to the
@@ -385,7 +385,7 @@ internal static partial class LotLint
     /// True when the topic lies under the broker's $SYS/ namespace.
     /// </summary>
     /// <remarks>
-    /// Scope: `$SYS/…` is a broker-owned namespace; user LoT should not own triggers there (LoT-NB-102).
+    /// Scope: `$SYS/…` is a broker-owned namespace; user LoT should not own triggers there.
     /// </remarks>
     private static bool IsSys(string? topic)
     {

@@ -126,7 +126,7 @@ internal sealed class LotResolutionScope
         return false;
     }
 
-    /// <summary>ENG-452: FETCH FROM / STORE IN names a non-agent route known to the broker.</summary>
+    /// <summary>FETCH FROM / STORE IN names a non-agent route known to the broker.</summary>
     public bool LiveRouteExists(string? name)
     {
         if (!IncludeLive || string.IsNullOrEmpty(name))
@@ -147,7 +147,7 @@ internal sealed class LotResolutionScope
         return false;
     }
 
-    /// <summary>ENG-448 r31: INVOKE names an AGENT route (AI worker), not a FETCH route.</summary>
+    /// <summary>INVOKE names an AGENT route (AI worker), not a FETCH route.</summary>
     public bool LiveAgentExists(string? name)
     {
         if (!IncludeLive || string.IsNullOrEmpty(name))
