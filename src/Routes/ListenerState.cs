@@ -1,8 +1,8 @@
 namespace TalroTix.Routes;
 
-/// <summary>Bind reporting lifecycle for unbounded external ingress (ADR-027). Distinct from the
+/// <summary>Bind reporting lifecycle for unbounded external ingress. Distinct from the
 /// generic RouteStatus operator axis; starting a listener is not ready, Failed stops inbound
-/// processing only, and offline CertificateRegeneration mode signals Standby (DEV-0731-4).</summary>
+/// processing only, and offline CertificateRegeneration mode signals Standby.</summary>
 public enum ListenerState
 {
     /// <summary>

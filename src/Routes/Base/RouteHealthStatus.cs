@@ -1,7 +1,7 @@
 namespace TalroTix.Routes.Base;
 
 /// <summary>
-/// The live health color of a route (ADR-010 D7, S3.5.6): yellow is a degradation that
+/// The live health color of a route: yellow is a degradation that
 /// self-healed (short-lived congestion or an in-flight rebuild), red means not serving
 /// (a persistent near-fault or a fault), green healthy. Assessment rules live in
 /// <see cref="RouteHealthPolicy"/>.

@@ -1,12 +1,12 @@
 namespace TalroTix.Routes.Base.Certificates;
 
 /// <summary>
-/// Certificate management capability (ADR-046 Part 5, Phase 6) - routes opt in by
+/// Certificate management capability - routes opt in by
 /// implementing it; the command glue and the apply helper drive every CRUD command
 /// through this surface alone, with no per-route wiring. Stores are filesystem locations,
 /// the reconnect path differs per route (MQTT CONNECT after a rebuild, OPC UA mutate plus
 /// reload), and the rebuild is async - so this contract is the generic abstraction of
-/// DEV-3964's `MqttClientRouteClient`-specific seam.
+/// the `MqttClientRouteClient`-specific seam.
 /// </summary>
 public interface ICertificateManagedRoute
 {
@@ -17,8 +17,8 @@ public interface ICertificateManagedRoute
     /// Drop the transport and rebuild it so configuration (fresh trust stores, fresh own
     /// certificates, new profile) is read again; if the route was connected before the
     /// rebuild, it waits for the NEW transport to connect (bounded, cancellable) before it
-    /// returns - one success answer covers rebuild + reconnect (B6). The answer travels back
-    /// through <paramref name="cancellationToken"/> exhaustion per ADR-047 G1 (DRAIN-012/B8):
+    /// returns - one success answer covers rebuild + reconnect. The answer travels back
+    /// through <paramref name="cancellationToken"/> exhaustion:
     /// extension asks never bound their own wait, a deadline expiring inside the transport
     /// surfaces BELOW the command surface (the scheduler's exhaustion handling adopts it), and
     /// the own-certificate hard barrier waits explicitly, no silent success.
