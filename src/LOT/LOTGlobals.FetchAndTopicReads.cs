@@ -537,7 +537,7 @@ namespace TalroTix.LOT {
             // fall to the error arm.
             long limit = limitObj switch
             {
-                null => 500,
+                null => AggregateTopicLimitDefault,
                 int i => i,
                 long l => l,
                 double d when d == Math.Floor(d) && d >= 1 && d <= long.MaxValue => (long)d,
