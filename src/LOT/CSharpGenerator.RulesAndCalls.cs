@@ -182,8 +182,7 @@ namespace TalroTix.LOT
             // The topic is inserted as raw code, not as a quoted literal, so node.Topic must
             // already be a valid C# expression. When it is null, the emitted call is
             // CheckTopicRule(), with no argument.
-            string output = $"\nif (globals.CheckTopicRule({topic}))\n{{\n    {code}\n}}\nelse\n{{\n    return false;\n}}";
-            return output;
+            return $"\nif (globals.CheckTopicRule({topic}))\n{{\n    {code}\n}}\nelse\n{{\n    return false;\n}}";
         }
         /// <summary>
         /// Publish and subscribe rules, including the Sys variants, are gated on a topic check that

@@ -73,8 +73,7 @@ namespace TalroTix.LOT {
 
                     // Convert to JSON string
                     string queryJson = Newtonsoft.Json.JsonConvert.SerializeObject(queryParams);
-                    string result = await osClient.QueryAsync(tableName, queryJson);
-                    return result;
+                    return await osClient.QueryAsync(tableName, queryJson);
                 }
             }
             else if (routeName_cleaned.Equals("FILE_STORAGE", StringComparison.OrdinalIgnoreCase))
@@ -107,8 +106,7 @@ namespace TalroTix.LOT {
 
                     // Convert to JSON string
                     string queryJson = Newtonsoft.Json.JsonConvert.SerializeObject(queryParams);
-                    string result = await mongoClient.QueryAsync(tableName, queryJson);
-                    return result;
+                    return await mongoClient.QueryAsync(tableName, queryJson);
                 }
             }
             else if (routeName_cleaned.Equals("POSTGRESQL", StringComparison.OrdinalIgnoreCase) ||
@@ -129,8 +127,7 @@ namespace TalroTix.LOT {
                         columnList = columns.Split(',').Select(c => c.Trim()).ToList();
                     }
 
-                    string result = await sqlClient.QueryAsync(tableName, whereClause, columnList);
-                    return result;
+                    return await sqlClient.QueryAsync(tableName, whereClause, columnList);
                 }
             }
             else if (routeName_cleaned.Equals("REST_API", StringComparison.OrdinalIgnoreCase))
@@ -149,8 +146,7 @@ namespace TalroTix.LOT {
 
                     // Convert to JSON string
                     string queryJson = Newtonsoft.Json.JsonConvert.SerializeObject(queryParams);
-                    string result = await apiClient.QueryAsync(tableName, queryJson);
-                    return result;
+                    return await apiClient.QueryAsync(tableName, queryJson);
                 }
             }
             else

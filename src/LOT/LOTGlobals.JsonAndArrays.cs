@@ -174,8 +174,7 @@ namespace TalroTix.LOT
             // rejects the type.
             try
             {
-                var text = System.Text.Json.JsonSerializer.Serialize(json);
-                return text;
+                return System.Text.Json.JsonSerializer.Serialize(json);
             }
             catch (NotSupportedException)
             {
