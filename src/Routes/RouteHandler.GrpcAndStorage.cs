@@ -264,8 +264,7 @@ namespace TalroTix.Routes
 
         public static async Task<bool> StoreDataViaConnectionManager(string routeName, object data)
         {
-            var result = await _connectionManager.SendData(routeName, data);
-            return result;
+            return await _connectionManager.SendData(routeName, data);
         }
     }
 }

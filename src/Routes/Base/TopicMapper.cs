@@ -81,8 +81,7 @@ namespace TalroTix.Routes.Base
                     }
                 }
 
-                var result = string.Join("/", resultParts);
-                return result;
+                return string.Join("/", resultParts);
             }
             catch (Exception ex)
             {
@@ -147,8 +146,7 @@ namespace TalroTix.Routes.Base
                     }
                 }
 
-                var result = string.Join("/", resultParts);
-                return result;
+                return string.Join("/", resultParts);
             }
             catch (Exception ex)
             {

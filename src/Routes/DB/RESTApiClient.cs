@@ -491,8 +491,7 @@ namespace TalroTix.Routes.DB
                 query["endpoint"] = endpoint;
 
                 var structuredQuery = JsonConvert.SerializeObject(query);
-                var response = await QueryAsync(endpoint, structuredQuery);
-                return response;
+                return await QueryAsync(endpoint, structuredQuery);
             }
             catch (Exception ex)
             {
