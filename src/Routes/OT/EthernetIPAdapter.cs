@@ -461,7 +461,7 @@ public class EthernetIPAdapter : IOTAdapter
                     && header.AsSpan(12, 8).IndexOfAnyExcept((byte)0) < 0;
                 // RegisterSession is exempt because the session handle is not known until its
                 // reply arrives; every other reply must carry the current handle.
-                bool sessionMatches = expectedCommand == 0x0065
+                bool sessionMatches = expectedCommand == RegisterSessionCommand
                     || BitConverter.ToUInt32(header, 4) == _sessionHandle;
 
                 if (senderContextMatches
