@@ -109,11 +109,11 @@ public sealed class BacnetAlarmRegistry
 
             try
             {
-                var storedJson2 = JObject.Parse(storedJson);
+                var storedAlarm = JObject.Parse(storedJson);
                 // If neither state field is stored, storedState becomes "NORMAL", so only an ACK
                 // naming NORMAL can remove that entry.
                 var storedState = BACnetAlarmHelper.NormalizeEventStateShort(
-                    storedJson2["event_state_to_ack"]?.ToString() ?? storedJson2["to_state_short"]?.ToString());
+                    storedAlarm["event_state_to_ack"]?.ToString() ?? storedAlarm["to_state_short"]?.ToString());
 
                 if (!string.Equals(storedState, ackState, StringComparison.OrdinalIgnoreCase))
                     return false;
