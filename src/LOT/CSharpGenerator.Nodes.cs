@@ -1044,9 +1044,9 @@ namespace TalroTix.LOT
                 PredeclareCallSiteLocalsAtActionScope(actionNode.Body, actionNode.ErrorHandler, actionCode);
 
                 // Split the publish statements of the body into keep and publish groups
-                var _publishES = actionNode.Body.OfType<PublishStatement>().ToList();
-                var keepStatements = _publishES.Where(p => !p.toPublish).ToList();
-                var nonKeepStatements = _publishES.Where(p => p.toPublish).ToList();
+                var publishStatements = actionNode.Body.OfType<PublishStatement>().ToList();
+                var keepStatements = publishStatements.Where(p => !p.toPublish).ToList();
+                var nonKeepStatements = publishStatements.Where(p => p.toPublish).ToList();
 
                 // Now generate the action body code
                 var bodyBuilder = new StringBuilder();
