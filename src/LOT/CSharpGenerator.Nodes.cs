@@ -376,12 +376,12 @@ namespace TalroTix.LOT
 
                 // Equality and logical operators between two STRING/untyped operands
                 // are compared as strings at runtime.
-                bool bothOpsACStringOrNone =
+                bool bothOpsStringOrNone =
                     (leftType == KeywordType.STRING || leftType == KeywordType.None) &&
                     (rightType == KeywordType.STRING || rightType == KeywordType.None) &&
                     !IsNumericType(leftType) && !IsNumericType(rightType) &&
                     currentPrecedence < 2;
-                if (bothOpsACStringOrNone)
+                if (bothOpsStringOrNone)
                     {
                         if (binaryNode.Operator == TokenType.EQUALS || binaryNode.Operator == TokenType.EQUALS_EQUALS)
                         {
