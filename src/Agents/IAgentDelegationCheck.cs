@@ -1,7 +1,7 @@
 namespace TalroTix.Agents;
 
 /// <summary>
-/// Governs agent-to-agent DELEGATION (ADR-013 addendum B8), the final layer of the platform's
+/// Governs agent-to-agent DELEGATION, the final layer of the platform's
 /// delegation model: a delegated <c>AGENT <other> ...</c> call is a command, so the target is
 /// command-checked under the DELEGATED subject by the agent's own gate, and only when that
 /// admits is the other agent woken. The composition root's adapter implements this over the

@@ -3,8 +3,8 @@ using TalroTix.Agents.Bus;
 namespace TalroTix.Agents;
 
 /// <summary>
-/// Core-side seam for executing a turn of an agent the project registry defines (ADR-006
-/// D1). Core holds the dispatcher, the probe-to-agent wiring, the bus-call environment, and
+/// Core-side seam for executing a turn of an agent the project registry defines.
+/// Core holds the dispatcher, the probe-to-agent wiring, the bus-call environment, and
 /// the <c>RECEIVE</c> event; the per-turn execution -- the registered stage-1 controlled
 /// handler or the NodeHost Python agent host, the C2 default turn limit, the C3 session
 /// start/resume -- is broker composition (it needs the controlled handler registry, the

@@ -1,7 +1,7 @@
 namespace TalroTix.Capabilities;
 
 /// <summary>
-/// The Core-side view of an action's last failure vocabulary (ADR-015 surface E3; ADR-016 S3):
+/// The Core-side view of an action's last failure vocabulary:
 /// the generic state Core's errors tier returns when an action's <c>allabouterrors</c>
 /// pseudo-property published. Core owns no domain type for it (the action holds it as
 /// <c>object</c>), so the agent error tier carries it opaquely, unwrapping to the wire shape

@@ -7,20 +7,20 @@ namespace TalroTix.Capabilities;
 /// capability seam keeps Core IGNORANT of the command classes: the composition root's
 /// capabilities host builds this out of <c>CommandRegistry</c> + <c>CommandGate</c>
 /// (<c>BrokerCommandExecutor</c>), never core, so no Core project links the broker's command
-/// noun (the ADR-010 seam, and the point of ADR-028). A core tool holds an optional
+/// noun. A core tool holds an optional
 /// <c>IBrokerCommandExecutor</c> and asks if present; the host registers one only inside a
 /// full broker run, where, like the broker's own executor, the registry and gate precede the
-/// transport binding, breaking what would otherwise be a Core cycle (the F2.2 Shape B law).
+/// transport binding, breaking what would otherwise be a Core cycle.
 /// </summary>
 public interface IBrokerCommandExecutor
 {
     /// <summary>
     /// Dispatches <paramref name="token"/> with <paramref name="argument"/> under the
     /// privacy-safe label <paramref name="user"/> (a session holder like <c>mcp:&lt;user&gt;</c>,
-    /// never a bearer - F2.3; <c>LogPrincipal.TransportTag</c> over the wire): resolve the
+    /// never a bearer; <c>LogPrincipal.TransportTag</c> over the wire): resolve the
     /// longest matching prefix, gate it (<c>CommandMw</c>), run the handler inside the gate
     /// block. The result is the SAME envelope the CLI, App IDE, and Server API produce, so
-    /// values unwrap identically across every surface (ADR-028); an unknown noun yields the
+    /// values unwrap identically across every surface; an unknown noun yields the
     /// standard Fail result, never a thrown exception.
     /// </summary>
     CommandResult Execute(string token, string argument, string user);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace TalroTix.Capabilities;
 
 /// <summary>
-/// A read-only view of the broker's live topic catalogue for an MCP tool (ADR-028).
+/// A read-only view of the broker's live topic catalogue for an MCP tool.
 /// Entries are DATA observed from message traffic, never tools the agent executes (B1, S1.3):
 /// a topic is a name with a value and optionally a retained last payload, and reading one never
 /// invokes anything. Keeping this seam in Core (a plain snapshot type) means the broker-command

@@ -1,7 +1,7 @@
 namespace TalroTix.Clustering;
 
 /// <summary>
-/// Consensus role of the mesh. There is no sentinel node (ADR-014): every member
+/// Consensus role of the mesh. There is no sentinel node: every member
 /// is capable of campaigning, and an election produces exactly one leader among
 /// the INITIALIZED electorate.
 /// </summary>
@@ -13,6 +13,6 @@ public enum ClusterRole
     Follower = 1,
     /// <summary>Campaigning for election.</summary>
     Candidate = 2,
-    /// <summary>Holds an unexpired lease; zero or one member at a time (ADR-013 I1).</summary>
+    /// <summary>Holds an unexpired lease; zero or one member at a time.</summary>
     Leader = 3
 }

@@ -1,8 +1,8 @@
 namespace TalroTix.Clustering;
 
 /// <summary>
-/// Peer RPC transport for the consensus layer. Deadline is the VPN-tolerant default
-/// (ADR-013 I5); Tcp is the low-latency LAN mode for single-round commits.
+/// Peer RPC transport for the consensus layer. Deadline is the VPN-tolerant default;
+/// Tcp is the low-latency LAN mode for single-round commits.
 /// </summary>
 public enum RaftTransportMode
 {

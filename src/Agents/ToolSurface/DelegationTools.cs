@@ -7,7 +7,7 @@ namespace TalroTix.Agents.ToolSurface;
 /// <summary>
 /// The tools an agent gets for every peer it may delegate to: one that asks
 /// the peer and waits, and one that hands the conversation to it and ends this
-/// task (ADR-020). Targets come from the agent card at deploy time, so the
+/// task. Targets come from the agent card at deploy time, so the
 /// model never sees a name it could be talked into spelling differently.
 /// </summary>
 public static class DelegationTools
@@ -177,7 +177,7 @@ public static class DelegationTools
             Name = AgentNames.DelegationTool(target),
             Description = $"Ask the '{target}' agent: {peer.Description} " +
                           "Use it when the task is outside your own tools or skills.",
-            // Metadata for the loop driver (ADR-005): a delegation reaches
+            // Metadata for the loop driver: a delegation reaches
             // another agent, so its shape is known and checkable.
             AdditionalProperties = new Dictionary<string, object?>(StringComparer.Ordinal)
             {
@@ -205,7 +205,7 @@ public static class DelegationTools
         }
 
         // Depth and path are the same question everywhere a task can be
-        // started (ADR-006): the child's own guard check enforces the same
+        // started: the child's own guard check enforces the same
         // limits when its envelope arrives, so a delegation that passes here
         // is accepted there too.
         var guard = AgentGuards.CheckDelegation(parent, target);

@@ -6,7 +6,7 @@ using Microsoft.Extensions.AI;
 namespace TalroTix.Agents.ToolSurface;
 
 /// <summary>
-/// Recall tools over the agent's long-term memory (ADR-016). Every agent
+/// Recall tools over the agent's long-term memory. Every agent
 /// gets them: what was saved is data, and reading your own memory cannot
 /// reach anything the agent could not already say.
 /// </summary>
@@ -89,7 +89,7 @@ public static class MemoryTools
         // persisted.
         memory.Save(store, subject ?? string.Empty, LotRedaction(text), agentName, task, principal);
 
-        // Observability is best-effort (ADR-015): a trace that cannot be
+        // Observability is best-effort: a trace that cannot be
         // published must never undo a memory the agent asked to keep.
         try
         {
@@ -108,7 +108,7 @@ public static class MemoryTools
     }
 
     /// <summary>
-    /// One filter for everything an agent puts on a bus (ADR-016): the
+    /// One filter for everything an agent puts on a bus: the
     /// dispatcher's wire redaction already exists for exactly this boundary,
     /// so the rule lives in one place instead of being re-invented here.
     /// </summary>

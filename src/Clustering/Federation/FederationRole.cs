@@ -1,7 +1,7 @@
 namespace TalroTix.Clustering.Federation;
 
 /// <summary>
-/// The node's role in this unification, orthogonal to ADR-010 topology and ADR-012 clustering (ADR-013 D2).
+/// The node's role in this unification, orthogonal to topology and clustering.
 /// </summary>
 public enum FederationRole
 {

@@ -1,7 +1,7 @@
 namespace TalroTix.Clustering.Lot;
 
 /// <summary>
-/// Port for persisting the applied-record set (ADR-019 D8 exit — kernel v1.9 has no
+/// Port for persisting the applied-record set (kernel v1.9 has no
 /// broker-level backup). Core stays binding-free; the outer project supplies
 /// NodeHostLotBackup writing an atomic sidecar shard when there is a .lot project
 /// context. Backup is weaker than WAL/PVC durability (proposal §6, R6).

@@ -2,7 +2,7 @@ namespace TalroTix.Clustering.Lot;
 
 /// <summary>
 /// Port for driving one proposal batch to commit while the caller waits for the
-/// advancing term to be durable (ADR-019 D5: head-of-line block in the propose
+/// advancing term to be durable (head-of-line block in the propose
 /// latch). Reported requirement: the replication host must wake a commit proposal's
 /// sequencer when writes are replicated OR acks land — a write-only wake ages
 /// liveness proposals and over-counts failed commits. The shipped library's

@@ -1,7 +1,7 @@
 namespace TalroTix.Clustering.Lot;
 
 /// <summary>
-/// Activation facet of the LOT replicated state machine (ADR-019 D9): LotCommit
+/// Activation facet of the LOT replicated state machine: LotCommit
 /// apply stops or starts single-owner ROUTE entities to follow the committed LotOwnershipMap.
 /// Applier Activate(route) performs whichever start the route policy allows
 /// (PERSISTENT deploy, DEFERRED wake, AUTO_RECONNECT watchdog). Core stays free of route types.

@@ -4,7 +4,7 @@ namespace TalroTix.Clustering.Lot;
 /// Port implemented by the outer host that actually executes a command-surface noun
 /// against the live LOT state (IActionRunner + CommandGate in the host wiring).
 /// Returns the resulting mirror entities to replicate — the execution-origin step of
-/// the LOT write path (ADR-024).
+/// the LOT write path.
 /// </summary>
 public interface ILotWriteExecutor
 {

@@ -1,7 +1,7 @@
 namespace TalroTix.Clustering.Lot;
 
 /// <summary>
-/// Port for forwarding a non-leader node's LOT write to the leader (ADR-024 / ADR-019).
+/// Port for forwarding a non-leader node's LOT write to the leader.
 /// The outer project supplies the implementation (LotWriteForwarder, which sends a
 /// LotWriteRequestDto to LotWriteHost on the leader's LOT ServerPort over a
 /// JsonFrameCodec connection).

@@ -1,7 +1,7 @@
 namespace TalroTix.Clustering.Lot;
 
 /// <summary>
-/// LOT commit protocol version negotiation (ADR-019 D6, correcting D1 — the
+/// LOT commit protocol version negotiation (the
 /// proposal's versionless translation cannot ship). The kernel's advertised
 /// features list is human-parseable STRINGS only (KernelTcpTransport.cs:88-92 is
 /// already at its 512-byte cap), so peers advertise a JSON integer under a fresh

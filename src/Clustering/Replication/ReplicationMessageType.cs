@@ -1,8 +1,8 @@
 namespace TalroTix.Clustering.Replication;
 
 /// <summary>
-/// Discriminator for a replication-plane frame. Legacy path (ADR-009): core
-/// Append/Ack/Forward/ForwardAck. Federation path (ADR-013 D3): Data/DataAck;
+/// Discriminator for a replication-plane frame. Legacy path: core
+/// Append/Ack/Forward/ForwardAck. Federation path: Data/DataAck;
 /// SessionFetch opens a federated consumer on the wire; SessionSnapshot carries the
 /// consumer's stored session/inflight/replay rows back in chunked envelopes.
 /// </summary>

@@ -24,7 +24,7 @@ public enum WalRecordType
     InflightEnqueue = 8,
     InflightAck = 9,
     /// <summary>
-    /// Durable in-flight QoS 0 publish (ADR-027 storage work remains; brick-3 codec ready).
+    /// Durable in-flight QoS 0 publish.
     /// Lex codes are exhaustive. The codec bump hands the new bytes only to a kernel
     /// speaking v1.9: an older kernel that finds the code fails the replay decode and
     /// throws (the replay-safety property of section 5.2), a loud failure, never a

@@ -15,7 +15,7 @@ public sealed record BrokerToolServices(string? AgentName = null)
 {
     /// <summary>
     /// The agent's own name (<c>agent:&lt;name&gt;</c>), so the trigger
-    /// gate (ADR-018) can tell "the agent's own tool" from "the model CALLING
+    /// gate can tell "the agent's own tool" from "the model CALLING
     /// that tool" — the same lot-created route is triggerable from the first
     /// and not the second. Null outside a run.
     /// </summary>
@@ -38,7 +38,7 @@ public sealed record BrokerToolServices(string? AgentName = null)
         = Routes.RouteEventController.TryExecuteEvent;
 
     /// <summary>
-    /// Whether a route name is an agent route (ADR-018). Injectable so the
+    /// Whether a route name is an agent route. Injectable so the
     /// trigger gate's allow and deny paths are each reachable from a test
     /// without registering a real agent route instance.
     /// </summary>
