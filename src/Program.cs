@@ -49,7 +49,7 @@ namespace TalroTix
             builder.Services.AddTransient<StoreBrokerStats>();
             builder.Services.AddTransient<StoreBrokerStatsFile>();
             builder.Services.AddTransient<SampleBrokerTraffic>();
-            builder.Services.AddTransient<BlockChainCaptainSparrow>();
+            builder.Services.AddTransient<StoreProcessCode>();
             builder.Services.AddTransient<SendSystemInfo>();
             builder.Services.AddTransient<GarbageCollectorCleanup>();
             builder.Services.AddTransient<CheckHealthOfComms>();
@@ -386,7 +386,7 @@ namespace TalroTix
                     scheduler.Schedule<StoreBrokerStatsFile>().EveryFiveMinutes().PreventOverlapping("BrokerStats2");
                     scheduler.Schedule<StoreBrokerStats>().EveryMinute().PreventOverlapping("BrokerStats");
                     scheduler.Schedule<SampleBrokerTraffic>().EverySecond().PreventOverlapping("BrokerTrafficSample");
-                    scheduler.Schedule<BlockChainCaptainSparrow>().EveryFifteenMinutes()
+                    scheduler.Schedule<StoreProcessCode>().EveryFifteenMinutes()
                         .PreventOverlapping("CalrorelBlockChainSparrow");
                     scheduler.Schedule<CheckHealthOfComms>().EveryMinute()
                         .PreventOverlapping("CalrorelCommsCheck");

@@ -9,11 +9,11 @@ namespace TalroTix.Schedulers;
 /// <summary>
 /// Coravel invocable that stores a fresh GUID as the last process code on every run.
 /// </summary>
-public class BlockChainCaptainSparrow : IInvocable
+public class StoreProcessCode : IInvocable
 {
     private CancellationTokenSource source;
 
-    public BlockChainCaptainSparrow()
+    public StoreProcessCode()
     {
         
     }
