@@ -1359,22 +1359,22 @@ namespace TalroTix.Commands
             {
                 // This family checks Argument0 for null explicitly, so a missing second token adds
                 // nothing rather than a trailing space.
-                string all = isAddProject + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-addProject", all, informedRequestUser, ResponseBaseTopic, RequestId);
+                string addProjectArgs = isAddProject + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-addProject", addProjectArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isRemoveProject))
             {
-                string app = isRemoveProject + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-removeProject", app, informedRequestUser, ResponseBaseTopic, RequestId);
+                string removeProjectArgs = isRemoveProject + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-removeProject", removeProjectArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isLoadProject))
             {
-                string arr = isLoadProject + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-loadProject", arr, informedRequestUser, ResponseBaseTopic, RequestId);
+                string loadProjectArgs = isLoadProject + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-loadProject", loadProjectArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
@@ -1398,78 +1398,78 @@ namespace TalroTix.Commands
 
             if (!string.IsNullOrEmpty(isGetProject))
             {
-                string bag = isGetProject + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-getProject", bag, informedRequestUser, ResponseBaseTopic, RequestId);
+                string getProjectArgs = isGetProject + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-getProject", getProjectArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isDuplicateProject))
             {
-                string buf = isDuplicateProject + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-duplicateProject", buf, informedRequestUser, ResponseBaseTopic, RequestId);
+                string duplicateProjectArgs = isDuplicateProject + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-duplicateProject", duplicateProjectArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isProjectCheckout))
             {
-                string cap = isProjectCheckout + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-projectCheckout", cap, informedRequestUser, ResponseBaseTopic, RequestId);
+                string projectCheckoutArgs = isProjectCheckout + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-projectCheckout", projectCheckoutArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isProjectPull))
             {
-                string cpu = isProjectPull + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-projectPull", cpu, informedRequestUser, ResponseBaseTopic, RequestId);
+                string projectPullArgs = isProjectPull + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-projectPull", projectPullArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isProjectPush))
             {
-                string cts = isProjectPush + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-projectPush", cts, informedRequestUser, ResponseBaseTopic, RequestId);
+                string projectPushArgs = isProjectPush + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-projectPush", projectPushArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isProjectStatus))
             {
-                string def = isProjectStatus + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-projectStatus", def, informedRequestUser, ResponseBaseTopic, RequestId);
+                string projectStatusArgs = isProjectStatus + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-projectStatus", projectStatusArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isProjectManifest))
             {
-                string dir = isProjectManifest + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-projectManifest", dir, informedRequestUser, ResponseBaseTopic, RequestId);
+                string projectManifestArgs = isProjectManifest + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-projectManifest", projectManifestArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isProjectLog))
             {
-                string dup = isProjectLog + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-projectLog", dup, informedRequestUser, ResponseBaseTopic, RequestId);
+                string projectLogArgs = isProjectLog + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-projectLog", projectLogArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isProjectShow))
             {
-                string env = isProjectShow + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-projectShow", env, informedRequestUser, ResponseBaseTopic, RequestId);
+                string projectShowArgs = isProjectShow + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-projectShow", projectShowArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isProjectRestore))
             {
-                string err = isProjectRestore + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-projectRestore", err, informedRequestUser, ResponseBaseTopic, RequestId);
+                string projectRestoreArgs = isProjectRestore + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-projectRestore", projectRestoreArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
             if (!string.IsNullOrEmpty(isProjectCommit))
             {
-                string exp = isProjectCommit + (Argument0 != null ? " " + Argument0 : "");
-                await LotCommandDispatcher.DispatchAsync("-projectCommit", exp, informedRequestUser, ResponseBaseTopic, RequestId);
+                string projectCommitArgs = isProjectCommit + (Argument0 != null ? " " + Argument0 : "");
+                await LotCommandDispatcher.DispatchAsync("-projectCommit", projectCommitArgs, informedRequestUser, ResponseBaseTopic, RequestId);
                 return;
             }
 
