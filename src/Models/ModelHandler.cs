@@ -412,9 +412,9 @@ namespace TalroTix.Models
                     commandResult.EntityType = "Model";
                     commandResult.EntityName = newModelName;
                     var firstFd = parseResult.ParsedModel.FetchClauses[0];
-                    string esql = ResolveDefinedRouteType(firstFd.ConnectionName);
+                    string firstRouteType = ResolveDefinedRouteType(firstFd.ConnectionName);
                     commandResult.Message = LOT.Validation.LotLint.FetchNotImplementedMessage(
-                        firstFd.ConnectionName, esql);
+                        firstFd.ConnectionName, firstRouteType);
                     foreach (var fd in parseResult.ParsedModel.FetchClauses)
                     {
                         string routeType = ResolveDefinedRouteType(fd.ConnectionName);
