@@ -28,7 +28,6 @@ public static class Extractors
         var strIP = GetIPAddress(extractFrom);
         if (strIP == null)
             return null;
-        var IP = IPAddress.Parse(strIP);
-        return IP;
+        return IPAddress.Parse(strIP);
     }
 }
