@@ -445,8 +445,7 @@ public static class GitHelper
         // InitialCommit returns.
         AddAll(context);
 
-        var result = Commit(context, "Initial project commit");
-        return result;
+        return Commit(context, "Initial project commit");
     }
 
     /// <summary>
