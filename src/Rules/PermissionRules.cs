@@ -332,8 +332,7 @@ namespace TalroTix.Rules
             {
                 sb.Append(extra).Append("\n\n");
             }
-            bool ok = WriteFileAtomically(rulesFilePath, sb.ToString().TrimEnd() + "\n");
-            return ok;
+            return WriteFileAtomically(rulesFilePath, sb.ToString().TrimEnd() + "\n");
         }
 
         /// <summary>
