@@ -157,10 +157,10 @@ namespace TalroTix.MQTT
 
             Sessions = new ConcurrentDictionary<string, MQTTUser>();
 
-            var action2 = "StartMQTTBroker";
+            var brokerStartAction = "StartMQTTBroker";
 
             Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success,
-                action2, "Starting Calrorel MQTT Broker", "Starting Calrorel MQTT Broker");
+                brokerStartAction, "Starting Calrorel MQTT Broker", "Starting Calrorel MQTT Broker");
 
             StationRuntime.onUpdateMQTTStats += () => SendInformation();
             StationRuntime.onUpdateMQTTGlobalBrokerStats += () => SendGlobalStats();
