@@ -158,7 +158,7 @@ namespace TalroTix
                     {
                         if (File.Exists(serverCertificatePath))
                         {
-                            // TLS-1: load via the loader -> immutable holder.
+                            // Load via the loader -> immutable holder.
                             // The TLS listeners only bind if the certificate loaded; a missing file
                             // leaves the broker in non-TLS mode (TCP/WebSocket), a failed load is fatal.
                             try
@@ -316,7 +316,7 @@ namespace TalroTix
                         Environment.Exit(-1);
                     }
 
-                    // TLS-1: when reload is enabled, register the holder for DI and start the reload service.
+                    // When reload is enabled, register the holder for DI and start the reload service.
                     if (certificateHolder != null)
                     {
                         var reloadSeconds = MQTTConfig.ServerCertificateReloadIntervalSeconds;
