@@ -115,7 +115,7 @@ namespace TalroTix.Certificates
             return new
             {
                 commonName = info.CommonName,
-                notAfter = (DateTime?)info.NotAfter,
+                notAfter = info.NotAfter,
                 status = info.Status,
                 daysUntilExpiry = info.DaysUntilExpiry
             };
