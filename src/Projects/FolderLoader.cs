@@ -1037,8 +1037,8 @@ namespace TalroTix.Projects
 
                 try
                 {
-                    using var stream2 = new StreamReader(stream, detectEncodingFromByteOrderMarks: true);
-                    content = stream2.ReadToEnd();
+                    using var reader = new StreamReader(stream, detectEncodingFromByteOrderMarks: true);
+                    content = reader.ReadToEnd();
                     return true;
                 }
                 catch (Exception ex)
