@@ -161,14 +161,14 @@ using TalroTix.Projects;
         public static string ResolveStatePath(string fileName, string? legacyFileName = null)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(fileName);
-            var base0 = Path.Combine(CFBasePath, "bin");
-            Directory.CreateDirectory(base0);
-            var current = Path.Combine(base0, fileName);
+            var binDirectory = Path.Combine(CFBasePath, "bin");
+            Directory.CreateDirectory(binDirectory);
+            var current = Path.Combine(binDirectory, fileName);
             if (string.IsNullOrWhiteSpace(legacyFileName) || File.Exists(current))
             {
                 return current;
             }
-            var legacy = Path.Combine(base0, legacyFileName);
+            var legacy = Path.Combine(binDirectory, legacyFileName);
             if (!File.Exists(legacy))
             {
                 return current;
