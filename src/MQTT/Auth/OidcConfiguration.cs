@@ -1,7 +1,7 @@
 namespace TalroTix.MQTT.Auth;
 
 /// <summary>
-/// OIDC access-token authentication for <c>AUTH.Login</c> (audit03 finding 3.3).
+/// OIDC access-token authentication for <c>AUTH.Login</c>.
 ///
 /// A token is acceptable only when ALL of the following hold: the signature
 /// verifies against a signing key of the configured issuer's discovery document,
@@ -9,8 +9,7 @@ namespace TalroTix.MQTT.Auth;
 /// <c>client_id</c> is on the allowlist below. The allowlist is mandatory
 /// because validating the issuer alone would accept a token issued to a
 /// COMPLETELY UNRELATED application on the same Authentik instance — a valid
-/// <c>calrorel:orgs</c> claim says nothing about who the token was issued TO
-/// (audit03 C-3).
+/// <c>calrorel:orgs</c> claim says nothing about who the token was issued TO.
 ///
 /// Off by default.
 /// </summary>
@@ -35,7 +34,7 @@ public class OidcConfiguration
     ///
     /// This declaration is what separates a dedicated issuer from a shared one:
     /// against a shared IdP pool an unbound broker would accept tokens naming ANY
-    /// organization in the pool (audit05 T-2). A host that pins nothing and whose
+    /// organization in the pool. A host that pins nothing and whose
     /// issuer is NOT declared here is therefore refused at authentication time.
     /// </summary>
     public List<string> DedicatedIssuers { get; set; } = new();
@@ -104,7 +103,7 @@ public class OidcConfiguration
 
     /// <summary>
     /// A projected role entry equal to any of these grants the OIDC user the
-    /// system capabilities (configuration, user and log management) (audit03 C-2).
+    /// system capabilities (configuration, user and log management).
     /// Empty (the default) grants an OIDC user none of them.
     ///
     /// Entries must be the plain role NAME: no colon (platform D5.9 — a colon is
@@ -129,7 +128,7 @@ public class OidcConfiguration
     public int ClockSkewSeconds { get; set; } = 60;
 
     /// <summary>
-    /// Mid-session expiry (audit03 task 2): when an authenticated session's
+    /// Mid-session expiry: when an authenticated session's
     /// token reaches <c>exp</c> the client is disconnected server-side, so the
     /// stale authentication does not outlive its token.
     ///

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace TalroTix.MQTT.Auth;
 
 /// <summary>
-/// Schedules the server-side mid-session OIDC disconnect (audit03 task 2).
+/// Schedules the server-side mid-session OIDC disconnect.
 ///
 /// One timer per connection, keyed by the connection's MQTT client id. The
 /// callback is injected (in production: issue a Disconnect server action) so
@@ -35,7 +35,7 @@ public sealed class OidcExpiryScheduler : IDisposable
     /// The exact delay until a token expiring at <paramref name="expiresAt"/>
     /// is <paramref name="grace"/> past due, measured from <paramref name="now"/>.
     /// Exposed static so the timing contract is verifiable without building a
-    /// scheduler around it (audit13 6.9).
+    /// scheduler around it.
     /// </summary>
     public static TimeSpan ExpiryDelay(DateTimeOffset expiresAt, DateTimeOffset now, TimeSpan grace)
     {

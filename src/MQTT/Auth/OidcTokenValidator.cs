@@ -157,7 +157,7 @@ public sealed class OidcTokenValidator
             return OidcValidationResult.Fail(roleError!);
         }
 
-        // System capabilities (audit03 C-2). The operator opts an IdP identity in
+        // System capabilities. The operator opts an IdP identity in
         // by naming its role or group in the config. Independent checks (OR) — a
         // user matching EITHER is admitted.
         var isAdmin = projectedRole.Any(r => _cfg.AdminRoles.Contains(r, StringComparer.Ordinal))
