@@ -22,6 +22,6 @@ public class StoreBrokerStatsFile : IInvocable
 
     public async Task Invoke()
     {
-        await BrokerStatsAccumulator.UpdateDBAsync();
+        await BrokerStatsAccumulator.UpdateStatsFileAsync();
     }
 }

@@ -12,7 +12,7 @@ namespace TalroTix.Station
 {
     /// <summary>
     /// Process-wide broker statistics held in static fields. Day-scoped counters are cleared at the
-    /// UTC date rollover in UpdateDBAsync; lifetime counters and the per-client sample map are left
+    /// UTC date rollover in UpdateStatsFileAsync; lifetime counters and the per-client sample map are left
     /// alone by that reset.
     /// </summary>
     public static class BrokerStatsAccumulator
@@ -30,7 +30,7 @@ namespace TalroTix.Station
         private static DateTime lastUpdateDate = DateTime.UtcNow.Date; // Track the last update date
 
         // Lifetime counters are never cleared — the daily archive pass
-        // (UpdateDBAsync) resets the day-scoped counters above, while these
+        // (UpdateStatsFileAsync) resets the day-scoped counters above, while these
         // survive the rollover and give a cumulative view.
         private static long lifetimeBytesSent = 0;
         private static long lifetimeBytesReceived = 0;
@@ -293,7 +293,7 @@ namespace TalroTix.Station
             return false;
         }
 
-        public static async Task UpdateDBAsync()
+        public static async Task UpdateStatsFileAsync()
         {
             // Archive yesterday's totals and start a fresh day before the
             // unconditional write below, so the new day's file gets its first
