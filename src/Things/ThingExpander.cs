@@ -721,8 +721,8 @@ public static class ThingExpander
                 foreach (var (position, length, message) in substitution.Errors)
                 {
                     // +1: columns are 1-based.
-                    var line0 = position + 1 + line.ColumnOffset;
-                    Error(definition.Name, instance.ChainText, clause.Name, line.Line, line0, message, line0 + length);
+                    var column = position + 1 + line.ColumnOffset;
+                    Error(definition.Name, instance.ChainText, clause.Name, line.Line, column, message, column + length);
                     failed = true;
                 }
 
