@@ -527,7 +527,7 @@ public static class ThingExpander
         {
             // A copy is made so that extending the chain while descending never changes the
             // caller's Chain.
-            var chain2 = new List<string>(chain);
+            var descentChain = new List<string>(chain);
             var current = definition;
             var index = 0;
             while (index < segments.Length)
@@ -546,12 +546,12 @@ public static class ThingExpander
                     return Unresolved(reference, $"instance '{child.Name}' has no template '{child.Template}'");
                 }
 
-                chain2.Add(child.Name);
+                descentChain.Add(child.Name);
                 current = childDefinition;
                 index++;
             }
 
-            var instanceChain = string.Join('/', chain2);
+            var instanceChain = string.Join('/', descentChain);
             var expected = kind is { } k ? KindName(k) : "entity";
             if (index >= segments.Length)
             {
@@ -579,7 +579,7 @@ public static class ThingExpander
                 return Unresolved(reference, $"descendant reference '{reference}' needs a member part, as in '{reference}.<member>'");
             }
 
-            return new ThingReferenceResolution(ThingReferenceOutcome.Local, Join(ExpandedName(chain2, entity.Name), segments, index + 1));
+            return new ThingReferenceResolution(ThingReferenceOutcome.Local, Join(ExpandedName(descentChain, entity.Name), segments, index + 1));
         }
 
         private static ThingReferenceResolution Unresolved(string reference, string message) =>
