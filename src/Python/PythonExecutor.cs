@@ -921,8 +921,7 @@ namespace TalroTix.Python
                 return wait;
             }
 
-            wait = run.GetPythonDispatchWait(wait);
-            return wait;
+            return run.GetPythonDispatchWait(wait);
         }
 
         private static Exception DispatchTimeout(LOTGlobals? run)
