@@ -336,9 +336,7 @@ namespace TalroTix.Agents.Runtime
         internal static string MemoryKey(AgentRegistration registration, string agentName)
         {
             var store = registration.Definition.SharedMemoryStore;
-            var key = store is null ? agentName : SharedMemoryKey(store);
-
-            return key;
+            return store is null ? agentName : SharedMemoryKey(store);
         }
 
         /// <summary>
