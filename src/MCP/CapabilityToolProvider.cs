@@ -203,8 +203,7 @@ namespace TalroTix.MCP
 
                     // The caller's cancellation token is passed through, so a client cancel ends
                     // the wait for the destination message.
-                    RunConnectorResult result = await new RunConnectorCapability(null).ExecuteAsync(request, cancellationToken).ConfigureAwait(false);
-                    return result;
+                    return await new RunConnectorCapability(null).ExecuteAsync(request, cancellationToken).ConfigureAwait(false);
                 }
                 catch (ConnectorToolException ex)
                 {
@@ -242,8 +241,7 @@ namespace TalroTix.MCP
                     var capability = new QueryConnectorCapability();
                     // The caller's user name may be null here; unlike the provisioning tools,
                     // there is no empty-string fallback.
-                    JsonElement result = await capability.ExecuteAsync(connector, operation, query, max_rows, McpCallerContext.Current?.UserName, cancellationToken).ConfigureAwait(false);
-                    return result;
+                    return await capability.ExecuteAsync(connector, operation, query, max_rows, McpCallerContext.Current?.UserName, cancellationToken).ConfigureAwait(false);
                 }
                 catch (ConnectorToolException ex)
                 {
@@ -412,14 +410,13 @@ namespace TalroTix.MCP
             // A new JsonObject is built on every call because a JsonNode can belong to only one
             // parent. Sharing one instance across results would fail when the second result
             // attached it.
-            JsonObject meta = new JsonObject
+            return new JsonObject
             {
                 ["calrorel"] = new JsonObject
                 {
                     ["surface_version"] = SurfaceBundle.Version,
                 },
             };
-            return meta;
         }
 
         /// <summary>
