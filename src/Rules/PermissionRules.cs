@@ -2054,8 +2054,7 @@ DEFINE RULE AllowActionRun WITH PRIORITY 1000000 FOR ActionManagementRun
                 int withIdx = afterPrefix.IndexOf("WITH PRIORITY", StringComparison.OrdinalIgnoreCase);
                 if (withIdx >= 0)
                 {
-                    string maybeName = afterPrefix.Substring(0, withIdx).Trim();
-                    return maybeName;
+                    return afterPrefix.Substring(0, withIdx).Trim();
                 }
                 else
                 {
