@@ -583,8 +583,7 @@ using TalroTix.Projects;
                 AssetRuntimeConfiguration configuration = ReadFromJsonFile<AssetRuntimeConfiguration>(assetPath);
                 if (configuration != null)
                 {
-                    T returnConfig = JsonConvert.DeserializeObject<T>(configuration.config.ToString());
-                    return returnConfig;
+                    return JsonConvert.DeserializeObject<T>(configuration.config.ToString());
                 }
 
                 // If the main file reads as null, still try a recovery.
