@@ -84,28 +84,26 @@ namespace TalroTix.Serialization
             // numbering as the encoder that uses that layout.
             foreach ((ModelProvider.ModelField field, int fieldNumber) in ProtoSchemaCache.ResolveProtobufFieldLayout(model))
             {
-                ModelProvider.ModelField mf = field;
-                ExpressionVarHolder x = mf.SpecificType;
-                int i = fieldNumber;
+                ExpressionVarHolder x = field.SpecificType;
 
-                string protoType = MapToProtoType(x.Type, mf.ProtoScalar);
+                string protoType = MapToProtoType(x.Type, field.ProtoScalar);
                 // Only MODEL and MODELARRAY with a declared model name use that model as the type.
                 // Other types keep their mapped scalar or bytes.
-                bool isArrayOfModel = (x.Type == ExpressionVarHolder.KeywordType.MODELARRAY) && !string.IsNullOrEmpty(mf.DeclaredModelName);
-                if (!string.IsNullOrEmpty(mf.DeclaredModelName) &&
+                bool isArrayOfModel = (x.Type == ExpressionVarHolder.KeywordType.MODELARRAY) && !string.IsNullOrEmpty(field.DeclaredModelName);
+                if (!string.IsNullOrEmpty(field.DeclaredModelName) &&
                     ((x.Type == ExpressionVarHolder.KeywordType.MODEL) || isArrayOfModel))
                 {
-                    protoType = mf.DeclaredModelName;
+                    protoType = field.DeclaredModelName;
                 }
 
                 // MODELARRAY is always repeated, even when the field is not marked as a
                 // collection.
-                string repeated = (mf.IsCollection || x.Type == ExpressionVarHolder.KeywordType.MODELARRAY) ? "repeated " : "";
-                string comment = !string.IsNullOrEmpty(mf.Description) ? $" // {mf.Description}" : "";
+                string repeated = (field.IsCollection || x.Type == ExpressionVarHolder.KeywordType.MODELARRAY) ? "repeated " : "";
+                string comment = !string.IsNullOrEmpty(field.Description) ? $" // {field.Description}" : "";
 
                 // A field without a name is written as "field".
-                string fieldName = mf.Name ?? "field";
-                sb.AppendLine($"  {repeated}{protoType} {ToSnakeCase(fieldName)} = {i};{comment}");
+                string fieldName = field.Name ?? "field";
+                sb.AppendLine($"  {repeated}{protoType} {ToSnakeCase(fieldName)} = {fieldNumber};{comment}");
             }
 
             sb.AppendLine("}");
