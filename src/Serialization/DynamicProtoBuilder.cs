@@ -84,21 +84,21 @@ namespace TalroTix.Serialization
             // numbering as the encoder that uses that layout.
             foreach ((ModelProvider.ModelField field, int fieldNumber) in ProtoSchemaCache.ResolveProtobufFieldLayout(model))
             {
-                ExpressionVarHolder x = field.SpecificType;
+                ExpressionVarHolder specificType = field.SpecificType;
 
-                string protoType = MapToProtoType(x.Type, field.ProtoScalar);
+                string protoType = MapToProtoType(specificType.Type, field.ProtoScalar);
                 // Only MODEL and MODELARRAY with a declared model name use that model as the type.
                 // Other types keep their mapped scalar or bytes.
-                bool isArrayOfModel = (x.Type == ExpressionVarHolder.KeywordType.MODELARRAY) && !string.IsNullOrEmpty(field.DeclaredModelName);
+                bool isArrayOfModel = (specificType.Type == ExpressionVarHolder.KeywordType.MODELARRAY) && !string.IsNullOrEmpty(field.DeclaredModelName);
                 if (!string.IsNullOrEmpty(field.DeclaredModelName) &&
-                    ((x.Type == ExpressionVarHolder.KeywordType.MODEL) || isArrayOfModel))
+                    ((specificType.Type == ExpressionVarHolder.KeywordType.MODEL) || isArrayOfModel))
                 {
                     protoType = field.DeclaredModelName;
                 }
 
                 // MODELARRAY is always repeated, even when the field is not marked as a
                 // collection.
-                string repeated = (field.IsCollection || x.Type == ExpressionVarHolder.KeywordType.MODELARRAY) ? "repeated " : "";
+                string repeated = (field.IsCollection || specificType.Type == ExpressionVarHolder.KeywordType.MODELARRAY) ? "repeated " : "";
                 string comment = !string.IsNullOrEmpty(field.Description) ? $" // {field.Description}" : "";
 
                 // A field without a name is written as "field".
