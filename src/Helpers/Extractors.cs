@@ -11,11 +11,10 @@ public static class Extractors
         Regex pattern = 
             new Regex(@"(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)");
         var resultString = (from Match m in pattern.Matches(extractFrom) select m.Value).ToArray();
-        var enumerable = resultString;
 
-        if (enumerable.Length != 0)
+        if (resultString.Length != 0)
         {
-            return enumerable[0];
+            return resultString[0];
         }
 
         // Null means no address-like text was found. GetIP passes that on as null.
