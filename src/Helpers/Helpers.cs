@@ -88,9 +88,8 @@ public static class Helpers
         Span<char> result = stackalloc char[pattern.Length * 2];
         var resultIndex = 0;
 
-        foreach (var t in pattern)
+        foreach (var c in pattern)
         {
-            var c = t;
             if (c is '+' or '#')
             {
                 result[resultIndex++] = c;
