@@ -297,11 +297,10 @@ namespace TalroTix.Helpers
         /// Unknown and non "key=value" tokens are returned as positional arguments.</summary>
         private static MqttPacketTraceOptions ParseOptions(IEnumerable<string> tokens, out List<string> positional)
         {
-            // 300 here matches DefaultDurationSeconds; keep both equal if either changes.
             var options = new MqttPacketTraceOptions
             {
                 MaxPacketBytes = DefaultMaxPacketBytes,
-                Duration = TimeSpan.FromSeconds(300)
+                Duration = TimeSpan.FromSeconds(DefaultDurationSeconds)
             };
             positional = new List<string>();
 
