@@ -352,9 +352,9 @@ namespace TalroTix.Routes.OT
                     // contain the prefix plus that many bytes, and the first character must be
                     // non-zero. For example, 00 05 48 45 4C 4C 4F reads as "HELLO". Any other
                     // buffer falls through to the word-swapped decode.
-                    bool definitive2_11 = lenPrefix > 0 && lenPrefix <= length && lenPrefix + 2 <= data.Length && data[2] != 0;
+                    bool isLengthPrefixed = lenPrefix > 0 && lenPrefix <= length && lenPrefix + 2 <= data.Length && data[2] != 0;
 
-                    if (definitive2_11)
+                    if (isLengthPrefixed)
                     {
                         str = Encoding.ASCII.GetString(data, 2, lenPrefix);
                     }
