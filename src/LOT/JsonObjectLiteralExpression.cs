@@ -7,7 +7,7 @@ namespace TalroTix.LOT
     /// <summary>A JSON object literal (1.9.1): <c>size := {width: 100, height: 200}</c>.
     /// Field VALUES are constant only — strings, typed integers, bits, the duration /
     /// timestamp JSON objects, nested literals, and constant arrays
-    /// {a1, .., aN} (LHS-3 2.10).</summary>
+    /// {a1, .., aN}.</summary>
     public class JsonObjectLiteralExpression : ASTNode
     {
         /// <summary>

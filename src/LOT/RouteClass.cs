@@ -2,8 +2,8 @@ namespace TalroTix.LOT;
 
 /// <summary>
 /// Behavioral class of an automation graph node (route or action). UPPER SNAKE of the
-/// enum name is the stable LOT/manifest/ctl identifier (Calrorel_v1_0_DEREGISTRATION RD-4;
-/// STR-DIM-1: semantic tokens, never named info fields).
+/// enum name is the stable LOT/manifest/ctl identifier (semantic tokens, never named info
+/// fields).
 /// </summary>
 public enum RouteClass
 {
