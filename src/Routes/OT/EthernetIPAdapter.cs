@@ -449,10 +449,9 @@ public class EthernetIPAdapter : IOTAdapter
                     await ReadExactAsync(stream, payload, cts.Token).ConfigureAwait(false);
                 }
 
-                // The reply must carry the request's command code in bytes 0-1; the variable name
-                // says sender context but this compares the command.
+                // The reply must carry the request's command code in bytes 0-1.
                 ushort expectedCommand = BitConverter.ToUInt16(request, 0);
-                bool senderContextMatches =
+                bool commandMatches =
                     header[0] == request[0] && header[1] == request[1];
                 bool senderContextEchoed = request.AsSpan(12, 8).SequenceEqual(header.AsSpan(12, 8));
                 // Only checked when the echo failed, so a request whose own context were all zero
@@ -464,7 +463,7 @@ public class EthernetIPAdapter : IOTAdapter
                 bool sessionMatches = expectedCommand == RegisterSessionCommand
                     || BitConverter.ToUInt32(header, 4) == _sessionHandle;
 
-                if (senderContextMatches
+                if (commandMatches
                     && (senderContextEchoed || senderContextZero)
                     && sessionMatches)
                 {
