@@ -186,32 +186,28 @@ namespace TalroTix.LOT
                                 timeVarHolder.ExpressionTypeAdditionalInfo = CurrentToken.Value;
                                 ConsumeToken();
                             }
-                            var timeExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = timeVarHolder, SpecificType = MapTokenToExpressionType(TimeTokenType)  };
-                            return timeExpr;
+                            return new GetExpression { TopicExpr = topicNameExpr, Acumulator = timeVarHolder, SpecificType = MapTokenToExpressionType(TimeTokenType)  };
 
                         case TokenType.INT_TYPE:
                             var IntTokenType = ExpectToken(TokenType.INT_TYPE);
                             ExpressionVarHolder intVarHolder = new ExpressionVarHolder(KeywordType.INT, "");
                             intVarHolder.Type = MapTokenToExpressionType(IntTokenType);
                             ConsumeToken();
-                            var intExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = intVarHolder, SpecificType = MapTokenToExpressionType(IntTokenType) };
-                            return intExpr;
+                            return new GetExpression { TopicExpr = topicNameExpr, Acumulator = intVarHolder, SpecificType = MapTokenToExpressionType(IntTokenType) };
 
                         case TokenType.FLOAT_TYPE:
                             var FloatTokenType = ExpectToken(TokenType.FLOAT_TYPE);
                             ExpressionVarHolder floatVarHolder = new ExpressionVarHolder(KeywordType.DOUBLE, "");
                             floatVarHolder.Type = MapTokenToExpressionType(FloatTokenType);
                             ConsumeToken();
-                            var floatExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = floatVarHolder, SpecificType = MapTokenToExpressionType(FloatTokenType) };
-                            return floatExpr;
+                            return new GetExpression { TopicExpr = topicNameExpr, Acumulator = floatVarHolder, SpecificType = MapTokenToExpressionType(FloatTokenType) };
 
                         case TokenType.DOUBLE_TYPE:
                             var DoubleTokenType = ExpectToken(TokenType.DOUBLE_TYPE);
                             ExpressionVarHolder doubleVarHolder = new ExpressionVarHolder(KeywordType.DOUBLE, "");
                             doubleVarHolder.Type = MapTokenToExpressionType(DoubleTokenType);
                             ConsumeToken();
-                            var doubleExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = doubleVarHolder, SpecificType = MapTokenToExpressionType(DoubleTokenType) };
-                            return doubleExpr;
+                            return new GetExpression { TopicExpr = topicNameExpr, Acumulator = doubleVarHolder, SpecificType = MapTokenToExpressionType(DoubleTokenType) };
 
                         case TokenType.BOOL_TYPE:
                             var BoolTokenType = ExpectToken(TokenType.BOOL_TYPE);
@@ -220,24 +216,21 @@ namespace TalroTix.LOT
                             ExpressionVarHolder boolVarHolder = new ExpressionVarHolder(KeywordType.DOUBLE, "");
                             boolVarHolder.Type = MapTokenToExpressionType(BoolTokenType);
                             ConsumeToken();
-                            var boolExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = boolVarHolder, SpecificType = MapTokenToExpressionType(BoolTokenType) };
-                            return boolExpr;
+                            return new GetExpression { TopicExpr = topicNameExpr, Acumulator = boolVarHolder, SpecificType = MapTokenToExpressionType(BoolTokenType) };
 
                         case TokenType.STRING_TYPE:
                             var StringTokenType = ExpectToken(TokenType.STRING_TYPE);
                             ExpressionVarHolder stringVarHolder = new ExpressionVarHolder(KeywordType.DOUBLE, "");
                             stringVarHolder.Type = MapTokenToExpressionType(StringTokenType);
                             ConsumeToken();
-                            var stringExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = stringVarHolder, SpecificType = MapTokenToExpressionType(StringTokenType) };
-                            return stringExpr;
+                            return new GetExpression { TopicExpr = topicNameExpr, Acumulator = stringVarHolder, SpecificType = MapTokenToExpressionType(StringTokenType) };
 
                         case TokenType.OBJECT_TYPE:
                             var ObjectTokenType = ExpectToken(TokenType.OBJECT_TYPE);
                             ExpressionVarHolder objectVarHolder = new ExpressionVarHolder(KeywordType.OBJECT, "");
                             objectVarHolder.Type = MapTokenToExpressionType(ObjectTokenType);
                             ConsumeToken();
-                            var objectExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = objectVarHolder, SpecificType = MapTokenToExpressionType(ObjectTokenType) };
-                            return objectExpr;
+                            return new GetExpression { TopicExpr = topicNameExpr, Acumulator = objectVarHolder, SpecificType = MapTokenToExpressionType(ObjectTokenType) };
 
                         case TokenType.ARRAY_TYPE:
                             var ArrayTokenType = ExpectToken(TokenType.ARRAY_TYPE);
@@ -254,11 +247,9 @@ namespace TalroTix.LOT
                                 ExpressionVarHolder modelArrayVarHolder = new ExpressionVarHolder(KeywordType.MODELARRAY, "");
                                 modelArrayVarHolder.Type = MapTokenToExpressionType(ModelTokenType, true);
                                 ConsumeToken();
-                                var modelArrayExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = modelArrayVarHolder, SpecificType = MapTokenToExpressionType(ModelTokenType, true)  };
-                                return modelArrayExpr;
+                                return new GetExpression { TopicExpr = topicNameExpr, Acumulator = modelArrayVarHolder, SpecificType = MapTokenToExpressionType(ModelTokenType, true)  };
                             }
-                            var arrayExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = arrayVarHolder, SpecificType = MapTokenToExpressionType(ArrayTokenType) };
-                            return arrayExpr;
+                            return new GetExpression { TopicExpr = topicNameExpr, Acumulator = arrayVarHolder, SpecificType = MapTokenToExpressionType(ArrayTokenType) };
 
                         // A bare identifier after the type clause names a model type.
                         case TokenType.IDENTIFIER:
@@ -266,8 +257,7 @@ namespace TalroTix.LOT
                             ExpressionVarHolder modelVarHolder = new ExpressionVarHolder(KeywordType.MODEL, "");
                             modelVarHolder.Type = MapTokenToExpressionType(ModelType);
                             ConsumeToken();
-                            var modelExpr = new GetExpression { TopicExpr = topicNameExpr, Acumulator = modelVarHolder, SpecificType = MapTokenToExpressionType(ModelType)  };
-                            return modelExpr;
+                            return new GetExpression { TopicExpr = topicNameExpr, Acumulator = modelVarHolder, SpecificType = MapTokenToExpressionType(ModelType)  };
 
                         // Any other token after the clause keyword gives an untyped GET. The
                         // clause keyword is already consumed, but that token is left for the
@@ -390,9 +380,7 @@ namespace TalroTix.LOT
                 }
                 else
                 {
-                    var getExpr = new GetExpression { TopicExpr = topicNameExpr };
-
-                    return getExpr;
+                    return new GetExpression { TopicExpr = topicNameExpr };
                 }
             }
             else if (CurrentToken.Type == TokenType.PAYLOAD)
@@ -419,37 +407,31 @@ namespace TalroTix.LOT
                                 timeVarHolder.ExpressionTypeAdditionalInfo = CurrentToken.Value;
                                 ConsumeToken();
                             }
-                            var timeExpr = new PayloadExpression { Topic = null, SpecificType = MapTokenToExpressionType(TimeTokenType) };
-                            return timeExpr;
+                            return new PayloadExpression { Topic = null, SpecificType = MapTokenToExpressionType(TimeTokenType) };
 
                         case TokenType.INT_TYPE:
                             var IntTokenType = ExpectToken(TokenType.INT_TYPE);
                             ConsumeToken();
-                            var intExpr = new PayloadExpression { Topic = null, SpecificType = KeywordType.INT};
-                            return intExpr;
+                            return new PayloadExpression { Topic = null, SpecificType = KeywordType.INT};
                         case TokenType.DOUBLE_TYPE:
                             var DoubleTokenType = ExpectToken(TokenType.DOUBLE_TYPE);
                             ConsumeToken();
-                            var doubleExpr = new PayloadExpression { Topic = null, SpecificType = KeywordType.DOUBLE};
-                            return doubleExpr;
+                            return new PayloadExpression { Topic = null, SpecificType = KeywordType.DOUBLE};
 
                         case TokenType.FLOAT_TYPE:
                             var FloatTokenType = ExpectToken(TokenType.FLOAT_TYPE);
                             ConsumeToken();
-                            var floatExpr = new PayloadExpression { Topic = null, SpecificType = KeywordType.DOUBLE};
-                            return floatExpr;
+                            return new PayloadExpression { Topic = null, SpecificType = KeywordType.DOUBLE};
 
                         case TokenType.BOOL_TYPE:
                             var BoolTokenType = ExpectToken(TokenType.BOOL_TYPE);
                             ConsumeToken();
-                            var boolExpr = new PayloadExpression { Topic = null, SpecificType = KeywordType.BOOL };
-                            return boolExpr;
+                            return new PayloadExpression { Topic = null, SpecificType = KeywordType.BOOL };
 
                         case TokenType.STRING_TYPE:
                             var StringTokenType = ExpectToken(TokenType.STRING_TYPE);
                             ConsumeToken();
-                            var stringExpr = new PayloadExpression { Topic = null, SpecificType = KeywordType.STRING };
-                            return stringExpr;
+                            return new PayloadExpression { Topic = null, SpecificType = KeywordType.STRING };
 
                         // Only PAYLOAD accepts a BYTES cast. GET TOPIC has no BYTES case and falls
                         // to its default.
@@ -461,8 +443,7 @@ namespace TalroTix.LOT
                         case TokenType.OBJECT_TYPE:
                             var ObjectTokenType = ExpectToken(TokenType.OBJECT_TYPE);
                             ConsumeToken();
-                            var objectExpr = new PayloadExpression { Topic = null, SpecificType = KeywordType.OBJECT };
-                            return objectExpr;
+                            return new PayloadExpression { Topic = null, SpecificType = KeywordType.OBJECT };
 
                         case TokenType.ARRAY_TYPE:
                             var ArrayTokenType = ExpectToken(TokenType.ARRAY_TYPE);
@@ -474,16 +455,13 @@ namespace TalroTix.LOT
                             {
                                 var ModelTokenType = ExpectToken(TokenType.IDENTIFIER);
                                 ConsumeToken();
-                                var modelArrayExpr = new PayloadExpression { Topic = null, SpecificType = KeywordType.MODELARRAY };
-                                return modelArrayExpr;
+                                return new PayloadExpression { Topic = null, SpecificType = KeywordType.MODELARRAY };
                             }
-                            var arrayExpr = new PayloadExpression { Topic = null, SpecificType = KeywordType.ARRAY };
-                            return arrayExpr;
+                            return new PayloadExpression { Topic = null, SpecificType = KeywordType.ARRAY };
                         case TokenType.IDENTIFIER:
                             var ModelType = ExpectToken(TokenType.IDENTIFIER);
                             ConsumeToken();
-                            var modelExpr = new PayloadExpression { Topic = null, SpecificType = KeywordType.MODEL  };
-                            return modelExpr;
+                            return new PayloadExpression { Topic = null, SpecificType = KeywordType.MODEL  };
                         default:
                             return new PayloadExpression { Topic = null, SpecificType = KeywordType.None };
                     }
