@@ -852,8 +852,7 @@ namespace TalroTix.LOT {
             }
 
             if (node is UnaryOperationExpression unaryExpr) {
-                var operandType = DetermineType(unaryExpr.Operand, container, variablesBeingDetermined);
-                return operandType;
+                return DetermineType(unaryExpr.Operand, container, variablesBeingDetermined);
             }
 
             // The element types of an array are not inspected.

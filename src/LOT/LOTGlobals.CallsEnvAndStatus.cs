@@ -429,9 +429,7 @@ namespace TalroTix.LOT
                     
                     // Success returns the tool's own result text; only failures are wrapped in the
                     // success=false JSON shape.
-                    var result = await mcpRoute.ExecuteToolAsync(toolName, nullableArgs);
-                    
-                    return result;
+                    return await mcpRoute.ExecuteToolAsync(toolName, nullableArgs);
                 }
                 else
                 {
@@ -499,9 +497,7 @@ namespace TalroTix.LOT
                             // LOT LLM calls are stateless unless session history is explicitly
                             // enabled. A sequence of independent LLM ACTIONs must not each receive
                             // the prior action as context, regardless of their session identifier.
-                            var result = await llmRoute.GenerateAsync(prompt, systemPrompt, sessionId, false, RunCancellationToken);
-                            
-                            return result;
+                            return await llmRoute.GenerateAsync(prompt, systemPrompt, sessionId, false, RunCancellationToken);
                             
                         case "chat":
                             var chatPrompt = args.GetValueOrDefault("prompt", "")?.ToString() ?? "";
@@ -511,9 +507,7 @@ namespace TalroTix.LOT
                             var chatSystemPrompt = args.GetValueOrDefault("system_prompt")?.ToString();
                             var chatSessionId = args.GetValueOrDefault("session_id", "default")?.ToString() ?? "default";
                             
-                            var chatResult = await llmRoute.GenerateAsync(chatPrompt, chatSystemPrompt, chatSessionId, useHistory, RunCancellationToken);
-                            
-                            return chatResult;
+                            return await llmRoute.GenerateAsync(chatPrompt, chatSystemPrompt, chatSessionId, useHistory, RunCancellationToken);
                             
                         case "clear_history":
                             var clearSessionId = args.GetValueOrDefault("session_id", "default")?.ToString() ?? "default";

@@ -1127,8 +1127,7 @@ namespace TalroTix.LOT
                     // Return UNIX from normal DateTime 
                     try
                     {
-                        var unixTime = ((DateTimeOffset)now).ToUnixTimeSeconds();
-                        return unixTime;
+                        return ((DateTimeOffset)now).ToUnixTimeSeconds();
                     }
                     catch (FormatException)
                     {

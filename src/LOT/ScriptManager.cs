@@ -2421,8 +2421,7 @@ namespace TalroTix.LOT
                 ExactTopicRoutingMap.AddOrUpdate(topic, _ => new List<TopicTrigger> { trigger }, (_, existing) =>
                 {
                     // Copy-on-write: never mutate a list a concurrent reader may already be enumerating.
-                    var updated = new List<TopicTrigger>(existing) { trigger };
-                    return updated;
+                    return new List<TopicTrigger>(existing) { trigger };
                 });
             }
             else
