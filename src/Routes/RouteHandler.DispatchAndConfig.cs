@@ -532,8 +532,7 @@ private static void HandleMessage(ReadOnlySpan<char> topic, ReadOnlySpan<byte> p
         // exceed the maximum length.
         if (r.Length > remainderBudget) r = r[..Math.Max(0, remainderBudget)];
 
-        var stableId = $"cf-{h}-{r}-{stableDigest}-{e}";
-        return stableId;
+        return $"cf-{h}-{r}-{stableDigest}-{e}";
     }
 
     /// <summary>

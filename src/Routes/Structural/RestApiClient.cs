@@ -107,10 +107,7 @@ namespace TalroTix.Routes.Structural
                 // Non-success statuses after any retry throw, and are logged and rethrown below.
                 response.EnsureSuccessStatusCode();
 
-                var result = await response.Content.ReadAsStringAsync();
-
-
-                return result;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (Exception ex)
             {
