@@ -1281,9 +1281,7 @@ namespace TalroTix.LOT
                     }
                 }));
 
-                string result = $"new {{ {messageFormatted} }}";
-
-                return result;
+                return $"new {{ {messageFormatted} }}";
             }
 
             if (node is IdentifierExpression id)
