@@ -394,7 +394,7 @@ namespace TalroTix.Routes.OT
             {
                 OTDataType.BOOL => data.Length >= 1 ? data[0] != 0 : false,
                 OTDataType.INT8 => data.Length >= 2 ? (sbyte)data[1] : data.Length >= 1 ? (sbyte)data[0] : (sbyte)0,
-                OTDataType.UINT8 => data.Length >= 2 ? (byte)data[1] : data.Length >= 1 ? (byte)data[0] : (byte)0,
+                OTDataType.UINT8 => data.Length >= 2 ? data[1] : data.Length >= 1 ? data[0] : (byte)0,
                 OTDataType.INT16 => data.Length >= 2 ? (short)((data[0] << 8) | data[1]) : 0,
                 OTDataType.UINT16 or OTDataType.WORD => data.Length >= 2 ? (ushort)((data[0] << 8) | data[1]) : 0,
                 OTDataType.INT32 or OTDataType.TIME => data.Length >= 4 ? (int)((data[0] << 24) | (data[1] << 16) | (data[2] << 8) | data[3]) : 0,
@@ -510,7 +510,7 @@ namespace TalroTix.Routes.OT
                 {
                     OTDataType.BOOL   => (data[o] & 0x01) != 0,
                     OTDataType.INT8   => data.Length >= o + 2 ? (sbyte)data[o + 1] : (sbyte)data[o],
-                    OTDataType.UINT8 or OTDataType.CHAR => data.Length >= o + 2 ? (byte)data[o + 1] : data[o],
+                    OTDataType.UINT8 or OTDataType.CHAR => data.Length >= o + 2 ? data[o + 1] : data[o],
                     OTDataType.INT16  => (short)((data[o] << 8) | data[o + 1]),
                     OTDataType.UINT16 or OTDataType.WORD => (ushort)((data[o] << 8) | data[o + 1]),
                     OTDataType.INT32  => (int)((data[o] << 24) | (data[o + 1] << 16) | (data[o + 2] << 8) | data[o + 3]),
@@ -868,7 +868,7 @@ namespace TalroTix.Routes.OT
                 case "BOOL": result[0] = data.Length >= 1 ? (data[0] != 0) : false; break;
                 // BYTE and USINT use the low byte of a word, which mirrors the [00][value] layout
                 // written by ConvertValueToFinsBytes.
-                case "BYTE": case "USINT": result[0] = data.Length >= 2 ? (byte)data[1] : (byte)data[0]; break;
+                case "BYTE": case "USINT": result[0] = data.Length >= 2 ? data[1] : data[0]; break;
                 // SINT reads data[0], the high byte of the word, while writes put the value in
                 // data[1].
                 case "SINT": result[0] = data.Length >= 1 ? (sbyte)data[0] : (sbyte)0; break;
