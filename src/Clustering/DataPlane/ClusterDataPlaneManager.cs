@@ -305,20 +305,22 @@ public sealed record DataPlaneLinkInfo(
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"DEFINE ROUTE {Route} WITH TYPE MQTT_CLUSTER");
         sb.AppendLine("    ADD CLUSTER_CONFIG");
-        // Values are placed between quotes without escaping, so a quote in any field changes the
-        // command text.
-        sb.AppendLine($"        WITH BROKER_ADDRESS \"{BrokerAddress}\"");
+        // Quoted values are escaped as LOT string literals, so a quote keeps to its value.
+        sb.AppendLine($"        WITH BROKER_ADDRESS \"{Escape(BrokerAddress)}\"");
         sb.AppendLine($"        WITH BROKER_PORT {BrokerPort.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
-        sb.AppendLine($"        WITH CLIENT_ID \"{ClientId}\"");
-        sb.AppendLine($"        WITH USERNAME \"{Username}\"");
+        sb.AppendLine($"        WITH CLIENT_ID \"{Escape(ClientId)}\"");
+        sb.AppendLine($"        WITH USERNAME \"{Escape(Username)}\"");
         // The plain password goes into the returned text; use RedactedDefinition for anything
         // shown or logged.
-        sb.AppendLine($"        WITH PASSWORD \"{password}\"");
+        sb.AppendLine($"        WITH PASSWORD \"{Escape(password)}\"");
         sb.AppendLine($"        WITH MESSAGE_VALIDITY_SEC {MessageValiditySec.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
         if (UseTls)
             sb.AppendLine("        WITH USE_TLS true");
         return sb.ToString();
     }
+
+    private static string Escape(string value)
+        => (value ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n");
 
     /// <summary>Definition with the password redacted.</summary>
     public string RedactedDefinition => Definition(RedactedPassword);

@@ -138,4 +138,14 @@ public class ClusterRulesTests
         var next = PartitionAssigner.ComputeMap(map, new[] { "a", "b", "c", "d" }, 10, 2);
         Assert.All(new[] { "a", "b", "c", "d" }, n => Assert.InRange(next.Assignments.Count(a => a.Owner == n), 2, 3));
     }
+
+    [Fact]
+    public void DataPlaneRouteDefinitionKeepsAQuoteInThePasswordInsideItsValue()
+    {
+        var link = new TalroTix.Clustering.DataPlane.DataPlaneLinkInfo("DP_a_b", "a", "b", "127.0.0.1", 1883, "dp-a-b", "cluster", 30, false);
+        var route = TalroTix.Routes.RouteHandler.ParseRouteBlock(link.Definition("pa\"ss\\word"));
+        var settings = route.Configs.Single(c => c.ConfigType == "CLUSTER_CONFIG").Settings;
+        Assert.Equal("pa\"ss\\word", settings["PASSWORD"]);
+        Assert.Equal("30", settings["MESSAGE_VALIDITY_SEC"]);
+    }
 }
