@@ -106,7 +106,7 @@ namespace TalroTix.Clustering.Discovery
 
         private string BuildAnnouncement()
         {
-            var token = SecretToken();
+            var token = SecretToken(Config.NodeName, Config.EffectiveAdvertisedHost, Config.EffectiveAdvertisedPort.ToString());
             var role = RoleSupplier?.Invoke() ?? string.Empty;
             // v1 layout: MAGIC|VER|clusterId|node|advHost|advPort|token|role
             // The trailing role field is OPTIONAL: HandleAnnouncement only requires fields [0..6],
@@ -127,7 +127,7 @@ namespace TalroTix.Clustering.Discovery
             if (!string.Equals(clusterId, Config.ClusterId, StringComparison.Ordinal)) return;
 
             var token = parts[6];
-            if (!string.Equals(token, SecretToken(), StringComparison.Ordinal)) return;
+            if (!string.Equals(token, SecretToken(parts[3], parts[4], parts[5]), StringComparison.Ordinal)) return;
 
             var nodeName = parts[3];
             var host = parts[4];
@@ -141,11 +141,12 @@ namespace TalroTix.Clustering.Discovery
             }
         }
 
-        private string SecretToken()
+        // The token binds the announced node and endpoint, so a captured one cannot vouch for another peer.
+        private string SecretToken(string nodeName, string host, string port)
         {
             if (string.IsNullOrEmpty(Config.SharedSecret)) return "open";
             using var sha = SHA256.Create();
-            var hash = sha.ComputeHash(Encoding.UTF8.GetBytes($"{Config.ClusterId}:{Config.SharedSecret}"));
+            var hash = sha.ComputeHash(Encoding.UTF8.GetBytes($"{Config.ClusterId}:{Config.SharedSecret}:{nodeName}|{host}|{port}"));
             return Convert.ToBase64String(hash);
         }
 
