@@ -281,7 +281,7 @@ namespace TalroTix.Clustering.Federation
             };
             // Acks are signed over the acked sequence with the Ack lane, matching how the receiver
             // verifies them.
-            ack.SecretHash = FederationEnvelope.ComputeSecretHash(_config.SharedSecret, _selfClusterId, ackSequence, FederationLane.Ack);
+            ack.SecretHash = FederationEnvelope.ComputeSecretHash(_config.SharedSecret, _selfClusterId, ackSequence, FederationLane.Ack, ack);
             await PublishAsync(FederationLane.Ack, ack).ConfigureAwait(false);
         }
 
@@ -531,7 +531,7 @@ namespace TalroTix.Clustering.Federation
 
                 // Signed at send time over this lane and sequence, so the hash matches the
                 // sequence the store assigned.
-                env.SecretHash = FederationEnvelope.ComputeSecretHash(_config.SharedSecret, _selfClusterId, env.Sequence, lane);
+                env.SecretHash = FederationEnvelope.ComputeSecretHash(_config.SharedSecret, _selfClusterId, env.Sequence, lane, env);
                 var ok = await PublishAsync(lane, env).ConfigureAwait(false);
                 if (ok)
                     _lastSentUtc[key] = DateTime.UtcNow;

@@ -50,7 +50,7 @@ public sealed class FederationEnvelope
     public long ExpiryTicks { get; set; }
 
     /// <summary>Keyed SHA-256 tag computed by the SOURCE cluster over
-    /// <c>(secret, OriginClusterId, Lane, Sequence)</c>. Null / empty when the
+    /// <c>(secret, OriginClusterId, Lane, Sequence)</c> and the envelope's content. Null / empty when the
     /// pair has no shared secret configured.</summary>
     [JsonPropertyName("hash")]
     public string? SecretHash { get; set; }
@@ -100,10 +100,10 @@ public sealed class FederationEnvelope
     public bool IsExpired => ExpiryTicks > 0 && DateTime.UtcNow.Ticks > ExpiryTicks;
 
     /// <summary>Computes the canonical keyed SHA-256 tag for (secret,
-    /// origin, lane, sequence). Symmetric — both sides compute the SAME tag,
+    /// origin, lane, sequence) and the content of <paramref name="content"/>. Symmetric — both sides compute the SAME tag,
     /// so a leaked tag is replayable; use mTLS for hostile-network
     /// deployments.</summary>
-    public static string ComputeSecretHash(string sharedSecret, string originClusterId, long sequence, FederationLane lane)
+    public static string ComputeSecretHash(string sharedSecret, string originClusterId, long sequence, FederationLane lane, FederationEnvelope content)
     {
         if (string.IsNullOrEmpty(sharedSecret)) return string.Empty;
         // Canonical pipe-delimited input. We deliberately do NOT include
@@ -111,7 +111,8 @@ public sealed class FederationEnvelope
         // know the remote's local link name — the link's identity already
         // binds the (from, to) pair via the source/target clusters'
         // FederationLinks configuration.
-        var input = $"{sharedSecret}|{originClusterId}|{(int)lane}|{sequence}";
+        var input = $"{sharedSecret}|{originClusterId}|{(int)lane}|{sequence}|" + JsonSerializer.Serialize(new object?[]
+            { content.Command, content.Argument, content.User, content.Topic, content.Qos, content.Retain, content.Payload, content.AckLane });
         var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(input));
         return Convert.ToHexString(bytes);
     }
@@ -126,7 +127,7 @@ public sealed class FederationEnvelope
             return false;
 
         var seq = Lane == FederationLane.Ack ? AckSequence : Sequence;
-        var computed = ComputeSecretHash(expectedSecret, OriginClusterId, seq, Lane);
+        var computed = ComputeSecretHash(expectedSecret, OriginClusterId, seq, Lane, this);
         var a = Encoding.UTF8.GetBytes(computed);
         var b = Encoding.UTF8.GetBytes(SecretHash);
         return a.Length == b.Length && CryptographicOperations.FixedTimeEquals(a, b);

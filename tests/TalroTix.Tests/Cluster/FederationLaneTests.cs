@@ -61,15 +61,18 @@ public class FederationLaneTests
             Assert.True(sent.VerifySecret(Secret));
 
             // Inbound: the remote's link publishes envelopes to this broker; only the signed one is republished.
-            FederationEnvelope Envelope(long seq, string topic, string hash) => new()
+            FederationEnvelope Envelope(long seq, string topic, string secret)
             {
-                Lane = FederationLane.Data, OriginClusterId = "far", LinkName = "back", Sequence = seq, Topic = topic,
-                Payload = System.Text.Encoding.UTF8.GetBytes("from far"), SecretHash = hash,
-            };
-            await local.PublishAsync(FederationTopics.Data, FederationCodec.EncodeToString(
-                Envelope(7, "fedlane/in/forged", FederationEnvelope.ComputeSecretHash("wrong", "far", 7, FederationLane.Data))));
-            await local.PublishAsync(FederationTopics.Data, FederationCodec.EncodeToString(
-                Envelope(8, "fedlane/in/1", FederationEnvelope.ComputeSecretHash(Secret, "far", 8, FederationLane.Data))));
+                var env = new FederationEnvelope
+                {
+                    Lane = FederationLane.Data, OriginClusterId = "far", LinkName = "back", Sequence = seq, Topic = topic,
+                    Payload = System.Text.Encoding.UTF8.GetBytes("from far"),
+                };
+                env.SecretHash = FederationEnvelope.ComputeSecretHash(secret, "far", seq, FederationLane.Data, env);
+                return env;
+            }
+            await local.PublishAsync(FederationTopics.Data, FederationCodec.EncodeToString(Envelope(7, "fedlane/in/forged", "wrong")));
+            await local.PublishAsync(FederationTopics.Data, FederationCodec.EncodeToString(Envelope(8, "fedlane/in/1", Secret)));
             Assert.Equal("from far", await local.WaitForAsync("fedlane/in/1", seconds: 10));
             await far.WaitForAsync(FederationTopics.Ack, p => FederationCodec.DecodeFromString(p)?.AckSequence == 8, 10);
             Assert.DoesNotContain(local.Received, m => m.Topic == "fedlane/in/forged");
