@@ -501,7 +501,7 @@ namespace TalroTix.Routes.DB
                 else
                 {
                     // This is a traditional query operation
-                    string queryResult = await QueryAsync("", query);
+                    string queryResult = await QueryAsync(JsonConvert.DeserializeObject<JObject>(query)?["collection"]?.ToString(), query);
                     
                     // If destination topic is configured, publish results to that topic
                     if (!string.IsNullOrEmpty(dbEvent.DestinationTopic))
