@@ -507,10 +507,10 @@ namespace TalroTix.Routes.DB
                 return ParameterReplacer.ConvertCleanJsonToProperJson(userFriendlyJson);
             }
 
-            // Handle plain text strings that need escaping (only escape double quotes that aren't already escaped)
+            // Handle plain text strings: copied as they are, so ordinary JSON stays valid
             var result = new System.Text.StringBuilder();
             // Tracks whether the previous character was a backslash, so the character after it is
-            // copied untouched instead of being escaped again.
+            // copied untouched.
             bool escaped = false;
             
             for (int i = 0; i < userFriendlyJson.Length; i++)
@@ -533,9 +533,8 @@ namespace TalroTix.Routes.DB
                 
                 if (c == '"')
                 {
-                    // An unescaped quote becomes backslash-quote. Example: {"a":1} becomes
-                    // {\"a\":1}.
-                    result.Append("\\\"");
+                    // A quote is copied as it is. Example: {"a":1} stays {"a":1}.
+                    result.Append(c);
                     continue;
                 }
                 
