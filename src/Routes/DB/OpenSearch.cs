@@ -496,8 +496,8 @@ namespace TalroTix.Routes.DB
             if (userFriendlyJson.StartsWith("JSON:"))
             {
                 var jsonContent = userFriendlyJson.Substring(5); // Remove "JSON:" prefix
-                // Everything after the five-character "JSON:" marker has its quotes escaped.
-                return jsonContent.Replace("\"", "\\\"");
+                // Everything after the five-character "JSON:" marker is handed on as it is.
+                return jsonContent;
             }
 
             // Check for explicit "CLEAN:" marker next
