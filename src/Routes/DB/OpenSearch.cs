@@ -296,8 +296,7 @@ namespace TalroTix.Routes.DB
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail,
                     nameof(OpenSearchClient), nameof(ExecuteEventAsync),
                     $"Failed to execute event '{eventName}' in route '{Name}': {ex.Message}");
-                // Rethrown after logging; when called from a schedule timer the exception escapes
-                // the async void callback.
+                // Rethrown after logging; a schedule timer's callback catches it.
                 throw;
             }
         }
@@ -333,7 +332,14 @@ namespace TalroTix.Routes.DB
                         // interval; runs may overlap if one takes longer than the interval.
                         var timer = new Timer(async _ =>
                         {
-                            await ExecuteEventAsync(eventName);
+                            try
+                            {
+                                await ExecuteEventAsync(eventName);
+                            }
+                            catch (Exception)
+                            {
+                                // Already logged by ExecuteEventAsync; keep the timer alive
+                            }
                         }, null, TimeSpan.Zero, TimeSpan.FromSeconds(intervalSeconds));
 
                         _scheduledTimers[eventName] = timer;
