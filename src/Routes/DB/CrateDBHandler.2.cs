@@ -222,7 +222,7 @@ public class CrateDBHandler : IStorableRoute, IEventBasedRoute, IMonitoredRoute
                     string columnType = field.Value.SpecificType.Type switch
                     {
                         ExpressionVarHolder.KeywordType.INT => "INT",
-                        ExpressionVarHolder.KeywordType.DOUBLE => "REAL",
+                        ExpressionVarHolder.KeywordType.DOUBLE => "DOUBLE PRECISION",
                         ExpressionVarHolder.KeywordType.STRING => "TEXT",
                         ExpressionVarHolder.KeywordType.TIME_STRING => "TIMESTAMP",
                         _ => throw new Exception($"Unsupported type for field '{field.Key}'.")
