@@ -254,7 +254,7 @@ namespace TalroTix.Routes.DB
                 string jsonQuery = ConvertToProperJson(query);
 
                 // Check if this is an index operation (has "index" and "body" fields)
-                if (query.Contains("index:") && query.Contains("body:"))
+                if (JsonConvert.DeserializeObject<JObject>(jsonQuery) is JObject spec && spec.ContainsKey("index") && spec.ContainsKey("body"))
                 {
                     // This is an index operation, not a query
                     var result = await ExecuteIndexOperationAsync(jsonQuery);
