@@ -600,6 +600,18 @@ namespace TalroTix.Routes.DB
                     }
                     // Convert CLEAN JSON format if present
                     query = ParameterReplacer.ConvertCleanJsonToProperJson(query);
+
+                    // The same origin check as an ENDPOINT parameter gets in BuildStructuredQuery,
+                    // decided on the endpoint the raw query's TEMPLATE names (a path when it names none).
+                    var rawRequest = JsonConvert.DeserializeObject<JObject>(query);
+                    var templateEndpoint = RawQueryEndpoint.Match(dbEvent.Query ?? "");
+                    var originViolation = CheckEndpointOrigin(templateEndpoint.Success ? templateEndpoint.Groups[1].Value : "/",
+                        rawRequest?.GetValue("endpoint")?.ToString(), _httpClient?.BaseAddress);
+                    if (originViolation != null)
+                    {
+                        rawRequest[RejectedKey] = $"Event '{dbEvent.Name}': {originViolation}";
+                        query = rawRequest.ToString(Formatting.None);
+                    }
                 }
 
                 // Extract HTTP method from structured query to determine operation type
@@ -1125,6 +1137,9 @@ namespace TalroTix.Routes.DB
         /// </summary>
         private static readonly Regex AbsoluteUrlPrefix = new(@"^[A-Za-z][A-Za-z0-9+.\-]*://",
             RegexOptions.Compiled);
+
+        /// <summary>The "endpoint" value a raw event query's template names, before any payload value is put in.</summary>
+        private static readonly Regex RawQueryEndpoint = new(@"""endpoint""\s*:\s*""([^""]*)""", RegexOptions.Compiled);
 
         /// <summary>
         /// Non-null when the *resolved* ENDPOINT would go to a host other than the one the connector is
