@@ -384,6 +384,8 @@ namespace TalroTix.Routes.DB
                 }
                 else
                 {
+                    // A server's error answer counts as an error, like a refused or failed send.
+                    Status.RecordError();
                     // Build error JSON structure
                     var errorResponse = new
                     {
@@ -795,8 +797,6 @@ namespace TalroTix.Routes.DB
                     var mappedDestinationTopic = TopicMapper.MapTopicWithMultipleWildcards(sourceTopic, destinationTopic, actualSourceTopic);
                     await PublishToTopic(mappedDestinationTopic, result);
                 }
-
-                Status.RecordSuccess();
             }
             catch (Exception ex)
             {
@@ -865,8 +865,6 @@ namespace TalroTix.Routes.DB
                     await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, nameof(RESTApiClient), nameof(ExecuteCustomOperationAsync),
                         $"Published result to destination topic '{mappedDestinationTopic}' for route '{Name}'");
                 }
-
-                Status.RecordSuccess();
             }
             catch (Exception ex)
             {

@@ -81,6 +81,21 @@ public class RestApiRouteTests
         Assert.Empty(other.Requests);
         Assert.Contains(http.Requests, r => r.StartsWith("GET /item"));
     }
+
+    [Theory]
+    [InlineData("POST")]
+    [InlineData("DELETE")]
+    public async Task AnEventTheServerAnswersWithAnErrorIsRecordedAsAnError(string method)
+    {
+        using var http = new TestHttpEndpoint();
+        var route = new TalroTix.Routes.DB.RESTApiClient(new TalroTix.Routes.DB.RESTApiConfig { BaseUrl = http.BaseUrl }, "RestFailT");
+        route.AddEvent(new TalroTix.Routes.Base.DatabaseEvent { Name = "call", Query = $"{{\"method\":\"{method}\",\"endpoint\":\"/fail\"}}" });
+
+        await route.ExecuteEventAsync("call");
+
+        Assert.Equal(0, route.Status.TotalMessagesSucceeded);
+        Assert.Equal(1, route.Status.TotalErrors);
+    }
 }
 
 [Collection("broker")]
@@ -137,7 +152,7 @@ internal sealed class SecondTicks : IDisposable
     public void Dispose() => _stop.Cancel();
 }
 
-/// <summary>An HTTP endpoint on 127.0.0.1 that answers every request with a JSON echo of its method and path.</summary>
+/// <summary>An HTTP endpoint on 127.0.0.1 that answers every request with a JSON echo of its method and path (status 500 for /fail).</summary>
 internal sealed class TestHttpEndpoint : IDisposable
 {
     private readonly HttpListener _listener = new();
@@ -164,6 +179,7 @@ internal sealed class TestHttpEndpoint : IDisposable
             Requests.Enqueue($"{ctx.Request.HttpMethod} {path} {body}");
             var answer = Encoding.UTF8.GetBytes($"{{\"path\":\"{path}\",\"n\":{Requests.Count}}}");
             ctx.Response.ContentType = "application/json";
+            if (path == "/fail") ctx.Response.StatusCode = 500;
             await ctx.Response.OutputStream.WriteAsync(answer);
             ctx.Response.Close();
         }
