@@ -364,12 +364,14 @@ namespace TalroTix.Routes.DB
                 var responseContent = await response.Content.ReadAsStringAsync();
 
                 // HEAD answers are returned as metadata for any status. A non-2xx HEAD comes back
-                // with success=false and is not turned into the error object below.
+                // with success=false and counts as an error, but is not turned into the error object below.
                 if (request.Method == HttpMethod.Head)
                 {
                     // HEAD: the result is the response metadata.
                     if (response.IsSuccessStatusCode)
                         Status.RecordSuccess();
+                    else
+                        Status.RecordError();
 
                     // Only the redacted endpoint goes into the HEAD result.
                     return BuildHeadResult(response, RedactForOutput(targetEndpoint));
@@ -832,8 +834,6 @@ namespace TalroTix.Routes.DB
                     await Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, nameof(RESTApiClient), nameof(ExecuteQueryOperationAsync),
                         $"No destination topic specified in event for route '{Name}', result not published");
                 }
-
-                Status.RecordSuccess();
             }
             catch (Exception ex)
             {

@@ -85,6 +85,8 @@ public class RestApiRouteTests
     [Theory]
     [InlineData("POST")]
     [InlineData("DELETE")]
+    [InlineData("GET")]
+    [InlineData("HEAD")]
     public async Task AnEventTheServerAnswersWithAnErrorIsRecordedAsAnError(string method)
     {
         using var http = new TestHttpEndpoint();
