@@ -307,20 +307,13 @@ namespace TalroTix.Routes.Functional
                 config.Subject = ParameterReplacer.ReplaceParameters(config.Subject, standardParams, true, false);
                 config.Recipient = ParameterReplacer.ReplaceParameters(config.Recipient, standardParams, true, false);
 
-                // Handle template path
-                if (!string.IsNullOrEmpty(config.TemplatePath) && File.Exists(config.TemplatePath))
-                {
-                    // Load template content and replace placeholders
-                    var templateContent = File.ReadAllText(config.TemplatePath);
-                    config.TemplatePath = ReplacePlaceholders(templateContent, payload);
-                }
-
+                // The template path stays a path: ExecuteEventAsync loads and fills the template.
                 return config;
             }
             catch (Exception ex)
             {
-                // Only the inner message is kept, so JSON and file errors all surface as a single
-                // generic exception.
+                // Only the inner message is kept, so JSON and replacement errors all surface as a
+                // single generic exception.
                 throw new Exception($"Failed to parse email event query: {ex.Message}");
             }
         }

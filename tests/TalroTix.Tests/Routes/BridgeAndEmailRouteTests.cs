@@ -104,6 +104,29 @@ public class BridgeAndEmailRouteTests
             RouteHandler.RemoveRoute("MailT");
         }
     }
+
+    [Fact]
+    public async Task AnEmailQueryThatNamesATemplateSendsTheFilledTemplate()
+    {
+        using var smtp = new TestSmtpServer();
+        var template = Path.Combine(Path.GetTempPath(), $"mail_t_{Guid.NewGuid():N}.html");
+        File.WriteAllText(template, "<p>Level is {value.json.level}</p>");
+        var mail = new TalroTix.Routes.Functional.EmailRouteClient(new TalroTix.Routes.Functional.EmailConfig
+            { Host = "127.0.0.1", Port = smtp.Port, Username = "broker@example.test", Password = "unused", UseTls = false }, "MailQueryT");
+        mail.AddEvent(new TalroTix.Routes.Base.DatabaseEvent
+            { Name = "notify", Query = $"{{\"template_path\":\"{template}\",\"subject\":\"Alarm\",\"to\":\"ops@example.test\"}}" });
+        try
+        {
+            await mail.ExecuteEventAsync("notify", new() { ["payload"] = "{\"level\":\"high\"}" });
+
+            // The HTML body travels base64-encoded.
+            Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("<p>Level is high</p>")), await smtp.NextMessageAsync(15));
+        }
+        finally
+        {
+            File.Delete(template);
+        }
+    }
 }
 
 /// <summary>A minimal SMTP server on 127.0.0.1: accepts every mail and keeps each session's commands and data.</summary>
