@@ -118,8 +118,8 @@ namespace TalroTix.Routes.Functional
                     ["payload.json"] = payload
                 };
 
-                emailConfig.Subject = ParameterReplacer.ReplaceParameters(emailConfig.Subject, standardParams, true, false);
-                emailConfig.Recipient = ParameterReplacer.ReplaceParameters(emailConfig.Recipient, standardParams, true, false);
+                emailConfig.Subject = ParameterReplacer.ReplaceParameters(emailConfig.Subject, standardParams, false, false);
+                emailConfig.Recipient = ParameterReplacer.ReplaceParameters(emailConfig.Recipient, standardParams, false, false);
 
                 // Handle template path and payload placeholders
                 string htmlBody;
@@ -304,8 +304,8 @@ namespace TalroTix.Routes.Functional
                     ["payload.json"] = payload
                 };
 
-                config.Subject = ParameterReplacer.ReplaceParameters(config.Subject, standardParams, true, false);
-                config.Recipient = ParameterReplacer.ReplaceParameters(config.Recipient, standardParams, true, false);
+                config.Subject = ParameterReplacer.ReplaceParameters(config.Subject, standardParams, false, false);
+                config.Recipient = ParameterReplacer.ReplaceParameters(config.Recipient, standardParams, false, false);
 
                 // The template path stays a path: ExecuteEventAsync loads and fills the template.
                 return config;

@@ -106,7 +106,7 @@ public class BridgeAndEmailRouteTests
     }
 
     [Fact]
-    public async Task AnEmailQueryThatNamesATemplateSendsTheFilledTemplate()
+    public async Task AnEmailQueryThatNamesATemplateSendsTheFilledTemplateAndSubject()
     {
         using var smtp = new TestSmtpServer();
         var template = Path.Combine(Path.GetTempPath(), $"mail_t_{Guid.NewGuid():N}.html");
@@ -114,13 +114,15 @@ public class BridgeAndEmailRouteTests
         var mail = new TalroTix.Routes.Functional.EmailRouteClient(new TalroTix.Routes.Functional.EmailConfig
             { Host = "127.0.0.1", Port = smtp.Port, Username = "broker@example.test", Password = "unused", UseTls = false }, "MailQueryT");
         mail.AddEvent(new TalroTix.Routes.Base.DatabaseEvent
-            { Name = "notify", Query = $"{{\"template_path\":\"{template}\",\"subject\":\"Alarm\",\"to\":\"ops@example.test\"}}" });
+            { Name = "notify", Query = $"{{\"template_path\":\"{template}\",\"subject\":\"Alarm: {{value.json.note}}\",\"to\":\"ops@example.test\"}}" });
         try
         {
-            await mail.ExecuteEventAsync("notify", new() { ["payload"] = "{\"level\":\"high\"}" });
+            await mail.ExecuteEventAsync("notify", new() { ["payload"] = "{\"level\":\"high\",\"note\":\"can't connect\"}" });
 
+            var sent = await smtp.NextMessageAsync(15);
+            Assert.Contains("Subject: Alarm: can't connect", sent);
             // The HTML body travels base64-encoded.
-            Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("<p>Level is high</p>")), await smtp.NextMessageAsync(15));
+            Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("<p>Level is high</p>")), sent);
         }
         finally
         {
