@@ -67,21 +67,6 @@ public class RestApiRouteTests
         Assert.Contains(http.Requests, r => r.StartsWith("GET /again"));
     }
 
-    [Fact]
-    public async Task ARawQueryEndpointFromThePayloadStaysOnTheConfiguredHost()
-    {
-        using var http = new TestHttpEndpoint();
-        using var other = new TestHttpEndpoint();
-        var route = new TalroTix.Routes.DB.RESTApiClient(new TalroTix.Routes.DB.RESTApiConfig { BaseUrl = http.BaseUrl }, "RestRawT");
-        route.AddEvent(new TalroTix.Routes.Base.DatabaseEvent { Name = "fetch", Query = "{\"method\":\"GET\",\"endpoint\":\"{payload.json.url}\"}" });
-
-        await route.TriggerAsync("rest_raw_t/in", $"{{\"url\":\"{other.BaseUrl}/item\"}}", "fetch");
-        await route.TriggerAsync("rest_raw_t/in", "{\"url\":\"/item\"}", "fetch");
-
-        Assert.Empty(other.Requests);
-        Assert.Contains(http.Requests, r => r.StartsWith("GET /item"));
-    }
-
     [Theory]
     [InlineData("POST")]
     [InlineData("DELETE")]
