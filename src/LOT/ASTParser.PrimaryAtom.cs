@@ -401,13 +401,13 @@ namespace TalroTix.LOT
                             timeVarHolder.Type = MapTokenToExpressionType(TimeTokenType);
                             timeVarHolder.ExpressionTypeAdditionalInfo = "UNIX"; // Default value for timestamp expressions
                             // The format string is consumed so it does not leak into the next
-                            // parse. The node itself carries only the type.
+                            // parse, and the node carries it on its accumulator.
                             if (CurrentToken.Type == TokenType.STRING)
                             {
-                                timeVarHolder.ExpressionTypeAdditionalInfo = CurrentToken.Value;
+                                timeVarHolder.ExpressionTypeAdditionalInfo = CurrentToken.Value.Trim('"');
                                 ConsumeToken();
                             }
-                            return new PayloadExpression { Topic = null, SpecificType = MapTokenToExpressionType(TimeTokenType) };
+                            return new PayloadExpression { Topic = null, Acumulator = timeVarHolder, SpecificType = MapTokenToExpressionType(TimeTokenType) };
 
                         case TokenType.INT_TYPE:
                             var IntTokenType = ExpectToken(TokenType.INT_TYPE);

@@ -490,7 +490,7 @@ namespace TalroTix.LOT
                         // Folds the number into the time string at runtime and blanks the right
                         // side with operator NOTHING, so the caller must emit only the left code;
                         // this branch reads leftNode.Acumulator, so leftNode must be non-null.
-                        leftCode = $"globals.PerformTimeStringArithmetic({leftCode}, (double){rightCode}, \"{GetOperatorSymbol(operatorType)}\",\"{leftNode.Acumulator.ExpressionTypeAdditionalInfo} \" )";
+                        leftCode = $"globals.PerformTimeStringArithmetic({leftCode}, (double){rightCode}, \"{GetOperatorSymbol(operatorType)}\",\"{leftNode.Acumulator.ExpressionTypeAdditionalInfo}\" )";
                         leftType = ExpressionVarHolder.KeywordType.TIME_STRING;
                         rightCode = "";
                         operatorType = TokenType.NOTHING;
@@ -501,7 +501,7 @@ namespace TalroTix.LOT
                         var rightNodeTime = rightNode as TimestampExpression;
                         string rightTimeFormat = rightNodeTime != null
                             ? $"{rightNodeTime.TimeFormat}"
-                            : $"\"{rightNode.Acumulator.ExpressionTypeAdditionalInfo} \"";
+                            : $"\"{rightNode.Acumulator.ExpressionTypeAdditionalInfo}\"";
                         
                         // Mirror case: the result lives in rightCode, leftCode is blanked and the
                         // operator becomes NOTHING; a non-timestamp rightNode supplies its format

@@ -239,6 +239,13 @@ public class LotRuntimeTests
     }
 
     [Fact]
+    public async Task TimestampCastKeepsItsCustomFormat()
+    {
+        Assert.Equal("2025-01-02 03:05", await RunOnceAsync("LotPayloadTimeJob", "2025-01-02 03:04",
+            "    PUBLISH TOPIC \"lot/LotPayloadTimeJob/out\" WITH PAYLOAD AS TIMESTAMP \"yyyy-MM-dd HH:mm\" + 60"));
+    }
+
+    [Fact]
     public async Task TopicAggregateCountsACachedRetainedTopicOnce()
     {
         await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
