@@ -321,14 +321,16 @@ namespace TalroTix.LOT
                                 ExpressionVarHolder timeVarHolder = new ExpressionVarHolder(KeywordType.TIME_STRING, "");
                                 timeVarHolder.Type = MapTokenToExpressionType(TimeTT);
                                 // The format string is consumed here, so it is not read as the
-                                // start of the next expression.
+                                // start of the next expression, and the node carries it on its
+                                // accumulator.
                                 timeVarHolder.ExpressionTypeAdditionalInfo = "UNIX";
                                 if (CurrentToken.Type == TokenType.STRING)
                                 {
-                                    timeVarHolder.ExpressionTypeAdditionalInfo = CurrentToken.Value;
+                                    timeVarHolder.ExpressionTypeAdditionalInfo = CurrentToken.Value.Trim('"');
                                     ConsumeToken();
                                 }
                                 jsonKeyInlineExpr.SpecificType = timeVarHolder.Type;
+                                jsonKeyInlineExpr.Acumulator = timeVarHolder;
                                 return jsonKeyInlineExpr;
 
                             case TokenType.INT_TYPE:
