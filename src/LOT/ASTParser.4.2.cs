@@ -335,14 +335,15 @@ namespace TalroTix.LOT
 
                                         if (CurrentToken.Type == TokenType.STRING)
                                         {
-                                            time_accumulator.ExpressionTypeAdditionalInfo = CurrentToken.Value;
+                                            time_accumulator.ExpressionTypeAdditionalInfo = CurrentToken.Value.Trim('"');
                                             ConsumeToken();
                                         }
 
 
-                                        // Only the type reaches the JSON key node. The format
-                                        // string read above stays on the local accumulator.
+                                        // The type and the format string read above both reach
+                                        // the JSON key node, through its accumulator.
                                         jk.SpecificType = time_accumulator.Type;
+                                        jk.Acumulator = time_accumulator;
                                         return jk;
                                     }
                                 case TokenType.INT_TYPE:
