@@ -430,13 +430,13 @@ namespace TalroTix.LOT
 
                                 if (CurrentToken.Type == TokenType.STRING)
                                 {
-                                    time_accumulator.ExpressionTypeAdditionalInfo = CurrentToken.Value;
+                                    time_accumulator.ExpressionTypeAdditionalInfo = CurrentToken.Value.Trim('"');
                                     ConsumeToken();
                                 }
 
-                                // As with JSON keys, only the TIMESTAMP type is carried on the
-                                // node. The format string read above is not attached to it.
-                                return new PayloadExpression { Topic = null, SpecificType = MapTokenToExpressionType(timestampToken) };
+                                // As with JSON keys, the TIMESTAMP type and the format string
+                                // read above are carried on the node's accumulator.
+                                return new PayloadExpression { Topic = null, Acumulator = time_accumulator, SpecificType = MapTokenToExpressionType(timestampToken) };
                             }
                         case TokenType.INT_TYPE:
                             {
