@@ -171,7 +171,7 @@ namespace TalroTix.LOT
 
                         if(CurrentToken.Type == TokenType.STRING)
                         {
-                            time_accumulator.ExpressionTypeAdditionalInfo = CurrentToken.Value;
+                            time_accumulator.ExpressionTypeAdditionalInfo = CurrentToken.Value.Trim('"');
                             ConsumeToken();
                         }
 

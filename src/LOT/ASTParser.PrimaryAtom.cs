@@ -183,7 +183,7 @@ namespace TalroTix.LOT
                             timeVarHolder.ExpressionTypeAdditionalInfo = "UNIX"; // Default value for timestamp expressions
                             if (CurrentToken.Type == TokenType.STRING)
                             {
-                                timeVarHolder.ExpressionTypeAdditionalInfo = CurrentToken.Value;
+                                timeVarHolder.ExpressionTypeAdditionalInfo = CurrentToken.Value.Trim('"');
                                 ConsumeToken();
                             }
                             return new GetExpression { TopicExpr = topicNameExpr, Acumulator = timeVarHolder, SpecificType = MapTokenToExpressionType(TimeTokenType)  };

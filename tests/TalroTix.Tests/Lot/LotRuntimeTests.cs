@@ -245,6 +245,8 @@ public class LotRuntimeTests
             "    PUBLISH TOPIC \"lot/LotPayloadTimeJob/out\" WITH PAYLOAD AS TIMESTAMP \"yyyy-MM-dd HH:mm\" + 60"));
         Assert.Equal("2025-01-02 03:05", await RunOnceAsync("LotJsonTimeJob", "{\"t\":\"2025-01-02 03:04\"}",
             "    PUBLISH TOPIC \"lot/LotJsonTimeJob/out\" WITH GET JSON \"t\" TO PAYLOAD AS TIMESTAMP \"yyyy-MM-dd HH:mm\" + 60"));
+        Assert.Equal("2025-01-02 03:05", await RunOnceAsync("LotGetTimeJob", "2025-01-02 03:04",
+            "    PUBLISH TOPIC \"lot/LotGetTimeJob/out\" WITH GET TOPIC \"lot/LotGetTimeJob/in\" AS TIMESTAMP \"yyyy-MM-dd HH:mm\" + 60"));
     }
 
     [Fact]
