@@ -59,9 +59,7 @@ namespace TalroTix.LOT
             else if (field.SpecificType.Type == ExpressionVarHolder.KeywordType.STRING ||
                      field.SpecificType.Type == ExpressionVarHolder.KeywordType.TIME_STRING)
             {
-                // A key that is present but holds null makes the emitted ToString() throw, unlike
-                // the typed branches above, which test for null.
-                sb.AppendLine($"string prev_{fieldVar}_value = {fieldDict}.ContainsKey(\"{fieldKey}\") ? {fieldDict}[\"{fieldKey}\"].ToString() : null;");
+                sb.AppendLine($"string prev_{fieldVar}_value = {fieldDict}.ContainsKey(\"{fieldKey}\") ? {fieldDict}[\"{fieldKey}\"]?.ToString() : null;");
             }
             else
             {

@@ -137,6 +137,29 @@ public class LotRuntimeTests
     }
 
     [Fact]
+    public async Task ModelRunsWhenItsStoredStringFieldIsNull()
+    {
+        await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+        await client.SubscribeAsync("lot/modelnull/data");
+        await AddAsync(Lines("-addModel DEFINE MODEL LotModelNullJob WITH TOPIC \"lot/modelnull/data\"",
+            "    ADD DOUBLE \"temperature\" WITH TOPIC \"lot/modelnull/temp\" AS TRIGGER",
+            "    ADD STRING \"status\" WITH \"ok\""));
+        try
+        {
+            // The stored model holds a cleared status.
+            await client.PublishAsync("lot/modelnull/data", "{\"status\":null}");
+            await client.WaitForAsync("lot/modelnull/data");
+            await client.PublishAsync("lot/modelnull/temp", "21.5");
+            using var model = JsonDocument.Parse(await client.WaitForAsync("lot/modelnull/data", p => p.Contains("temperature")));
+            Assert.Equal(21.5, model.RootElement.GetProperty("temperature").GetDouble());
+        }
+        finally
+        {
+            await CommandAsync("-removeModel LotModelNullJob");
+        }
+    }
+
+    [Fact]
     public async Task PublishRuleRefusesWhatItDenies()
     {
         await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
