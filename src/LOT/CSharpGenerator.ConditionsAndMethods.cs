@@ -71,9 +71,8 @@ namespace TalroTix.LOT
 
         private string FormatMessageForCSharp(string message)
         {
-            // Escape double quotes and wrap in quotes
-            string escaped = message.Replace("\"", "\\\"");
-            return $"\"{escaped}\"";
+            // Escape the message as a C# string literal, quotes included
+            return Microsoft.CodeAnalysis.CSharp.SymbolDisplay.FormatLiteral(message, true);
         }
 
         public string GetOperatorSymbol(TokenType type)
