@@ -40,11 +40,13 @@ public static class VisuRuleGenerator
     public static void RemoveRules(string panelName)
     {
         List<string> toRemove = new();
+        // A rule of the panel is named "Visu_<panel>_<U|G>_<principal>_<hex of principal>_<View|Interact>";
+        // the principal must be the escaped hex, so panel "A" does not match the rules of panel "A_B".
+        Regex own = new Regex("^" + RuleNamePrefix + Regex.Escape(EscapeName(panelName)) + "_[UG]_(\\w*)_((?:[0-9A-F]{2})*)_(?:View|Interact)$", RegexOptions.IgnoreCase);
         foreach (string ruleName in PermissionRules.CompiledScripts.Keys)
         {
-            // The trailing underscore keeps panel "A" from also matching rules of panel "A_B" only
-            // in part; with escaping, "A" still matches "A_B_..." rules.
-            if (ruleName.StartsWith(RuleNamePrefix + EscapeName(panelName) + "_", StringComparison.OrdinalIgnoreCase))
+            Match m = own.Match(ruleName);
+            if (m.Success && string.Equals(EscapeName(Encoding.UTF8.GetString(Convert.FromHexString(m.Groups[2].Value))), m.Groups[1].Value, StringComparison.OrdinalIgnoreCase))
                 toRemove.Add(ruleName);
         }
 

@@ -1,5 +1,7 @@
 using TalroTix.Capabilities;
 using TalroTix.Commands;
+using TalroTix.Licensing;
+using TalroTix.Rules;
 using TalroTix.Tests.Support;
 using TalroTix.Things;
 using TalroTix.Visus;
@@ -135,6 +137,25 @@ public class PanelThemeJobsTests
             Assert.True(Run("-removePanel", "P8Panel").Success);
         }
         await client.WaitForAsync("$Visu/Public/P8Panel", p => string.IsNullOrEmpty(p), seconds: 10);
+    }
+
+    [Fact]
+    public void RemovingAPanel_LeavesTheRulesOfAPanelNamedWithItsNameAndASuffix()
+    {
+        LicenseManager.ApplyTierForTests(LicenseType.Growth);   // panel rules need a tier with rules
+        try
+        {
+            Assert.True(Run("-addPanel", "DEFINE PANEL P8Rule_B WITH VISIBILITY PRIVATE WITH SHARE TO USER bob WITH STATE PUBLISHED\n    ADD COMPONENT button \"b\"\n").Success);
+            Assert.True(Run("-addPanel", "DEFINE PANEL P8Rule WITH VISIBILITY PRIVATE WITH SHARE TO USER ann WITH STATE PUBLISHED\n    ADD COMPONENT button \"a\"\n").Success);
+            Assert.True(Run("-removePanel", "P8Rule").Success);
+            Assert.DoesNotContain(PermissionRules.CompiledScripts.Keys, k => k.StartsWith("Visu_P8Rule_U_"));
+            Assert.Contains(PermissionRules.CompiledScripts.Keys, k => k.StartsWith("Visu_P8Rule_B_U_"));
+        }
+        finally
+        {
+            Run("-removePanel", "P8Rule_B");
+            LicenseManager.ApplyTierForTests(LicenseType.Community);
+        }
     }
 
     [Fact]
