@@ -200,6 +200,8 @@ namespace TalroTix.VoT
                     return result;
                 }
 
+                // The retained theme sits on the topic of the name as authored, whatever case was given.
+                themeName = ParsedThemes[themeName].Name;
                 CompiledThemes.Remove(themeName);
                 ParsedThemes.Remove(themeName);
                 Themes.RemoveAll(t => string.Equals(ThemeParser.ExtractName(t), themeName, StringComparison.OrdinalIgnoreCase));
@@ -230,10 +232,10 @@ namespace TalroTix.VoT
             var result = new CommandResult();
             try
             {
-                // Keys are copied before Clear so the loop never enumerates a collection being
+                // Themes are copied before Clear so the loop never enumerates a collection being
                 // emptied.
-                foreach (var t in CompiledThemes.Keys.ToList())
-                    BrokerHold.Publish(TopicThemes + t, string.Empty);
+                foreach (var t in ParsedThemes.Values.ToList())
+                    BrokerHold.Publish(TopicThemes + t.Name, string.Empty);
 
                 foreach (var v in ParsedVariants.Values.ToList())
                     BrokerHold.Publish(TopicVariants + v.Component + "/" + v.Variant, string.Empty);

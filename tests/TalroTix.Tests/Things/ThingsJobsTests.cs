@@ -180,4 +180,15 @@ public class PanelThemeJobsTests
         }
         await client.WaitForAsync("$SYS/Calrorel/VoT/Themes/P8Ocean", p => string.IsNullOrEmpty(p), seconds: 10);
     }
+
+    [Fact]
+    public async Task RemoveTheme_InAnotherLetterCase_ClearsTheAuthoredTopic()
+    {
+        await using var client = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+        await client.SubscribeAsync("$SYS/Calrorel/VoT/Themes/#");
+        Assert.True(Run("-addTheme", "DEFINE THEME \"P8Sand\"\n    SET PRIMARY_COLOR WITH \"#aa8800\"\n").Success);
+        await client.WaitForAsync("$SYS/Calrorel/VoT/Themes/P8Sand", seconds: 10);
+        Assert.True(Run("-removeTheme", "p8sand").Success);
+        await client.WaitForAsync("$SYS/Calrorel/VoT/Themes/P8Sand", p => string.IsNullOrEmpty(p), seconds: 10);
+    }
 }
