@@ -59,6 +59,9 @@ namespace TalroTix.VoT
 
         private static string _themeFilePath;
 
+        /// <summary>Blocks of the file that failed to parse at load, kept so that rewrites of the file keep them.</summary>
+        private static readonly List<string> UnparsedBlocks = new List<string>();
+
         /// <summary>
         /// Called once the broker server has started; opens the publish hold.
         /// </summary>
@@ -97,8 +100,15 @@ namespace TalroTix.VoT
             foreach (var block in ThemeParser.SplitBlocks(text))
             {
                 var parsed = ThemeParser.Parse(block);
-                // Bad blocks in the file are skipped silently; their errors are not reported.
-                if (!parsed.Success) continue;
+                // A bad block in the file is logged and skipped, and kept for the file's rewrites.
+                if (!parsed.Success)
+                {
+                    Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, "ThemeHandler",
+                        "A block of the theme file did not parse and is not loaded: " + string.Join("; ", parsed.Errors),
+                        "Block: {Block}", new object[] { block });
+                    if (!UnparsedBlocks.Contains(block)) UnparsedBlocks.Add(block);
+                    continue;
+                }
 
                 if (parsed.IsVariant)
                     StoreVariant(parsed.Variant!, publishToMqtt);
@@ -244,6 +254,7 @@ namespace TalroTix.VoT
                 ParsedThemes.Clear();
                 ParsedVariants.Clear();
                 Themes.Clear();
+                UnparsedBlocks.Clear();
                 // Written directly instead of via PersistAll; the file ends up empty either way.
                 File.WriteAllText(_themeFilePath, string.Empty);
 
@@ -323,6 +334,7 @@ namespace TalroTix.VoT
             foreach (var v in ParsedVariants.Values)
                 if (!string.IsNullOrEmpty(v.SourceText) && !blocks.Any(p => p.Equals(v.SourceText.Trim(), StringComparison.Ordinal)))
                     blocks.Add(v.SourceText.Trim());
+            blocks.AddRange(UnparsedBlocks);
 
             // Blank line between blocks; SplitBlocks splits on the DEFINE header lines, so the
             // separator is only for reading.

@@ -191,4 +191,22 @@ public class PanelThemeJobsTests
         Assert.True(Run("-removeTheme", "p8sand").Success);
         await client.WaitForAsync("$SYS/Calrorel/VoT/Themes/P8Sand", p => string.IsNullOrEmpty(p), seconds: 10);
     }
+
+    [Fact]
+    public void ThemeFile_BlockThatFailsToParseAtStart_IsKeptWhenAThemeIsAdded()
+    {
+        var file = Path.Combine(_broker.DataPath, "bin", "Vot.Themes");
+        const string Broken = "DEFINE THEME \"P8Broken\n    SET PRIMARY_COLOR WITH \"#123456\"";
+        File.AppendAllText(file, Environment.NewLine + Environment.NewLine + Broken);
+        TalroTix.VoT.ThemeHandler.Initialize();   // the load a start runs
+        try
+        {
+            Assert.True(Run("-addTheme", "DEFINE THEME \"P8Kept\"\n    SET PRIMARY_COLOR WITH \"#654321\"\n").Success);
+            Assert.Contains(Broken, File.ReadAllText(file));
+        }
+        finally
+        {
+            Run("-removeAllThemes");
+        }
+    }
 }
