@@ -39,10 +39,11 @@ namespace TalroTix.Sparkplug
             var id = new SparkplugIdentity(t.GroupId, t.EdgeNodeId, t.DeviceId);
             var kind = Classify(t.MessageType);
 
-            // Death is handled before decoding, so an NDEATH or DDEATH body, bdSeq included, is
-            // never read.
+            // Death is handled before the decoding below. An NDEATH whose bdSeq is not that of the
+            // node's last NBIRTH is the will of an earlier session and changes nothing.
             if (kind == MessageKind.Death)
             {
+                if (SparkplugCodec.TryDecode(payload, out var death, out _) && _state.IsStaleDeath(id, death)) return publishes;
                 _state.SetOffline(id);
                 // No timestamp is taken from the death body, so the offline status carries none.
                 publishes.Add(StatusPublish(t, online: false, timestamp: null));

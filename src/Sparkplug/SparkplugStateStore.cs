@@ -12,6 +12,7 @@ public sealed class SparkplugStateStore
 {
   private readonly ConcurrentDictionary<SparkplugIdentity, BirthCatalogue> _births = new();
   private readonly ConcurrentDictionary<SparkplugIdentity, bool> _online = new();
+  private readonly ConcurrentDictionary<SparkplugIdentity, string> _bdSeq = new();
 
   private sealed class BirthCatalogue
   {
@@ -50,6 +51,8 @@ public sealed class SparkplugStateStore
     }
     _births[id] = catalogue;
     _online[id] = true;
+    // The bdSeq of an NBIRTH tells the NDEATH of its session from that of an earlier one.
+    if (BdSeq(birth) is string bdSeq) _bdSeq[id] = bdSeq; else _bdSeq.TryRemove(id, out _);
   }
 
   /// <summary>The scalar data type a DBIRTH declared for a named or aliased metric, if any.</summary>
@@ -108,6 +111,13 @@ public sealed class SparkplugStateStore
   /// Leaves the birth catalogue in place; only the online flag changes.
   /// </summary>
   public void SetOffline(SparkplugIdentity id) => _online[id] = false;
+
+  /// <summary>True for a death whose bdSeq is not the one the identity's last birth carried.</summary>
+  public bool IsStaleDeath(SparkplugIdentity id, SparkplugPayload death)
+    => BdSeq(death) is string bdSeq && _bdSeq.TryGetValue(id, out var born) && bdSeq != born;
+
+  private static string? BdSeq(SparkplugPayload payload)
+    => payload.Metrics.FirstOrDefault(m => m.Name == SparkplugEdgePayloads.BdSeqMetricName)?.Value?.ToString();
 
   /// <summary>
   /// Identities never born or never recorded count as offline.

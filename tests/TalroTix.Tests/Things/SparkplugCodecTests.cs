@@ -89,4 +89,19 @@ public class SparkplugCodecTests
         Assert.True(SparkplugCodec.TryDecode(SparkplugEdgePayloads.NodeDeath(state, 3), out var death, out _));
         Assert.Equal(birth.Metrics[0].Value, death.Metrics[0].Value);   // NDEATH's bdSeq matches the NBIRTH's
     }
+
+    [Fact]
+    public void Decoder_IgnoresTheNodeDeathOfAnEarlierSession()
+    {
+        var state = new SparkplugOutboundState();
+        var store = new SparkplugStateStore();
+        var decoder = new SparkplugInboundDecoder(store);
+        var earlierWill = SparkplugEdgePayloads.NodeDeath(state, 1);
+        state.NextBdSeq();   // the node reconnects and rebirths
+        decoder.Process("spBv1.0/G/NBIRTH/N", SparkplugEdgePayloads.NodeBirth(new SparkplugEdgeConfig { GroupId = "G", EdgeNodeId = "N" }, state, 2));
+
+        Assert.Empty(decoder.Process("spBv1.0/G/NDEATH/N", earlierWill));
+        Assert.True(store.IsOnline(new SparkplugIdentity("G", "N", null)));
+        Assert.Contains("\"online\":false", Assert.Single(decoder.Process("spBv1.0/G/NDEATH/N", SparkplugEdgePayloads.NodeDeath(state, 3))).Json);
+    }
 }
