@@ -76,9 +76,9 @@ public static class VisuRuleGenerator
                     // Each principal gets a Subscribe rule on the view topic and a Publish rule on
                     // its Interact/+ children, at priority 100.
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{groupEsc}_View", 100, "Subscribe",
-                        $"Visu/Groups/{group}/{panel.Name}", $"USER IN GROUP \"{group}\"", null));
+                        $"$Visu/Groups/{group}/{panel.Name}", $"USER IN GROUP \"{group}\"", null));
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{groupEsc}_Interact", 100, "Publish",
-                        $"Visu/Groups/{group}/{panel.Name}/Interact/+", $"USER IN GROUP \"{group}\"", null));
+                        $"$Visu/Groups/{group}/{panel.Name}/Interact/+", $"USER IN GROUP \"{group}\"", null));
                 }
                 foreach (string user in panel.SharedUsers)
                 {
@@ -86,9 +86,9 @@ public static class VisuRuleGenerator
                         continue;
                     string userEsc = PrincipalId("U", user);
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{userEsc}_View", 100, "Subscribe",
-                        $"Visu/Users/{user}/{panel.Name}", $"USER EQUALS \"{user}\"", null));
+                        $"$Visu/Users/{user}/{panel.Name}", $"USER EQUALS \"{user}\"", null));
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{userEsc}_Interact", 100, "Publish",
-                        $"Visu/Users/{user}/{panel.Name}/Interact/+", $"USER EQUALS \"{user}\"", null));
+                        $"$Visu/Users/{user}/{panel.Name}/Interact/+", $"USER EQUALS \"{user}\"", null));
                 }
                 break;
 
@@ -99,9 +99,9 @@ public static class VisuRuleGenerator
                         continue;
                     string userEsc = PrincipalId("U", user);
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{userEsc}_View", 100, "Subscribe",
-                        $"Visu/Users/{user}/{panel.Name}", $"USER EQUALS \"{user}\"", null));
+                        $"$Visu/Users/{user}/{panel.Name}", $"USER EQUALS \"{user}\"", null));
                     rules.Add(BuildRule($"{RuleNamePrefix}{panelEsc}_{userEsc}_Interact", 100, "Publish",
-                        $"Visu/Users/{user}/{panel.Name}/Interact/+", $"USER EQUALS \"{user}\"", null));
+                        $"$Visu/Users/{user}/{panel.Name}/Interact/+", $"USER EQUALS \"{user}\"", null));
                 }
                 break;
 

@@ -4,6 +4,7 @@ using TalroTix.Licensing;
 using TalroTix.Rules;
 using TalroTix.Tests.Support;
 using TalroTix.Things;
+using TalroTix.Users;
 using TalroTix.Visus;
 using Xunit;
 using Xunit.Abstractions;
@@ -154,6 +155,23 @@ public class PanelThemeJobsTests
         finally
         {
             Run("-removePanel", "P8Rule_B");
+            LicenseManager.ApplyTierForTests(LicenseType.Community);
+        }
+    }
+
+    [Fact]
+    public void PrivatePanel_ItsViewTopicIsRefusedToAnotherUser()
+    {
+        LicenseManager.ApplyTierForTests(LicenseType.Growth);   // panel rules need a tier with rules
+        try
+        {
+            Assert.True(Run("-addPanel", "DEFINE PANEL P8Own WITH VISIBILITY PRIVATE WITH SHARE TO USER ann WITH STATE PUBLISHED\n    ADD COMPONENT button \"a\"\n").Success);
+            Assert.True(PermissionRules.CheckPermission(OperationType.Subscribe, new MQTTUser { UserName = "ann" }, "$Visu/Users/ann/P8Own", "c1"));
+            Assert.False(PermissionRules.CheckPermission(OperationType.Subscribe, new MQTTUser { UserName = "bob" }, "$Visu/Users/ann/P8Own", "c2"));
+        }
+        finally
+        {
+            Run("-removePanel", "P8Own");
             LicenseManager.ApplyTierForTests(LicenseType.Community);
         }
     }
