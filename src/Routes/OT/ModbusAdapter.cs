@@ -192,9 +192,16 @@ namespace TalroTix.Routes.OT
 
         public Task WriteAsync(string address, byte[] data, string addressType)
         {
+            return WriteAsync(address, data, addressType, data.Length == 1 ? 1 : data.Length * 8);
+        }
+
+        // coilCount is how many coils a coil write sets; the unused high bits of the last byte
+        // are not written.
+        public Task WriteAsync(string address, byte[] data, string addressType, int coilCount)
+        {
             return ExecuteTransactionAsync<bool>(master =>
             {
-                WriteCore(master, address, data, addressType);
+                WriteCore(master, address, data, addressType, coilCount);
                 return true;
             }, Math.Max(_config.ReadTimeout, _config.WriteTimeout), "write");
         }
@@ -320,7 +327,7 @@ namespace TalroTix.Routes.OT
             }
         }
 
-        private void WriteCore(IModbusMaster master, string address, byte[] data, string addressType)
+        private void WriteCore(IModbusMaster master, string address, byte[] data, string addressType, int coilCount)
         {
             var slaveId = _config.SlaveId;
             var startAddress = ResolvePduAddress(address);
@@ -343,17 +350,15 @@ namespace TalroTix.Routes.OT
                     break;
                 case "COIL":
                 case "COILS":
-                    // One byte means one coil, where any non-zero value is on; a longer array is
-                    // unpacked into 8 coils per byte.
-                    if (data.Length == 1)
+                    // One coil is one byte, where any non-zero value is on; more coils are
+                    // unpacked from 8 coils per byte.
+                    if (coilCount == 1)
                     {
                         master.WriteSingleCoil(slaveId, startAddress, data[0] != 0);
                     }
                     else
                     {
-                        // The coil count is always a multiple of 8, so the bits above the caller's
-                        // real coil count are also written as off.
-                        var coils = ConvertBytesToCoils(data);
+                        var coils = ConvertBytesToCoils(data)[..coilCount];
                         master.WriteMultipleCoils(slaveId, startAddress, coils);
                     }
                     break;

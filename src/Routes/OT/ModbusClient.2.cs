@@ -482,7 +482,7 @@ namespace TalroTix.Routes.OT
                     case ModbusOperation.WRITE_MULTIPLE_COILS:
                         var coilValues = ParseValuesToBools(operationData.GetValueOrDefault("values", ""));
                         byte[] coilBytes = ConvertBoolsToBytes(coilValues);
-                        await _modbusAdapter.WriteAsync(startAddress.ToString(), coilBytes, addressType);
+                        await _modbusAdapter.WriteAsync(startAddress.ToString(), coilBytes, addressType, coilValues.Length);
                         return FormatModbusWriteResponse(operationType, startAddress, (ushort)coilValues.Length, true);
 
                     case ModbusOperation.WRITE_MULTIPLE_REGISTERS:

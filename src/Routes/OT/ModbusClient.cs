@@ -470,7 +470,7 @@ public class ModbusClient : OTRouteBase
                         // no data, and the response reports a count of 0.
                         var coilValues = ParseValuesToBools(operationData.GetValueOrDefault("values", ""));
                         var coilBytes = ConvertBoolsToBytes(coilValues);
-                        await _modbusAdapter.WriteAsync(startAddress.ToString(), coilBytes, addressType);
+                        await _modbusAdapter.WriteAsync(startAddress.ToString(), coilBytes, addressType, coilValues.Length);
                         return FormatModbusWriteResponse(operationType, startAddress, (ushort)coilValues.Length, true);
                     }
 

@@ -128,4 +128,62 @@ public class ModbusRouteTests
             RouteHandler.RemoveRoute("P5MbwServer");
         }
     }
+
+    [Fact]
+    public async Task ModbusTcpRoute_WriteMultipleCoilsOperation_WritesExactlyTheGivenCoils()
+    {
+        var port = BrokerProcess.FreePort();
+        var tags = string.Concat(Enumerable.Range(0, 10).Select(i => $"""
+
+                    ADD TAG C{i}
+                        WITH ADDRESS "{i}"
+                        WITH ADDRESS_TYPE "COIL"
+                        WITH DATA_TYPE "BOOL"
+                        WITH WRITABLE "true"
+                        WITH DESTINATION_TOPIC "p5/mbcs/C{i}"
+            """));
+        var server = RouteHandler.AddRoute($"""
+            DEFINE ROUTE P5MbcServer WITH TYPE MODBUS_SERVER
+                ADD MODBUS_SERVER_CONFIG
+                    WITH HOST "127.0.0.1"
+                    WITH PORT {port}
+                    WITH UNIT_ID 1
+                ADD MAPPING Coils
+                    WITH EVERY 200 MILLISECONDS
+                    WITH SOURCE_TOPIC "p5/mbcs"{tags}
+            """);
+        var client = RouteHandler.AddRoute($"""
+            DEFINE ROUTE P5MbcClient WITH TYPE MODBUS_TCP
+                ADD MODBUS_CONFIG
+                    WITH IP "127.0.0.1"
+                    WITH PORT {port}
+                    WITH SLAVE_ID 1
+                ADD EVENT WriteThree
+                    WITH SOURCE_TOPIC "p5/mbcc/three"
+                    WITH DESTINATION_TOPIC "p5/mbcc/result"
+                    WITH QUERY "{"{"}operation: WRITE_MULTIPLE_COILS; start_address: 0; values: [false,true,true]{"}"}"
+                ADD EVENT WriteTen
+                    WITH SOURCE_TOPIC "p5/mbcc/ten"
+                    WITH DESTINATION_TOPIC "p5/mbcc/result"
+                    WITH QUERY "{"{"}operation: WRITE_MULTIPLE_COILS; start_address: 0; values: [false,true,true,false,false,false,false,false,false,true]{"}"}"
+            """);
+        try
+        {
+            Assert.True(server.Success, server.Message + " " + string.Join(" | ", server.Errors));
+            Assert.True(client.Success, client.Message + " " + string.Join(" | ", client.Errors));
+            await using var mqtt = await MqttTestClient.ConnectAsync(_broker.MqttPort);
+            await mqtt.SubscribeAsync("p5/#");
+            // Three coils fit in one byte and are still written as three coils, not as one.
+            await mqtt.PublishAsync("p5/mbcc/three", "go");
+            Assert.Equal("true", (await mqtt.WaitForAsync("p5/mbcs/C2", _ => true, seconds: 15)).Trim().ToLowerInvariant());
+            // Ten coils take two bytes; only ten are written, so the write stays inside the declared coils.
+            await mqtt.PublishAsync("p5/mbcc/ten", "go");
+            Assert.Equal("true", (await mqtt.WaitForAsync("p5/mbcs/C9", _ => true, seconds: 15)).Trim().ToLowerInvariant());
+        }
+        finally
+        {
+            RouteHandler.RemoveRoute("P5MbcClient");
+            RouteHandler.RemoveRoute("P5MbcServer");
+        }
+    }
 }
