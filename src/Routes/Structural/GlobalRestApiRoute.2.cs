@@ -108,8 +108,8 @@ namespace TalroTix.Routes.Structural
             if (eventToRemove != null)
             {
                 _events.Remove(eventToRemove);
-                // Blocking on the logger keeps this method synchronous. Removing an event does not
-                // unregister its server endpoint.
+                _server.UnregisterEndpoints(eventName);
+                // Blocking on the logger keeps this method synchronous.
                 Logger.LogEventAsync(Level.Information, Outcome.Success, "GlobalRestApiRoute", "RemoveEvent", $"Event '{eventName}' removed from route '{_routeName}'").Wait();
             }
             else

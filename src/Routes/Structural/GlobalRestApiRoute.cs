@@ -90,12 +90,12 @@ namespace TalroTix.Routes.Structural
 
         public void RemoveEvent(string eventName)
         {
-            // Removes only the first event with this name, and only from the event list; an
-            // endpoint registered by AddEvent stays on the server.
+            // Removes only the first event with this name, and the server endpoints it registered.
             var eventToRemove = _events.FirstOrDefault(e => e.Name == eventName);
             if (eventToRemove != null)
             {
                 _events.Remove(eventToRemove);
+                _server.UnregisterEndpoints(eventName);
                 Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "GlobalRestApiRoute", "RemoveEvent",
                     $"Event '{eventName}' removed from route '{_routeName}'").Wait();
             }

@@ -436,6 +436,13 @@ namespace TalroTix.Routes.Structural
             _endpoints[key] = endpoint;
         }
 
+        public void UnregisterEndpoints(string eventName)
+        {
+            foreach (var entry in _endpoints)
+                if (entry.Value.EventName == eventName)
+                    _endpoints.TryRemove(entry.Key, out _);
+        }
+
         /// <summary>
         /// OAuth2 <c>client_credentials</c> grant per RFC 6749 §4.4.
         /// Accepts either a JSON body or <c>application/x-www-form-urlencoded</c>,

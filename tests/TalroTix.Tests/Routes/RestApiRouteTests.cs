@@ -120,6 +120,27 @@ public class RestApiServerRouteTests
             RouteHandler.RemoveRoute("RestSrvT");
         }
     }
+
+    [Fact]
+    public async Task RemovingAnEventTakesItsEndpointOffTheServer()
+    {
+        var port = BrokerProcess.FreePort();
+        var route = new TalroTix.Routes.Structural.GlobalRestApiRoute(new TalroTix.Routes.Structural.RestApiConfig { ServerPort = port }, "RestSrvRemoveT");
+        route.AddEvent(new TalroTix.Routes.Base.DatabaseEvent
+            { Name = "ingest", DestinationTopic = "rest_srv_t/removed", Parameters = new() { ["METHOD"] = "POST", ["ENDPOINT"] = "/ingest" } });
+        await route.StartAsync();
+        try
+        {
+            route.RemoveEvent("ingest");
+            using var http = new HttpClient();
+            var answer = await http.PostAsync($"http://127.0.0.1:{port}/ingest", new StringContent("{}", Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.NotFound, answer.StatusCode);
+        }
+        finally
+        {
+            await route.StopAsync();
+        }
+    }
 }
 
 /// <summary>Runs Program's every-second job (EverySecondChange -> EventController.DispatchTimeEvents) while alive.</summary>
