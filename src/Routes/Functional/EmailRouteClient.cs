@@ -324,6 +324,7 @@ namespace TalroTix.Routes.Functional
             if (string.IsNullOrEmpty(template))
                 return string.Empty;
 
+            var result = template;
             try
             {
                 // First, replace parameters using the ParameterReplacer with support for value.json.x patterns
@@ -335,7 +336,7 @@ namespace TalroTix.Routes.Functional
                     ["value"] = json
                 };
 
-                var result = ParameterReplacer.ReplaceParameters(template, parameters, escapeSqlQuotes: false);
+                result = ParameterReplacer.ReplaceParameters(template, parameters, escapeSqlQuotes: false);
 
                 // Also handle direct {value.json.xxx} patterns that weren't converted by parameter replacer
                 // This handles cases where the template directly contains {value.json.xxx} syntax
@@ -366,8 +367,8 @@ namespace TalroTix.Routes.Functional
             }
             catch
             {
-                // If parsing fails, return template as-is
-                return template;
+                // A payload that is no JSON object keeps the replacements made before parsing
+                return result;
             }
         }
         protected virtual Task SendEmailAsync(string to, string subject, string htmlBody, List<string> embeddedResources)

@@ -123,6 +123,11 @@ public class BridgeAndEmailRouteTests
             Assert.Contains("Subject: Alarm: can't connect", sent);
             // The HTML body travels base64-encoded.
             Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("<p>Level is high</p>")), sent);
+
+            // A payload that is no JSON object still fills the template.
+            File.WriteAllText(template, "<p>{value}</p>");
+            await mail.ExecuteEventAsync("notify", new() { ["payload"] = "pump stopped" });
+            Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("<p>pump stopped</p>")), await smtp.NextMessageAsync(15));
         }
         finally
         {
