@@ -999,8 +999,8 @@ namespace TalroTix.Routes.OT
                     break;
                     
                 case "STRING":
-                    // Decode the whole buffer as ASCII and drop trailing null bytes
-                    values[0] = System.Text.Encoding.ASCII.GetString(data).TrimEnd('\0');
+                    // The first byte is the length that a WRITE stores; the text follows it
+                    values[0] = data.Length > 0 ? System.Text.Encoding.ASCII.GetString(data, 1, Math.Min(data[0], data.Length - 1)) : "";
                     break;
                     
                 default: 
