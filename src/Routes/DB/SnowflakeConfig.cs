@@ -42,9 +42,18 @@ namespace TalroTix.Routes.DB
 
         private SnowflakeDbConnection CreateConnection()
         {
+            // The route's settings are added where the connection string does not set them; the
+            // driver's minimum pool of 2 is lowered with a pool of 1.
+            var connectionString = _config.ConnectionString.TrimEnd(';');
+            foreach (var (key, value) in new[] { ("WAREHOUSE", _config.Warehouse), ("DB", _config.Database), ("SCHEMA", _config.Schema), ("ROLE", _config.Role),
+                ("MAXPOOLSIZE", _config.PoolSize > 0 ? _config.PoolSize.ToString() : null), ("MINPOOLSIZE", _config.PoolSize == 1 ? "1" : null) })
+            {
+                if (!string.IsNullOrWhiteSpace(value) && !Regex.IsMatch(connectionString, $@"(^|;)\s*{key}\s*=", RegexOptions.IgnoreCase))
+                    connectionString += $";{key}={value.Trim()}";
+            }
             var conn = new SnowflakeDbConnection
             {
-                ConnectionString = _config.ConnectionString
+                ConnectionString = connectionString
             };
             conn.Open();
             Status.RecordConnected();
