@@ -82,7 +82,7 @@ public sealed record AgentToolGrant(
     {
         // Every tool except read_mqtt, read_lot and query_connector counts as a write, and that
         // includes an unknown tool name. The level is ignored for all tools except mcp, so
-        // mqtt_write with ReadOnly is still a write grant. Only mcp with ReadOnly is downgraded to
+        // mqtt_write with Read is still a write grant. Only mcp with Read is downgraded to
         // read. The mcp check compares the name as written, and mcp has no alias.
         ArgumentNullException.ThrowIfNull(grant);
         // Only `mcp` takes its access from the grant's level; every other tool states it by its name.
